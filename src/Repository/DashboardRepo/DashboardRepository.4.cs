@@ -1,0 +1,441 @@
+using DataLayer.DBContext;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using DataLayer.Dtos.Users;
+using GarsaLia.Models;
+using GarsaLia.Configurations;
+using System.ComponentModel.Design;
+using DataLayer.Models;
+using DataLayer.Utilities;
+using DataLayer.Dtos.Dashboard;
+using DataLayer.Repository.DashboardRepo;
+using DataLayer.Dtos.BrarevanScheduler;
+using Microsoft.EntityFrameworkCore;
+
+namespace DataLayer.Repository.DashboardRepo
+{
+    public partial class DashboardRepository : IDashboardRepository
+    {
+        public async Task<List<MonthlyReportDto>> GetMonthlyReport(Guid parentId, string type, DateTime? from, DateTime? to)
+        {
+            var reports = new List<MonthlyReportDto>();
+            var reportQuery = _context.Reports
+                .Where(r => r.PoliceTemplate.UserId == parentId && (r.IsAvoided == false || r.IsAvoided == null))
+                .Include(r => r.Cases);
+
+
+            DateTime today = DateTime.UtcNow.Date.AddDays(1).AddTicks(-1).Date;
+
+            switch (type.ToLower())
+            {
+                case "daily":
+
+                    var reportsQuery1 = reportQuery.Where(r => r.CreatedAt.Date == today);
+                    var reportsQuery2 = reportQuery.Where(r => r.CreatedAt.Date == today);
+                    var cases = reportQuery.SelectMany(r => r.Cases)
+                                         .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate.Value.Date == today);
+
+
+                    var filescounts1 = reportsQuery1.Count();
+                    var casescounts1 = reportsQuery2.SelectMany(r => r.Cases).Count();
+                    var finalizedsCounts1 = cases.Count();
+
+                    reports.Add(new MonthlyReportDto()
+                    {
+                        FilesCounts = filescounts1,
+                        CasesCounts = casescounts1,
+                        FinalizedCounts = finalizedsCounts1,
+                        ConvertedCounts = (reportQuery.SelectMany(r => r.Cases)).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == today).Count(),
+                        DateTime = DateTime.Now
+                    });
+                    break;
+
+                case "yesterday":
+
+                    var yesterdayStart = DateTime.UtcNow.Date.AddDays(-1).Date;
+                    var reportsQueryYesterday = reportQuery.Where(r => r.CreatedAt.Date == yesterdayStart);
+                    var reportsQueryy = reportQuery.Where(r => r.CreatedAt.Date == yesterdayStart);
+                    var caseQuery = reportQuery
+                                    .SelectMany(r => r.Cases)
+                                    .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate.Value.Date == yesterdayStart);
+
+                    var filescounts = reportsQueryYesterday.Count();
+                    var casescounts = reportsQueryy.SelectMany(r => r.Cases).Count();
+                    var finalizedsCounts = caseQuery.Count();
+
+                    reports.Add(new MonthlyReportDto()
+                    {
+                        FilesCounts = filescounts,
+                        CasesCounts = casescounts,
+                        FinalizedCounts = finalizedsCounts,
+                        ConvertedCounts = (reportQuery.SelectMany(r => r.Cases)).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == yesterdayStart).Count(),
+                        DateTime = DateTime.Now.AddDays(-1)
+                    });
+
+                    break;
+
+                case "weekly":
+
+                    // Calculate the start and end of the current week (Monday to Sunday)
+                    int currentDayOfWeek = (int)today.DayOfWeek; // Sunday=0, Monday=1, ..., Saturday=6
+
+                    // Calculate days to subtract to reach Monday (start)
+                    int daysToSubtractForSunday = (currentDayOfWeek - 1 + 7) % 7;
+
+                    // Calculate start of the week
+                    var currentWeekStart = today.AddDays(-daysToSubtractForSunday).Date;
+
+                    // Calculate end of the week
+                    var currentWeekEnd = currentWeekStart.AddDays(7).AddTicks(-1);
+
+
+                    var reportsQuery1196 = reportQuery.Where(r => r.CreatedAt >= currentWeekStart && r.CreatedAt <= currentWeekEnd);
+                    var reportsQuery2196 = reportQuery.Where(r => r.CreatedAt >= currentWeekStart && r.CreatedAt <= currentWeekEnd);
+                    var cases1 = reportQuery
+                                   .SelectMany(r => r.Cases)
+                                   .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= currentWeekStart && c.FinalizedDate <= currentWeekEnd);
+
+                    for (int i = 0; i < 7; i++)
+                    {
+                        DateTime currentDate = currentWeekStart.AddDays(i);
+                        var filescounts1187 = reportsQuery1196.Count(r => r.CreatedAt.Date == currentDate.Date);
+                        var casescounts38 = reportsQuery2196.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
+                        var finalizedsCounts65 = cases1.Count(c => c.CreatedAt.Date == currentDate.Date);
+
+                        reports.Add(new MonthlyReportDto()
+                        {
+                            FilesCounts = filescounts1187,
+                            CasesCounts = casescounts38,
+                            FinalizedCounts = finalizedsCounts65,
+                            ConvertedCounts = reportQuery.SelectMany(r => r.Cases).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == currentDate).Count(),
+                            DateTime = currentDate
+                        });
+
+
+                    }
+                    break;
+
+                case "lastweek":
+
+                    // Calculate the start date of the last week (Monday)
+                    DateTime lastWeekStartDate = today.AddDays(-((int)today.DayOfWeek) - 6);
+
+                    // Calculate the end date of the last week (Sunday)
+                    DateTime lastWeekEndDate = today.AddDays(-((int)today.DayOfWeek));
+
+                    var reportsQuery119 = reportQuery.Where(r => r.CreatedAt >= lastWeekStartDate && r.CreatedAt <= lastWeekEndDate);
+                    var reportsQuery21911 = reportQuery.Where(r => r.CreatedAt >= lastWeekStartDate && r.CreatedAt <= lastWeekEndDate);
+                    var cases11 = reportQuery
+                                       .SelectMany(r => r.Cases)
+                                       .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= lastWeekStartDate && c.FinalizedDate <= lastWeekEndDate);
+
+                    for (int i = 0; i < 7; i++)
+                    {
+                        DateTime currentDayOfLastWeek = lastWeekStartDate.AddDays(i);
+                        var filescounts11 = reportsQuery119.Count(r => r.CreatedAt.Date == currentDayOfLastWeek.Date);
+                        var casescounts30 = reportsQuery21911.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDayOfLastWeek.Date);
+                        var finalizedsCounts44 = cases11.Count(c => c.FinalizedDate.Value.Date == currentDayOfLastWeek.Date);
+
+                        reports.Add(new MonthlyReportDto()
+                        {
+                            FilesCounts = filescounts11,
+                            CasesCounts = casescounts30,
+                            FinalizedCounts = finalizedsCounts44,
+                            ConvertedCounts = (reportQuery.SelectMany(r => r.Cases)).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == currentDayOfLastWeek).Count(),
+                            DateTime = currentDayOfLastWeek
+                        });
+
+                    }
+
+                    break;
+
+                case "monthly":
+
+                    var currentMonthStart = new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1);
+                    var currentMonthEnd = currentMonthStart.AddMonths(1).AddTicks(-1);
+
+                    var reportsQuery = reportQuery.Where(r => r.CreatedAt >= currentMonthStart && r.CreatedAt <= currentMonthEnd);
+                    var reportsQuery2m = reportQuery.Where(r => r.CreatedAt >= currentMonthStart && r.CreatedAt <= currentMonthEnd);
+                    var casesm = reportQuery.SelectMany(r => r.Cases)
+                                        .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= currentMonthStart && c.FinalizedDate <= currentMonthEnd);
+
+                    var daysInCurrentMonth = (currentMonthEnd - currentMonthStart).Days + 1;
+
+                    for (int i = 0; i < daysInCurrentMonth; i++)
+                    {
+                        var currentDate = currentMonthStart.AddDays(i);
+                        var filescounts12 = reportsQuery.Count(r => r.CreatedAt.Date == currentDate.Date);
+                        var casescountsm = reportsQuery2m.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
+                        var finalizedsCountsm = casesm.Count(c => c.CreatedAt.Date == currentDate.Date);
+
+                        reports.Add(new MonthlyReportDto()
+                        {
+                            FilesCounts = filescounts12,
+                            CasesCounts = casescountsm,
+                            FinalizedCounts = finalizedsCountsm,
+                            ConvertedCounts = (reportQuery.SelectMany(r => r.Cases)).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == currentDate).Count(),
+                            DateTime = currentDate
+                        });
+
+                    }
+
+                    break;
+
+                case "lastmonth":
+
+                    // Calculate the start and end dates of the previous month based on the current month
+                    DateTime previousMonthStartDate = new DateTime(today.Year, today.Month, 1).AddMonths(-1);
+                    DateTime previousMonthEndDate = new DateTime(today.Year, today.Month, 1).AddDays(-1);
+
+                    var reportsQueryPreviousMonth = reportQuery.Where(r => r.CreatedAt >= previousMonthStartDate && r.CreatedAt <= previousMonthEndDate);
+                    var reportsQueryPreviousMonthy = reportQuery.Where(r => r.CreatedAt >= previousMonthStartDate && r.CreatedAt <= previousMonthEndDate);
+                    var caseQueryPreviousMonth = reportQuery.SelectMany(r => r.Cases)
+                                        .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= previousMonthStartDate && c.FinalizedDate <= previousMonthEndDate);
+
+                    var daysInPreviousMonth = (previousMonthEndDate - previousMonthStartDate).Days + 1;
+
+                    for (int i = 0; i < daysInPreviousMonth; i++)
+                    {
+                        var currentDateInLastMonth = previousMonthStartDate.AddDays(i);
+
+                        var filescounts112 = reportsQueryPreviousMonth.Count(r => r.CreatedAt.Date == currentDateInLastMonth.Date);
+                        var casescounts115 = reportsQueryPreviousMonthy.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDateInLastMonth.Date);
+                        var finalizedsCounts32 = caseQueryPreviousMonth.Count(c => c.CreatedAt.Date == currentDateInLastMonth.Date);
+
+                        reports.Add(new MonthlyReportDto()
+                        {
+                            FilesCounts = filescounts112,
+                            CasesCounts = casescounts115,
+                            FinalizedCounts = finalizedsCounts32,
+                            ConvertedCounts = reportQuery.SelectMany(r => r.Cases).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == currentDateInLastMonth).Count(),
+                            DateTime = currentDateInLastMonth
+                        });
+                    }
+                    break;
+
+                case "quarterly":
+
+                    // Calculate the first month of the current quarter
+                    int currentQuarter = ((today.Month - 1) / 3 + 1 - 1) * 3 + 1;
+                    var currentQuarterStart = new DateTime(today.Year, currentQuarter, 1, 0, 0, 0, DateTimeKind.Utc);
+                    var currentQuarterEnd = currentQuarterStart.AddMonths(3).AddTicks(-1);
+
+                    var reportsQuery1q = reportQuery.Where(r => r.CreatedAt >= currentQuarterStart && r.CreatedAt <= currentQuarterEnd);
+                    var casesQuery2q = reportQuery
+                        .SelectMany(r => r.Cases)
+                        .Where(c => c.CreatedAt >= currentQuarterStart && c.CreatedAt <= currentQuarterEnd);
+                    var casesq = reportQuery
+                        .SelectMany(r => r.Cases)
+                        .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= currentQuarterStart && c.FinalizedDate <= currentQuarterEnd);
+
+                    for (int i = 0; i < 3; i++)
+                    {
+                        var startOfMonth = DateTime.Now.Date.AddMonths(-i).Date;
+                        var endOfMonth = startOfMonth.AddMonths(1).AddTicks(-1);
+
+                        var filescounts13 = reportsQuery1q
+                            .Count(r => r.CreatedAt >= startOfMonth && r.CreatedAt <= endOfMonth);
+                        var casescounts15 = casesQuery2q
+                            .Count(c => c.CreatedAt >= startOfMonth && c.CreatedAt <= endOfMonth);
+                        var finalizedsCounts45 = casesq
+                            .Count(c => c.FinalizedDate >= startOfMonth && c.FinalizedDate <= endOfMonth);
+
+                        reports.Add(new MonthlyReportDto()
+                        {
+                            FilesCounts = filescounts13,
+                            CasesCounts = casescounts15,
+                            FinalizedCounts = finalizedsCounts45,
+                            ConvertedCounts = reportQuery
+                                .SelectMany(r => r.Cases)
+                                .Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date >= startOfMonth && x.IsConvertedDate.Value.Date <= endOfMonth)
+                                .Count(),
+                            DateTime = startOfMonth
+                        });
+                    }
+                    break;
+
+                case "lastquarter":
+
+                    // Calculate the current quarter
+                    int currentQuartery = (today.Month - 1) / 3 + 1;
+
+                    // Calculate the first month and year of the last quarter
+                    int lastQuarterYear = today.Year;
+                    int lastQuarter = (currentQuartery - 2) * 3 + 1;
+                    if (lastQuarter <= 0)
+                    {
+                        lastQuarter += 12;
+                        lastQuarterYear--;
+                    }
+
+                    // Calculate the start and end dates of the last quarter
+                    var previousQuarterStart = new DateTime(lastQuarterYear, lastQuarter, 1, 0, 0, 0, DateTimeKind.Utc);
+                    var previousQuarterEnd = previousQuarterStart.AddMonths(3).AddTicks(-1);
+
+                    var reportsQuerypv = reportQuery.Where(r => r.CreatedAt >= previousQuarterStart && r.CreatedAt <= previousQuarterEnd);
+                    var casesQuery2pv = reportQuery
+                        .SelectMany(r => r.Cases)
+                        .Where(c => c.CreatedAt >= previousQuarterStart && c.CreatedAt <= previousQuarterEnd);
+                    var casespv = reportQuery
+                        .SelectMany(r => r.Cases)
+                        .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= previousQuarterStart && c.FinalizedDate <= previousQuarterEnd);
+
+                    // Iterate through each month in the last quarter
+                    for (int i = 0; i < 3; i++)
+                    {
+                        var startOfMonthInQuarter = previousQuarterStart.AddMonths(i);
+                        var endOfMonthInQuarter = startOfMonthInQuarter.AddMonths(1).AddTicks(-1);
+
+                        var filescounts142 = reportsQuerypv.Count(r => r.CreatedAt >= startOfMonthInQuarter && r.CreatedAt <= endOfMonthInQuarter);
+                        var casescounts21 = casesQuery2pv.Count(c => c.CreatedAt >= startOfMonthInQuarter && c.CreatedAt <= endOfMonthInQuarter);
+                        var finalizedsCounts27 = casespv.Count(c => c.FinalizedDate >= startOfMonthInQuarter && c.FinalizedDate <= endOfMonthInQuarter);
+
+                        reports.Add(new MonthlyReportDto()
+                        {
+                            FilesCounts = filescounts142,
+                            CasesCounts = casescounts21,
+                            FinalizedCounts = finalizedsCounts27,
+                            ConvertedCounts = reportQuery
+                                .SelectMany(r => r.Cases)
+                                .Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date >= startOfMonthInQuarter && x.IsConvertedDate.Value.Date <= endOfMonthInQuarter)
+                                .Count(),
+                            DateTime = startOfMonthInQuarter
+                        });
+                    }
+                    break;
+
+                case "yearly":
+
+                    DateTime currentDate3 = DateTime.Now;
+
+                    var currentYearStart = new DateTime(DateTime.UtcNow.Year, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                    var currentYearEnd = currentYearStart.AddYears(1).AddTicks(-1);
+
+                    var reportsQuerytest3 = reportQuery.Where(r => r.CreatedAt >= currentYearStart && r.CreatedAt <= currentYearEnd);
+                    var reportsQuerytest32 = reportQuery.Where(r => r.CreatedAt >= currentYearStart && r.CreatedAt <= currentYearEnd);
+                    var caseQuerytest3 = reportQuery
+                                       .SelectMany(r => r.Cases)
+                                       .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= currentYearStart && c.FinalizedDate <= currentYearEnd);
+
+                    for (int i = 0; i < 12; i++)
+                    {
+                        var startOfMonth = currentDate3.AddMonths(-i).Date; // Today's date, i months back
+                        var endOfMonth = startOfMonth.AddMonths(1).AddTicks(-1).Date; // One day less than a month later
+
+                        var filescounts1432 = reportsQuerytest3.Count(r => r.CreatedAt.Date >= startOfMonth && r.CreatedAt.Date <= endOfMonth);
+                        var casescounts1521 = reportsQuerytest32.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date >= startOfMonth && c.CreatedAt.Date <= endOfMonth);
+                        var finalizedsCounts452 = caseQuerytest3.Count(c => c.CreatedAt.Date >= startOfMonth && c.CreatedAt.Date <= endOfMonth);
+
+                        reports.Add(new MonthlyReportDto()
+                        {
+                            FilesCounts = filescounts1432,
+                            CasesCounts = casescounts1521,
+                            FinalizedCounts = finalizedsCounts452,
+                            ConvertedCounts = reportQuery.SelectMany(r => r.Cases).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date >= startOfMonth && x.IsConvertedDate.Value.Date <= endOfMonth).Count(),
+                            DateTime = startOfMonth
+                        });
+                    }
+                    break;
+
+                case "lastyear":
+
+                    // Calculate the start and end dates of the previous year
+                    DateTime last_Year_StartDate = new DateTime(today.Year - 1, 1, 1);
+                    DateTime last_Year_EndDate = new DateTime(today.Year - 1, 12, 31);
+
+                    var reportsQuerylastY = reportQuery
+                        .Where(r => r.CreatedAt >= last_Year_StartDate && r.CreatedAt <= last_Year_EndDate);
+                    var casesQuerylastY = reportQuery.SelectMany(r => r.Cases)
+                        .Where(c => c.CreatedAt >= last_Year_StartDate && c.CreatedAt <= last_Year_EndDate);
+                    var caseQuerylastY = reportQuery.SelectMany(r => r.Cases)
+                        .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= last_Year_StartDate && c.FinalizedDate <= last_Year_EndDate);
+
+                    for (int i = 0; i < 12; i++)
+                    {
+                        var startOfMonthInLastYear = last_Year_StartDate.AddMonths(i);
+                        var endOfMonthInLastYear = startOfMonthInLastYear.AddMonths(1).AddTicks(-1);
+
+                        var filesCountsInMonth = reportsQuerylastY.Count(r => r.CreatedAt >= startOfMonthInLastYear && r.CreatedAt <= endOfMonthInLastYear);
+                        var casesCountsInMonth = casesQuerylastY.Count(c => c.CreatedAt >= startOfMonthInLastYear && c.CreatedAt <= endOfMonthInLastYear);
+                        var finalizedsCountsInMonth = caseQuerylastY.Count(c => c.FinalizedDate >= startOfMonthInLastYear && c.FinalizedDate <= endOfMonthInLastYear);
+
+                        reports.Add(new MonthlyReportDto()
+                        {
+                            FilesCounts = filesCountsInMonth,
+                            CasesCounts = casesCountsInMonth,
+                            FinalizedCounts = finalizedsCountsInMonth,
+                            ConvertedCounts = reportQuery.SelectMany(r => r.Cases)
+                                .Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date >= startOfMonthInLastYear && x.IsConvertedDate.Value.Date <= endOfMonthInLastYear)
+                                .Count(),
+                            DateTime = startOfMonthInLastYear
+                        });
+                    }
+                    break;
+
+                case "custom":
+
+                    var reportsQuriec1 = reportQuery.Where(r => r.CreatedAt >= from && r.CreatedAt <= to);
+                    var caseQuery3 = reportQuery
+                                    .SelectMany(r => r.Cases)
+                                    .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= from && c.FinalizedDate <= to);
+
+                    var customDate = from.Value;
+
+                    while (customDate <= to)
+                    {
+                        var filescountsc = reportsQuriec1.Count(r => r.CreatedAt.Date == customDate.Date);
+                        var casescountsc = reportQuery.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == customDate.Date);
+                        var finalizedsCounts3 = caseQuery3.Count(c => c.CreatedAt.Date == customDate.Date);
+
+                        reports.Add(new MonthlyReportDto()
+                        {
+                            FilesCounts = filescountsc,
+                            CasesCounts = casescountsc,
+                            FinalizedCounts = finalizedsCounts3,
+                            ConvertedCounts = reportQuery.SelectMany(r => r.Cases).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == customDate).Count(),
+                            DateTime = customDate
+                        });
+
+                        customDate = customDate.AddDays(1);
+                    }
+
+                    break;
+
+                default:
+
+                    DateTime llastWeekStart = DateTime.Now.Date.AddDays(-7);
+                    DateTime llastWeekEnd = DateTime.Now.Date.AddDays(1).AddTicks(-1);
+
+                    var reportsQuery168 = reportQuery.Where(r => r.CreatedAt >= llastWeekStart && r.CreatedAt <= llastWeekEnd);
+                    var reportsQuery215 = reportQuery.Where(r => r.CreatedAt >= llastWeekStart && r.CreatedAt <= llastWeekEnd);
+                    var cases115 = reportQuery
+                                       .SelectMany(r => r.Cases)
+                                       .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= llastWeekStart && c.FinalizedDate <= llastWeekEnd);
+
+                    for (int i = 1; i <= 7; i++)
+                    {
+                        DateTime currentDate = llastWeekStart.AddDays(i);
+                        var filescounts117 = reportsQuery168.Count(r => r.CreatedAt.Date == currentDate.Date);
+                        var casescounts35 = reportsQuery215.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
+                        var finalizedsCounts615 = cases115.Count(c => c.CreatedAt.Date == currentDate.Date);
+
+                        reports.Add(new MonthlyReportDto()
+                        {
+                            FilesCounts = filescounts117,
+                            CasesCounts = casescounts35,
+                            FinalizedCounts = finalizedsCounts615,
+                            ConvertedCounts = (reportQuery.SelectMany(r => r.Cases)).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == currentDate).Count(),
+                            DateTime = currentDate
+                        });
+
+                    }
+
+                    break;
+            }
+
+            return reports;
+        }
+    }
+}

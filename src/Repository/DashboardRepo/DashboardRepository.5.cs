@@ -1,0 +1,129 @@
+using DataLayer.Dtos.Dashboard;
+using DataLayer.Entities;
+using Microsoft.EntityFrameworkCore;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace DataLayer.Repository.DashboardRepo
+{
+    public partial class DashboardRepository : IDashboardRepository
+    {
+        /// <summary>
+        /// Returns one row per option text chosen under questions whose ParentId matches, limited
+        /// to attempts in the optional date range; null bounds leave that side open.
+        /// </summary>
+        public async Task<List<QualificationDto>> GetQualificationBreakDown(
+    Guid parentId,
+    DateTime? from,
+    DateTime? to,
+    string type)
+        {
+            // Both bounds are inclusive, and AttemptDate is compared with its time of day, so a
+            // "to" value at midnight leaves out later attempts on that day.
+            var q =
+                from qb in _db.QuestionBanks
+                join qo in _db.QuestionOptions
+                    on qb.QId equals qo.QuestionBankId
+                join uo in _db.UserOptions
+                    on qo.OptionId equals uo.OptionId
+                join a in _db.Attempts
+                    on uo.AttemptId equals a.AttemptId
+                where
+                    qb.ParentId == parentId &&
+                    (!@from.HasValue || a.AttemptDate >= @from.Value) &&
+                    (!to.HasValue || a.AttemptDate <= to.Value)
+                group uo by qo.OptionText into g
+                let totalUsers = _db.UserOptions.Count()
+                select new QualificationDto
+                {
+                    // Options from different questions that share the same text are merged into
+                    // one label.
+                    Label = g.Key,
+                    Count = g.Count(),
+                    Percent = totalUsers == 0
+                        ? 0
+                        : (double)g.Count() / totalUsers * 100
+                };
+
+            // Sorting by Count happens in the database query, before materialising.
+            return await q.OrderByDescending(x => x.Count).ToListAsync();
+        }
+        /// <summary>
+        /// Months come only from attempts. A month with registrations but no attempts gets no row.
+        /// </summary>
+        public async Task<List<MonthlyReportDto>> GetMonthlyReport()
+        {
+            // Each count is a correlated subquery keyed on the group's year and month. Test-type
+            // columns count answer rows, not distinct attempts.
+            var data = await _db.Attempts
+                .GroupBy(a => new { a.AttemptDate.Year, a.AttemptDate.Month })
+                .Select(g => new
+                {
+                    g.Key.Year,
+                    g.Key.Month,
+                    Registered = _db.UserDetails
+                        .Count(u =>
+                            u.CreatedAt.Year == g.Key.Year &&
+                            u.CreatedAt.Month == g.Key.Month),
+                    Female = _db.UserOptions
+                        .Count(uo =>
+                            uo.Attempt.AttemptDate.Year == g.Key.Year &&
+                            uo.Attempt.AttemptDate.Month == g.Key.Month &&
+                            _db.QuestionOptions
+                                .Any(qo => qo.OptionId == uo.OptionId &&
+                                           qo.OptionText == "Female")),
+                    VBT4 = _db.UserOptions
+                        .Count(uo =>
+                            uo.Option.QuestionBank.TestTypeId == 1 &&
+                            uo.Option.QuestionBank.IsTestActive &&
+                            uo.Attempt.AttemptDate.Year == g.Key.Year &&
+                            uo.Attempt.AttemptDate.Month == g.Key.Month),
+                    VBT10 = _db.UserOptions
+                        .Count(uo =>
+                            uo.Option.QuestionBank.TestTypeId == 2 &&
+                            uo.Option.QuestionBank.IsTestActive &&
+                            uo.Attempt.AttemptDate.Year == g.Key.Year &&
+                            uo.Attempt.AttemptDate.Month == g.Key.Month),
+                    CBT = _db.UserOptions
+                        .Count(uo =>
+                            uo.Option.QuestionBank.TestTypeId == 3 &&
+                            uo.Option.QuestionBank.IsTestActive &&
+                            uo.Attempt.AttemptDate.Year == g.Key.Year &&
+                            uo.Attempt.AttemptDate.Month == g.Key.Month),
+                    G100 = _db.UserOptions
+                       .Count(uo =>
+                           uo.Option.QuestionBank.TestTypeId == 1 &&
+                           uo.Option.QuestionBank.IsAdvanceTest &&
+                           uo.Attempt.AttemptDate.Year == g.Key.Year &&
+                           uo.Attempt.AttemptDate.Month == g.Key.Month),
+                    G150 = _db.UserOptions
+                        .Count(uo =>
+                            uo.Option.QuestionBank.TestTypeId == 3 &&
+                            uo.Option.QuestionBank.IsAdvanceTest &&
+                            uo.Attempt.AttemptDate.Year == g.Key.Year &&
+                            uo.Attempt.AttemptDate.Month == g.Key.Month),
+                })
+                .OrderBy(x => x.Year)
+                .ThenBy(x => x.Month)
+                .ToListAsync();
+
+            // The label is formatted in memory after ToListAsync. Month 3 gives "03-" followed by
+            // the year.
+            return data
+                .Select(x => new MonthlyReportDto
+                {
+                    MonthName = $"{x.Month:00}-{x.Year}",
+                    Registered = x.Registered,
+                    Female = x.Female,
+                    VBT4 = x.VBT4,
+                    VBT10 = x.VBT10,
+                    CBT = x.CBT,
+                    G100 = x.G100,
+                    G150 = x.G150
+                })
+                .ToList();
+        }
+    }
+}
