@@ -1,5 +1,7 @@
 using AutoMapper;
 using DataLayer.Dtos.PermissionsDto;
+using DataLayer.Dtos.PoliceTemplateDto;
+using DataLayer.Dtos.StaffDto;
 using DataLayer.Dtos.UserDto;
 using GarsaLia.Models;
 

@@ -1,11 +1,11 @@
 using DataLayer.Dtos.Dashboard;
-using DataLayer.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace DataLayer.Repository.DashboardRepo;
 
 public partial class DashboardRepository : IDashboardRepository
 {
+    private GarsaLia.Models.PrmsPrmsDbContext.PrmsDbContext context => _context;
     public async Task<GlobalDashboardDto> GetBrandDashboardAsync(Guid brandId)
     {
             // The cast to decimal? makes Sum return null when no rows match, and ?? 0 turns that

@@ -1,17 +1,13 @@
-using DataLayer.DBContext;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DataLayer.Dtos.Users;
 using GarsaLia.Models;
 using GarsaLia.Configurations;
 using System.ComponentModel.Design;
 using DataLayer.Models;
-using DataLayer.Utilities;
 using DataLayer.Dtos.Dashboard;
 using DataLayer.Repository.DashboardRepo;
-using DataLayer.Dtos.BrarevanScheduler;
 using Microsoft.EntityFrameworkCore;
 
 namespace DataLayer.Repository.DashboardRepo

@@ -1,5 +1,4 @@
 using DataLayer.Dtos.Dashboard;
-using DataLayer.Entities;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -10,6 +9,7 @@ namespace DataLayer.Repository.DashboardRepo
 {
     public partial class DashboardRepository : IDashboardRepository
     {
+        private GarsaLia.Models.PrmsPrmsDbContext.PrmsDbContext _db => _context;
         /// <summary>
         /// Returns one row per option text chosen under questions whose ParentId matches, limited
         /// to attempts in the optional date range; null bounds leave that side open.

@@ -1,6 +1,5 @@
 using DataLayer.Dtos.Dashboard;
 using GarsaLia.Models;
-using GarsaLia.Repository.Database;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;

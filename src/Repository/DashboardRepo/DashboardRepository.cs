@@ -838,7 +838,7 @@ namespace DataLayer.Repository.DashboardRepo
             // cases are then counted that many times in GeneratedFiles and the other totals.
             var baseQuery = _context.Cases
                 .Where(r => r.User!.ParentId == parentId || r.CreatedBy == parentId) // Filter cases based on ParentId or CreatedBy
-                .SelectMany(c => c.Reports);
+                .Select(c => c.Report);
 
             if (type.ToLower() == "daily")
             {

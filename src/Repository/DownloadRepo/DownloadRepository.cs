@@ -1,25 +1,11 @@
 using DataLayer.Utils;
-using DataLayer.Dtos.CaseAddressDtos;
-using DataLayer.Dtos.CreateCaseDetails;
-using DataLayer.Dtos.PoliceReportDtos;
-using DataLayer.Dtos.SubGlobalDtos;
 using GarsaLia.Models;
 using GarsaLia.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
-using static DataLayer.Utils.AuthEnum;
-using static DataLayer.Utils.Enums.IdentityPermissionSettings;
-using static DataLayer.Utils.Enums.SubGlobalSettingsKeys;
 using DataLayer.Utils.TokenClaims;
 using AutoMapper;
-using DataLayer.Services.CaseManipulationService;
-using DataLayer.Utils.DatabaseOperations.SaveDataInDB;
-using DataLayer.Services.PDFformService;
-using DataLayer.Services.PDFformService.Interface;
-using DataLayer.Dtos.UploadPoliceReport;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.AspNetCore.Http;
-using DataLayer.Dtos.UploadCoverLetterDtos;
-using DataLayer.Dtos.EditCoverLetterDtos;
 using DataLayer.Utils.ObjectStorage;
 using DataLayer.Dtos.DownloadDtos;
 

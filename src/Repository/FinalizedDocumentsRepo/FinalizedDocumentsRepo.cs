@@ -171,7 +171,7 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
                     Town = c.Report.PoliceTemplate.Name,
                     PoliceTemplateName = c.Report.PoliceTemplate.Name,
                     FinalizedDate = c.FinalizedDate.Value
-                }).OrderByDescending(x=>x.FinalizedDate);
+                }).OrderByDescending(x=>x.FinalizedDate).AsQueryable();
 
                 if (fileName != null)
                 {

@@ -1,5 +1,4 @@
 using AutoMapper;
-using Azure;
 using DataLayer.Configurations;
 using DataLayer.Dtos;
 using DataLayer.Dtos.ProfileDto.ViewSetNewProfile;
@@ -11,14 +10,12 @@ using DataLayer.Utils;
 using GarsaLia.Configurations;
 using GarsaLia.Models;
 using GarsaLia.Models.PrmsPrmsDbContext;
-using Google.Protobuf.WellKnownTypes;
 using MailKit.Search;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Configuration;
-using Strings = DataLayer.EmailTemplatesHTML.Strings;
 
 namespace DataLayer.Repository.ProfileRepo
 {

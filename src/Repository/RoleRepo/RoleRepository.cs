@@ -5,7 +5,6 @@ using DataLayer.Dtos.PermissionsDto;
 using DataLayer.Dtos.RoleDto;
 using DataLayer.Dtos.RoleDto.UpdateRoleDto;
 using DataLayer.Utils;
-using GarsaLia.Migrations;
 using GarsaLia.Models;
 using GarsaLia.Models.PrmsPrmsDbContext;
 using Microsoft.AspNetCore.Razor.TagHelpers;

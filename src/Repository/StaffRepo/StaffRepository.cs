@@ -6,7 +6,6 @@ using DataLayer.Models;
 using DataLayer.Utils;
 using DataLayer.Utils.Environment;
 using DataLayer.Utils.TokenClaims;
-using DataLayer.Views;
 using GarsaLia.Configurations;
 using GarsaLia.Models;
 using GarsaLia.Models.PrmsPrmsDbContext;

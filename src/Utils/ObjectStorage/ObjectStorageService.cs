@@ -35,6 +35,16 @@ namespace DataLayer.Utils.ObjectStorage
         }
 
         /// <summary>
+        /// Each call creates its own client over the shared credential; the STORAGE_EMULATOR_HOST
+        /// setting, when present, points it at an emulator instead of Google's servers.
+        /// </summary>
+        private StorageClient CreateStorageClient() => new StorageClientBuilder
+        {
+            GoogleCredential = _googleCredential,
+            EmulatorDetection = Google.Api.Gax.EmulatorDetection.EmulatorOrProduction
+        }.Build();
+
+        /// <summary>
         /// Returns a time-limited signed URL for an object in the private bucket only;
         /// timeOutInMinutes sets the expiry, so the default of 30 gives a link valid for half an
         /// hour.
@@ -84,7 +94,7 @@ namespace DataLayer.Utils.ObjectStorage
             {
                 _logger.LogInformation("Uploading: file " + fileNameToSave + " to storage " + bucketName);
                 // Each call creates and disposes its own client over the shared credential.
-                using (var storageClient = StorageClient.Create(_googleCredential))
+                using (var storageClient = CreateStorageClient())
                 {
                     using (var memoryStream = new System.IO.MemoryStream())
                     {
@@ -131,7 +141,7 @@ namespace DataLayer.Utils.ObjectStorage
 
             try
             {
-                using (var storageClient = StorageClient.Create(_googleCredential))
+                using (var storageClient = CreateStorageClient())
                 {
                     // Log the initiation of the rename operation
                     _logger.LogInformation("Renaming: " + currentFileNameWithPath + " to " + newFileNameWithPath);
@@ -202,7 +212,7 @@ namespace DataLayer.Utils.ObjectStorage
                     // would send zero bytes.
                     memoryStream.Position = 0;
 
-                    using (var storageClient = StorageClient.Create(_googleCredential))
+                    using (var storageClient = CreateStorageClient())
                     {
                         var uploadedFile = await storageClient.UploadObjectAsync(_options.GoogleCloudStorageBucketName,
                            fileNameToSave,
@@ -238,7 +248,7 @@ namespace DataLayer.Utils.ObjectStorage
             dynamic response = new ExpandoObject();
             try
             {
-                using (var storageClient = StorageClient.Create(_googleCredential))
+                using (var storageClient = CreateStorageClient())
                 {
                     await storageClient.DeleteObjectAsync(_options.GoogleCloudStorageBucketName, fileNameToDelete);
                 }
@@ -267,7 +277,7 @@ namespace DataLayer.Utils.ObjectStorage
             dynamic response = new ExpandoObject();
             try
             {
-                using (var storageClient = StorageClient.Create(_googleCredential))
+                using (var storageClient = CreateStorageClient())
                 {
                     await storageClient.DeleteObjectAsync(_options.GoogleCloudStorageBucketName, fileNameToDelete);
                 }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using DataLayer.Dtos.AdminDtos.Earnings;
+using DataLayer.Dtos.Dashboard;
 
 namespace DataLayer.Dtos.AdminDtos.DashboardDto
 {
@@ -72,5 +74,47 @@ namespace DataLayer.Dtos.AdminDtos.DashboardDto
         public List<ViewNotificationDto> Notifications { get; set; }
         public List<ViewExceptionDto> ViewExceptions { get; set; }
         public int TotalExceptions { get; set; }
+    }
+
+    /// <summary>
+    /// The admin dashboard: subscriber counts for the period and its sections. A section stays null
+    /// when its query does not fill it (countryStats and subscriberStats are null for an unknown
+    /// period type).
+    /// </summary>
+    public class ViewDashboardStats
+    {
+        public int ActiveSubscribers { get; set; }
+        public int BlockedSubscribers { get; set; }
+        public int ExpiredSubscribers { get; set; }
+        public int RenewedSubscribers { get; set; }
+        public List<ViewSubscriberStats>? subscriberStats { get; set; }
+        public List<ViewCountryStats>? countryStats { get; set; }
+        public ViewRevenueStats? revenueStats { get; set; }
+        public List<FirmDto>? Organizations { get; set; }
+        public GlobalDashboardDto? DashboardDataCounts { get; set; }
+    }
+
+    /// <summary>
+    /// One organization subscriber with its activity counts for the period.
+    /// </summary>
+    public class ViewSubscriberStats
+    {
+        public string FirstName { get; set; } = string.Empty;
+        public string LastName { get; set; } = string.Empty;
+        public int PoliceTemplateCount { get; set; }
+        public int CoverTemplateCount { get; set; }
+        public int MarketingLibraryCount { get; set; }
+        public int FinalizedDocumentsCount { get; set; }
+    }
+
+    /// <summary>
+    /// An organization for the dashboard filter: Label is the firm name; Status is the user's
+    /// status, or "Expired"/"Renewed" from the latest payment.
+    /// </summary>
+    public class FirmDto
+    {
+        public Guid Id { get; set; }
+        public string? Label { get; set; }
+        public string Status { get; set; } = string.Empty;
     }
 }

@@ -7,13 +7,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DataLayer.Dtos.ResponseDto;
-using DataLayer.Dtos.UserDto;
 using GarsaLia.Models;
-using DataLayer.Dtos.WorkLogDto;
 using System.Net.Http;
-using DataLayer.Services;
-using DataLayer.Dtos.ClientDtos;
 using DataLayer.Dtos.AdminDtos.DashboardDto;
 using DataLayer.Dtos.Dashboard;
 namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo

@@ -2,7 +2,6 @@ using AutoMapper;
 using DataLayer.Dtos.StaffDto;
 using DataLayer.EmailConfigurations;
 using DataLayer.Models;
-using DataLayer.ModelsView.StaffViewModels;
 using GarsaLia.Models;
 using GarsaLia.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;

@@ -1,0 +1,10 @@
+namespace DataLayer.Dtos.CoverTemplateDto
+{
+    /// <summary>
+    /// FilePath is the uploaded object's key in storage; the name comes from the file name.
+    /// </summary>
+    public class CreateCoverTemplateDto
+    {
+        public string FilePath { get; set; } = string.Empty;
+    }
+}

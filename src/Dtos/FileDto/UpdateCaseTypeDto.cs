@@ -1,0 +1,7 @@
+namespace DataLayer.Dtos.FileDto
+{
+    public class UpdateCaseTypeDto
+    {
+        public Guid? CaseTypeId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace DataLayer.Entities
+{
+    public class Attempt
+    {
+        public int AttemptId { get; set; }
+        public DateTime AttemptDate { get; set; }
+    }
+}

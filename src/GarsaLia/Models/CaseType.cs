@@ -1,0 +1,8 @@
+namespace GarsaLia.Models
+{
+    public class CaseType
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; } = string.Empty;
+    }
+}

@@ -1,0 +1,17 @@
+using DataLayer.Configurations;
+
+namespace GarsaLia.Models
+{
+    /// <summary>
+    /// A one-time code sent to a user; several rows may exist per user and purpose, the newest
+    /// (CreatedAt) being the one checked. Id is only the row key.
+    /// </summary>
+    public class Otp
+    {
+        public Guid Id { get; set; }
+        public Guid UserId { get; set; }
+        public int otp { get; set; }
+        public OtpFor For { get; set; }
+        public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+    }
+}

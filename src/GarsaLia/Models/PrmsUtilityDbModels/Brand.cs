@@ -1,0 +1,7 @@
+namespace GarsaLia.Models.PrmsUtilityDbModels
+{
+    public class Brand
+    {
+        public Guid Id { get; set; }
+    }
+}

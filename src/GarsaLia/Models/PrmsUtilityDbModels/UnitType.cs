@@ -1,0 +1,8 @@
+namespace GarsaLia.Models.PrmsUtilityDbModels
+{
+    public class UnitType
+    {
+        public Guid Id { get; set; }
+        public string name { get; set; } = string.Empty;
+    }
+}

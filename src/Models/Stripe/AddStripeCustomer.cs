@@ -1,0 +1,7 @@
+namespace DataLayer.Models.Stripe
+{
+    public record AddStripeCustomer(
+        string Email,
+        string Name,
+        AddStripeCard CreditCard);
+}

@@ -1,0 +1,6 @@
+namespace DataLayer.Repository.UserRepo
+{
+    public interface IUserRepository
+    {
+    }
+}

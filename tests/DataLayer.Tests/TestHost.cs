@@ -1,0 +1,111 @@
+using System.IdentityModel.Tokens.Jwt;
+using System.Security.Claims;
+using System.Text;
+using DataLayer.Seeders;
+using GarsaLia.Models;
+using GarsaLia.Models.PrmsPrmsDbContext;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.IdentityModel.Tokens;
+using netDumbster.smtp;
+using Npgsql;
+using Stubs;
+
+namespace DataLayer.Tests
+{
+    /// <summary>
+    /// What a web layer's start-up would do, for one test class: a fresh database made from the
+    /// context and seeded, the stand-ins and a fake SMTP server, all joined by AddDataLayer.
+    /// </summary>
+    public sealed class TestHost : IAsyncLifetime
+    {
+        // The storage client finds the stand-in through a process-wide variable, so one serves all.
+        private static readonly StorageStub Storage = StartStorage();
+        private readonly List<IServiceScope> _scopes = new();
+
+        public StripeStub Stripe { get; } = StripeStub.Start();
+        public SimpleSmtpServer Smtp { get; } = SimpleSmtpServer.Start();
+        public IConfiguration Config { get; }
+        public ServiceProvider Services { get; }
+
+        public TestHost()
+        {
+            var database = new NpgsqlConnectionStringBuilder(
+                System.Environment.GetEnvironmentVariable("ConnectionStrings__PrmsDb")
+                ?? "Host=127.0.0.1;Username=postgres;Password=postgres;Database=prms")
+            { Database = "prms_test_" + Guid.NewGuid().ToString("N") };
+            Config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["ConnectionStrings:PrmsDb"] = database.ConnectionString,
+                ["GoogleConfigOptions:GCPStorageAuthFile"] = StorageStub.WriteServiceAccountKey(),
+                ["GoogleConfigOptions:GoogleCloudStorageBucketName"] = "prms-private",
+                ["GoogleConfigOptions:GoogleCloudStoragePublicBucketName"] = "prms-public",
+                ["Email:Host"] = "127.0.0.1",
+                ["Email:Port"] = Smtp.Configuration.Port.ToString(),
+                ["Email:From"] = "noreply@prms.test",
+                ["Email:SenderName"] = "PRMS",
+                ["Jwt:Key"] = Convert.ToBase64String(Guid.NewGuid().ToByteArray()) + Convert.ToBase64String(Guid.NewGuid().ToByteArray()),
+                ["Jwt:Issuer"] = "prms-tests",
+                ["Jwt:Audience"] = "prms-tests",
+                ["Stripe:ApiBase"] = Stripe.BaseUrl,
+                ["Stripe:SecretKey"] = "sk_test_local",
+                ["FrontApp:url"] = "https://app.prms.test/",
+                ["FrontApp:devUrl"] = "https://dev.prms.test/",
+                ["FrontApp:adminUrl"] = "https://admin.prms.test/",
+                ["FrontApp:devAdminUrl"] = "https://devadmin.prms.test/",
+            }).Build();
+            Services = new ServiceCollection().AddDataLayer(Config).BuildServiceProvider();
+        }
+
+        private static StorageStub StartStorage()
+        {
+            var stub = StorageStub.Start();
+            System.Environment.SetEnvironmentVariable("STORAGE_EMULATOR_HOST", stub.Host);
+            return stub;
+        }
+
+        /// <summary>A service from a scope of its own, as one web request would get it.</summary>
+        public T Get<T>() where T : notnull
+        {
+            var scope = Services.CreateScope();
+            _scopes.Add(scope);
+            return scope.ServiceProvider.GetRequiredService<T>();
+        }
+
+        public PrmsDbContext Db() => Get<PrmsDbContext>();
+
+        /// <summary>
+        /// Puts the user of a token that GenerateToken made on the current HttpContext, as the web
+        /// layer's JWT middleware does. Not async: the context must flow to the caller's awaits.
+        /// </summary>
+        public void SignIn(User user)
+        {
+            var token = Get<DataLayer.Utils.TokenClaims.IJwtToken>().GenerateToken(user);
+            var principal = new JwtSecurityTokenHandler().ValidateToken(token, new TokenValidationParameters
+            {
+                ValidIssuer = Config["Jwt:Issuer"],
+                ValidAudience = Config["Jwt:Audience"],
+                IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(Config["Jwt:Key"]!)),
+            }, out _);
+            Services.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { User = principal };
+        }
+
+        public async Task InitializeAsync()
+        {
+            var db = Db();
+            await db.Database.EnsureCreatedAsync();
+            await GlobalSeeder.InitializeAsync(db);
+        }
+
+        public async Task DisposeAsync()
+        {
+            await Db().Database.EnsureDeletedAsync();
+            _scopes.ForEach(s => s.Dispose());
+            await Services.DisposeAsync();
+            Stripe.Dispose();
+            Smtp.Dispose();
+        }
+    }
+}
