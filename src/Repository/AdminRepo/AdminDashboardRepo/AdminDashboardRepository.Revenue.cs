@@ -25,7 +25,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
         private GlobalDashboardDto GetFilesCountStats(string? type, DateTime? from, DateTime? to, Guid? organization)
         {
             var (start, end) = GetPeriodRange(type, from, to);
-            var reports = _context.Reports.Where(r => (organization == null || r.PoliceTemplate.UserId == organization)
+            var reports = _context.Reports.Where(r => (organization == null || r.PoliceTemplate!.UserId == organization)
                 && (r.IsAvoided == false || r.IsAvoided == null));
             var cases = reports.SelectMany(r => r.Cases);
             return new GlobalDashboardDto
