@@ -9,10 +9,10 @@ namespace DataLayer.Dtos.BillingDtos
         public string PlanName { get; set; } = string.Empty;
         public string Amount { get; set; } = string.Empty;
         public string duration { get; set; } = string.Empty;
-        public string cardType { get; set; } = string.Empty;
+        public string? cardType { get; set; }
         public int LastFourDigits { get; set; }
         public string ExpirationDate { get; set; } = string.Empty;
-        public string CardHolderName { get; set; } = string.Empty;
+        public string? CardHolderName { get; set; }
         public string CardExpiry { get; set; } = string.Empty;
     }
 }
