@@ -1,6 +1,8 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using System.Text;
+using DataLayer.Configurations;
+using DataLayer.Repository.AuthRepo;
 using DataLayer.Seeders;
 using GarsaLia.Models;
 using GarsaLia.Models.PrmsPrmsDbContext;
@@ -10,6 +12,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using netDumbster.smtp;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Npgsql;
 using Stubs;
 
@@ -91,6 +95,22 @@ namespace DataLayer.Tests
             }, out _);
             Services.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { User = principal };
         }
+
+        /// <summary>
+        /// An organisation signed up and verified through AuthRepository, as a new customer is;
+        /// its password is "secret", stored encrypted as the web layer hands it on.
+        /// </summary>
+        public async Task<User> Organisation(string email)
+        {
+            var user = new User { FirstName = "Olga", LastName = "Owner", Email = email, Phone = "5550100", FirmName = "Owner & Co", Password = PasswordConfigurations.Encrypt("secret") };
+            Assert.Equal(200, (await Get<IAuthRepository>().RegisterUser(user)).StatusCode);
+            Assert.Equal(200, (await Get<IAuthRepository>().VerifyAccount(user.Id)).StatusCode);
+            return await Db().Users.AsNoTracking().SingleAsync(u => u.Email == email);
+        }
+
+        /// <summary>A response's data as JSON, to read the members of anonymous and DTO types alike.</summary>
+        public static JToken Json(object? data) =>
+            JToken.FromObject(data!, JsonSerializer.Create(new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }));
 
         public async Task InitializeAsync()
         {
