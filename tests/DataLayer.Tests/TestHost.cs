@@ -26,7 +26,7 @@ namespace DataLayer.Tests
     public sealed class TestHost : IAsyncLifetime
     {
         // The storage client finds the stand-in through a process-wide variable, so one serves all.
-        private static readonly StorageStub Storage = StartStorage();
+        private static readonly string StorageKeyFile = StartStorage();
         private readonly List<IServiceScope> _scopes = new();
 
         public StripeStub Stripe { get; } = StripeStub.Start();
@@ -43,7 +43,7 @@ namespace DataLayer.Tests
             Config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["ConnectionStrings:PrmsDb"] = database.ConnectionString,
-                ["GoogleConfigOptions:GCPStorageAuthFile"] = StorageStub.WriteServiceAccountKey(),
+                ["GoogleConfigOptions:GCPStorageAuthFile"] = StorageKeyFile,
                 ["GoogleConfigOptions:GoogleCloudStorageBucketName"] = "prms-private",
                 ["GoogleConfigOptions:GoogleCloudStoragePublicBucketName"] = "prms-public",
                 ["Email:Host"] = "127.0.0.1",
@@ -63,11 +63,10 @@ namespace DataLayer.Tests
             Services = new ServiceCollection().AddDataLayer(Config).BuildServiceProvider();
         }
 
-        private static StorageStub StartStorage()
+        private static string StartStorage()
         {
-            var stub = StorageStub.Start();
-            System.Environment.SetEnvironmentVariable("STORAGE_EMULATOR_HOST", stub.Host);
-            return stub;
+            System.Environment.SetEnvironmentVariable("STORAGE_EMULATOR_HOST", StorageStub.Start().Host);
+            return StorageStub.WriteServiceAccountKey();
         }
 
         /// <summary>A service from a scope of its own, as one web request would get it.</summary>
