@@ -1,0 +1,79 @@
+using System.Text;
+using DataLayer.Utils.CustomIFormFile;
+using DataLayer.Utils.ObjectStorage;
+
+namespace DataLayer.Tests
+{
+    public class ObjectStorageServiceTests : IClassFixture<TestHost>
+    {
+        private readonly TestHost _host;
+        public ObjectStorageServiceTests(TestHost host) => _host = host;
+
+        private static CustomFormFile File(string text) => new(new MemoryStream(Encoding.UTF8.GetBytes(text)), "report.pdf", "application/pdf");
+        private static IDictionary<string, object?> Result(object response) => (IDictionary<string, object?>)response;
+        private Task<string> Read(string url) => new HttpClient().GetStringAsync(url);
+
+        [Fact]
+        public async Task Uploads_reach_the_private_or_the_public_bucket_and_can_be_read_back()
+        {
+            var storage = _host.Get<IObjectStorageService>();
+
+            var toPrivate = Result(await storage.CreateObject("reports", File("private bytes"), "a.pdf"));
+            var toPublic = Result(await storage.CreateObject("logos", File("public bytes"), "b.pdf", isPublic: true));
+            var byPath = Result(await storage.CreateObject("reports/c.pdf", File("path bytes")));
+
+            Assert.Equal(200, toPrivate["StatusCode"]);
+            Assert.Equal(200, toPublic["StatusCode"]);
+            Assert.Equal(200, byPath["StatusCode"]);
+            Assert.Contains("/b/prms-private/o/reports%2Fa.pdf", (string)toPrivate["Url"]!);
+            Assert.Equal("private bytes", await Read((string)toPrivate["Url"]!));
+            Assert.Equal("public bytes", await Read((string)toPublic["Url"]!));
+            Assert.Contains("/b/prms-private/o/reports%2Fc.pdf", (string)byPath["Url"]!);
+        }
+
+        [Fact]
+        public async Task Rename_moves_the_object_within_its_folder_and_reports_a_missing_one()
+        {
+            var storage = _host.Get<IObjectStorageService>();
+            await storage.CreateObject("cases", File("case bytes"), "old.pdf");
+
+            var renamed = Result(await storage.RenameObject("cases", "old.pdf", "new.pdf"));
+            var again = Result(await storage.RenameObject("cases", "old.pdf", "newer.pdf"));
+
+            Assert.Equal(200, renamed["StatusCode"]);
+            Assert.Equal("new.pdf", renamed["NewFileName"]);
+            Assert.Equal("case bytes", await Read((string)renamed["Url"]!));
+            Assert.Equal(404, again["StatusCode"]);
+            Assert.Equal("File not found: old.pdf", again["Message"]);
+        }
+
+        [Fact]
+        public async Task Remove_deletes_the_object_and_a_second_remove_fails()
+        {
+            var storage = _host.Get<IObjectStorageService>();
+            await storage.CreateObject("tmp", File("gone soon"), "x.pdf");
+
+            var removed = Result(await storage.RemoveObject("tmp", "x.pdf"));
+            var twice = Result(await storage.RemoveObject("tmp/x.pdf"));
+
+            Assert.Equal(200, removed["StatusCode"]);
+            Assert.Equal("File tmp/x.pdf deleted.", removed["Message"]);
+            Assert.Equal(400, twice["StatusCode"]);
+        }
+
+        [Fact]
+        public async Task Signed_link_names_the_private_object_and_lasts_the_given_minutes()
+        {
+            var storage = _host.Get<IObjectStorageService>();
+            await storage.CreateObject("reports", File("signed"), "s.pdf");
+
+            var link = new Uri(await storage.GetObject("reports/s.pdf"));
+
+            Assert.Equal("/prms-private/reports/s.pdf", link.AbsolutePath);
+            Assert.Contains("X-Goog-Algorithm=GOOG4-RSA-SHA256", link.Query);
+            Assert.Contains("X-Goog-Expires=1800", link.Query);
+            Assert.Contains("stub%40local-test.iam.gserviceaccount.com", link.Query);
+            Assert.Matches("X-Goog-Signature=[0-9a-f]{512}", link.Query);
+        }
+    }
+}
