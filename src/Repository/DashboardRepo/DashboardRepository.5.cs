@@ -20,6 +20,7 @@ namespace DataLayer.Repository.DashboardRepo
     DateTime? to,
     string type)
         {
+            var totalUsers = await _db.UserOptions.CountAsync();
             // Both bounds are inclusive, and AttemptDate is compared with its time of day, so a
             // "to" value at midnight leaves out later attempts on that day.
             var q =
@@ -35,7 +36,6 @@ namespace DataLayer.Repository.DashboardRepo
                     (!@from.HasValue || a.AttemptDate >= @from.Value) &&
                     (!to.HasValue || a.AttemptDate <= to.Value)
                 group uo by qo.OptionText into g
-                let totalUsers = _db.UserOptions.Count()
                 select new QualificationDto
                 {
                     // Options from different questions that share the same text are merged into

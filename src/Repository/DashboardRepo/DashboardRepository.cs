@@ -551,6 +551,7 @@ namespace DataLayer.Repository.DashboardRepo
                     .SelectMany(r => r.Cases)
                     .Where(x => x.CreatedAt.Year == currentYear)
                     .GroupBy(x => x.CreatedAt.Month)
+                    .OrderBy(g => g.Key)
                     .Select(g => new QualificationDto
                     {
                         DateTime = new DateTime(currentYear, g.Key, 1),
@@ -563,7 +564,6 @@ namespace DataLayer.Repository.DashboardRepo
                         No = g.Count(x => x.Qualification == "No"),
                         Count=g.Count()
                     })
-                    .OrderBy(x => x.DateTime)
                     .ToListAsync();
 
                 Qualification = qualifications;
@@ -834,11 +834,11 @@ namespace DataLayer.Repository.DashboardRepo
 
             var MonthlyReports = new List<MonthlyReportDto>();
 
-            // A report reached through several matching cases appears once for each such case. Its
-            // cases are then counted that many times in GeneratedFiles and the other totals.
+            // A report reached through several matching cases is taken once, so its cases are
+            // counted once.
             var baseQuery = _context.Cases
                 .Where(r => r.User!.ParentId == parentId || r.CreatedBy == parentId) // Filter cases based on ParentId or CreatedBy
-                .Select(c => c.Report);
+                .Select(c => c.Report).Distinct();
 
             if (type.ToLower() == "daily")
             {
@@ -940,6 +940,7 @@ namespace DataLayer.Repository.DashboardRepo
                  .Where(x => x.CreatedAt.Year == currentYear)
                              .SelectMany(r => r.Cases)
                  .GroupBy(x =>x.CreatedAt.Month )
+                 .OrderBy(month => month.Key)
                  .Select(month => new MonthlyReportDto
                  {
                      DateTime = new DateTime(currentYear, month.Key, 1),
@@ -949,7 +950,7 @@ namespace DataLayer.Repository.DashboardRepo
                      ReIndex = month.Count(x=>x.ReportGenerator=="reIndex")
 
                  })
-                 .OrderBy(r => r.DateTime).ToListAsync();
+                 .ToListAsync();
 
                 MonthlyReports.AddRange(query);
 
@@ -1144,7 +1145,8 @@ namespace DataLayer.Repository.DashboardRepo
 
                 // The upper bound is the last tick of today, and CreatedAt.Date is at midnight, so
                 // all of today counts.
-                var query = await baseQuery.Where(x => x.CreatedAt.Date >= monthDate && x.CreatedAt.Date <= DateTime.UtcNow.Date.AddDays(1).AddTicks(-1))
+                var todayEnd = DateTime.UtcNow.Date.AddDays(1).AddTicks(-1);
+                var query = await baseQuery.Where(x => x.CreatedAt.Date >= monthDate && x.CreatedAt.Date <= todayEnd)
               .SelectMany(r => r.Cases)
               .GroupBy(r => r.CreatedAt.Date) // Extract the day  
               .Select(r => new MonthlyReportDto

@@ -68,7 +68,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
         /// </summary>
         public async Task<List<FirmDto>> GetAllOrganizations()
         {
-            var firms = await _context.Users.Where(x => x.userRole != null && x.userRole.Name == "organization").OrderBy(x => x.FirmName).ToListAsync();
+            var firms = await _context.Users.Include(x => x.payments).Where(x => x.userRole != null && x.userRole.Name == "organization").OrderBy(x => x.FirmName).ToListAsync();
             List<FirmDto> result = new List<FirmDto>();
             foreach (var firm in firms)
             {
