@@ -43,7 +43,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
             User? user = await _context.Users.Include(u=>u.Role).Include(u=>u.userRole)
                .Where(u => u.Id == userId).FirstOrDefaultAsync();
             var userIdOrParentId = user != null && (user.ParentId == null) ? user?.Id : user?.ParentId;
-            user = await _context.Users.FindAsync(userIdOrParentId);
+            user = await _context.Users.Include(u=>u.Role).Include(u=>u.userRole).FirstOrDefaultAsync(u => u.Id == userIdOrParentId);
             if (user != null)
             {
                 var getUser = new ViewUserDto();            
