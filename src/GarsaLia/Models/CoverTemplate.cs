@@ -16,5 +16,6 @@ namespace GarsaLia.Models
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
         public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
         public bool IsDeleted { get; set; }
+        public ICollection<Coordinate> Coordinates { get; set; } = new List<Coordinate>();
     }
 }

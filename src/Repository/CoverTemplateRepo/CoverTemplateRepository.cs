@@ -250,8 +250,6 @@ namespace DataLayer.Repository.CoverTemplateRepo
                     foreach (var template in getCoverTempaltes)
                     {
                         ViewAllCoverTemplatesDto viewcoverTemplateDtoObj = new ViewAllCoverTemplatesDto();
-                        var fileUrl = await _objectStorageService.GetObject(template.FilePath, 30);
-                        template.FilePath = fileUrl;
                         _mapper.Map(template, viewcoverTemplateDtoObj);
                         viewcoverTemplateDtoObj.CreatedBy = template.CreatedBy?.FirstName == null && template.CreatedBy?.LastName == null
                             ? null
@@ -375,7 +373,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
             Guid userId = _jwtToken.ExtractUserId();
             try
             {
-                CoverTemplate? getCoverTemplate = await _context.CoverTempates.Where(x => x.Id == coverLetterViewDto.TemplateId).FirstOrDefaultAsync();
+                CoverTemplate? getCoverTemplate = await _context.CoverTempates.Include(x => x.Coordinates).ThenInclude(c => c.PlaceHolder).Where(x => x.Id == coverLetterViewDto.TemplateId).FirstOrDefaultAsync();
                 if(getCoverTemplate == null)
                 {
                     return new ResponseType

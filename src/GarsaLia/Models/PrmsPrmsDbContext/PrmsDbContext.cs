@@ -137,7 +137,7 @@ namespace GarsaLia.Models.PrmsPrmsDbContext
                 b.HasOne(t => t.UpdatedBy).WithMany().HasForeignKey(t => t.UpdatedById).OnDelete(DeleteBehavior.SetNull);
             });
             modelBuilder.Entity<Coordinate>()
-                .HasOne<CoverTemplate>().WithMany().HasForeignKey(c => c.CoverTemplateId).OnDelete(DeleteBehavior.Cascade);
+                .HasOne<CoverTemplate>().WithMany(t => t.Coordinates).HasForeignKey(c => c.CoverTemplateId).OnDelete(DeleteBehavior.Cascade);
 
             modelBuilder.Entity<MarketingLibrary>(b =>
             {
