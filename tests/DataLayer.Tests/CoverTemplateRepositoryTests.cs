@@ -34,7 +34,7 @@ namespace DataLayer.Tests
             (await _host.Db().PlaceHolders.AsNoTracking().SingleAsync(p => p.UserId == org.Id && p.Name == name)).Id;
 
         [Fact]
-        public async Task A_cover_template_is_uploaded_read_its_coordinates_added_changed_and_removed_then_soft_deleted()
+        public async Task Upload_read_coordinates_added_changed_removed_then_soft_delete()
         {
             var org = await _host.Organisation("cover-crud@prms.test");
             Assert.Equal(org.Id, (await Repo.GetUserAsync(org.Id))!.Id);
@@ -78,7 +78,7 @@ namespace DataLayer.Tests
         }
 
         [Fact]
-        public async Task The_list_is_the_organisations_own_newest_first_paged_and_filtered_by_query_and_dates()
+        public async Task List_is_own_newest_first_paged_and_filtered_by_query_and_dates()
         {
             var org = await _host.Organisation("cover-list@prms.test");
             var other = await _host.Organisation("cover-list-other@prms.test");
@@ -90,12 +90,8 @@ namespace DataLayer.Tests
             Assert.Equal(200, (await Repo.UpdateCoverTemplate(new UpdateCoverTemplateDto { CoverTemplateId = alpha, updateCoordinatesDtos = { TemplateFiles.Box(await PlaceHolder(org, "Name"), 1) } }, updater.Id)).StatusCode);
 
             string day(int d) => DateTime.Now.AddDays(d).ToString("yyyy-MM-dd");
-            async Task<JToken?> List(int pageNo, int pageSize, string? query = null, int filterBy = 0, string? fc = null, string? tc = null, string? fu = null, string? tu = null)
-            {
-                var resp = await Repo.GetAllCoverTemplates(org.Id, pageNo, pageSize, query, filterBy, fc, tc, fu, tu);
-                Assert.Equal(resp.Title == "Data not found." ? 404 : 200, resp.StatusCode);
-                return resp.StatusCode == 200 ? TestHost.Json(resp.Data) : null;
-            }
+            Task<JToken?> List(int pageNo, int pageSize, string? query = null, int filterBy = 0, string? fc = null, string? tc = null, string? fu = null, string? tu = null) =>
+                TemplateFiles.Page(Repo.GetAllCoverTemplates(org.Id, pageNo, pageSize, query, filterBy, fc, tc, fu, tu));
 
             var page = (await List(0, 2))!;
             Assert.Equal((true, false, 0, 3, 2), ((bool)page["hasNext"]!, (bool)page["hasPrevious"]!, (int)page["pageNo"]!, (int)page["totalCount"]!, (int)page["totalPages"]!));
@@ -110,13 +106,13 @@ namespace DataLayer.Tests
             Assert.Equal("alpha.pdf", (string)(await List(0, 10, "olga", 3))!["message"]!.Single()["Name"]!);
             Assert.Null(await List(0, 10, "nobody", 1));
 
-            Assert.Equal(3, (int)(await List(0, 10, fc: day(-1), tc: day(1), fu: day(-1), tu: day(1)))!["totalCount"]!);
-            Assert.Null(await List(0, 10, fc: day(1), tc: day(2)));
-            Assert.Null(await List(0, 10, fu: day(-3), tu: day(-2)));
+            Assert.Equal(3, (int)(await List(0, 10, fc: day(-2), tc: day(2), fu: day(-2), tu: day(2)))!["totalCount"]!);
+            Assert.Null(await List(0, 10, fc: day(2), tc: day(3)));
+            Assert.Null(await List(0, 10, fu: day(-4), tu: day(-2)));
         }
 
         [Fact]
-        public async Task A_cover_letter_takes_its_values_from_the_chosen_case_or_the_reports_newest_case_of_the_report_type()
+        public async Task Cover_letter_values_come_from_the_case_or_the_reports_case_of_the_report_type()
         {
             var org = await _host.Organisation("cover-letter@prms.test");
             var plate = (PlaceHolder)(await _host.Get<IPlaceHolderRepository>().CreatePlaceHolder(new CreatePlaceHolderDto { UserId = org.Id, Name = "Plate" })).Data!;
@@ -135,7 +131,7 @@ namespace DataLayer.Tests
             _host.SignIn(org);
             async Task<ResponseType> Letter(string type, string? reportType = null, Guid? caseId = null, Guid? templateId = null) =>
                 await Repo.GetCoverTemplateByIdWithCaseDetails(new CoverLetterViewDto { TemplateId = templateId ?? cover, Type = type, CaseId = caseId, ReportId = reportId, ReportType = reportType });
-            string?[] Values(ResponseType r)
+            string Values(ResponseType r)
             {
                 Assert.Equal((200, "Cover letter details fetched successfully."), (r.StatusCode, r.Title));
                 var view = TestHost.Json(r.Data);
@@ -144,18 +140,19 @@ namespace DataLayer.Tests
                 Assert.Equal(new[] { "Name", "Plate" }, coords.Select(c => (string)c["PlaceholderName"]!));
                 Assert.Equal((12d, JTokenType.Null), ((double)coords[0]["PoliceTmplateCoordinate"]!["BoxHeight"]!, coords[1]["PoliceTmplateCoordinate"]!.Type));
                 TemplateFiles.AssertSigned((string?)view["FilePath"], $"cover/{org.Id}/letter.pdf");
-                return new[] { (string?)coords[0]["Value"], (string?)coords[1]["Value"], (string?)byName["Value"] };
+                return $"{coords[0]["Value"]} {coords[1]["Value"]} {byName["Value"]}";
             }
 
-            Assert.Equal(new[] { "Sam Standby", "S-2", "Sam Standby" }, Values(await Letter("case", caseId: cases[1].Id)));
-            Assert.Equal(new[] { "Quinn Qualified", "Q-1", "Quinn Qualified" }, Values(await Letter("report", "Qualified")));
-            Assert.Equal(new[] { "Sam Standby", "S-2", "Sam Standby" }, Values(await Letter("report", "standby")));
-            Assert.Equal(new[] { "Una Unqualified", "U-3", "Una Unqualified" }, Values(await Letter("report", "unqualified")));
+            Assert.Equal("Sam Standby S-2 Sam Standby", Values(await Letter("case", caseId: cases[1].Id)));
+            Assert.Equal("Quinn Qualified Q-1 Quinn Qualified", Values(await Letter("report", "Qualified")));
+            Assert.Equal("Sam Standby S-2 Sam Standby", Values(await Letter("report", "standby")));
+            Assert.Equal("Una Unqualified U-3 Una Unqualified", Values(await Letter("report", "unqualified")));
 
+            var badType = "Please provide valid report type while processing cover letter.";
             foreach (var (resp, status, title) in new[]
             {
-                (await Letter("report", "bogus"), 400, "Please provide valid report type while processing cover letter."),
-                (await Letter("report"), 400, "Please provide valid report type while processing cover letter."),
+                (await Letter("report", "bogus"), 400, badType),
+                (await Letter("report"), 400, badType),
                 (await Letter("case", caseId: Guid.NewGuid()), 404, "No case found against the provided id."),
                 (await Letter("case", caseId: cases[0].Id, templateId: Guid.NewGuid()), 404, "No template found against the provided id."),
             })

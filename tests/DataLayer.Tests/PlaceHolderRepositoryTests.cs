@@ -53,7 +53,7 @@ namespace DataLayer.Tests
         }
 
         [Fact]
-        public async Task The_list_is_the_organisations_own_newest_first_paged_and_filtered_by_name()
+        public async Task List_is_own_newest_first_paged_and_filtered_by_name()
         {
             var org = await _host.Organisation("ph-list@prms.test");
             var other = await _host.Organisation("ph-other@prms.test");

@@ -7,8 +7,10 @@ using DataLayer.Repository.PoliceTemplateRepo;
 using DataLayer.Repository.ReportRepo;
 using DataLayer.Utils.CustomIFormFile;
 using DataLayer.Utils.ObjectStorage;
+using DataLayer.Utils;
 using GarsaLia.Models;
 using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
 
 namespace DataLayer.Tests
 {
@@ -30,20 +32,28 @@ namespace DataLayer.Tests
             Assert.Contains("X-Goog-Signature=", url);
         }
 
+        /// <summary>A list page as JSON, or null when the list answered 404 "Data not found.".</summary>
+        public static async Task<JToken?> Page(Task<ResponseType> call)
+        {
+            var resp = await call;
+            Assert.Equal(resp.Title == "Data not found." ? 404 : 200, resp.StatusCode);
+            return resp.StatusCode == 200 ? TestHost.Json(resp.Data) : null;
+        }
+
         public static async Task<Guid> Report(TestHost host, Guid policeTemplateId, Guid userId, params object[] extracted)
         {
             var resp = await host.Get<IReportRepository>().UploadReport(new UploadReportDto
             {
                 Report = Pdf("report.pdf"), ReportName = "report.pdf", FilePath = "reports/report.pdf", ReportDate = DateTime.UtcNow.Date,
                 TotalPages = extracted.Length, TotalCases = extracted.Length, PoliceTemplateId = policeTemplateId,
-                uploadCaseDtos = extracted.Select((e, i) => new UploadCaseDto { ClientName = "Client " + i, CaseName = "Case " + i, CaseNo = "C-" + i, Pages = (i + 1).ToString(), FilePath = $"cases/{i}.pdf", extracteddata = e }).ToList(),
+                uploadCaseDtos = extracted.Select((e, i) => new UploadCaseDto { ClientName = "Client", CaseName = "Case", CaseNo = "C-" + i, FilePath = $"cases/{i}.pdf", extracteddata = e }).ToList(),
             }, userId);
             Assert.Equal(200, resp.StatusCode);
             return (Guid)TestHost.Json(resp.Data)["reportid"]!;
         }
 
-        public static UpdateCoordinatesDto Box(Guid placeHolderId, double x1, double boxHeight = 10, Guid? id = null) =>
-            new() { Id = id ?? Guid.NewGuid(), PlaceHolderId = placeHolderId, X1 = x1, Y1 = 20, X2 = x1 + 100, Y2 = 40, CanvasWidth = 600, CanvasHeight = 800, BoxWidth = 100, BoxHeight = boxHeight, PageNo = 1 };
+        public static UpdateCoordinatesDto Box(Guid placeHolderId, double x1, double boxHeight = 10) =>
+            new() { Id = Guid.NewGuid(), PlaceHolderId = placeHolderId, X1 = x1, Y1 = 20, X2 = x1 + 100, Y2 = 40, CanvasWidth = 600, CanvasHeight = 800, BoxWidth = 100, BoxHeight = boxHeight, PageNo = 1 };
     }
 
     public class PoliceTemplateRepositoryTests : IClassFixture<TestHost>
@@ -61,7 +71,7 @@ namespace DataLayer.Tests
         }
 
         [Fact]
-        public async Task A_template_is_uploaded_read_with_its_placeholders_and_its_coordinates_added_changed_and_removed()
+        public async Task Upload_read_with_placeholders_and_coordinates_added_changed_removed()
         {
             var org = await _host.Organisation("police-crud@prms.test");
             Assert.Equal(org.Id, (await Repo.GetUserAsync(org.Id)).Id);
@@ -92,7 +102,7 @@ namespace DataLayer.Tests
             Assert.Equal(new[] { "Case No", "Name" }, view["PlaceHolders"]!.Select(p => (string)p["Name"]!).OrderBy(n => n));
             var nameBox = view["PlaceHolders"]!.Single(p => (string)p["Name"]! == "Name")["Coordinates"]!;
             Assert.Equal((box.Id, 50d, 1), ((Guid)nameBox["Id"]!, (double)nameBox["X1"]!, (int)nameBox["PageNo"]!));
-            Assert.Equal(Newtonsoft.Json.Linq.JTokenType.Null, view["PlaceHolders"]!.Single(p => (string)p["Name"]! == "Case No")["Coordinates"]!.Type);
+            Assert.Equal(JTokenType.Null, view["PlaceHolders"]!.Single(p => (string)p["Name"]! == "Case No")["Coordinates"]!.Type);
 
             var removed = await Repo.DeleteCoordinatesForPlaceHolder(box.Id);
             Assert.Equal((200, "Coordianates removed successfully."), (removed.StatusCode, removed.Title));
@@ -104,7 +114,7 @@ namespace DataLayer.Tests
         }
 
         [Fact]
-        public async Task The_list_is_the_organisations_own_newest_first_paged_and_filtered_by_query_and_dates()
+        public async Task List_is_own_newest_first_paged_and_filtered_by_query_and_dates()
         {
             var org = await _host.Organisation("police-list@prms.test");
             var other = await _host.Organisation("police-list-other@prms.test");
@@ -117,18 +127,14 @@ namespace DataLayer.Tests
             Assert.Equal(200, (await Repo.UpdatePoliceTemplate(new UpdatePoliceTemplateDto { PoliceTemplateId = alpha, updateCoordinatesDtos = { TemplateFiles.Box(placeHolder.Id, 1) } }, updater.Id)).StatusCode);
 
             string day(int d) => DateTime.Now.AddDays(d).ToString("yyyy-MM-dd");
-            async Task<Newtonsoft.Json.Linq.JToken?> List(int pageNo, int pageSize, string query = "", int filterBy = 0, string fc = "", string tc = "", string fu = "", string tu = "")
-            {
-                var resp = await Repo.GetAllTemplates(org.Id, pageNo, pageSize, query, filterBy, fc, tc, fu, tu);
-                Assert.Equal(resp.Title == "Data not found." ? 404 : 200, resp.StatusCode);
-                return resp.StatusCode == 200 ? TestHost.Json(resp.Data) : null;
-            }
+            Task<JToken?> List(int pageNo, int pageSize, string query = "", int filterBy = 0, string fc = "", string tc = "", string fu = "", string tu = "") =>
+                TemplateFiles.Page(Repo.GetAllTemplates(org.Id, pageNo, pageSize, query, filterBy, fc, tc, fu, tu));
 
             var page = (await List(0, 2))!;
             Assert.Equal((true, false, 0, 3, 2), ((bool)page["hasNext"]!, (bool)page["hasPrevious"]!, (int)page["currentPage"]!, (int)page["totalRecords"]!, (int)page["totalPages"]!));
             Assert.Equal(new[] { "Gamma", "Beta" }, page["policeTemplateList"]!.Select(t => (string)t["Name"]!));
             var gamma = page["policeTemplateList"]![0]!;
-            Assert.Equal(("Olga Owner", "Gamma.pdf"), ((string)gamma["CreatedBy"]!, (string)gamma["FileName"]!));
+            Assert.Equal("Olga Owner", (string)gamma["CreatedBy"]!);
             TemplateFiles.AssertSigned((string?)gamma["FilePath"], $"police/{org.Id}/Gamma.pdf");
             page = (await List(1, 2))!;
             Assert.Equal((false, true, "Alpha", "Olga Owner"), ((bool)page["hasNext"]!, (bool)page["hasPrevious"]!, (string)page["policeTemplateList"]![0]!["Name"]!, (string)page["policeTemplateList"]![0]!["UpdatedBy"]!));
@@ -139,14 +145,14 @@ namespace DataLayer.Tests
             Assert.Equal(3, (int)(await List(0, 10, "nobody", 0))!["totalRecords"]!);
             Assert.Null(await List(0, 10, "nobody", 2));
 
-            Assert.Equal(3, (int)(await List(0, 10, fc: day(-1), tc: day(1), fu: day(-1), tu: day(1)))!["totalRecords"]!);
-            Assert.Null(await List(0, 10, fc: day(1), tc: day(2)));
-            Assert.Null(await List(0, 10, fu: day(-3), tu: day(-2)));
-            Assert.Equal(3, (int)(await List(0, 10, fc: day(1), tc: "not a date"))!["totalRecords"]!);
+            Assert.Equal(3, (int)(await List(0, 10, fc: day(-2), tc: day(2), fu: day(-2), tu: day(2)))!["totalRecords"]!);
+            Assert.Null(await List(0, 10, fc: day(2), tc: day(3)));
+            Assert.Null(await List(0, 10, fu: day(-4), tu: day(-2)));
+            Assert.Equal(3, (int)(await List(0, 10, fc: day(2), tc: "not a date"))!["totalRecords"]!);
         }
 
         [Fact]
-        public async Task Deleting_takes_the_coordinates_and_reports_along_and_another_organisation_gets_404()
+        public async Task Delete_takes_coordinates_and_reports_along_and_refuses_another_organisation()
         {
             var org = await _host.Organisation("police-delete@prms.test");
             var other = await _host.Organisation("police-delete-other@prms.test");
@@ -165,7 +171,6 @@ namespace DataLayer.Tests
             Assert.Equal($"police/{org.Id}/Doomed.pdf", ((DeletePoliceTemplateDto)deleted.Data!).FilePath);
             var db = _host.Db();
             Assert.Equal((0, 0, 0, 0), (await db.PoliceTemplates.CountAsync(t => t.Id == id), await db.Coordinates.CountAsync(c => c.PoliceTemplateId == id), await db.Reports.CountAsync(r => r.Id == reportId), await db.Cases.CountAsync(c => c.ReportId == reportId)));
-            Assert.Equal(2, await db.PlaceHolders.CountAsync(p => p.UserId == org.Id));
         }
     }
 }

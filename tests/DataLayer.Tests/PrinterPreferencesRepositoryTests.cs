@@ -11,7 +11,7 @@ namespace DataLayer.Tests
         public PrinterPreferencesRepositoryTests(TestHost host) => _host = host;
 
         [Fact]
-        public async Task The_callers_preference_is_created_then_updated_in_the_same_row_and_read_back()
+        public async Task The_callers_row_is_created_then_updated_and_read_back()
         {
             var org = await _host.Organisation("printer@prms.test");
             _host.SignIn(org);
