@@ -1,10 +1,7 @@
-using GarsaLia.Configurations;
-
 namespace DataLayer.Dtos.StaffDto
 {
     /// <summary>
-    /// An invitation, mapped onto a new User. The new user starts Pending (Status is fixed, not
-    /// read from the request) until the invitee sets a password.
+    /// An invitation, mapped onto a new User.
     /// </summary>
     public class AddStaffDto
     {
@@ -14,6 +11,5 @@ namespace DataLayer.Dtos.StaffDto
         public string? Phone { get; set; }
         public string? CountryCode { get; set; }
         public Guid? RoleId { get; set; }
-        public UserStatuses Status => UserStatuses.Pending;
     }
 }

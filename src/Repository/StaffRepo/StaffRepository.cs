@@ -100,6 +100,7 @@ namespace DataLayer.Repository.StaffRepo
                 user.ParentId = parentId;
                 user.RoleId = addStaffDto.RoleId;
                 user.UserRoleId = userRole.Id;
+                user.Status = UserStatuses.Pending;
 
                 _context.Users.Add(user);
                 await _context.SaveChangesAsync();

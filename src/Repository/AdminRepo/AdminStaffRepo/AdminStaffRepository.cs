@@ -67,6 +67,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
                 newUser.ParentId = parentId;
                 newUser.RoleId = addStaffDto.RoleId;
                 newUser.UserRoleId = adStaffRole.Id;
+                newUser.Status = GarsaLia.Configurations.UserStatuses.Pending;
                 _context.Users.Add(newUser);
                 await _context.SaveChangesAsync();
 
