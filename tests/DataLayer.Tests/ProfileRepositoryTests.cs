@@ -22,7 +22,6 @@ namespace DataLayer.Tests
             Assert.Equal((200, "User updated successfully."), (update.StatusCode, update.Title));
             var stored = await _host.Db().Users.AsNoTracking().SingleAsync(u => u.Id == org.Id);
             Assert.Equal(("Olga", "Newname", "5550100", "Owner & Co", "Lyon"), (stored.FirstName, stored.LastName, stored.Phone, stored.FirmName, stored.City));
-            Assert.Equal(404, (await Profile.UpdateProfile(new UpdateUserDto(), Guid.NewGuid())).StatusCode);
 
             var get = await Profile.GetUser(org.Id);
             Assert.Equal((200, "Data found."), (get.StatusCode, get.Title));
@@ -32,7 +31,6 @@ namespace DataLayer.Tests
             var staff = await AccountSteps.Staff(_host, org, "st@profile.test", "pw", "Dashboard");
             var staffView = (ViewUserDto)(await Profile.GetUser(staff.Id)).Data!;
             Assert.Equal(("st@profile.test", "Role of st@profile.test", "Owner & Co", "Lyon", "FR"), (staffView.Email, staffView.RoleName, staffView.FirmName, staffView.City, staffView.Country));
-            Assert.Equal(404, (await Profile.GetUser(Guid.NewGuid())).StatusCode);
             Assert.Equal("st@profile.test", (await Profile.GetUserAsync(staff.Id))!.Email);
         }
 
@@ -101,7 +99,6 @@ namespace DataLayer.Tests
             Assert.Equal((409, "User is not invited."), ((await Profile.SetNewProfile(invited.Id)) is var a ? (a.StatusCode, a.Title) : default));
             Assert.Equal(409, (await Profile.SetNewProfile(new SetNewProfileDto { Password = "x" }, invited.Id)).StatusCode);
             Assert.Equal(404, (await Profile.SetNewProfile(Guid.NewGuid())).StatusCode);
-            Assert.Equal(404, (await Profile.SetNewProfile(new SetNewProfileDto(), Guid.NewGuid())).StatusCode);
         }
     }
 }

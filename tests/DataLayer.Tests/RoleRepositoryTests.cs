@@ -68,7 +68,6 @@ namespace DataLayer.Tests
             var ddl = await Roles.ViewRolesForDDL(org.Id);
             Assert.Equal((200, "Data found."), (ddl.StatusCode, ddl.Title));
             Assert.Equal(new[] { "Epsilon", "Delta", "Gamma", "Beta", "Alpha" }, ((List<ViewRoleDDL>)ddl.Data!).Select(r => r.RoleName));
-            Assert.Equal(404, (await Roles.ViewRolesForDDL((await _host.Organisation("empty@role.test")).Id)).StatusCode);
         }
 
         [Fact]

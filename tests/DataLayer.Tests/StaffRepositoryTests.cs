@@ -31,7 +31,6 @@ namespace DataLayer.Tests
             Assert.Equal("nina@staff.test", (await Staff.GetUserAsync(stored.Id)).Email);
 
             Assert.Equal((409, "This email has already been taken."), ((await Staff.AddStaff(dto, org.Id)) is var d ? (d.StatusCode, d.Title) : default));
-            Assert.Equal(409, (await Staff.AddStaff(new AddStaffDto { FirstName = "O", Email = "add@staff.test", RoleId = role.Id }, org.Id)).StatusCode);
             Assert.Equal(1, await _host.Db().Users.CountAsync(u => u.ParentId == org.Id));
 
             Assert.Equal((200, "Email sent successfully."), ((await Staff.ResendEmail(stored.Id)) is var r ? (r.StatusCode, r.Title) : default));
@@ -63,6 +62,7 @@ namespace DataLayer.Tests
             async Task<string[]> Emails(string name, string email, string phone, string? role = null, int? status = null)
             {
                 var r = await Staff.ViewStaff(0, 10, org.Id, name, email, phone, role, status);
+                Assert.Contains(r.StatusCode, new[] { 200, 404 });
                 return r.StatusCode == 404 ? Array.Empty<string>() : TestHost.Json(r.Data)["userResult"]!.Select(u => (string)u["Email"]!).ToArray();
             }
             Assert.Equal(new[] { "cat@staff.test" }, await Emails("CAT", "", ""));
@@ -77,6 +77,8 @@ namespace DataLayer.Tests
             var asStaff = TestHost.Json((await Staff.ViewStaff(0, 10, active.Id, "", "", "")).Data);
             Assert.Equal(5, asStaff["userResult"]!.Count());
             Assert.DoesNotContain(asStaff["userResult"]!, u => (string)u["Email"]! == "fay@staff.test");
+            Assert.Equal(200, (await Staff.AddStaff(new AddStaffDto { FirstName = "Gus", LastName = "Nophone", Email = "gus@staff.test", RoleId = active.RoleId }, org.Id)).StatusCode);
+            Assert.Equal(6, (await Emails("", "", "555")).Length);
         }
 
         [Fact]

@@ -8,7 +8,7 @@ namespace DataLayer.Dtos.StaffDto
         public string FirstName { get; set; } = string.Empty;
         public string LastName { get; set; } = string.Empty;
         public string Email { get; set; } = string.Empty;
-        public string? Phone { get; set; }
+        public string Phone { get; set; } = string.Empty;
         public string? CountryCode { get; set; }
         public Guid? RoleId { get; set; }
     }
