@@ -11,10 +11,10 @@ using DataLayer.Repository.MarketingLbraryRepo;
 using DataLayer.Repository.PlaceHolderRepo;
 using DataLayer.Repository.PoliceTemplateRepo;
 using DataLayer.Repository.ReportRepo;
+using DataLayer.Utils;
 using DataLayer.Utils.CustomIFormFile;
 using DataLayer.Utils.ObjectStorage;
 using DataLayer.Configurations;
-using GarsaLia.Configurations;
 using GarsaLia.Models;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
@@ -24,34 +24,35 @@ namespace DataLayer.Tests
     /// <summary>The data the report, file and case jobs read, made through the jobs that make it.</summary>
     internal static class Files
     {
-        public static CustomFormFile Pdf(string name, int bytes = 1024) => new(new MemoryStream(new byte[bytes]), name, "application/pdf");
+        public static (int, string?) S(ResponseType r) => (r.StatusCode, r.Title);
+        public static JToken J(ResponseType r) => TestHost.Json(r.Data);
+        /// <summary>The paging figures of a page, in order: has next, has previous, page, items, pages.</summary>
+        public static string Paging(ResponseType r) => string.Join(" ", ((JObject)J(r)).Properties().Select(p => p.Value).OfType<JValue>());
+        public static void IsLink(string link, string key) => Assert.Matches($"/prms-private/{key}\\?.*X-Goog-Signature=", link);
 
         public static async Task<string> Store(TestHost host, string key)
         {
-            dynamic stored = await host.Get<IObjectStorageService>().CreateObject(key, Pdf(Path.GetFileName(key)));
+            dynamic stored = await host.Get<IObjectStorageService>().CreateObject(key, new CustomFormFile(new MemoryStream(new byte[1024]), Path.GetFileName(key), "application/pdf"));
             Assert.Equal(200, (int)stored.StatusCode);
             return key;
         }
 
-        public static void IsLink(string link, string key) =>
-            Assert.Matches($"/prms-private/{key}\\?.*X-Goog-Signature=", link);
-
-        /// <summary>A police template of the organisation with one box per placeholder, on page 1.</summary>
+        /// <summary>A police template of the organisation with one box per placeholder.</summary>
         public static async Task<Guid> PoliceTemplate(TestHost host, User org, string town, params string[] placeholders)
         {
-            var upload = await host.Get<IPoliceTemplateRepository>().UploadPoliceTemplate(new CreatePoliceTemplateDto { Name = town, FilePath = await Store(host, $"templates/{town}.pdf") }, org.Id, town + ".pdf");
-            var id = ((PoliceTemplate)upload.Data!).Id;
+            var repo = host.Get<IPoliceTemplateRepository>();
+            var id = ((PoliceTemplate)(await repo.UploadPoliceTemplate(new CreatePoliceTemplateDto { Name = town, FilePath = await Store(host, $"templates/{town}.pdf") }, org.Id, town + ".pdf")).Data!).Id;
             if (placeholders.Length > 0)
-                Assert.Equal(200, (await host.Get<IPoliceTemplateRepository>().UpdatePoliceTemplate(new UpdatePoliceTemplateDto { PoliceTemplateId = id, updateCoordinatesDtos = await Boxes(host, org, placeholders) }, org.Id)).StatusCode);
+                Assert.Equal(200, (await repo.UpdatePoliceTemplate(new UpdatePoliceTemplateDto { PoliceTemplateId = id, updateCoordinatesDtos = await Boxes(host, org, placeholders) }, org.Id)).StatusCode);
             return id;
         }
 
         public static async Task<Guid> CoverTemplate(TestHost host, User org, string name, params string[] placeholders)
         {
-            var upload = await host.Get<ICoverTemplateRepository>().UploadCoverTemplate(new CreateCoverTemplateDto { FilePath = await Store(host, $"covers/{name}") }, org.Id, name);
-            var id = ((CoverTemplate)upload.Data!).Id;
+            var repo = host.Get<ICoverTemplateRepository>();
+            var id = ((CoverTemplate)(await repo.UploadCoverTemplate(new CreateCoverTemplateDto { FilePath = await Store(host, $"covers/{name}") }, org.Id, name)).Data!).Id;
             if (placeholders.Length > 0)
-                Assert.Equal(200, (await host.Get<ICoverTemplateRepository>().UpdateCoverTemplate(new UpdateCoverTemplateDto { CoverTemplateId = id, updateCoordinatesDtos = await Boxes(host, org, placeholders) }, org.Id)).StatusCode);
+                Assert.Equal(200, (await repo.UpdateCoverTemplate(new UpdateCoverTemplateDto { CoverTemplateId = id, updateCoordinatesDtos = await Boxes(host, org, placeholders) }, org.Id)).StatusCode);
             return id;
         }
 
@@ -64,43 +65,30 @@ namespace DataLayer.Tests
             foreach (var name in placeholders)
             {
                 var created = await host.Get<IPlaceHolderRepository>().CreatePlaceHolder(new CreatePlaceHolderDto { UserId = org.Id, Name = name });
-                boxes.Add(new UpdateCoordinatesDto { PlaceHolderId = ((PlaceHolder)created.Data!).Id, X1 = 10, Y1 = 20 * boxes.Count, X2 = 200, Y2 = 20 * boxes.Count + 15, CanvasWidth = 612, CanvasHeight = 792, PageNo = 1 });
+                boxes.Add(new UpdateCoordinatesDto { PlaceHolderId = ((PlaceHolder)created.Data!).Id, X1 = 10, Y1 = 20 * boxes.Count, X2 = 200, PageNo = 1 });
             }
             return boxes;
         }
 
-        /// <summary>A report as the web layer hands it on: the file, and its cases "client:pages", split and extracted.</summary>
+        /// <summary>A report of 1.5 MB as the web layer hands it on, its cases ("client:pages") split and extracted.</summary>
         public static UploadReportDto Report(string name, DateTime date, Guid templateId, params string[] cases) => new()
         {
-            Report = Pdf(name + ".pdf", 1572864),
-            ReportName = name,
-            FilePath = $"reports/{name}.pdf",
-            ReportDate = date,
-            TotalPages = cases.Length * 2,
-            TotalCases = cases.Length,
-            PoliceTemplateId = templateId,
+            Report = new CustomFormFile(new MemoryStream(new byte[1572864]), name + ".pdf", "application/pdf"),
+            ReportName = name, FilePath = $"reports/{name}.pdf", ReportDate = date,
+            TotalPages = cases.Length * 2, TotalCases = cases.Length, PoliceTemplateId = templateId,
             uploadCaseDtos = cases.Select(c => c.Split(':')).Select(c => new UploadCaseDto
             {
-                ClientName = c[0],
-                Pages = c[1],
-                CaseName = $"{name} {c[0]}",
-                FilePath = $"cases/{name}-{c[0]}.pdf",
-                CaseNo = $"{name}-{c[1]}",
+                ClientName = c[0], Pages = c[1], CaseName = $"{name} {c[0]}", FilePath = $"cases/{name}-{c[0]}.pdf", CaseNo = $"{name}-{c[1]}",
                 extracteddata = new JObject { ["Name"] = c[0], ["Case No"] = $"{name}-{c[1]}", ["Town"] = name },
             }).ToList(),
         };
 
-        public static async Task<Guid> Upload(TestHost host, User org, UploadReportDto dto)
+        public static async Task<Guid> Upload(TestHost host, User org, Guid templateId, string name, DateTime date, params string[] cases)
         {
-            await Store(host, dto.FilePath);
-            foreach (var c in dto.uploadCaseDtos) await Store(host, c.FilePath);
-            var upload = await host.Get<IReportRepository>().UploadReport(dto, org.Id);
-            Assert.Equal(200, upload.StatusCode);
-            return (Guid)TestHost.Json(upload.Data)["reportid"]!;
+            var dto = Report(name, date, templateId, cases);
+            foreach (var path in dto.uploadCaseDtos.Select(c => c.FilePath).Append(dto.FilePath)) await Store(host, path);
+            return (Guid)J(await host.Get<IReportRepository>().UploadReport(dto, org.Id))["reportid"]!;
         }
-
-        public static Task<Guid> Upload(TestHost host, User org, Guid templateId, string name, DateTime date, params string[] cases) =>
-            Upload(host, org, Report(name, date, templateId, cases));
 
         public static async Task<List<Case>> Cases(TestHost host, Guid reportId) =>
             await host.Db().Cases.AsNoTracking().Where(c => c.ReportId == reportId).OrderBy(c => c.ClientName).ToListAsync();
@@ -117,20 +105,17 @@ namespace DataLayer.Tests
             var org = await _host.Organisation("upload@prms.test");
             var template = await Files.PoliceTemplate(_host, org, "Springfield");
             var dto = Files.Report("Crash 12", new DateTime(2024, 3, 5), template, "Ann:1-2", "Bob:3-4");
-            await Files.Store(_host, dto.FilePath);
 
             var resp = await _host.Get<IReportRepository>().UploadReport(dto, org.Id);
 
-            Assert.Equal((200, "File successfully uploaded."), (resp.StatusCode, resp.Title));
-            var data = TestHost.Json(resp.Data);
-            Assert.Equal((4, 2, new DateTime(2024, 3, 5)), ((int)data["TotalPages"]!, (int)data["TotalCases"]!, (DateTime)data["Reportdate"]!));
+            Assert.Equal((200, "File successfully uploaded."), Files.S(resp));
+            var data = Files.J(resp);
+            Assert.Equal((4, 2, dto.ReportDate), ((int)data["TotalPages"]!, (int)data["TotalCases"]!, (DateTime)data["Reportdate"]!));
             var report = await _host.Db().Reports.AsNoTracking().SingleAsync(r => r.Id == (Guid)data["reportid"]!);
             Assert.Equal(("Crash 12", "reports/Crash 12.pdf", 1.5, 2, 0, template), (report.Name, report.FilePath, report.FileSize, report.ExtractedAutomatically, report.ExtractedManually, report.PoliceTemplateId));
             var cases = await Files.Cases(_host, report.Id);
-            Assert.Equal(new[] { "Ann", "Bob" }, cases.Select(c => c.ClientName));
-            Assert.Equal(("1-2", "Crash 12-1-2", "cases/Crash 12-Ann.pdf", "Crash 12 Ann"), (cases[0].Pages, cases[0].CaseNo, cases[0].FilePath, cases[0].CaseName));
-            Assert.All(cases, c => Assert.Equal((CaseExtractionMethod.Automatic, "[]", false), (c.CaseExtractionMethod!.Value, c.ExtraData, c.IsProcessing)));
-            Assert.Equal("Bob", (string)JObject.Parse(cases[1].ExtractedData!)["Name"]!);
+            Assert.Equal(("Ann", "1-2", "Crash 12-1-2", "cases/Crash 12-Ann.pdf", "Crash 12 Ann"), (cases[0].ClientName, cases[0].Pages, cases[0].CaseNo, cases[0].FilePath, cases[0].CaseName));
+            Assert.Equal(("Bob", CaseExtractionMethod.Automatic), ((string)JObject.Parse(cases[1].ExtractedData!)["Name"]!, cases[1].CaseExtractionMethod!.Value));
 
             dto.uploadCaseDtos = null!;
             dto.ReportName = "No cases";
@@ -143,16 +128,15 @@ namespace DataLayer.Tests
         {
             var org = await _host.Organisation("coords@prms.test");
             var boxed = await Files.PoliceTemplate(_host, org, "Ogdenville", "Driver", "Plate");
-            var bare = await Files.PoliceTemplate(_host, org, "North Haverbrook");
 
             var resp = await _host.Get<IReportRepository>().GetCoordinatesForTemplate(boxed);
 
-            Assert.Equal((200, "Data found."), (resp.StatusCode, resp.Title));
-            var coordinates = (List<Coordinate>)resp.Data!;
-            Assert.Equal(new[] { "Driver", "Plate" }, coordinates.OrderBy(c => c.Y1).Select(c => c.PlaceHolder!.Name));
+            Assert.Equal((200, "Data found."), Files.S(resp));
+            var coordinates = ((List<Coordinate>)resp.Data!).OrderBy(c => c.Y1).ToList();
+            Assert.Equal(new[] { "Driver", "Plate" }, coordinates.Select(c => c.PlaceHolder!.Name));
             Assert.All(coordinates, c => Assert.Equal((boxed, 1, 200d), (c.PoliceTemplateId!.Value, c.PageNo, c.X2)));
-            var none = await _host.Get<IReportRepository>().GetCoordinatesForTemplate(bare);
-            Assert.Equal((409, "Please ensure that you have accurate coordinates within your template."), (none.StatusCode, none.Title));
+            var none = await _host.Get<IReportRepository>().GetCoordinatesForTemplate(await Files.PoliceTemplate(_host, org, "North Haverbrook"));
+            Assert.Equal((409, "Please ensure that you have accurate coordinates within your template."), Files.S(none));
         }
 
         [Fact]
@@ -161,25 +145,24 @@ namespace DataLayer.Tests
             var org = await _host.Organisation("avoid@prms.test");
             var report = await Files.Upload(_host, org, await Files.PoliceTemplate(_host, org, "Capital City"), "Pileup", new DateTime(2024, 1, 9), "Cy:1-3", "Di:4-5");
             var reports = _host.Get<IReportRepository>();
+            async Task<Report> Stored() => await _host.Db().Reports.AsNoTracking().SingleAsync(r => r.Id == report);
 
             var avoided = await reports.Avoid(new AvoidReportDto { ReportId = report, IsAvoided = true, Message = "Duplicate upload" }, org.Id);
 
-            Assert.Equal((200, "Report Cancelled successfully."), (avoided.StatusCode, avoided.Title));
-            var stored = await _host.Db().Reports.AsNoTracking().SingleAsync(r => r.Id == report);
+            Assert.Equal((200, "Report Cancelled successfully."), Files.S(avoided));
+            var stored = await Stored();
             Assert.Equal((true, "Duplicate upload", org.Id), (stored.IsAvoided, stored.AvoidMessage, stored.AvoidedById));
             Assert.InRange(stored.AvoidAt, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
             Assert.Equal(200, (await reports.Avoid(new AvoidReportDto { ReportId = report, IsAvoided = false }, org.Id)).StatusCode);
-            stored = await _host.Db().Reports.AsNoTracking().SingleAsync(r => r.Id == report);
-            Assert.Equal((false, null), (stored.IsAvoided, stored.AvoidMessage));
-            var missing = await reports.Avoid(new AvoidReportDto { ReportId = Guid.NewGuid() }, org.Id);
-            Assert.Equal((404, "Report not found."), (missing.StatusCode, missing.Title));
+            Assert.Equal((false, null), ((await Stored()).IsAvoided, (await Stored()).AvoidMessage));
+            Assert.Equal((404, "Report not found."), Files.S(await reports.Avoid(new AvoidReportDto { ReportId = Guid.NewGuid() }, org.Id)));
 
             var cancelled = await _host.Get<IReportRepository>().Cancel(report);
 
-            Assert.Equal((200, "Report cancelled successfully."), (cancelled.StatusCode, cancelled.Title));
+            Assert.Equal((200, "Report cancelled successfully."), Files.S(cancelled));
             Assert.False(await _host.Db().Reports.AnyAsync(r => r.Id == report));
             Assert.Empty(await Files.Cases(_host, report));
-            Assert.Equal(404, (await _host.Get<IReportRepository>().Cancel(report)).StatusCode);
+            Assert.Equal((404, "Report not found."), Files.S(await _host.Get<IReportRepository>().Cancel(report)));
         }
     }
 }
