@@ -67,11 +67,11 @@ namespace DataLayer.Tests
             Files.IsLink(await repo.GetFinalizedDocumentLinkById(pat, "passenger"), "final/Pat.pdf");
             Assert.Equal("false", await repo.GetFinalizedDocumentLinkById(cases["Dee"], null));
 
-            async Task<string[]> Links(string? type) => (await repo.GetFinalizedCasesLinks(rollover, type)).Select(l => new Uri(l).AbsolutePath).Order().ToArray();
-            Assert.Equal(new[] { "/prms-private/letters/Ann.pdf", "/prms-private/letters/Pat.pdf" }, await Links("coverletter"));
-            Assert.Equal(new[] { "/prms-private/marketing/Brochure.pdf", "/prms-private/marketing/Flyer.pdf", "/prms-private/marketing/Flyer.pdf" }, await Links("marketinglibrary"));
-            Assert.Equal(new[] { "/prms-private/cases/Rollover-Ann.pdf", "/prms-private/cases/Rollover-Ann.pdf", "/prms-private/cases/Rollover-Bob.pdf" }, await Links("case"));
-            Assert.Equal(new[] { "/prms-private/final/Ann.pdf", "/prms-private/final/Bob.pdf", "/prms-private/final/Pat.pdf" }, await Links(null));
+            async Task<string[]> Links(string? type) => (await repo.GetFinalizedCasesLinks(rollover, type)).Select(l => new Uri(l).AbsolutePath.Replace("/prms-private/", "")).Order().ToArray();
+            Assert.Equal(new[] { "letters/Ann.pdf", "letters/Pat.pdf" }, await Links("coverletter"));
+            Assert.Equal(new[] { "marketing/Brochure.pdf", "marketing/Flyer.pdf", "marketing/Flyer.pdf" }, await Links("marketinglibrary"));
+            Assert.Equal(new[] { "cases/Rollover-Ann.pdf", "cases/Rollover-Ann.pdf", "cases/Rollover-Bob.pdf" }, await Links("case"));
+            Assert.Equal(new[] { "final/Ann.pdf", "final/Bob.pdf", "final/Pat.pdf" }, await Links(null));
 
             var stored = await repo.GetReportAsync(rollover);
             Assert.Equal("Rollover", stored!.Name);

@@ -1,3 +1,4 @@
+using DataLayer.Dtos.SearchCaseDto;
 using DataLayer.Repository.FileRepo;
 using DataLayer.Repository.SearchCaseRepo;
 using GarsaLia.Configurations;
@@ -38,8 +39,8 @@ namespace DataLayer.Tests
             Assert.Equal(new[] { "Ann Cole", "Ann Lee" }, await Clients(qualification: "UnQualified"));
             Assert.Equal(new[] { "Ann Lee", "Bob Ray" }, await Clients(file: "MARCH"));
             Assert.Equal(new[] { "Bob Ray" }, await Clients(caseNo: "march crash-3"));
-            var result = Files.J(await search.GetAllCases(org.Id, 0, 10, "Bob", "", "", "", "", "", ""))["result"]!.Single();
-            Assert.Equal((march, "March crash", "3-4", new DateTime(2024, 3, 10)), ((Guid)result["ReportId"]!, (string)result["FileName"]!, (string)result["Pages"]!, (DateTime)result["AccidentDate"]!));
+            var result = Files.J(await search.GetAllCases(org.Id, 0, 10, "Bob", "", "", "", "", "", ""))["result"]!.Single().ToObject<ViewAllSearchCasesDto>()!;
+            Assert.Equal((march, "March crash", "3-4", new DateTime(2024, 3, 10)), (result.ReportId, result.FileName, result.Pages, result.AccidentDate));
 
             Assert.Equal((404, "Data not found."), Files.S(await search.GetAllCases(org.Id, 0, 10, "", "", "", "bogus", "", "", "")));
             Assert.Equal(404, (await search.GetAllCases(org.Id, 5, 2, "", "", "", "", "", "", "")).StatusCode);
