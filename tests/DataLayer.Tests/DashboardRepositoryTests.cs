@@ -33,7 +33,7 @@ namespace DataLayer.Tests
         /// An organisation whose template "Town" has report R1 (cases c0..c2, made today) and
         /// report R2 (case c3), R2 avoided. c0 is finalized and put on stand-by, c1 qualified,
         /// verified and converted, c2 unqualified. The columns no job fills are set through the
-        /// context: the cases' CreatedBy, c0's FinalizeState, a flag note on c0, the qualification
+        /// context: c0's FinalizeState, a flag note on c0, the qualification
         /// labels P1 (c0) and No (c1), and c1's ReportGenerator.
         /// </summary>
         internal static async Task<(User Org, Guid[] Cases)> OrganisationWithCases(TestHost host, string email)
@@ -63,7 +63,6 @@ namespace DataLayer.Tests
             Assert.Equal(200, (await files.VerifyCase(ids[1], org.Id)).StatusCode);
             Assert.Equal(200, (await files.ConvertCase(ids[1])).StatusCode);
 
-            await db.Cases.Where(c => ids.Contains(c.Id)).ExecuteUpdateAsync(s => s.SetProperty(c => c.CreatedBy, org.Id));
             await db.Cases.Where(c => c.Id == ids[0]).ExecuteUpdateAsync(s => s.SetProperty(c => c.FinalizeState, "finalize").SetProperty(c => c.Qualification, "P1"));
             await db.Cases.Where(c => c.Id == ids[1]).ExecuteUpdateAsync(s => s.SetProperty(c => c.ReportGenerator, "reIndex").SetProperty(c => c.Qualification, "No"));
             db.Add(new Document { CaseId = ids[0], Notes = { new DocumentNote { DocNoteType = "flag" } } });

@@ -66,7 +66,8 @@ namespace DataLayer.Repository.ReportRepo
                             FilePath = caseDto.FilePath,
                             CaseNo = caseDto.CaseNo,
                             ExtractedData = JsonConvert.SerializeObject(caseDto.extracteddata),
-                            CaseExtractionMethod = CaseExtractionMethod.Automatic
+                            CaseExtractionMethod = CaseExtractionMethod.Automatic,
+                            CreatedBy = userId
                         };
                         _context.Cases.Add(cs);
                     }
