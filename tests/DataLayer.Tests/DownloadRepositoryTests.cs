@@ -24,9 +24,9 @@ namespace DataLayer.Tests
             var letter = await download.DownloadCoverLetter(new DownloadCoverLetterDto { CoverTemplateId = cover });
 
             Assert.Equal((200, "Police report downloaded successfully."), Files.S(police));
-            Files.IsLink((string)police.Data!, "cases/Crash-Ann.pdf");
+            TemplateFiles.AssertSigned((string)police.Data!, "cases/Crash-Ann.pdf");
             Assert.Equal((200, "Cover letter downloaded successfully."), Files.S(letter));
-            Files.IsLink((string)letter.Data!, "covers/Letter.pdf");
+            TemplateFiles.AssertSigned((string)letter.Data!, "covers/Letter.pdf");
             Assert.Equal(404, (await download.DownloadPoliceReport(new DownloadPoliceReportDto { CaseId = Guid.NewGuid() })).StatusCode);
             Assert.Equal(404, (await download.DownloadCoverLetter(new DownloadCoverLetterDto { CoverTemplateId = Guid.NewGuid() })).StatusCode);
 

@@ -71,7 +71,7 @@ namespace DataLayer.Tests
             Assert.Contains("X-Goog-Signature=", r.TemplateLogo);
 
             var forNew = Files.J(await Repo.ViewReportForNewCaseById(report));
-            Files.IsLink((string)forNew["Report"]!["FilePath"]!, "reports/Highway.pdf");
+            TemplateFiles.AssertSigned((string)forNew["Report"]!["FilePath"]!, "reports/Highway.pdf");
             Assert.Equal(new[] { "Case No", "Name" }, forNew["Report"]!["Coordinates"]!.Select(c => (string)c["PlaceHolder"]!["Name"]!).Order());
             Assert.Equal(new[] { "1-3", "10-12", "4-9" }, forNew["Pages"]!.Select(p => (string)p!).Order());
 
@@ -85,7 +85,7 @@ namespace DataLayer.Tests
             var c = (ViewCaseDto)caseView.Data!;
             Assert.Equal((200, report, "Ann Lee", "HW-77", "1-3", bob, "owner"), (caseView.StatusCode, c.ReportId, c.ClientName, c.CaseNo, c.Pages, c.NextCaseId, c.CaseType!.Name));
             Assert.Equal(("Ann Lee", "Truck", "Highway", 0), ((string)c.ExtractedData["Name"]!, (string)c.ExtractedData["Vehicle"]!, (string)c.ExtractedData["Town"]!, c.ExtraData.Count));
-            Files.IsLink(c.FilePath, "cases/Highway-Ann.pdf");
+            TemplateFiles.AssertSigned(c.FilePath, "cases/Highway-Ann.pdf");
             var bobView = (ViewCaseDto)(await Repo.ViewCaseById(bob)).Data!;
             Assert.Equal((cy, "Olga Owner", QualificationStatuses.Verified), (bobView.NextCaseId, bobView.CaseLogs.Single().UserName, bobView.CaseLogs.Single().QualificationStatus));
             Assert.Equal(Guid.Empty, ((ViewCaseDto)(await Repo.ViewCaseById(cy)).Data!).NextCaseId);

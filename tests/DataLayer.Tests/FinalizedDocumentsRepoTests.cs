@@ -63,8 +63,8 @@ namespace DataLayer.Tests
             Assert.Equal((cases["Bob"], "Springfield"), ((Guid)bob["CaseId"]!, (string)bob["Town"]!));
             Assert.Equal(404, (await repo.GetAllFinalizedIndividualDocuments(org.Id, 0, 10, "Cy")).StatusCode);
 
-            Files.IsLink(await repo.GetFinalizedDocumentLinkById(cases["Ann"], null), "final/Ann.pdf");
-            Files.IsLink(await repo.GetFinalizedDocumentLinkById(pat, "passenger"), "final/Pat.pdf");
+            TemplateFiles.AssertSigned(await repo.GetFinalizedDocumentLinkById(cases["Ann"], null), "final/Ann.pdf");
+            TemplateFiles.AssertSigned(await repo.GetFinalizedDocumentLinkById(pat, "passenger"), "final/Pat.pdf");
             Assert.Equal("false", await repo.GetFinalizedDocumentLinkById(cases["Dee"], null));
 
             async Task<string[]> Links(string? type) => (await repo.GetFinalizedCasesLinks(rollover, type)).Select(l => new Uri(l).AbsolutePath.Replace("/prms-private/", "")).Order().ToArray();

@@ -28,20 +28,12 @@ namespace DataLayer.Tests
         public static JToken J(ResponseType r) => TestHost.Json(r.Data);
         /// <summary>The paging figures of a page, in order: has next, has previous, page, items, pages.</summary>
         public static string Paging(ResponseType r) => string.Join(" ", ((JObject)J(r)).Properties().Select(p => p.Value).OfType<JValue>());
-        public static void IsLink(string link, string key) => Assert.Matches($"/prms-private/{key}\\?.*X-Goog-Signature=", link);
-
-        public static async Task<string> Store(TestHost host, string key)
-        {
-            dynamic stored = await host.Get<IObjectStorageService>().CreateObject(key, new CustomFormFile(new MemoryStream(new byte[1024]), Path.GetFileName(key), "application/pdf"));
-            Assert.Equal(200, (int)stored.StatusCode);
-            return key;
-        }
 
         /// <summary>A police template of the organisation with one box per placeholder.</summary>
         public static async Task<Guid> PoliceTemplate(TestHost host, User org, string town, params string[] placeholders)
         {
             var repo = host.Get<IPoliceTemplateRepository>();
-            var id = ((PoliceTemplate)(await repo.UploadPoliceTemplate(new CreatePoliceTemplateDto { Name = town, FilePath = await Store(host, $"templates/{town}.pdf") }, org.Id, town + ".pdf")).Data!).Id;
+            var id = ((PoliceTemplate)(await repo.UploadPoliceTemplate(new CreatePoliceTemplateDto { Name = town, FilePath = await TemplateFiles.Put(host, $"templates/{town}.pdf") }, org.Id, town + ".pdf")).Data!).Id;
             if (placeholders.Length > 0)
                 Assert.Equal(200, (await repo.UpdatePoliceTemplate(new UpdatePoliceTemplateDto { PoliceTemplateId = id, updateCoordinatesDtos = await Boxes(host, org, placeholders) }, org.Id)).StatusCode);
             return id;
@@ -50,14 +42,14 @@ namespace DataLayer.Tests
         public static async Task<Guid> CoverTemplate(TestHost host, User org, string name, params string[] placeholders)
         {
             var repo = host.Get<ICoverTemplateRepository>();
-            var id = ((CoverTemplate)(await repo.UploadCoverTemplate(new CreateCoverTemplateDto { FilePath = await Store(host, $"covers/{name}") }, org.Id, name)).Data!).Id;
+            var id = ((CoverTemplate)(await repo.UploadCoverTemplate(new CreateCoverTemplateDto { FilePath = await TemplateFiles.Put(host, $"covers/{name}") }, org.Id, name)).Data!).Id;
             if (placeholders.Length > 0)
                 Assert.Equal(200, (await repo.UpdateCoverTemplate(new UpdateCoverTemplateDto { CoverTemplateId = id, updateCoordinatesDtos = await Boxes(host, org, placeholders) }, org.Id)).StatusCode);
             return id;
         }
 
         public static async Task<Guid> Marketing(TestHost host, User org, string name) =>
-            ((MarketingLibrary)(await host.Get<IMarketingLbraryRepository>().UploadMarketingLibraryTemplate(new CreateMarketingLibraryDto { FilePath = await Store(host, $"marketing/{name}") }, org.Id, name)).Data!).Id;
+            ((MarketingLibrary)(await host.Get<IMarketingLbraryRepository>().UploadMarketingLibraryTemplate(new CreateMarketingLibraryDto { FilePath = await TemplateFiles.Put(host, $"marketing/{name}") }, org.Id, name)).Data!).Id;
 
         private static async Task<List<UpdateCoordinatesDto>> Boxes(TestHost host, User org, string[] placeholders)
         {
@@ -86,7 +78,7 @@ namespace DataLayer.Tests
         public static async Task<Guid> Upload(TestHost host, User org, Guid templateId, string name, DateTime date, params string[] cases)
         {
             var dto = Report(name, date, templateId, cases);
-            foreach (var path in dto.uploadCaseDtos.Select(c => c.FilePath).Append(dto.FilePath)) await Store(host, path);
+            foreach (var path in dto.uploadCaseDtos.Select(c => c.FilePath).Append(dto.FilePath)) await TemplateFiles.Put(host, path);
             return (Guid)J(await host.Get<IReportRepository>().UploadReport(dto, org.Id))["reportid"]!;
         }
 

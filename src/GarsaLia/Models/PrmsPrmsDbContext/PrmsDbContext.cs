@@ -11,16 +11,6 @@ namespace GarsaLia.Models.PrmsPrmsDbContext
     /// </summary>
     public class PrmsDbContext : DbContext
     {
-        /// <summary>
-        /// The code mixes DateTime.Now and DateTime.UtcNow, so Npgsql's legacy timestamp behaviour
-        /// (DateTime as "timestamp without time zone", any Kind accepted) is switched on before the
-        /// first context is used.
-        /// </summary>
-        static PrmsDbContext()
-        {
-            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
-        }
-
         public PrmsDbContext(DbContextOptions<PrmsDbContext> options) : base(options)
         {
         }
