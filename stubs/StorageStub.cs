@@ -6,7 +6,6 @@
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -14,47 +13,26 @@ using System.Text.RegularExpressions;
 
 namespace Stubs;
 
-public sealed class StorageStub : IDisposable
+public sealed class StorageStub : LoopbackServer
 {
     public sealed record StoredObject(string Bucket, string Name, byte[] Data, string ContentType,
         long Generation, DateTimeOffset Created, DateTimeOffset Updated);
 
     private sealed record Session(string Bucket, string Name, string ContentType, MemoryStream Data);
 
-    private readonly HttpListener _listener = new();
     private readonly ConcurrentDictionary<(string Bucket, string Name), StoredObject> _objects = new();
     private readonly ConcurrentDictionary<string, Session> _sessions = new();
     private readonly object _gate = new();
     private long _lastGeneration;
 
     /// <summary>"127.0.0.1:PORT": the value for the STORAGE_EMULATOR_HOST environment variable.</summary>
-    public string Host { get; }
-    public string BaseUrl => "http://" + Host;
+    public string Host => BaseUrl["http://".Length..];
     public IReadOnlyDictionary<(string Bucket, string Name), StoredObject> Objects => _objects;
 
-    private StorageStub(int port)
-    {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        Host = $"127.0.0.1:{port}";
-        _listener.Prefixes.Add($"http://{Host}/");
-    }
+    private StorageStub(int port) : base(port) { }
 
     /// <summary>Starts a stub on the given port, or on a free one when port is 0.</summary>
-    public static StorageStub Start(int port = 0)
-    {
-        var stub = new StorageStub(port);
-        stub._listener.Start();
-        _ = Task.Run(stub.AcceptLoop);
-        return stub;
-    }
-
-    public void Dispose() => _listener.Close();
+    public static StorageStub Start(int port = 0) => new StorageStub(port).Listen<StorageStub>();
 
     /// <summary>
     /// Writes a service-account key file made now, from a fresh RSA key, so that a real credential
@@ -77,18 +55,7 @@ public sealed class StorageStub : IDisposable
         return path;
     }
 
-    private async Task AcceptLoop()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); }
-            catch (Exception) { return; } // listener closed
-            _ = Task.Run(() => Handle(ctx));
-        }
-    }
-
-    private void Handle(HttpListenerContext ctx)
+    protected override void Handle(HttpListenerContext ctx)
     {
         var req = ctx.Request;
         try

@@ -5,69 +5,36 @@
 // Every charge is declined (402 card_error, card_declined) unless ApproveCharges is set to true.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 
 namespace Stubs;
 
-public sealed class StripeStub : IDisposable
+public sealed class StripeStub : LoopbackServer
 {
     public sealed record Token(string Id, string CardId, string Brand, string Last4, int ExpMonth, int ExpYear, string? Name);
     public sealed record Customer(string Id, string? Email, string? Name, string? DefaultSource);
     public sealed record Charge(string Id, string Customer, long Amount, string Currency, string Status,
         string? ReceiptEmail, string? Description);
 
-    private readonly HttpListener _listener = new();
     private readonly ConcurrentDictionary<string, (Token Token, bool Used)> _tokens = new();
     private readonly ConcurrentDictionary<string, Customer> _customers = new();
     private readonly ConcurrentDictionary<string, Charge> _charges = new();
     private readonly ConcurrentQueue<Charge> _chargeLog = new();
     private readonly object _gate = new();
 
-    public string BaseUrl { get; }
     /// <summary>False by default: every charge is declined. Only a test's own call sets it.</summary>
     public bool ApproveCharges { get; set; }
     /// <summary>Every charge attempted, in order; declined ones have Status "failed".</summary>
     public IReadOnlyList<Charge> Charges => _chargeLog.ToArray();
     public IReadOnlyCollection<Customer> Customers => _customers.Values.ToArray();
 
-    private StripeStub(int port)
-    {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        BaseUrl = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(BaseUrl + "/");
-    }
+    private StripeStub(int port) : base(port) { }
 
     /// <summary>Starts a stub on the given port, or on a free one when port is 0.</summary>
-    public static StripeStub Start(int port = 0)
-    {
-        var stub = new StripeStub(port);
-        stub._listener.Start();
-        _ = Task.Run(stub.AcceptLoop);
-        return stub;
-    }
+    public static StripeStub Start(int port = 0) => new StripeStub(port).Listen<StripeStub>();
 
-    public void Dispose() => _listener.Close();
-
-    private async Task AcceptLoop()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); }
-            catch (Exception) { return; } // listener closed
-            _ = Task.Run(() => Handle(ctx));
-        }
-    }
-
-    private void Handle(HttpListenerContext ctx)
+    protected override void Handle(HttpListenerContext ctx)
     {
         var req = ctx.Request;
         var (status, json) = (404, Error("invalid_request_error", null, $"Unrecognized request URL ({req.HttpMethod}: {req.Url?.AbsolutePath})."));
