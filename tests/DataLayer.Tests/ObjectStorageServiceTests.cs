@@ -52,13 +52,17 @@ namespace DataLayer.Tests
         {
             var storage = _host.Get<IObjectStorageService>();
             await storage.CreateObject("tmp", File("gone soon"), "x.pdf");
+            await storage.CreateObject("", File("at the root"), "root.pdf");
 
             var removed = Result(await storage.RemoveObject("tmp", "x.pdf"));
             var twice = Result(await storage.RemoveObject("tmp/x.pdf"));
+            var fromRoot = Result(await storage.RemoveObject("", "root.pdf"));
 
             Assert.Equal(200, removed["StatusCode"]);
             Assert.Equal("File tmp/x.pdf deleted.", removed["Message"]);
             Assert.Equal(400, twice["StatusCode"]);
+            Assert.Equal("File root.pdf deleted.", fromRoot["Message"]);
+            Assert.Equal(400, Result(await storage.RemoveObject("root.pdf"))["StatusCode"]);
         }
 
         [Fact]

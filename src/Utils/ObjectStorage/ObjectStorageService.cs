@@ -242,9 +242,7 @@ namespace DataLayer.Utils.ObjectStorage
 
         public async Task<ExpandoObject> RemoveObject(string filePath, string fileName)
         {
-            // Unlike the other methods, the slash is always inserted, so an empty filePath gives
-            // "/a.pdf", which names a different object than "a.pdf".
-            string fileNameToDelete = filePath + "/" + fileName;
+            string fileNameToDelete = filePath + (!string.IsNullOrEmpty(filePath) ? "/" : "") + fileName;
             dynamic response = new ExpandoObject();
             try
             {
