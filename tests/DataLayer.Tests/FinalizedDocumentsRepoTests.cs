@@ -40,7 +40,6 @@ namespace DataLayer.Tests
                 Assert.Equal(200, (await _host.Get<IFileRepo>().FinalizeCase(new List<FinalizeCaseDto2> { new() { type = "case", Id = cases[client] }, new() { type = "covertemplate", Id = cover }, new() { type = "marketinglibrary", Id = marketing } })).StatusCode);
             await Finalized(cases["Ann"], "final/Ann.pdf");
             await Finalized(cases["Bob"], "final/Bob.pdf");
-            await Finalized(cases["Dee"], "");
             var pat = (await _host.Db().Passengers.AsNoTracking().SingleAsync()).Id;
             var repo = _host.Get<IFinalizedDocumentsRepo>();
 
@@ -66,6 +65,10 @@ namespace DataLayer.Tests
             TemplateFiles.AssertSigned(await repo.GetFinalizedDocumentLinkById(cases["Ann"], null), "final/Ann.pdf");
             TemplateFiles.AssertSigned(await repo.GetFinalizedDocumentLinkById(pat, "passenger"), "final/Pat.pdf");
             Assert.Equal("false", await repo.GetFinalizedDocumentLinkById(cases["Dee"], null));
+            var db = _host.Db();
+            var quin = db.Passengers.Add(new() { CaseId = cases["Dee"], Name = "Quin" }).Entity;
+            await db.SaveChangesAsync();
+            Assert.Equal("false", await repo.GetFinalizedDocumentLinkById(quin.Id, "passenger"));
 
             async Task<string[]> Links(string? type) => (await repo.GetFinalizedCasesLinks(rollover, type)).Select(l => new Uri(l).AbsolutePath.Replace("/prms-private/", "")).Order().ToArray();
             Assert.Equal(new[] { "letters/Ann.pdf", "letters/Pat.pdf" }, await Links("coverletter"));

@@ -53,6 +53,6 @@ namespace GarsaLia.Models
         public string? CoverTempaltePath { get; set; }
         /// <summary>The chosen marketing library ids, joined with ";".</summary>
         public string? MarketingLibrariesIds { get; set; }
-        public string? FinalizedDocumentPath { get; set; }
+        public string? FinalizedDocumentPath { get; set; } = "";
     }
 }

@@ -8,7 +8,7 @@ namespace GarsaLia.Models
         public Guid Id { get; set; }
         public Guid CaseId { get; set; }
         public string? Name { get; set; }
-        public string? FilePath { get; set; }
+        public string? FilePath { get; set; } = "";
         public string? CoverLetter { get; set; }
     }
 }
