@@ -28,6 +28,7 @@ namespace DataLayer.Tests
             var mail = Assert.Single(_host.Smtp.ReceivedEmail, m => m.ToAddresses[0].Address == ann.Email);
             Assert.Equal("Set New Profile", mail.Headers["Subject"]);
             Assert.Contains("https://devadmin.prms.test/profile/setProfile?token=", mail.MessageParts[0].BodyData);
+            Assert.Contains(">Support<", mail.MessageParts[0].BodyData);
             var dup = await repo.AddStaff(new AddStaffDto { FirstName = "Ann", Email = "ann@staff.test", RoleId = roleId }, admin.Id);
             Assert.Equal((409, "This email has already been taken."), (dup.StatusCode, dup.Title));
 
@@ -49,7 +50,7 @@ namespace DataLayer.Tests
             Assert.False(await _host.Db().Users.AnyAsync(u => u.Id == ann.Id));
             Assert.Equal(404, (await repo.DeleteStaff(ann.Id)).StatusCode);
 
-            Assert.True(await repo.sendEmail("Cid", "cid@staff.test", "tok123", "admin"));
+            Assert.True(await repo.sendEmail("Cid", "cid@staff.test", "tok123", "admin", "Support"));
             Assert.Contains("https://devadmin.prms.test/profile/setProfile?token=tok123", Assert.Single(_host.Smtp.ReceivedEmail, m => m.ToAddresses[0].Address == "cid@staff.test").MessageParts[0].BodyData);
         }
     }

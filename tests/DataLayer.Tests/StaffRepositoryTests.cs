@@ -93,6 +93,7 @@ namespace DataLayer.Tests
             var stored = await _host.Db().Users.AsNoTracking().SingleAsync(u => u.Id == invited.Id);
             Assert.Equal(("Sam", "Renamed", "pending@staff.test", newRole.Id, UserStatuses.Pending), (stored.FirstName, stored.LastName, stored.Email, stored.RoleId, stored.Status));
             Assert.Equal(2, AccountSteps.Bodies(_host, "pending@staff.test", "Set New Profile").Length);
+            Assert.Single(AccountSteps.Bodies(_host, "pending@staff.test", "Set New Profile"), b => b.Contains(">Manager<"));
             Assert.Equal(404, (await Staff.UpdateStaff(new UpdateStaffDto { Id = Guid.NewGuid(), LastName = "X" })).StatusCode);
 
             var active = await AccountSteps.Staff(_host, org, "act@staff.test", "pw", "Dashboard");

@@ -276,16 +276,16 @@ namespace DataLayer.Repository.StaffRepo
                 var parentId = (userInfo != null && userInfo.ParentId.HasValue) ? userInfo?.ParentId : userInfo?.Id;
                 User? user = await _context.Users.Include(user => user.userRole).Where(user => user.Id == updateStaffDto.Id).FirstOrDefaultAsync();
                 
-                var role = user != null ? await _context.Roles.FindAsync(user.RoleId) : null;
                 if (user != null)
                 {
+                    _mapper.Map(updateStaffDto,user);
+                    var role = await _context.Roles.FindAsync(user.RoleId);
                     if (user.Status != UserStatuses.Active)
                     {
                         //send mail
                         var jwtToken = _jwtToken.GenerateToken(user);
                         await sendEmail(user.FirstName, user.Email, jwtToken, userInfo.FirstName, role.RoleName);
                     }
-                    _mapper.Map(updateStaffDto,user);
 
                     await _context.SaveChangesAsync(true);
 

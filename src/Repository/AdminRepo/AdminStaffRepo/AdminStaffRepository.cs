@@ -74,7 +74,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
                 //Generate Token
                 string token = _jwtToken.GenerateToken(newUser);
 
-                if (!await sendEmail(addStaffDto.FirstName, addStaffDto.Email, token, user.FirstName))
+                if (!await sendEmail(addStaffDto.FirstName, addStaffDto.Email, token, user.FirstName, (await _context.Roles.FindAsync(addStaffDto.RoleId))?.RoleName))
                 {
                     await transaction.RollbackAsync();
                     return new ResponseType()
@@ -102,7 +102,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
         }
 
         //Logic to send Email for setting profile
-        public async Task<bool> sendEmail(string receiverName, string email, string token, string senderName)
+        public async Task<bool> sendEmail(string receiverName, string email, string token, string senderName, string? roleName)
         {
             try
             {
@@ -112,6 +112,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
                 htmlContent = htmlContent.Replace("[[receiverName]]", receiverName);
                 htmlContent = htmlContent.Replace("[[senderName]]", senderName);
                 htmlContent = htmlContent.Replace("[[href]]", url);
+                htmlContent = htmlContent.Replace("[[rolename]]", roleName);
 
                 if (await _emailServices.SendEmailAsync(email, "Set New Profile", htmlContent))
                 {

@@ -10,7 +10,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
         /// The staff member is added on behalf of the user identified by userId.
         /// </summary>
         Task<ResponseType> AddStaff(AddStaffDto addStaffDto, Guid userId);
-        Task<bool> sendEmail(string receiverName, string email, string token, string senderName);
+        Task<bool> sendEmail(string receiverName, string email, string token, string senderName, string? roleName);
         Task<ResponseType> DeleteStaff(Guid staffId);
         Task<ResponseType> UpdateStaff(UpdateStaffDto updateStaffDto);
         Task<User> GetUserAsync(Guid userId);
