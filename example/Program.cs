@@ -2,7 +2,11 @@
 using System.Text;
 using DataLayer;
 using DataLayer.Configurations;
+using DataLayer.Dtos.AdminDtos.AdminStripeDto;
+using DataLayer.Dtos.BillingDtos;
+using DataLayer.Repository.AdminRepo.AdminStripeRepo;
 using DataLayer.Repository.AuthRepo;
+using DataLayer.Repository.BillingRepo;
 using DataLayer.Seeders;
 using DataLayer.Utils.CustomIFormFile;
 using DataLayer.Utils.ObjectStorage;
@@ -56,6 +60,17 @@ foreach (var mail in smtp.ReceivedEmail)
     var link = System.Text.RegularExpressions.Regex.Match(mail.MessageParts[0].BodyData, "href=['\"]([^'\"]*verify-account[^'\"]*)").Groups[1].Value;
     Console.WriteLine($"Mail to {mail.ToAddresses[0]}: \"{mail.Headers["Subject"]}\", verify link {link[..Math.Min(link.Length, 70)]}...");
 }
+
+// The admin saves the Stripe keys, then the organisation picks a plan. Nothing here approves the
+// Stripe stand-in's charges, so it declines the payment as it declines every one, and nothing is stored.
+await Get<IAdminStripeRepository>().CreateOrUpdateSettings(new StripeSettingsDto { PublicKey = "pk_test_example", SecretKey = "sk_test_example" });
+var plan = await db.Packages.FirstAsync();
+var paid = await Get<IBillingRepository>().ChoosePlan(new SubscribePlanDto
+{
+    PlanId = plan.Id, CardNumber = "4242424242424242", ExpirationDate = "12/30", Cvv = "123", CardHolderName = "Olga Owner",
+    Country = "US", State = "NY", City = "Albany", Address1 = "1 Main St",
+}, (await db.Users.SingleAsync(u => u.Email == email)).Id, default);
+Console.WriteLine($"Plan {plan.PackageName} at $ {plan.Amount}: {paid.StatusCode} {paid.Title} (charge of {stripe.Charges.Single().Amount} cents {stripe.Charges.Single().Status})");
 
 var objects = Get<IObjectStorageService>();
 var file = new CustomFormFile(new MemoryStream(Encoding.UTF8.GetBytes("%PDF-1.4 example")), "example.pdf", "application/pdf");

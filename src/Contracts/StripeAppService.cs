@@ -1,4 +1,6 @@
+using DataLayer.Models;
 using DataLayer.Models.Stripe;
+using DataLayer.Repository.AdminRepo.AdminStripeRepo;
 using Microsoft.Extensions.Configuration;
 using Serilog;
 using Stripe;
@@ -6,24 +8,31 @@ using Stripe;
 namespace DataLayer.Contracts
 {
     /// <summary>
-    /// Stripe through Stripe.net, with the secret key and API base URL of the "Stripe" settings.
-    /// A failed call gives an empty id, which BillingRepository reads as a failed payment.
+    /// Stripe through Stripe.net, with the secret key that the admin saved (read at each call) and
+    /// the API base URL of the "Stripe:ApiBase" setting. A failed call, a missing key included,
+    /// gives an empty id, which BillingRepository reads as a failed payment.
     /// </summary>
     public class StripeAppService : IStripeAppService
     {
-        private readonly StripeClient _client;
+        private readonly IAdminStripeRepository _settings;
+        private readonly string? _apiBase;
 
-        public StripeAppService(IConfiguration config)
+        public StripeAppService(IConfiguration config, IAdminStripeRepository settings)
         {
-            _client = new StripeClient(config["Stripe:SecretKey"], apiBase: config["Stripe:ApiBase"]);
+            _settings = settings;
+            _apiBase = config["Stripe:ApiBase"];
         }
+
+        private async Task<StripeClient> Client() =>
+            new StripeClient(((await _settings.GetSettings()).Data as PaymentSetting)?.SecretKey, apiBase: _apiBase);
 
         public async Task<StripeCustomer> AddStripeCustomerAsync(AddStripeCustomer customer, CancellationToken ct)
         {
             try
             {
+                var client = await Client();
                 var card = customer.CreditCard;
-                var token = await new TokenService(_client).CreateAsync(new TokenCreateOptions
+                var token = await new TokenService(client).CreateAsync(new TokenCreateOptions
                 {
                     Card = new TokenCardOptions
                     {
@@ -34,7 +43,7 @@ namespace DataLayer.Contracts
                         Cvc = card.Cvc
                     }
                 }, null, ct);
-                var created = await new CustomerService(_client).CreateAsync(new CustomerCreateOptions
+                var created = await new CustomerService(client).CreateAsync(new CustomerCreateOptions
                 {
                     Email = customer.Email,
                     Name = customer.Name,
@@ -53,7 +62,7 @@ namespace DataLayer.Contracts
         {
             try
             {
-                var charge = await new ChargeService(_client).CreateAsync(new ChargeCreateOptions
+                var charge = await new ChargeService(await Client()).CreateAsync(new ChargeCreateOptions
                 {
                     Amount = payment.Amount,
                     Currency = payment.Currency,

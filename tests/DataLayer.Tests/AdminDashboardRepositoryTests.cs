@@ -35,6 +35,7 @@ namespace DataLayer.Tests
             var charlie = await Subscriber(await _host.Organisation("adm-charlie@org.test"), "Charlie", "Chad");
             var plan = await _host.Db().Packages.FirstAsync(p => p.PackageType == PackageType.Monthly);
             _host.Stripe.ApproveCharges = true;
+            await _host.SaveStripeKeys();
             foreach (var org in new[] { alpha, bravo })
             {
                 var card = new SubscribePlanDto { PlanId = plan.Id, CardNumber = "4242424242424242", ExpirationDate = "12/35", Cvv = "123", CardHolderName = "Olga Owner", Country = "Norway", State = "Oslo", City = "Oslo", Address1 = "Main 1" };

@@ -13,6 +13,7 @@ namespace DataLayer.Tests
         {
             var org = await _host.Organisation(email);
             _host.Stripe.ApproveCharges = true;
+            await _host.SaveStripeKeys();
             var paid = await _host.Get<IBillingRepository>().ChoosePlan(new SubscribePlanDto
             {
                 PlanId = Guid.Parse(plan), CardNumber = "5555555555554444", ExpirationDate = "12/30",

@@ -20,6 +20,7 @@ namespace DataLayer.Tests
         private async Task Subscribe(GarsaLia.Models.User org)
         {
             _host.Stripe.ApproveCharges = true;
+            await _host.SaveStripeKeys();
             var paid = await _host.Get<IBillingRepository>().ChoosePlan(new SubscribePlanDto
             {
                 PlanId = Guid.Parse("86364348-2ab3-47e6-a165-021d07294822"), CardNumber = "4242424242424242", ExpirationDate = "12/30",

@@ -129,6 +129,7 @@ namespace DataLayer.Tests
 
             var staff = await AccountSteps.Staff(_host, org, "st@me.test", "pw", "Process Reports", "Billing & Invoicing");
             _host.Stripe.ApproveCharges = true;
+            await _host.SaveStripeKeys();
             var plan = new SubscribePlanDto { PlanId = (await _host.Db().Packages.FirstAsync()).Id, CardNumber = "4242424242424242", ExpirationDate = "12/30", Cvv = "123", CardHolderName = "Olga Owner", Country = "US", State = "NY", City = "NYC", Address1 = "1 Main St" };
             Assert.Equal(200, (await _host.Get<IBillingRepository>().ChoosePlan(plan, staff.Id, CancellationToken.None)).StatusCode);
 

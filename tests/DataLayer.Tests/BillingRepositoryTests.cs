@@ -22,6 +22,11 @@ namespace DataLayer.Tests
             var org = await _host.Organisation("billing@prms.test");
             var repo = _host.Get<IBillingRepository>();
             _host.Stripe.ApproveCharges = true;
+            await _host.Db().PaymentSettings.ExecuteDeleteAsync();
+            var noKeys = await repo.ChoosePlan(Plan(), org.Id, CancellationToken.None);
+            Assert.Equal((404, "Error while processing payment."), (noKeys.StatusCode, noKeys.Title));
+            Assert.False(await _host.Db().Payments.AnyAsync(p => p.UserId == org.Id) || _host.Stripe.Charges.Any(c => c.ReceiptEmail == org.Email));
+            await _host.SaveStripeKeys();
 
             var resp = await repo.ChoosePlan(Plan(), org.Id, CancellationToken.None);
             _host.Stripe.ApproveCharges = false;
@@ -33,7 +38,7 @@ namespace DataLayer.Tests
             var payment = await _host.Db().Payments.AsNoTracking().SingleAsync(p => p.UserId == org.Id);
             Assert.Equal((receipt.TransactionId, 29m, 4242, "Visa", ProMonthly), (payment.TransactionId, payment.Amount, payment.CardLastFourDigits, payment.CardType, payment.PackageId));
             var charge = _host.Stripe.Charges.Single(c => c.ReceiptEmail == org.Email);
-            Assert.Equal((charge.Id, charge.Customer), (payment.StripeTransactionId, payment.StripeCustomerId));
+            Assert.Equal((charge.Id, charge.Customer, 2900), (payment.StripeTransactionId, payment.StripeCustomerId, charge.Amount));
             var billing = await _host.Db().BillingInfos.AsNoTracking().SingleAsync(b => b.UserId == org.Id);
             Assert.Equal(("Olga Owner", "Albany", 123, new DateTime(2030, 12, 1)), (billing.CardHolderName, billing.City, billing.Cvv, billing.ExpirationDate));
             bool Paid(netDumbster.smtp.SmtpMessage m) => m.Headers["Subject"] == "Payment Successfull" && m.ToAddresses[0].Address == org.Email;
@@ -46,13 +51,17 @@ namespace DataLayer.Tests
             Assert.Equal(3, packages["YearlyPlan"]!.Count());
             Assert.Equal(ProMonthly, (Guid)packages["ActivePlanId"]!);
 
+            foreach (var user in new[] { org, await AccountSteps.Staff(_host, org, "billing-staff@prms.test", "pw", "Billing & Invoicing") })
+            {
+                _host.SignIn(user);
+                var active = await repo.ActiveBilling();
+                Assert.Equal(200, active.StatusCode);
+                var dto = Assert.IsType<ActiveBillingDto>(active.Data);
+                Assert.Equal(("Professional", "$ 29", "Monthly", "Visa", 4242, "Olga Owner", "12/30"),
+                    (dto.PlanName, dto.Amount, dto.duration, dto.cardType, dto.LastFourDigits, dto.CardHolderName, dto.CardExpiry));
+                Assert.Equal(payment.EndDate.ToString("MM/dd/yyyy"), dto.ExpirationDate);
+            }
             _host.SignIn(org);
-            var active = await repo.ActiveBilling();
-            Assert.Equal(200, active.StatusCode);
-            var dto = Assert.IsType<ActiveBillingDto>(active.Data);
-            Assert.Equal(("Professional", "$ 29", "Monthly", "Visa", 4242, "Olga Owner", "12/30"),
-                (dto.PlanName, dto.Amount, dto.duration, dto.cardType, dto.LastFourDigits, dto.CardHolderName, dto.CardExpiry));
-            Assert.Equal(payment.EndDate.ToString("MM/dd/yyyy"), dto.ExpirationDate);
 
             var history = await repo.BillingHistory(0, 10);
             Assert.Equal(200, history.StatusCode);
@@ -66,6 +75,7 @@ namespace DataLayer.Tests
         {
             var org = await _host.Organisation("declined@prms.test");
             var repo = _host.Get<IBillingRepository>();
+            await _host.SaveStripeKeys();
 
             var unknown = await repo.ChoosePlan(Plan("9999999999999999"), org.Id, CancellationToken.None);
             Assert.Equal((409, "Invalid card type! Please provide a valid card number."), (unknown.StatusCode, unknown.Title));

@@ -2,6 +2,7 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using System.Text;
 using DataLayer.Configurations;
+using DataLayer.Repository.AdminRepo.AdminStripeRepo;
 using DataLayer.Repository.AuthRepo;
 using DataLayer.Seeders;
 using GarsaLia.Models;
@@ -54,7 +55,6 @@ namespace DataLayer.Tests
                 ["Jwt:Issuer"] = "prms-tests",
                 ["Jwt:Audience"] = "prms-tests",
                 ["Stripe:ApiBase"] = Stripe.BaseUrl,
-                ["Stripe:SecretKey"] = "sk_test_local",
                 ["FrontApp:url"] = "https://app.prms.test/",
                 ["FrontApp:devUrl"] = "https://dev.prms.test/",
                 ["FrontApp:adminUrl"] = "https://admin.prms.test/",
@@ -106,6 +106,10 @@ namespace DataLayer.Tests
             Assert.Equal(200, (await Get<IAuthRepository>().VerifyAccount(user.Id)).StatusCode);
             return await Db().Users.AsNoTracking().SingleAsync(u => u.Email == email);
         }
+
+        /// <summary>The Stripe keys, saved through the admin's own job as before any payment.</summary>
+        public async Task SaveStripeKeys() => Assert.Equal(200, (await Get<IAdminStripeRepository>()
+            .CreateOrUpdateSettings(new() { PublicKey = "pk_test_local", SecretKey = "sk_test_local" })).StatusCode);
 
         /// <summary>A response's data as JSON, to read the members of anonymous and DTO types alike.</summary>
         public static JToken Json(object? data) =>

@@ -147,7 +147,7 @@ namespace DataLayer.Repository.BillingRepo
                         var plan = await _context.Packages.FindAsync(subscribePlanDto.PlanId);
                         if (plan != null)
                         {
-                            var isStripeSuccess=await ProcessStripePayment(subscribePlanDto,cancellationToken,user);
+                            var isStripeSuccess=await ProcessStripePayment(subscribePlanDto,cancellationToken,user,plan.Amount);
 
                             if (isStripeSuccess) {
                                 //Entering the payment info
@@ -287,7 +287,7 @@ namespace DataLayer.Repository.BillingRepo
                 }
             }
         }
-        private async Task<bool> ProcessStripePayment(SubscribePlanDto subscribePlanDto, CancellationToken cancellationToken,User user)
+        private async Task<bool> ProcessStripePayment(SubscribePlanDto subscribePlanDto, CancellationToken cancellationToken,User user,decimal amount)
         {
             //Add the customer to stripe
             var addStripeCustomer = new AddStripeCustomer(user.Email, subscribePlanDto.CardHolderName, new AddStripeCard(subscribePlanDto.CardHolderName, subscribePlanDto.CardNumber, subscribePlanDto.ExpirationDate.Split("/")[1], subscribePlanDto.ExpirationDate.Split("/")[0], subscribePlanDto.Cvv));
@@ -296,7 +296,7 @@ namespace DataLayer.Repository.BillingRepo
             {
                 subscribePlanDto.StripeCustomerId = stripeCustomer.CustomerId;
 
-                var addStripePayment = new AddStripePayment(stripeCustomer.CustomerId, user.Email, "Package subscribed successfully.", "Usd", 100);
+                var addStripePayment = new AddStripePayment(stripeCustomer.CustomerId, user.Email, "Package subscribed successfully.", "Usd", (long)(amount * 100));
                 var stripeTransaction = await _stripeAppService.AddStripePaymentAsync(addStripePayment, cancellationToken);
                 if (!string.IsNullOrWhiteSpace(stripeTransaction.PaymentId))
                 {
@@ -427,7 +427,7 @@ namespace DataLayer.Repository.BillingRepo
                         response.LastFourDigits = data.CardLastFourDigits;
                         response.ExpirationDate = data.EndDate.ToString("MM/dd/yyyy");
                         response.CardHolderName = data.User.Billing.CardHolderName;
-                        response.CardExpiry = user.Billing.ExpirationDate.ToString("MM/yy");
+                        response.CardExpiry = data.User.Billing.ExpirationDate.ToString("MM/yy");
 
                         return new ResponseType
                         {
