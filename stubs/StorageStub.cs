@@ -1,8 +1,9 @@
 // Stand-in for Google Cloud Storage's JSON API (storage.googleapis.com/storage/v1 and /upload/storage/v1):
 // a loopback HTTP server that the real Google.Cloud.Storage.V1 client talks to when its StorageClientBuilder
 // uses EmulatorDetection.EmulatorOrProduction and STORAGE_EMULATOR_HOST holds this stub's Host.
-// Objects live in memory. It answers resumable and media uploads, objects get/delete, copyTo and rewriteTo
-// (CopyObject), and media downloads (alt=media), with Google-style JSON errors.
+// Objects live in memory. It answers what ObjectStorageService makes the client send: resumable uploads,
+// objects get (metadata) and delete, and rewriteTo (CopyObject), with Google-style JSON errors.
+// It serves no downloads (an object's mediaLink is only a name for it); tests read what it holds through Objects.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -77,12 +78,8 @@ public sealed class StorageStub : LoopbackServer
 
             if (Prefix(4) == "upload/storage/v1/b" && seg.Length == 6 && seg[5] == "o")
                 HandleUpload(ctx, seg[4], body);
-            else if (Prefix(2) == "storage/v1" && seg.Length >= 6 && seg[2] == "b" && seg[4] == "o")
-                HandleObjects(ctx, seg[3], seg[5..]);
             else if (seg.Length >= 4 && seg[0] == "b" && seg[2] == "o") // the client's emulator base URI has no /storage/v1
                 HandleObjects(ctx, seg[1], seg[3..]);
-            else if (Prefix(4) == "download/storage/v1/b" && seg.Length >= 7 && seg[5] == "o" && req.HttpMethod == "GET")
-                HandleObject(ctx, seg[4], string.Join('/', seg[6..]));
             else
                 Error(ctx, 404, $"Not found: {req.HttpMethod} {raw}", "notFound");
         }
@@ -92,13 +89,12 @@ public sealed class StorageStub : LoopbackServer
         }
     }
 
-    // rest: {object}[/rewriteTo|copyTo/b/{bucket}/o/{object}]
+    // rest: {object}[/rewriteTo/b/{bucket}/o/{object}]
     private void HandleObjects(HttpListenerContext ctx, string bucket, string[] rest)
     {
-        int verb = Array.FindIndex(rest, s => s is "rewriteTo" or "copyTo");
+        int verb = Array.IndexOf(rest, "rewriteTo");
         if (verb > 0 && ctx.Request.HttpMethod == "POST" && rest.Length >= verb + 5)
-            HandleCopy(ctx, bucket, string.Join('/', rest[..verb]), rest[verb + 2],
-                string.Join('/', rest[(verb + 4)..]), rewrite: rest[verb] == "rewriteTo");
+            HandleRewrite(ctx, bucket, string.Join('/', rest[..verb]), rest[verb + 2], string.Join('/', rest[(verb + 4)..]));
         else
             HandleObject(ctx, bucket, string.Join('/', rest));
     }
@@ -109,10 +105,11 @@ public sealed class StorageStub : LoopbackServer
         var type = req.QueryString["uploadType"];
         if (req.HttpMethod == "POST" && type == "resumable")
         {
-            var meta = body.Length > 0 ? JsonNode.Parse(body) : null;
-            var name = (string?)meta?["name"] ?? req.QueryString["name"];
+            // The object's name and content type come in the JSON metadata of the first request.
+            var meta = JsonNode.Parse(body);
+            var name = (string?)meta?["name"];
             if (string.IsNullOrEmpty(name)) { Error(ctx, 400, "Required: object name", "required"); return; }
-            var contentType = (string?)meta?["contentType"] ?? req.Headers["X-Upload-Content-Type"] ?? "application/octet-stream";
+            var contentType = (string?)meta?["contentType"] ?? "application/octet-stream";
             var id = Guid.NewGuid().ToString("N");
             _sessions[id] = new Session(bucket, name, contentType, new MemoryStream());
             ctx.Response.AddHeader("Location", $"{BaseUrl}/upload/storage/v1/b/{Uri.EscapeDataString(bucket)}/o?uploadType=resumable&upload_id={id}");
@@ -145,17 +142,14 @@ public sealed class StorageStub : LoopbackServer
                 Send(ctx, 308, "text/plain", []);
             }
         }
-        else if (req.HttpMethod == "POST" && type == "media" && req.QueryString["name"] is { } name)
-            SendJson(ctx, 200, ToJson(Put(bucket, name, body, req.ContentType ?? "application/octet-stream")));
         else
             Error(ctx, 400, $"Unsupported upload request: {req.HttpMethod} uploadType={type}", "invalid");
     }
 
-    private void HandleCopy(HttpListenerContext ctx, string srcBucket, string srcName, string dstBucket, string dstName, bool rewrite)
+    private void HandleRewrite(HttpListenerContext ctx, string srcBucket, string srcName, string dstBucket, string dstName)
     {
         if (!_objects.TryGetValue((srcBucket, srcName), out var src)) { NotFound(ctx, srcBucket, srcName); return; }
         var copy = ToJson(Put(dstBucket, dstName, src.Data, src.ContentType));
-        if (!rewrite) { SendJson(ctx, 200, copy); return; }
         SendJson(ctx, 200, new JsonObject
         {
             ["kind"] = "storage#rewriteResponse",
@@ -174,12 +168,6 @@ public sealed class StorageStub : LoopbackServer
         {
             _objects.TryRemove((bucket, name), out _);
             Send(ctx, 204, "text/plain", []);
-        }
-        else if (method == "GET" && ctx.Request.QueryString["alt"] == "media")
-        {
-            ctx.Response.AddHeader("X-Goog-Generation", obj.Generation.ToString());
-            ctx.Response.AddHeader("X-Goog-Hash", "md5=" + Convert.ToBase64String(MD5.HashData(obj.Data)));
-            Send(ctx, 200, obj.ContentType, obj.Data);
         }
         else if (method == "GET")
             SendJson(ctx, 200, ToJson(obj));

@@ -11,7 +11,7 @@ namespace DataLayer.Tests
 
         private static CustomFormFile File(string text) => new(new MemoryStream(Encoding.UTF8.GetBytes(text)), "report.pdf", "application/pdf");
         private static IDictionary<string, object?> Result(object response) => (IDictionary<string, object?>)response;
-        private Task<string> Read(string url) => new HttpClient().GetStringAsync(url);
+        private static string Held(string bucket, string name) => Encoding.UTF8.GetString(TestHost.Storage.Objects[(bucket, name)].Data);
 
         [Fact]
         public async Task Uploads_reach_the_private_or_the_public_bucket_and_can_be_read_back()
@@ -26,8 +26,9 @@ namespace DataLayer.Tests
             Assert.Equal(200, toPublic["StatusCode"]);
             Assert.Equal(200, byPath["StatusCode"]);
             Assert.Contains("/b/prms-private/o/reports%2Fa.pdf", (string)toPrivate["Url"]!);
-            Assert.Equal("private bytes", await Read((string)toPrivate["Url"]!));
-            Assert.Equal("public bytes", await Read((string)toPublic["Url"]!));
+            Assert.Equal("private bytes", Held("prms-private", "reports/a.pdf"));
+            Assert.Contains("/b/prms-public/o/logos%2Fb.pdf", (string)toPublic["Url"]!);
+            Assert.Equal("public bytes", Held("prms-public", "logos/b.pdf"));
             Assert.Contains("/b/prms-private/o/reports%2Fc.pdf", (string)byPath["Url"]!);
         }
 
@@ -42,7 +43,8 @@ namespace DataLayer.Tests
 
             Assert.Equal(200, renamed["StatusCode"]);
             Assert.Equal("new.pdf", renamed["NewFileName"]);
-            Assert.Equal("case bytes", await Read((string)renamed["Url"]!));
+            Assert.Contains("/b/prms-private/o/cases%2Fnew.pdf", (string)renamed["Url"]!);
+            Assert.Equal("case bytes", Held("prms-private", "cases/new.pdf"));
             Assert.Equal(404, again["StatusCode"]);
             Assert.Equal("File not found: old.pdf", again["Message"]);
         }

@@ -26,6 +26,7 @@ namespace DataLayer.Tests
     public sealed class TestHost : IAsyncLifetime
     {
         // The storage client finds the stand-in through a process-wide variable, so one serves all.
+        public static readonly StorageStub Storage = StorageStub.Start();
         private static readonly string StorageKeyFile = StartStorage();
         private readonly List<IServiceScope> _scopes = new();
 
@@ -65,7 +66,7 @@ namespace DataLayer.Tests
 
         private static string StartStorage()
         {
-            System.Environment.SetEnvironmentVariable("STORAGE_EMULATOR_HOST", StorageStub.Start().Host);
+            System.Environment.SetEnvironmentVariable("STORAGE_EMULATOR_HOST", Storage.Host);
             return StorageStub.WriteServiceAccountKey();
         }
 
