@@ -116,10 +116,10 @@ namespace DataLayer.Repository.DashboardRepo
                 case "lastweek":
 
                     // Calculate the start date of the last week (Monday)
-                    DateTime lastWeekStartDate = today.AddDays(-((int)today.DayOfWeek) - 6);
+                    DateTime lastWeekStartDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 7);
 
                     // Calculate the end date of the last week (Sunday)
-                    DateTime lastWeekEndDate = today.AddDays(-((int)today.DayOfWeek));
+                    DateTime lastWeekEndDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1);
 
                     var reportsQuery119 = reportQuery.Where(r => r.CreatedAt >= lastWeekStartDate && r.CreatedAt <= lastWeekEndDate);
                     var reportsQuery21911 = reportQuery.Where(r => r.CreatedAt >= lastWeekStartDate && r.CreatedAt <= lastWeekEndDate);

@@ -94,8 +94,8 @@ namespace DataLayer.Repository.DashboardRepo
                     break;
                 case "lastweek":
                     {
-                        DateTime lastWeekStartDate = today.AddDays(-(int)today.DayOfWeek - 6);
-                        DateTime lastWeekEndDate = today.AddDays(-(int)today.DayOfWeek);
+                        DateTime lastWeekStartDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 7);
+                        DateTime lastWeekEndDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1);
                         var lastWeekData = reportData.SelectMany(c => c.Cases).Where(x => x.QualifiedDate.HasValue &&
                        x.QualifiedDate.Value.Date >= lastWeekStartDate &&
                        x.QualifiedDate.Value.Date <= lastWeekEndDate);

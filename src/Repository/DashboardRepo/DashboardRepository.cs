@@ -176,12 +176,12 @@ namespace DataLayer.Repository.DashboardRepo
                     case "lastweek":
                         // Example for a Wednesday (DayOfWeek 3): the start is today minus 9 days,
                         // the previous Monday. The end below is today minus 3 days, the Sunday
-                        // just past. On a Sunday (DayOfWeek 0), the range becomes today minus 6
-                        // through today, the current Monday to Sunday.
-                        DateTime lastWeekStartDate = today.AddDays(-(int)today.DayOfWeek - 6);
+                        // just past. On a Sunday (DayOfWeek 0), (0 + 6) % 7 = 6 days since Monday,
+                        // so the range is today minus 13 through today minus 7.
+                        DateTime lastWeekStartDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 7);
                         // Both bounds are midnight dates, and the queries compare .Date, so the
                         // whole of the end day is included.
-                        DateTime lastWeekEndDate = today.AddDays(-((int)today.DayOfWeek));
+                        DateTime lastWeekEndDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1);
 
                         int uploadedFilesLastWeek = baseQuery.Count(r => r.CreatedAt.Date >= lastWeekStartDate && r.CreatedAt.Date <= lastWeekEndDate);
 
@@ -506,9 +506,9 @@ namespace DataLayer.Repository.DashboardRepo
             {
                 DateTime today = DateTime.UtcNow.Date.AddDays(1).AddTicks(-1).Date;
                 // The same week arithmetic as the "lastweek" counts above. On a Sunday, it covers
-                // the current Monday to Sunday.
-                DateTime lastWeekStart = today.AddDays(-(int)today.DayOfWeek - 6); // Last Monday
-                DateTime lastWeekEnd = today.AddDays(-((int)today.DayOfWeek)); // Last Sunday
+                // the Monday to Sunday before the current week.
+                DateTime lastWeekStart = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 7); // Last Monday
+                DateTime lastWeekEnd = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1); // Last Sunday
 
                 var querys = baseQuery.SelectMany(r => r.Cases)
             .Where(x => x.CreatedAt.Date >= lastWeekStart && x.CreatedAt.Date <= lastWeekEnd)
@@ -900,8 +900,8 @@ namespace DataLayer.Repository.DashboardRepo
             {
                 // This is today's UTC midnight. Week bounds follow from its DayOfWeek.
                 DateTime today = DateTime.UtcNow.Date.AddDays(1).AddTicks(-1).Date;  // Current date start
-                DateTime lastWeekStart = today.AddDays(-(int)today.DayOfWeek - 6);  // Last Monday
-                DateTime lastWeekEnd = today.AddDays(-((int)today.DayOfWeek));  // Last Sunday
+                DateTime lastWeekStart = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 7);  // Last Monday
+                DateTime lastWeekEnd = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1);  // Last Sunday
 
 
                 // Query reports for last week and group by date

@@ -100,8 +100,8 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
                     // Treats Monday to Sunday as the week. If today is Wednesday (DayOfWeek 3),
                     // the range starts 9 days back on the previous Monday and ends 3 days back on
                     // the previous Sunday.
-                    var lastWeekStartDate = now.AddDays(-((int)now.DayOfWeek + 6));
-                    var lastWeekEndDate = now.AddDays(-(int)now.DayOfWeek);
+                    var lastWeekStartDate = now.AddDays(-(((int)now.DayOfWeek + 6) % 7) - 7);
+                    var lastWeekEndDate = now.AddDays(-(((int)now.DayOfWeek + 6) % 7) - 1);
                     viewCountryStats = query.Where(x =>
                                     x.CreatedAt.Date >= lastWeekStartDate && x.CreatedAt.Date <= lastWeekEndDate)
                                     .GroupBy(user => user.Country)

@@ -173,14 +173,14 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
 
                  // The week runs Monday to Sunday, and DayOfWeek counts Sunday as 0. On a
                  // Wednesday (3) the start is today minus 9 days, a Monday, and the end is today
-                 // minus 3 days, the Sunday just past. On a Sunday (0) the end is today, so the
-                 // current day counts as part of last week.
+                 // minus 3 days, the Sunday just past. On a Sunday (0) the end is today minus 7
+                 // days, so the current day is not part of last week.
                  case "lastweek":
                     // Calculate last week's date range
-                    var lastWeekStartDate = today.AddDays(-(int)today.DayOfWeek - 6); // Start of last week
+                    var lastWeekStartDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 7); // Start of last week
                     // The end bound is a midnight date, but the filters compare CreatedAt.Date, so
                     // the whole final day is included.
-                    var lastWeekEndDate = today.AddDays(-(int)today.DayOfWeek); // End of last week
+                    var lastWeekEndDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1); // End of last week
 
                     return users.Where(x => x.CreatedAt.Date >= lastWeekStartDate && x.CreatedAt.Date <= lastWeekEndDate).Select(user => new ViewSubscriberStats()
                     {

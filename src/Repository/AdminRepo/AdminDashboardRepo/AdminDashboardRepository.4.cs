@@ -107,11 +107,11 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
 
 
                 case "lastweek":
-                    // DayOfWeek counts from Sunday as 0, so this steps back to the most recent
-                    // Sunday, or stays on today when today is Sunday. The previous week then runs
+                    // (DayOfWeek + 6) % 7 counts days since Monday, so this steps back to the
+                    // Sunday before this week's Monday, 7 days on a Sunday. The previous week then runs
                     // from Monday to that Sunday. For example, on a Wednesday it goes back three
                     // days to Sunday, and the start is the Monday six days before that.
-                    var lastWeekEndDate = today.AddDays(-((int)today.DayOfWeek) );
+                    var lastWeekEndDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1);
 
                     var lastWeekStartDate = lastWeekEndDate.AddDays(-6);
                     // Both bounds are plain dates compared with CreatedAt.Date, so the whole of

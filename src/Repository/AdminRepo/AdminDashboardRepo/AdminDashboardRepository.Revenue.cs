@@ -53,7 +53,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
             var today = now.Date;
             var monthStart = new DateTime(today.Year, today.Month, 1);
             var quarterStart = new DateTime(today.Year, (today.Month - 1) / 3 * 3 + 1, 1);
-            var lastSunday = today.AddDays(-(int)today.DayOfWeek);
+            var lastSunday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1);
             return type?.ToLower() switch
             {
                 "daily" => (now.AddDays(-1), now),
