@@ -31,27 +31,27 @@ namespace DataLayer.Repository.DashboardRepo
             // Integer division maps months 1-3, 4-6, 7-9 and 10-12 to quarter starts 1, 4, 7 and
             // 10. For August, (8 - 1) / 3 * 3 + 1 = 7.
             var currentQuarterStart = new DateTime(today.Year, ((today.Month - 1) / 3) * 3 + 1, 1);
-            // This end and the other *End dates fall at midnight of their last day. The "<="
-            // comparisons against them therefore drop anything timestamped later on that day,
-            // unlike the "<" bounds used for the current week and month.
-            var currentQuarterEnd = currentQuarterStart.AddMonths(3).AddDays(-1);
+            // This end and the other *End dates are the last tick of their last day, so the "<="
+            // comparisons against them take the whole of that day, as the "<" bounds used for the
+            // current week and month do.
+            var currentQuarterEnd = currentQuarterStart.AddMonths(3).AddTicks(-1);
             var currentYearStart = new DateTime(today.Year, 1, 1);
-            var currentYearEnd = new DateTime(today.Year, 12, 31);
+            var currentYearEnd = currentYearStart.AddYears(1).AddTicks(-1);
 
             var yesterdayStart = DateTime.Now.Date.AddDays(-1);
 
             var lastWeekStartDate = currentWeekStart.AddDays(-7);
-            var lastWeekEndDate = currentWeekStart.AddDays(-1);
+            var lastWeekEndDate = currentWeekStart.AddTicks(-1);
 
             var previousMonthStartDate = currentMonthStart.AddMonths(-1);
-            var previousMonthEndDate = currentMonthStart.AddDays(-1);
+            var previousMonthEndDate = currentMonthStart.AddTicks(-1);
             
 
             var previousQuarterStart = currentQuarterStart.AddMonths(-3);
-            var previousQuarterEnd = previousQuarterStart.AddMonths(3).AddDays(-1);
+            var previousQuarterEnd = previousQuarterStart.AddMonths(3).AddTicks(-1);
 
             var last_Year_StartDate = new DateTime(today.Year - 1, 1, 1);
-            var last_Year_EndDate = new DateTime(today.Year - 1, 12, 31);
+            var last_Year_EndDate = currentYearStart.AddTicks(-1);
             // Last tick of today, used as the default upper bound when no "to" is supplied and the
             // type is not a known preset.
             var today1 = DateTime.Now.Date.AddDays(1).AddTicks(-1);

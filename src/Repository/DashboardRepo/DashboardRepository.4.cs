@@ -119,7 +119,7 @@ namespace DataLayer.Repository.DashboardRepo
                     DateTime lastWeekStartDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 7);
 
                     // Calculate the end date of the last week (Sunday)
-                    DateTime lastWeekEndDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1);
+                    DateTime lastWeekEndDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7)).AddTicks(-1);
 
                     var reportsQuery119 = reportQuery.Where(r => r.CreatedAt >= lastWeekStartDate && r.CreatedAt <= lastWeekEndDate);
                     var reportsQuery21911 = reportQuery.Where(r => r.CreatedAt >= lastWeekStartDate && r.CreatedAt <= lastWeekEndDate);
@@ -183,7 +183,7 @@ namespace DataLayer.Repository.DashboardRepo
 
                     // Calculate the start and end dates of the previous month based on the current month
                     DateTime previousMonthStartDate = new DateTime(today.Year, today.Month, 1).AddMonths(-1);
-                    DateTime previousMonthEndDate = new DateTime(today.Year, today.Month, 1).AddDays(-1);
+                    DateTime previousMonthEndDate = new DateTime(today.Year, today.Month, 1).AddTicks(-1);
 
                     var reportsQueryPreviousMonth = reportQuery.Where(r => r.CreatedAt >= previousMonthStartDate && r.CreatedAt <= previousMonthEndDate);
                     var reportsQueryPreviousMonthy = reportQuery.Where(r => r.CreatedAt >= previousMonthStartDate && r.CreatedAt <= previousMonthEndDate);
@@ -339,7 +339,7 @@ namespace DataLayer.Repository.DashboardRepo
 
                     // Calculate the start and end dates of the previous year
                     DateTime last_Year_StartDate = new DateTime(today.Year - 1, 1, 1);
-                    DateTime last_Year_EndDate = new DateTime(today.Year - 1, 12, 31);
+                    DateTime last_Year_EndDate = new DateTime(today.Year, 1, 1).AddTicks(-1);
 
                     var reportsQuerylastY = reportQuery
                         .Where(r => r.CreatedAt >= last_Year_StartDate && r.CreatedAt <= last_Year_EndDate);

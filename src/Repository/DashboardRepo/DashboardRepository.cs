@@ -963,8 +963,8 @@ namespace DataLayer.Repository.DashboardRepo
                 // Get first day of last month
                 var lastMonthStart = new DateTime(currentDate.Year, currentDate.Month, 1).AddMonths(-1);
 
-                // Get last day of last month
-                var lastMonthEnd = new DateTime(currentDate.Year, currentDate.Month, 1).AddDays(-1);
+                // Get the last tick of last month
+                var lastMonthEnd = new DateTime(currentDate.Year, currentDate.Month, 1).AddTicks(-1);
 
                 var query = await baseQuery
                     .Where(x => x.CreatedAt >= lastMonthStart && x.CreatedAt <= lastMonthEnd)
