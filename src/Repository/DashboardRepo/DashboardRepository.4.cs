@@ -98,7 +98,7 @@ namespace DataLayer.Repository.DashboardRepo
                         DateTime currentDate = currentWeekStart.AddDays(i);
                         var filescounts1187 = reportsQuery1196.Count(r => r.CreatedAt.Date == currentDate.Date);
                         var casescounts38 = reportsQuery2196.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
-                        var finalizedsCounts65 = cases1.Count(c => c.CreatedAt.Date == currentDate.Date);
+                        var finalizedsCounts65 = cases1.Count(c => c.FinalizedDate.Value.Date == currentDate.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
@@ -164,7 +164,7 @@ namespace DataLayer.Repository.DashboardRepo
                         var currentDate = currentMonthStart.AddDays(i);
                         var filescounts12 = reportsQuery.Count(r => r.CreatedAt.Date == currentDate.Date);
                         var casescountsm = reportsQuery2m.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
-                        var finalizedsCountsm = casesm.Count(c => c.CreatedAt.Date == currentDate.Date);
+                        var finalizedsCountsm = casesm.Count(c => c.FinalizedDate.Value.Date == currentDate.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
@@ -198,7 +198,7 @@ namespace DataLayer.Repository.DashboardRepo
 
                         var filescounts112 = reportsQueryPreviousMonth.Count(r => r.CreatedAt.Date == currentDateInLastMonth.Date);
                         var casescounts115 = reportsQueryPreviousMonthy.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDateInLastMonth.Date);
-                        var finalizedsCounts32 = caseQueryPreviousMonth.Count(c => c.CreatedAt.Date == currentDateInLastMonth.Date);
+                        var finalizedsCounts32 = caseQueryPreviousMonth.Count(c => c.FinalizedDate.Value.Date == currentDateInLastMonth.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
@@ -322,7 +322,7 @@ namespace DataLayer.Repository.DashboardRepo
 
                         var filescounts1432 = reportsQuerytest3.Count(r => r.CreatedAt.Date >= startOfMonth && r.CreatedAt.Date <= endOfMonth);
                         var casescounts1521 = reportsQuerytest32.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date >= startOfMonth && c.CreatedAt.Date <= endOfMonth);
-                        var finalizedsCounts452 = caseQuerytest3.Count(c => c.CreatedAt.Date >= startOfMonth && c.CreatedAt.Date <= endOfMonth);
+                        var finalizedsCounts452 = caseQuerytest3.Count(c => c.FinalizedDate.Value.Date >= startOfMonth && c.FinalizedDate.Value.Date <= endOfMonth);
 
                         reports.Add(new MonthlyReportDto()
                         {
@@ -383,7 +383,7 @@ namespace DataLayer.Repository.DashboardRepo
                     {
                         var filescountsc = reportsQuriec1.Count(r => r.CreatedAt.Date == customDate.Date);
                         var casescountsc = reportQuery.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == customDate.Date);
-                        var finalizedsCounts3 = caseQuery3.Count(c => c.CreatedAt.Date == customDate.Date);
+                        var finalizedsCounts3 = caseQuery3.Count(c => c.FinalizedDate.Value.Date == customDate.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
@@ -415,7 +415,7 @@ namespace DataLayer.Repository.DashboardRepo
                         DateTime currentDate = llastWeekStart.AddDays(i);
                         var filescounts117 = reportsQuery168.Count(r => r.CreatedAt.Date == currentDate.Date);
                         var casescounts35 = reportsQuery215.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
-                        var finalizedsCounts615 = cases115.Count(c => c.CreatedAt.Date == currentDate.Date);
+                        var finalizedsCounts615 = cases115.Count(c => c.FinalizedDate.Value.Date == currentDate.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
