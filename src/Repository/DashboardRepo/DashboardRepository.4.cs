@@ -228,7 +228,7 @@ namespace DataLayer.Repository.DashboardRepo
 
                     for (int i = 0; i < 3; i++)
                     {
-                        var startOfMonth = DateTime.Now.Date.AddMonths(-i).Date;
+                        var startOfMonth = currentQuarterStart.AddMonths(i);
                         var endOfMonth = startOfMonth.AddMonths(1).AddTicks(-1);
 
                         var filescounts13 = reportsQuery1q
@@ -317,7 +317,7 @@ namespace DataLayer.Repository.DashboardRepo
 
                     for (int i = 0; i < 12; i++)
                     {
-                        var startOfMonth = currentDate3.AddMonths(-i).Date; // Today's date, i months back
+                        var startOfMonth = currentYearStart.AddMonths(i); // First day of each month of the year
                         var endOfMonth = startOfMonth.AddMonths(1).AddTicks(-1).Date; // One day less than a month later
 
                         var filescounts1432 = reportsQuerytest3.Count(r => r.CreatedAt.Date >= startOfMonth && r.CreatedAt.Date <= endOfMonth);
