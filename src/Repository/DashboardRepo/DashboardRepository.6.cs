@@ -41,9 +41,9 @@ namespace DataLayer.Repository.DashboardRepo
                 case "yesterday":
                     {
                         var yesterdayStart = DateTime.UtcNow.Date.AddDays(-1).Date;
-                        var qualifyCount = reportData.SelectMany(c => c.Cases).Count(x => x.QualifiedDate.HasValue && x.QualifiedDate.Value == yesterdayStart);
-                        var unqualifyCount = reportData.SelectMany(c => c.Cases).Count(x => x.UnQualifiedDate.HasValue && x.UnQualifiedDate.Value == yesterdayStart);
-                        var standByCount = reportData.SelectMany(c => c.Cases).Count(x => x.StandByDate.HasValue && x.StandByDate.Value == yesterdayStart);
+                        var qualifyCount = reportData.SelectMany(c => c.Cases).Count(x => x.QualifiedDate.HasValue && x.QualifiedDate.Value.Date == yesterdayStart);
+                        var unqualifyCount = reportData.SelectMany(c => c.Cases).Count(x => x.UnQualifiedDate.HasValue && x.UnQualifiedDate.Value.Date == yesterdayStart);
+                        var standByCount = reportData.SelectMany(c => c.Cases).Count(x => x.StandByDate.HasValue && x.StandByDate.Value.Date == yesterdayStart);
                         data.Add(new QualificationDto
                         {
                             QualifiedCounts = qualifyCount,
