@@ -77,6 +77,7 @@ namespace DataLayer.Repository.DashboardRepo
                 type == "Previous_Quarter" ? p.InputDate >= previousQuarterStart && p.InputDate <= previousQuarterEnd :
                 type == "Current_Year" ? p.InputDate >= currentYearStart && p.InputDate <= currentYearEnd :
                 type == "Last_Year" ? p.InputDate >= last_Year_StartDate && p.InputDate <= last_Year_EndDate :
+                type == "All_Time" ? true :
                 p.InputDate.Year == today.Year
             )) &&
             (to.HasValue ? p.InputDate <= to.Value :
@@ -115,6 +116,7 @@ namespace DataLayer.Repository.DashboardRepo
                 type == "Previous_Quarter" ? p.InputDate >= previousQuarterStart && p.InputDate <= previousQuarterEnd :
                 type == "Current_Year" ? p.InputDate >= currentYearStart && p.InputDate <= currentYearEnd :
                 type == "Last_Year" ? p.InputDate >= last_Year_StartDate && p.InputDate <= last_Year_EndDate :
+                type == "All_Time" ? true :
                 p.InputDate.Year == today.Year
             )) &&
             (to.HasValue ? p.InputDate <= to.Value :
@@ -149,6 +151,7 @@ namespace DataLayer.Repository.DashboardRepo
                 type == "Previous_Quarter" ? p.InputDate >= previousQuarterStart && p.InputDate <= previousQuarterEnd :
                 type == "Current_Year" ? p.InputDate >= currentYearStart && p.InputDate <= currentYearEnd :
                 type == "Last_Year" ? p.InputDate >= last_Year_StartDate && p.InputDate <= last_Year_EndDate :
+                type == "All_Time" ? true :
                 p.InputDate.Year == today.Year
             )) &&
             (to.HasValue ? p.InputDate <= to.Value :

@@ -60,8 +60,13 @@ namespace DataLayer.Repository.DashboardRepo
 
 
                 // GetFilesCountStats creates the response object, so it must run before the other
-                // sections are attached to it.
-                var response = await GetFilesCountStats(type, from, to, parentId);
+                // sections are attached to it. It knows the same periods by its own names.
+                var response = await GetFilesCountStats(type.ToLower() switch
+                {
+                    "daily" => "Today", "yesterday" => "Yesterday", "weekly" => "Current_Week", "lastweek" => "Last_Week",
+                    "monthly" => "Current_Month", "lastmonth" => "Previous_Month", "quarterly" => "Current_Quarter",
+                    "lastquarter" => "Previous_Quarter", "yearly" => "Current_Year", "lastyear" => "Last_Year", _ => type,
+                }, from, to, parentId);
 
                 response.MonthlyReport = await GetMonthlyStats(type, from, to, parentId);
                 // The list is sorted by calendar date only, ignoring time of day, so the section
