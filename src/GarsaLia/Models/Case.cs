@@ -4,8 +4,8 @@ using GarsaLia.Configurations;
 namespace GarsaLia.Models
 {
     /// <summary>
-    /// One case cut out of a report. CreatedBy is a plain user id; User is the case's user
-    /// navigation (its key is a separate column).
+    /// One case cut out of a report. CreatedBy is the id of the user who uploaded it, and the
+    /// key of the User navigation.
     /// </summary>
     public class Case
     {

@@ -143,9 +143,9 @@ namespace GarsaLia.Models.PrmsPrmsDbContext
 
             modelBuilder.Entity<Case>(b =>
             {
-                // CreatedBy is a plain id column, never set by the upload; the User navigation has
-                // its own nullable key column "UserId" (a shadow property).
-                b.HasOne(c => c.User).WithMany().HasForeignKey("UserId").OnDelete(DeleteBehavior.SetNull);
+                // CreatedBy, which the upload sets to the uploader's id, is the key of the User
+                // navigation. It cannot be null, so a case goes with its uploader's account.
+                b.HasOne(c => c.User).WithMany().HasForeignKey(c => c.CreatedBy).OnDelete(DeleteBehavior.Cascade);
                 b.HasOne(c => c.CaseType).WithMany().HasForeignKey(c => c.CaseTypeId).OnDelete(DeleteBehavior.SetNull);
                 b.HasOne(c => c.CoverTemplate).WithMany().HasForeignKey(c => c.CoverTemplateId).OnDelete(DeleteBehavior.SetNull);
                 b.HasMany(c => c.CaseLogs).WithOne().HasForeignKey(l => l.CaseId).OnDelete(DeleteBehavior.Cascade);
