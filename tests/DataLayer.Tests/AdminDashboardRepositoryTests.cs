@@ -76,6 +76,15 @@ namespace DataLayer.Tests
             Assert.Equal((1, 3, 1), Files(await admin.DownloadFileCountsCsv("custom", range.Item1, range.Item2, null)));
             Assert.Equal((0, 0, 0), Files(await admin.DownloadFileCountsCsv("lastyear", null, null, alpha.Id)));
             Assert.Equal(3, (await admin.GetDashboardStats("custom", range.Item1, range.Item2)).countryStats!.Sum(c => c.UserCount));
+
+            // Charlie and both payments moved to last Sunday 20:00, which is last week on any day.
+            var lastSunday = DateTime.UtcNow.Date.AddDays(-(((int)DateTime.UtcNow.DayOfWeek + 6) % 7)).AddHours(-4);
+            await _host.Db().Users.Where(u => u.Id == charlie.Id).ExecuteUpdateAsync(s => s.SetProperty(u => u.CreatedAt, lastSunday));
+            await _host.Db().Payments.ExecuteUpdateAsync(s => s.SetProperty(p => p.CreatedAt, lastSunday));
+            var lastweek = await admin.GetDashboardStats("lastweek");
+            Assert.Equal((0, 1, 0, 0, 2 * plan.Amount, 2), (lastweek.ActiveSubscribers, lastweek.BlockedSubscribers, lastweek.ExpiredSubscribers, lastweek.RenewedSubscribers, lastweek.revenueStats!.TotalRevenue, lastweek.revenueStats.PaymentsCount));
+            Assert.Equal(new[] { ("Chad", 1) }, lastweek.countryStats!.Select(c => (c.Country, c.UserCount)));
+            Assert.Single(lastweek.subscriberStats!);
         }
     }
 }

@@ -107,6 +107,11 @@ namespace DataLayer.Tests
                     d.MonthlyReport!.Sum(m => m.GeneratedFiles), d.Qualification!.Sum(m => m.Count))));
                 Assert.Equal(2, d.RecentFiles!.Count);
             }
+
+            // A report the staff member uploads reaches the chart through its cases' uploader.
+            var town = await _host.Db().PoliceTemplates.Where(t => t.UserId == org.Id).Select(t => t.Id).SingleAsync();
+            await TemplateFiles.Report(_host, town, staff.Id, new { }, new { });
+            Assert.Equal(6, (await Dashboard.GetDashboardStats("daily", null, null, org.Id)).MonthlyReport!.Single().GeneratedFiles);
         }
 
         [Fact]
@@ -147,6 +152,53 @@ namespace DataLayer.Tests
             var range = await Dashboard.GetProfitModelDashboardCounts(org.Id, "custom", today.AddDays(-1), today.AddDays(1));
             Assert.Equal(new[] { (0, 0, 0), (1, 1, 1), (0, 0, 0) }, range.Select(r => (r.QualifiedCounts, r.UnQualifiedCounts, r.StandByCounts)));
             Assert.Empty((await Dashboard.GetProfitModelDashboardCounts(org.Id, "lastyear", null, null)).Where(r => r.QualifiedCounts + r.UnQualifiedCounts + r.StandByCounts > 0));
+
+            // Another organisation's reports, made late on the last day of last week (two cases), last
+            // month and last year, on the 1st of last month and of the quarter, and yesterday; their
+            // cases are qualified when made and finalized at Done. Expected figures are counted here.
+            var now = DateTime.UtcNow;
+            var monday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
+            var (month, quarter, year) = (new DateTime(today.Year, today.Month, 1), new DateTime(today.Year, (today.Month - 1) / 3 * 3 + 1, 1), new DateTime(today.Year, 1, 1));
+            var rows = new (DateTime Made, DateTime Done, int N)[] { (monday.AddHours(-4), monday.AddHours(-3), 2), (month.AddHours(-9), month.AddHours(-8), 1),
+                (month.AddMonths(-1).AddHours(10), month.AddMonths(-1).AddHours(34), 1), (year.AddHours(-6), year.AddHours(6), 1), (quarter.AddHours(10), quarter.AddHours(11), 1), (today.AddHours(-2), now, 1) };
+            var other = await _host.Organisation("dash-periods@org.test");
+            var town = await Files.PoliceTemplate(_host, other, "City");
+            var db = _host.Db();
+            foreach (var (made, done, n) in rows)
+            {
+                var report = await TemplateFiles.Report(_host, town, other.Id, Enumerable.Repeat<object>(new { }, n).ToArray());
+                await db.Reports.Where(r => r.Id == report).ExecuteUpdateAsync(s => s.SetProperty(r => r.CreatedAt, made));
+                await db.Cases.Where(c => c.ReportId == report).ExecuteUpdateAsync(s => s.SetProperty(c => c.CreatedAt, made).SetProperty(c => c.QualifiedDate, made).SetProperty(c => c.UnQualifiedDate, made)
+                    .SetProperty(c => c.StandByDate, made).SetProperty(c => c.FinalizedDate, done).SetProperty(c => c.Status, CaseStatuses.Finalized).SetProperty(c => c.FinalizeState, "finalize"));
+            }
+            int Cases(DateTime from, DateTime to, bool done = false) => rows.Where(r => (done ? r.Done : r.Made) is var t && t >= from && t < to).Sum(r => r.N);
+            (int, int, int) Count(DateTime from, DateTime to) => (rows.Count(r => r.Made >= from && r.Made < to), Cases(from, to), Cases(from, to, true));
+            IEnumerable<(DateTime, int)> Days(DateTime from, DateTime to) => rows.Where(r => r.Made >= from && r.Made < to).GroupBy(r => r.Made.Date).OrderBy(g => g.Key).Select(g => (g.Key, g.Sum(r => r.N)));
+            async Task Rows(string type, DateTime first, int count, bool months, DateTime? to = null)
+            {
+                DateTime At(int i) => months ? first.AddMonths(i) : first.AddDays(i);
+                Assert.Equal(Enumerable.Range(0, count).Select(i => (At(i), Count(At(i), At(i + 1)))),
+                    (await Dashboard.GetMonthlyReport(other.Id, type, first, to)).Select(r => (r.DateTime, (r.FilesCounts, r.CasesCounts, r.FinalizedCounts))));
+            }
+            await Rows("lastweek", monday.AddDays(-7), 7, false);
+            await Rows("weekly", monday, 7, false);
+            await Rows("lastmonth", month.AddMonths(-1), (month - month.AddMonths(-1)).Days, false);
+            await Rows("monthly", month, DateTime.DaysInMonth(today.Year, today.Month), false);
+            await Rows("quarterly", quarter, 3, true);
+            await Rows("yearly", year, 12, true);
+            await Rows("lastyear", year.AddYears(-1), 12, true);
+            await Rows("custom", today.AddDays(-1), 2, false, today.AddDays(1).AddTicks(-1));
+            await Rows("anything", DateTime.Now.Date.AddDays(-6), 7, false);
+
+            var lastweek = await Dashboard.GetDashboardStats("lastweek", null, null, other.Id);
+            Assert.Equal(Count(monday.AddDays(-7), monday), (lastweek.MonthlyReportDetail!.UploadedFilesCount, lastweek.MonthlyReportDetail.ReportedCasesCount, lastweek.MonthlyReportDetail.FinalizedDocumnetsCount));
+            Assert.Equal(Days(monday.AddDays(-7), monday), lastweek.MonthlyReport!.Select(m => (m.DateTime, m.GeneratedFiles)));
+            Assert.Equal(Days(monday.AddDays(-7), monday), lastweek.Qualification!.Select(q => (q.DateTime, q.Count)));
+            Assert.Equal(Days(month.AddMonths(-1), month), (await Dashboard.GetDashboardStats("lastmonth", null, null, other.Id)).MonthlyReport!.Select(m => (m.DateTime, m.GeneratedFiles)));
+            Assert.Equal(Enumerable.Range(-7, 7).Select(i => monday.AddDays(i)).Select(d => (d, Cases(d, d.AddDays(1)), Cases(d, d.AddDays(1)), Cases(d, d.AddDays(1)))),
+                (await Dashboard.GetProfitModelDashboardCounts(other.Id, "lastweek", null, null)).Select(r => (r.DateTime, r.QualifiedCounts, r.UnQualifiedCounts, r.StandByCounts)));
+            var y = Assert.Single(await Dashboard.GetProfitModelDashboardCounts(other.Id, "yesterday", null, null));
+            Assert.Equal(Enumerable.Repeat(Cases(today.AddDays(-1), today), 3), new[] { y.QualifiedCounts, y.UnQualifiedCounts, y.StandByCounts });
         }
 
         [Fact]
@@ -175,8 +227,23 @@ namespace DataLayer.Tests
             var range = await Dashboard.DownloadFileCountsCsv("custom", now.Date.AddDays(-1), now.AddHours(1), org.Id);
             Assert.Equal(new[] { 50m, 50m }, range.AcceptedDocuments!);
             Assert.Equal(new[] { 66.67m, 33.33m }, range.RejectedDocuments!);
-            Assert.Empty((await Dashboard.DownloadFileCountsCsv("Last_Year", null, null, org.Id)).AcceptedDocuments!);
             Assert.Equal(new[] { 66.67m, 33.33m }, (await Dashboard.GetDashboardStats("Today", null, null, org.Id)).AcceptedDocuments!);
+
+            // Late on the last day of last week (the only invoice of a past period), last month and last year.
+            var monday = now.Date.AddDays(-(((int)now.DayOfWeek + 6) % 7));
+            var (month, year) = (new DateTime(now.Year, now.Month, 1), new DateTime(now.Year, 1, 1));
+            db.AddRange(Doc(invoice, monday.AddHours(-4), accountant), Doc(contract, month.AddHours(-9), accountant), Doc(contract, year.AddHours(-6), accountant));
+            await db.SaveChangesAsync();
+            var dates = new[] { (invoice, now), (invoice, now), (contract, now), (contract, now.AddDays(-1)), (invoice, monday.AddHours(-4)), (contract, month.AddHours(-9)), (contract, year.AddHours(-6)) };
+            string Shares(DateTime from, DateTime to)
+            {
+                var n = dates.Where(d => d.Item2 >= from && d.Item2 < to).GroupBy(d => d.Item1).Select(g => g.Count()).OrderDescending().ToArray();
+                return string.Join(" ", n.Select(c => Math.Round((decimal)c * 100 / n.Sum(), 2)));
+            }
+            foreach (var (type, from, to) in new[] { ("Last_Week", monday.AddDays(-7), monday), ("Previous_Month", month.AddMonths(-1), month), ("Last_Year", year.AddYears(-1), year), ("All_Time", DateTime.MinValue, DateTime.MaxValue) })
+                Assert.Equal((type, Shares(from, to)), (type, string.Join(" ", (await Dashboard.DownloadFileCountsCsv(type, null, null, org.Id)).AcceptedDocuments!)));
+            // The dashboard shows the shares of its own period.
+            Assert.Equal(Shares(year.AddYears(-1), year), string.Join(" ", (await Dashboard.GetDashboardStats("lastyear", null, null, org.Id)).AcceptedDocuments!));
         }
     }
 }
