@@ -229,19 +229,24 @@ namespace DataLayer.Tests
             Assert.Equal(new[] { 66.67m, 33.33m }, range.RejectedDocuments!);
             Assert.Equal(new[] { 66.67m, 33.33m }, (await Dashboard.GetDashboardStats("Today", null, null, org.Id)).AcceptedDocuments!);
 
-            // Late on the last day of last week (the only invoice of a past period), last month and last year.
+            // Late on the last day of last week (the only invoice of a past period), last month, last year,
+            // last quarter, this quarter and this year.
             var monday = now.Date.AddDays(-(((int)now.DayOfWeek + 6) % 7));
-            var (month, year) = (new DateTime(now.Year, now.Month, 1), new DateTime(now.Year, 1, 1));
-            db.AddRange(Doc(invoice, monday.AddHours(-4), accountant), Doc(contract, month.AddHours(-9), accountant), Doc(contract, year.AddHours(-6), accountant));
+            var (month, quarter, year) = (new DateTime(now.Year, now.Month, 1), new DateTime(now.Year, (now.Month - 1) / 3 * 3 + 1, 1), new DateTime(now.Year, 1, 1));
+            var late = new[] { month.AddHours(-9), year.AddHours(-6), quarter.AddHours(-4), quarter.AddMonths(3).AddHours(-4), year.AddYears(1).AddHours(-3) };
+            db.AddRange(late.Select(d => Doc(contract, d, accountant)).Append(Doc(invoice, monday.AddHours(-4), accountant)));
             await db.SaveChangesAsync();
-            var dates = new[] { (invoice, now), (invoice, now), (contract, now), (contract, now.AddDays(-1)), (invoice, monday.AddHours(-4)), (contract, month.AddHours(-9)), (contract, year.AddHours(-6)) };
-            string Shares(DateTime from, DateTime to)
+            // Each document's type and date, and whether its accounting officer is the accountant.
+            var dates = late.Select(d => (contract, d, true)).Concat(new[] { (invoice, now, true), (invoice, now, true), (contract, now, false), (contract, now.AddDays(-1), true), (invoice, monday.AddHours(-4), true) });
+            string Shares(DateTime from, DateTime to, bool accountant = false)
             {
-                var n = dates.Where(d => d.Item2 >= from && d.Item2 < to).GroupBy(d => d.Item1).Select(g => g.Count()).OrderDescending().ToArray();
+                var n = dates.Where(d => d.Item2 >= from && d.Item2 < to && (d.Item3 || !accountant)).GroupBy(d => d.Item1).Select(g => g.Count()).OrderDescending().ToArray();
                 return string.Join(" ", n.Select(c => Math.Round((decimal)c * 100 / n.Sum(), 2)));
             }
-            foreach (var (type, from, to) in new[] { ("Last_Week", monday.AddDays(-7), monday), ("Previous_Month", month.AddMonths(-1), month), ("Last_Year", year.AddYears(-1), year), ("All_Time", DateTime.MinValue, DateTime.MaxValue) })
-                Assert.Equal((type, Shares(from, to)), (type, string.Join(" ", (await Dashboard.DownloadFileCountsCsv(type, null, null, org.Id)).AcceptedDocuments!)));
+            foreach (var (type, from, to) in new[] { ("Last_Week", monday.AddDays(-7), monday), ("Previous_Month", month.AddMonths(-1), month), ("Last_Year", year.AddYears(-1), year),
+                ("Previous_Quarter", quarter.AddMonths(-3), quarter), ("Current_Quarter", quarter, quarter.AddMonths(3)), ("Current_Year", year, year.AddYears(1)), ("All_Time", DateTime.MinValue, DateTime.MaxValue) })
+                Assert.Equal((type, Shares(from, to), Shares(from, to), Shares(from, to, true)), await Dashboard.DownloadFileCountsCsv(type, null, null, org.Id) is var csv
+                    ? (type, string.Join(" ", csv.AcceptedDocuments!), string.Join(" ", csv.PendingDocuments!), string.Join(" ", csv.RejectedDocuments!)) : default);
             // The dashboard shows the shares of its own period.
             Assert.Equal(Shares(year.AddYears(-1), year), string.Join(" ", (await Dashboard.GetDashboardStats("lastyear", null, null, org.Id)).AcceptedDocuments!));
         }
