@@ -98,7 +98,7 @@ namespace DataLayer.Repository.DashboardRepo
                         DateTime currentDate = currentWeekStart.AddDays(i);
                         var filescounts1187 = reportsQuery1196.Count(r => r.CreatedAt.Date == currentDate.Date);
                         var casescounts38 = reportsQuery2196.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
-                        var finalizedsCounts65 = cases1.Count(c => c.CreatedAt.Date == currentDate.Date);
+                        var finalizedsCounts65 = cases1.Count(c => c.FinalizedDate.Value.Date == currentDate.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
@@ -116,10 +116,10 @@ namespace DataLayer.Repository.DashboardRepo
                 case "lastweek":
 
                     // Calculate the start date of the last week (Monday)
-                    DateTime lastWeekStartDate = today.AddDays(-((int)today.DayOfWeek) - 6);
+                    DateTime lastWeekStartDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 7);
 
                     // Calculate the end date of the last week (Sunday)
-                    DateTime lastWeekEndDate = today.AddDays(-((int)today.DayOfWeek));
+                    DateTime lastWeekEndDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7)).AddTicks(-1);
 
                     var reportsQuery119 = reportQuery.Where(r => r.CreatedAt >= lastWeekStartDate && r.CreatedAt <= lastWeekEndDate);
                     var reportsQuery21911 = reportQuery.Where(r => r.CreatedAt >= lastWeekStartDate && r.CreatedAt <= lastWeekEndDate);
@@ -164,7 +164,7 @@ namespace DataLayer.Repository.DashboardRepo
                         var currentDate = currentMonthStart.AddDays(i);
                         var filescounts12 = reportsQuery.Count(r => r.CreatedAt.Date == currentDate.Date);
                         var casescountsm = reportsQuery2m.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
-                        var finalizedsCountsm = casesm.Count(c => c.CreatedAt.Date == currentDate.Date);
+                        var finalizedsCountsm = casesm.Count(c => c.FinalizedDate.Value.Date == currentDate.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
@@ -183,7 +183,7 @@ namespace DataLayer.Repository.DashboardRepo
 
                     // Calculate the start and end dates of the previous month based on the current month
                     DateTime previousMonthStartDate = new DateTime(today.Year, today.Month, 1).AddMonths(-1);
-                    DateTime previousMonthEndDate = new DateTime(today.Year, today.Month, 1).AddDays(-1);
+                    DateTime previousMonthEndDate = new DateTime(today.Year, today.Month, 1).AddTicks(-1);
 
                     var reportsQueryPreviousMonth = reportQuery.Where(r => r.CreatedAt >= previousMonthStartDate && r.CreatedAt <= previousMonthEndDate);
                     var reportsQueryPreviousMonthy = reportQuery.Where(r => r.CreatedAt >= previousMonthStartDate && r.CreatedAt <= previousMonthEndDate);
@@ -198,7 +198,7 @@ namespace DataLayer.Repository.DashboardRepo
 
                         var filescounts112 = reportsQueryPreviousMonth.Count(r => r.CreatedAt.Date == currentDateInLastMonth.Date);
                         var casescounts115 = reportsQueryPreviousMonthy.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDateInLastMonth.Date);
-                        var finalizedsCounts32 = caseQueryPreviousMonth.Count(c => c.CreatedAt.Date == currentDateInLastMonth.Date);
+                        var finalizedsCounts32 = caseQueryPreviousMonth.Count(c => c.FinalizedDate.Value.Date == currentDateInLastMonth.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
@@ -228,7 +228,7 @@ namespace DataLayer.Repository.DashboardRepo
 
                     for (int i = 0; i < 3; i++)
                     {
-                        var startOfMonth = DateTime.Now.Date.AddMonths(-i).Date;
+                        var startOfMonth = currentQuarterStart.AddMonths(i);
                         var endOfMonth = startOfMonth.AddMonths(1).AddTicks(-1);
 
                         var filescounts13 = reportsQuery1q
@@ -317,12 +317,12 @@ namespace DataLayer.Repository.DashboardRepo
 
                     for (int i = 0; i < 12; i++)
                     {
-                        var startOfMonth = currentDate3.AddMonths(-i).Date; // Today's date, i months back
+                        var startOfMonth = currentYearStart.AddMonths(i); // First day of each month of the year
                         var endOfMonth = startOfMonth.AddMonths(1).AddTicks(-1).Date; // One day less than a month later
 
                         var filescounts1432 = reportsQuerytest3.Count(r => r.CreatedAt.Date >= startOfMonth && r.CreatedAt.Date <= endOfMonth);
                         var casescounts1521 = reportsQuerytest32.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date >= startOfMonth && c.CreatedAt.Date <= endOfMonth);
-                        var finalizedsCounts452 = caseQuerytest3.Count(c => c.CreatedAt.Date >= startOfMonth && c.CreatedAt.Date <= endOfMonth);
+                        var finalizedsCounts452 = caseQuerytest3.Count(c => c.FinalizedDate.Value.Date >= startOfMonth && c.FinalizedDate.Value.Date <= endOfMonth);
 
                         reports.Add(new MonthlyReportDto()
                         {
@@ -339,7 +339,7 @@ namespace DataLayer.Repository.DashboardRepo
 
                     // Calculate the start and end dates of the previous year
                     DateTime last_Year_StartDate = new DateTime(today.Year - 1, 1, 1);
-                    DateTime last_Year_EndDate = new DateTime(today.Year - 1, 12, 31);
+                    DateTime last_Year_EndDate = new DateTime(today.Year, 1, 1).AddTicks(-1);
 
                     var reportsQuerylastY = reportQuery
                         .Where(r => r.CreatedAt >= last_Year_StartDate && r.CreatedAt <= last_Year_EndDate);
@@ -383,7 +383,7 @@ namespace DataLayer.Repository.DashboardRepo
                     {
                         var filescountsc = reportsQuriec1.Count(r => r.CreatedAt.Date == customDate.Date);
                         var casescountsc = reportQuery.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == customDate.Date);
-                        var finalizedsCounts3 = caseQuery3.Count(c => c.CreatedAt.Date == customDate.Date);
+                        var finalizedsCounts3 = caseQuery3.Count(c => c.FinalizedDate.Value.Date == customDate.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
@@ -415,7 +415,7 @@ namespace DataLayer.Repository.DashboardRepo
                         DateTime currentDate = llastWeekStart.AddDays(i);
                         var filescounts117 = reportsQuery168.Count(r => r.CreatedAt.Date == currentDate.Date);
                         var casescounts35 = reportsQuery215.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
-                        var finalizedsCounts615 = cases115.Count(c => c.CreatedAt.Date == currentDate.Date);
+                        var finalizedsCounts615 = cases115.Count(c => c.FinalizedDate.Value.Date == currentDate.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {

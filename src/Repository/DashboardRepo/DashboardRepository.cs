@@ -60,8 +60,13 @@ namespace DataLayer.Repository.DashboardRepo
 
 
                 // GetFilesCountStats creates the response object, so it must run before the other
-                // sections are attached to it.
-                var response = await GetFilesCountStats(type, from, to, parentId);
+                // sections are attached to it. It knows the same periods by its own names.
+                var response = await GetFilesCountStats(type.ToLower() switch
+                {
+                    "daily" => "Today", "yesterday" => "Yesterday", "weekly" => "Current_Week", "lastweek" => "Last_Week",
+                    "monthly" => "Current_Month", "lastmonth" => "Previous_Month", "quarterly" => "Current_Quarter",
+                    "lastquarter" => "Previous_Quarter", "yearly" => "Current_Year", "lastyear" => "Last_Year", _ => type,
+                }, from, to, parentId);
 
                 response.MonthlyReport = await GetMonthlyStats(type, from, to, parentId);
                 // The list is sorted by calendar date only, ignoring time of day, so the section
@@ -176,12 +181,12 @@ namespace DataLayer.Repository.DashboardRepo
                     case "lastweek":
                         // Example for a Wednesday (DayOfWeek 3): the start is today minus 9 days,
                         // the previous Monday. The end below is today minus 3 days, the Sunday
-                        // just past. On a Sunday (DayOfWeek 0), the range becomes today minus 6
-                        // through today, the current Monday to Sunday.
-                        DateTime lastWeekStartDate = today.AddDays(-(int)today.DayOfWeek - 6);
+                        // just past. On a Sunday (DayOfWeek 0), (0 + 6) % 7 = 6 days since Monday,
+                        // so the range is today minus 13 through today minus 7.
+                        DateTime lastWeekStartDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 7);
                         // Both bounds are midnight dates, and the queries compare .Date, so the
                         // whole of the end day is included.
-                        DateTime lastWeekEndDate = today.AddDays(-((int)today.DayOfWeek));
+                        DateTime lastWeekEndDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1);
 
                         int uploadedFilesLastWeek = baseQuery.Count(r => r.CreatedAt.Date >= lastWeekStartDate && r.CreatedAt.Date <= lastWeekEndDate);
 
@@ -506,9 +511,9 @@ namespace DataLayer.Repository.DashboardRepo
             {
                 DateTime today = DateTime.UtcNow.Date.AddDays(1).AddTicks(-1).Date;
                 // The same week arithmetic as the "lastweek" counts above. On a Sunday, it covers
-                // the current Monday to Sunday.
-                DateTime lastWeekStart = today.AddDays(-(int)today.DayOfWeek - 6); // Last Monday
-                DateTime lastWeekEnd = today.AddDays(-((int)today.DayOfWeek)); // Last Sunday
+                // the Monday to Sunday before the current week.
+                DateTime lastWeekStart = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 7); // Last Monday
+                DateTime lastWeekEnd = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1); // Last Sunday
 
                 var querys = baseQuery.SelectMany(r => r.Cases)
             .Where(x => x.CreatedAt.Date >= lastWeekStart && x.CreatedAt.Date <= lastWeekEnd)
@@ -900,8 +905,8 @@ namespace DataLayer.Repository.DashboardRepo
             {
                 // This is today's UTC midnight. Week bounds follow from its DayOfWeek.
                 DateTime today = DateTime.UtcNow.Date.AddDays(1).AddTicks(-1).Date;  // Current date start
-                DateTime lastWeekStart = today.AddDays(-(int)today.DayOfWeek - 6);  // Last Monday
-                DateTime lastWeekEnd = today.AddDays(-((int)today.DayOfWeek));  // Last Sunday
+                DateTime lastWeekStart = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 7);  // Last Monday
+                DateTime lastWeekEnd = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1);  // Last Sunday
 
 
                 // Query reports for last week and group by date
@@ -963,8 +968,8 @@ namespace DataLayer.Repository.DashboardRepo
                 // Get first day of last month
                 var lastMonthStart = new DateTime(currentDate.Year, currentDate.Month, 1).AddMonths(-1);
 
-                // Get last day of last month
-                var lastMonthEnd = new DateTime(currentDate.Year, currentDate.Month, 1).AddDays(-1);
+                // Get the last tick of last month
+                var lastMonthEnd = new DateTime(currentDate.Year, currentDate.Month, 1).AddTicks(-1);
 
                 var query = await baseQuery
                     .Where(x => x.CreatedAt >= lastMonthStart && x.CreatedAt <= lastMonthEnd)
