@@ -5,7 +5,7 @@ namespace GarsaLia.Models
 {
     /// <summary>
     /// One case cut out of a report. CreatedBy is the id of the user who uploaded it, and the
-    /// key of the User navigation.
+    /// key of the User navigation (emptied when that user is deleted).
     /// </summary>
     public class Case
     {
@@ -40,7 +40,7 @@ namespace GarsaLia.Models
         public DateTime? StandByDate { get; set; }
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
         public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
-        public Guid CreatedBy { get; set; }
+        public Guid? CreatedBy { get; set; }
         public User? User { get; set; }
         public Guid? CaseTypeId { get; set; }
         public CaseType? CaseType { get; set; }

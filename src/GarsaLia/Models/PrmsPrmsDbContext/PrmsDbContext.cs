@@ -144,8 +144,8 @@ namespace GarsaLia.Models.PrmsPrmsDbContext
             modelBuilder.Entity<Case>(b =>
             {
                 // CreatedBy, which the upload sets to the uploader's id, is the key of the User
-                // navigation. It cannot be null, so a case goes with its uploader's account.
-                b.HasOne(c => c.User).WithMany().HasForeignKey(c => c.CreatedBy).OnDelete(DeleteBehavior.Cascade);
+                // navigation; a deleted uploader's cases stay.
+                b.HasOne(c => c.User).WithMany().HasForeignKey(c => c.CreatedBy).OnDelete(DeleteBehavior.SetNull);
                 b.HasOne(c => c.CaseType).WithMany().HasForeignKey(c => c.CaseTypeId).OnDelete(DeleteBehavior.SetNull);
                 b.HasOne(c => c.CoverTemplate).WithMany().HasForeignKey(c => c.CoverTemplateId).OnDelete(DeleteBehavior.SetNull);
                 b.HasMany(c => c.CaseLogs).WithOne().HasForeignKey(l => l.CaseId).OnDelete(DeleteBehavior.Cascade);
