@@ -90,6 +90,12 @@ namespace DataLayer.Tests
             Assert.Equal((200, "Police template updated successfully."), (added.StatusCode, added.Title));
             box.X1 = 50;
             Assert.Equal(200, (await Repo.UpdatePoliceTemplate(new UpdatePoliceTemplateDto { PoliceTemplateId = template.Id, updateCoordinatesDtos = { box } }, org.Id)).StatusCode);
+            // Another organisation can neither add a box to this template nor overwrite its box through a template of its own.
+            var other = await _host.Organisation("police-crud-other@prms.test");
+            var otherId = await Upload(other, "Other");
+            box.X1 = 9;
+            foreach (var (templateId, b) in new[] { (template.Id, TemplateFiles.Box(name.Id, 9)), (otherId, box) })
+                Assert.Equal((404, "Data not found."), await Repo.UpdatePoliceTemplate(new UpdatePoliceTemplateDto { PoliceTemplateId = templateId, updateCoordinatesDtos = { b } }, other.Id) is var r ? (r.StatusCode, r.Title) : default);
             var coordinate = await _host.Db().Coordinates.AsNoTracking().SingleAsync(c => c.PoliceTemplateId == template.Id);
             Assert.Equal((box.Id, name.Id, 50d, 105d), (coordinate.Id, coordinate.PlaceHolderId, coordinate.X1, coordinate.X2));
             Assert.Equal(org.Id, (await _host.Db().PoliceTemplates.AsNoTracking().SingleAsync(t => t.Id == template.Id)).UpdatedById);
@@ -122,7 +128,7 @@ namespace DataLayer.Tests
             await Upload(org, "Beta");
             await Upload(org, "Gamma");
             await Upload(other, "Alpha two");
-            var updater = await _host.Organisation("police-updater@prms.test");
+            var updater = await AccountSteps.Invite(_host, org, "police-updater@prms.test");
             var placeHolder = await _host.Db().PlaceHolders.AsNoTracking().FirstAsync(p => p.UserId == org.Id);
             Assert.Equal(200, (await Repo.UpdatePoliceTemplate(new UpdatePoliceTemplateDto { PoliceTemplateId = alpha, updateCoordinatesDtos = { TemplateFiles.Box(placeHolder.Id, 1) } }, updater.Id)).StatusCode);
 
@@ -137,11 +143,11 @@ namespace DataLayer.Tests
             Assert.Equal("Olga Owner", (string)gamma["CreatedBy"]!);
             TemplateFiles.AssertSigned((string?)gamma["FilePath"], $"police/{org.Id}/Gamma.pdf");
             page = (await List(1, 2))!;
-            Assert.Equal((false, true, "Alpha", "Olga Owner"), ((bool)page["hasNext"]!, (bool)page["hasPrevious"]!, (string)page["policeTemplateList"]![0]!["Name"]!, (string)page["policeTemplateList"]![0]!["UpdatedBy"]!));
+            Assert.Equal((false, true, "Alpha", "Sam police-updater"), ((bool)page["hasNext"]!, (bool)page["hasPrevious"]!, (string)page["policeTemplateList"]![0]!["Name"]!, (string)page["policeTemplateList"]![0]!["UpdatedBy"]!));
 
             Assert.Equal("Beta", (string)(await List(0, 10, "BET", 1))!["policeTemplateList"]!.Single()["Name"]!);
             Assert.Equal(3, (int)(await List(0, 10, "owner", 2))!["totalRecords"]!);
-            Assert.Equal("Alpha", (string)(await List(0, 10, "olga", 3))!["policeTemplateList"]!.Single()["Name"]!);
+            Assert.Equal("Alpha", (string)(await List(0, 10, "sam", 3))!["policeTemplateList"]!.Single()["Name"]!);
             Assert.Equal(3, (int)(await List(0, 10, "nobody", 0))!["totalRecords"]!);
             Assert.Null(await List(0, 10, "nobody", 2));
 

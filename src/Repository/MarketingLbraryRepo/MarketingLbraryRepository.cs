@@ -239,7 +239,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
         {
             try
             {
-                var getMarketingLibrary = await _context.MarketingLibraries.Where(x => x.Id == marketingLibraryId).FirstOrDefaultAsync();
+                var getMarketingLibrary = await _context.MarketingLibraries.Where(x => x.Id == marketingLibraryId && x.IsDeleted == false).FirstOrDefaultAsync();
                 if (getMarketingLibrary != null)
                 {
                     var getPresignedUrLForGetObject = await _objectStorageService.GetObject(getMarketingLibrary.FilePath, 30);

@@ -71,7 +71,8 @@ namespace DataLayer.Repository.PoliceTemplateRepo
                 }
                 catch (Exception ex)
                 {
-                    transaction.Rollback();
+                    if (_context.Database.CurrentTransaction != null)
+                        transaction.Rollback();
 
                     return new ResponseType()
                     {
@@ -388,6 +389,19 @@ namespace DataLayer.Repository.PoliceTemplateRepo
             {
                 if (updatePoliceTemplateDto.updateCoordinatesDtos.Count > 0)
                 {
+                    var currentUser = await _context.Users.FindAsync(userId);
+                    Guid? ownerId = currentUser?.ParentId ?? currentUser?.Id;
+                    var coordinateIds = updatePoliceTemplateDto.updateCoordinatesDtos.Select(c => c.Id).ToList();
+                    if (!await _context.PoliceTemplates.AnyAsync(t => t.Id == updatePoliceTemplateDto.PoliceTemplateId && t.UserId == ownerId)
+                        || await _context.Coordinates.AnyAsync(c => coordinateIds.Contains(c.Id) && c.PoliceTemplateId != updatePoliceTemplateDto.PoliceTemplateId))
+                    {
+                        return new ResponseType()
+                        {
+                            StatusCode = 404,
+                            Title = "Data not found."
+                        };
+                    }
+
                     foreach (var coordinate in updatePoliceTemplateDto.updateCoordinatesDtos)
                     {
                         var checkCoordinatesExist = await _context.Coordinates
