@@ -85,6 +85,7 @@ namespace DataLayer.Tests
         public async Task Only_the_latest_login_otp_is_valid()
         {
             var org = await _host.Organisation("otp@login.test");
+            Assert.Equal(403, (await Auth.validateOtp(org, null!)).StatusCode);
             Assert.Equal((200, "Otp Code sent successfully."), ((await Auth.GenerateOtp(org, 111111)) is var r ? (r.StatusCode, r.Title) : default));
             Assert.Equal(200, (await Auth.GenerateOtp(org, 222222)).StatusCode);
             Assert.Contains(AccountSteps.Bodies(_host, "otp@login.test", "GarsaLia's OTP Code"), b => b.Contains("222222"));
@@ -92,6 +93,10 @@ namespace DataLayer.Tests
 
             Assert.Equal(403, (await Auth.validateOtp(org, "111111")).StatusCode);
             Assert.Equal((200, "Otp code verified successfully."), ((await Auth.validateOtp(org, "222222")) is var v ? (v.StatusCode, v.Title) : default));
+            Assert.Equal(403, (await Auth.validateOtp(org, "222222")).StatusCode);
+            Assert.Equal(200, (await Auth.GenerateOtp(org, 333333)).StatusCode);
+            await AccountSteps.Expire(_host, org);
+            Assert.Equal(403, (await Auth.validateOtp(org, "333333")).StatusCode);
         }
 
         [Fact]
@@ -114,6 +119,10 @@ namespace DataLayer.Tests
             Assert.False(await _host.Db().Otps.AnyAsync(o => o.UserId == org.Id && o.For == OtpFor.ResetPassword));
             Assert.Equal(200, (await Auth.Login(new LoginUserDto { Email = "reset@pw.test", Password = "newpw" })).StatusCode);
             Assert.Equal(404, (await Auth.VerifyResetPasswordOtp(dto)).StatusCode);
+            Assert.Equal(200, (await Auth.ResetPassword("reset@pw.test", 5678)).StatusCode);
+            await AccountSteps.Expire(_host, org);
+            dto.OtpCode = "5678";
+            Assert.Equal((404, "Otp not matched."), ((await Auth.VerifyResetPasswordOtp(dto)) is var x ? (x.StatusCode, x.Title) : default));
         }
 
         [Fact]
@@ -157,6 +166,10 @@ namespace DataLayer.Tests
             host.Smtp.ReceivedEmail.Where(m => m.ToAddresses.Any(a => a.Address == to) && m.Headers["Subject"] == subject).Select(Body).ToArray();
 
         public static string Body(SmtpMessage mail) => mail.MessageParts[0].BodyData;
+
+        /// <summary>Makes the user's OTPs a minute older than they stay valid.</summary>
+        public static Task Expire(TestHost host, User user) => host.Db().Otps.Where(o => o.UserId == user.Id)
+            .ExecuteUpdateAsync(s => s.SetProperty(o => o.CreatedAt, o => o.CreatedAt.AddMinutes(-Otp.ValidMinutes - 1)));
 
         /// <summary>The user id in the token of the link that starts with prefix.</summary>
         public static Guid LinkUser(string body, string prefix)

@@ -3,6 +3,7 @@ using DataLayer.Dtos.ProfileDto.ViewSetNewProfile;
 using DataLayer.Dtos.UserDto;
 using DataLayer.Repository.AuthRepo;
 using DataLayer.Repository.ProfileRepo;
+using DataLayer.Repository.RoleRepo;
 using GarsaLia.Configurations;
 using Microsoft.EntityFrameworkCore;
 
@@ -56,13 +57,18 @@ namespace DataLayer.Tests
             Assert.False((await _host.Db().Users.AsNoTracking().SingleAsync(u => u.Id == org.Id)).IsEmailAuth);
             Assert.Equal((200, "Email verified successfully"), ((await Profile.VerifyTwoFactorEmailOtp(org.Id, 345678)) is var v ? (v.StatusCode, v.Title) : default));
             Assert.True((await _host.Db().Users.AsNoTracking().SingleAsync(u => u.Id == org.Id)).IsEmailAuth);
+            Assert.Equal(404, (await Profile.VerifyTwoFactorEmailOtp(org.Id, 345678)).StatusCode);
 
             Assert.Equal(200, (await Profile.DisableTwoFactorEmailOtp(org.Id, 987654)).StatusCode);
             Assert.Contains("987654", AccountSteps.Body(AccountSteps.Mail(_host, "tfa@profile.test", "GarsaLia's 2FA Disable Otp")));
             Assert.Equal(404, (await Profile.ConfirmDisableTwoFactorEmailOtp(org.Id, 345678)).StatusCode);
             Assert.Equal((200, "Two factor email authentication has been disabled."), ((await Profile.ConfirmDisableTwoFactorEmailOtp(org.Id, 987654)) is var c ? (c.StatusCode, c.Title) : default));
             Assert.False((await _host.Db().Users.AsNoTracking().SingleAsync(u => u.Id == org.Id)).IsEmailAuth);
-            Assert.Equal(2, await _host.Db().Otps.CountAsync(o => o.UserId == org.Id && o.For == OtpFor.Email));
+            Assert.Equal(404, (await Profile.ConfirmDisableTwoFactorEmailOtp(org.Id, 987654)).StatusCode);
+            Assert.False(await _host.Db().Otps.AnyAsync(o => o.UserId == org.Id));
+            Assert.Equal(200, (await Profile.GenerateTwoFactorEmailOtp(org.Id, 135790)).StatusCode);
+            await AccountSteps.Expire(_host, org);
+            Assert.Equal(404, (await Profile.VerifyTwoFactorEmailOtp(org.Id, 135790)).StatusCode);
         }
 
         [Fact]
@@ -74,6 +80,7 @@ namespace DataLayer.Tests
             Assert.Equal(404, (await Profile.VerifyTwoFactorPhoneOtp(org.Id, 1)).StatusCode);
             Assert.Equal((200, "Phone verified successfully."), ((await Profile.VerifyTwoFactorPhoneOtp(org.Id, 424242)) is var v ? (v.StatusCode, v.Title) : default));
             Assert.True((await _host.Db().Users.AsNoTracking().SingleAsync(u => u.Id == org.Id)).IsPhoneAuth);
+            Assert.Equal(404, (await Profile.VerifyTwoFactorPhoneOtp(org.Id, 424242)).StatusCode);
         }
 
         [Fact]
@@ -99,6 +106,11 @@ namespace DataLayer.Tests
             Assert.Equal((409, "User is not invited."), ((await Profile.SetNewProfile(invited.Id)) is var a ? (a.StatusCode, a.Title) : default));
             Assert.Equal(409, (await Profile.SetNewProfile(new SetNewProfileDto { Password = "x" }, invited.Id)).StatusCode);
             Assert.Equal(404, (await Profile.SetNewProfile(Guid.NewGuid())).StatusCode);
+
+            var roleless = await AccountSteps.Invite(_host, org, "norole@staff.test", "Dashboard");
+            Assert.Equal(200, (await _host.Get<IRoleRepository>().DeleteRole(roleless.RoleId!.Value)).StatusCode);
+            var nr = await Profile.SetNewProfile(roleless.Id);
+            Assert.Equal((200, null, "Owner & Co"), (nr.StatusCode, (nr.Data as ViewUserSetNewProfile)?.RoleName, (nr.Data as ViewUserSetNewProfile)?.FirmName));
         }
     }
 }

@@ -1,4 +1,5 @@
 using DataLayer.Dtos.StaffDto;
+using DataLayer.Repository.RoleRepo;
 using DataLayer.Repository.StaffRepo;
 using GarsaLia.Configurations;
 using Microsoft.EntityFrameworkCore;
@@ -78,6 +79,7 @@ namespace DataLayer.Tests
             Assert.Equal(5, asStaff["userResult"]!.Count());
             Assert.DoesNotContain(asStaff["userResult"]!, u => (string)u["Email"]! == "fay@staff.test");
             Assert.Equal(200, (await Staff.AddStaff(new AddStaffDto { FirstName = "Gus", LastName = "Nophone", Email = "gus@staff.test", RoleId = active.RoleId }, org.Id)).StatusCode);
+            Assert.Equal(200, (await Staff.AddStaff(new AddStaffDto { FirstName = "Hal", LastName = "Norole", Email = "hal@staff.test" }, org.Id)).StatusCode);
             Assert.Equal(6, (await Emails("", "", "555")).Length);
         }
 
@@ -95,6 +97,13 @@ namespace DataLayer.Tests
             Assert.Equal(2, AccountSteps.Bodies(_host, "pending@staff.test", "Set New Profile").Length);
             Assert.Single(AccountSteps.Bodies(_host, "pending@staff.test", "Set New Profile"), b => b.Contains(">Manager<"));
             Assert.Equal(404, (await Staff.UpdateStaff(new UpdateStaffDto { Id = Guid.NewGuid(), LastName = "X" })).StatusCode);
+            var other = await _host.Organisation("oth@staff.test");
+            Assert.Equal(404, (await Staff.UpdateStaff(new UpdateStaffDto { Id = other.Id, LastName = "X" })).StatusCode);
+            Assert.Equal("Owner", (await _host.Db().Users.AsNoTracking().SingleAsync(u => u.Id == other.Id)).LastName);
+
+            Assert.Equal(200, (await _host.Get<IRoleRepository>().DeleteRole(newRole.Id)).StatusCode);
+            Assert.Equal(200, (await Staff.UpdateStaff(new UpdateStaffDto { Id = invited.Id, FirstName = "Sue" })).StatusCode);
+            Assert.Contains(AccountSteps.Bodies(_host, "pending@staff.test", "Set New Profile"), b => b.Contains("Hey Sue,"));
 
             var active = await AccountSteps.Staff(_host, org, "act@staff.test", "pw", "Dashboard");
             Assert.Equal(200, (await Staff.UpdateStaff(new UpdateStaffDto { Id = active.Id, Phone = "999" })).StatusCode);

@@ -8,6 +8,9 @@ namespace GarsaLia.Models
     /// </summary>
     public class Otp
     {
+        /// <summary>Minutes a code stays valid after CreatedAt; a code that verifies is removed.</summary>
+        public const int ValidMinutes = 10;
+
         public Guid Id { get; set; }
         public Guid UserId { get; set; }
         public int otp { get; set; }

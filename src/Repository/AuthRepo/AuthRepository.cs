@@ -105,7 +105,7 @@ namespace DataLayer.Repository.AuthRepo
             }
             catch (Exception ex)
             {
-                await transaction.CommitAsync();
+                await transaction.RollbackAsync();
                 return new ResponseType { StatusCode = 500, Title = ex.Message };
             }
 
@@ -226,8 +226,10 @@ namespace DataLayer.Repository.AuthRepo
                     .Where(o => o.For == OtpFor.Login && o.UserId == userId)
                     .FirstOrDefaultAsync();
 
-                if (getOtp?.otp.ToString() == otpCode)
+                if (getOtp != null && getOtp.CreatedAt >= DateTime.UtcNow.AddMinutes(-Otp.ValidMinutes) && getOtp.otp.ToString() == otpCode)
                 {
+                    _context.Otps.RemoveRange(await _context.Otps.Where(o => o.For == OtpFor.Login && o.UserId == userId).ToListAsync());
+                    await _context.SaveChangesAsync();
                     return new ResponseType { StatusCode = 200, Title = "Otp code verified successfully." };
                 }
                 else
@@ -292,7 +294,7 @@ namespace DataLayer.Repository.AuthRepo
                         .OrderByDescending(x => x.CreatedAt)
                         .FirstOrDefaultAsync();
                         
-                    if (otpObj != null)
+                    if (otpObj != null && otpObj.CreatedAt >= DateTime.UtcNow.AddMinutes(-Otp.ValidMinutes))
                     {
 
                         if (int.Parse(resetPasswordDto.OtpCode) == otpObj.otp)
@@ -448,7 +450,7 @@ namespace DataLayer.Repository.AuthRepo
 
                 var mainAccount = await _context.Users.FindAsync(parentId);
 
-                if (mainAccount.Status != UserStatuses.Active)
+                if (mainAccount?.Status != UserStatuses.Active)
                 {
                     return new ResponseType
                     {

@@ -207,13 +207,14 @@ namespace DataLayer.Repository.ProfileRepo
             {
                 Otp? user = await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Email)
                 .OrderByDescending(x => x.CreatedAt).FirstOrDefaultAsync();
-                if (user != null)
+                if (user != null && user.CreatedAt >= DateTime.UtcNow.AddMinutes(-Otp.ValidMinutes))
                 {
                     if (user.otp == otpCode)
                     {
                         User? userTest = await _context.Users.FindAsync(userId);
 
                         userTest.IsEmailAuth = true;
+                        _context.Otps.RemoveRange(await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Email).ToListAsync());
                         await _context.SaveChangesAsync();
                         return new ResponseType
                         {
@@ -291,13 +292,14 @@ namespace DataLayer.Repository.ProfileRepo
             {
                 Otp? user = await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Email)
                 .OrderByDescending(x => x.CreatedAt).FirstOrDefaultAsync();
-                if (user != null)
+                if (user != null && user.CreatedAt >= DateTime.UtcNow.AddMinutes(-Otp.ValidMinutes))
                 {
                     if (user.otp == otp)
                     {
                         User? userTest = await _context.Users.FindAsync(userId);
 
                         userTest.IsEmailAuth = false;
+                        _context.Otps.RemoveRange(await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Email).ToListAsync());
                         await _context.SaveChangesAsync();
                         return new ResponseType
                         {
@@ -358,13 +360,14 @@ namespace DataLayer.Repository.ProfileRepo
             {
                 Otp? user = await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Phone)
                 .OrderByDescending(x => x.CreatedAt).FirstOrDefaultAsync();
-                if (user != null)
+                if (user != null && user.CreatedAt >= DateTime.UtcNow.AddMinutes(-Otp.ValidMinutes))
                 {
                     if (user.otp == otpCode)
                     {
                         User? userTest = await _context.Users.FindAsync(userId);
 
                         userTest.IsPhoneAuth = true;
+                        _context.Otps.RemoveRange(await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Phone).ToListAsync());
                         await _context.SaveChangesAsync();
                         return new ResponseType
                         {
@@ -454,7 +457,7 @@ namespace DataLayer.Repository.ProfileRepo
 
                     ViewUserSetNewProfile viewUserDto = new();
                     _mapper.Map(user, viewUserDto);
-                    viewUserDto.RoleName = user.Role.RoleName;
+                    viewUserDto.RoleName = user.Role?.RoleName;
                     viewUserDto.FirmName = organzationUser.FirmName;
                     viewUserDto.Country = organzationUser.Country;
                     viewUserDto.Street = organzationUser.Street;

@@ -322,6 +322,14 @@ namespace DataLayer.Repository.RoleRepo
                 foreach (var dto in updatePermissionsDtos)
                 {
                     var permissionToUpdate = permissionsToUpdate.FirstOrDefault(p => p.Id == dto.Id);
+                    if (permissionToUpdate == null)
+                    {
+                        return new ResponseType
+                        {
+                            StatusCode = 404,
+                            Title = "Data not found."
+                        };
+                    }
                     _mapper.Map(dto, permissionToUpdate);
                 }
 

@@ -48,7 +48,14 @@ namespace DataLayer.Repository.StaffRepo
                     string template = ResendStaffEmail.SendStaffEmail(_config);
                     template = template.Replace("[[receiverName]]",user.FirstName);
                     template = template.Replace("[[href]]",href);
-                    await _emailServices.SendEmailAsync(user.Email, "Set New Profile", template);
+                    if (!await _emailServices.SendEmailAsync(user.Email, "Set New Profile", template))
+                    {
+                        return new ResponseType
+                        {
+                            StatusCode = 409,
+                            Title = "Failed to send email! Please try again later."
+                        };
+                    }
                     return new ResponseType
                     {
                         StatusCode = (int)HttpStatusCode.OK,
@@ -107,7 +114,7 @@ namespace DataLayer.Repository.StaffRepo
 
                 var token = _jwtToken.GenerateToken(user);
                 
-                bool emailSent = await sendEmail(addStaffDto.FirstName, addStaffDto.Email, token, userInfo.FirstName, role.RoleName);
+                bool emailSent = await sendEmail(addStaffDto.FirstName, addStaffDto.Email, token, userInfo.FirstName, role?.RoleName);
                 if (!emailSent)
                 {    
                     await transaction.RollbackAsync();
@@ -173,6 +180,7 @@ namespace DataLayer.Repository.StaffRepo
                     result = result.Where(c => (int)c.Status == status.Value);
                 }
 
+                result = result.Where(x => x.Id != userId);
                 var staff = result.OrderByDescending(x => x.CreatedAt).Skip(skipCount).Take(pageSize).ToList();
                 int staffCount = result.Count();
 
@@ -274,7 +282,7 @@ namespace DataLayer.Repository.StaffRepo
                 User? userInfo = await _context.Users.FindAsync(userId);
                 
                 var parentId = (userInfo != null && userInfo.ParentId.HasValue) ? userInfo?.ParentId : userInfo?.Id;
-                User? user = await _context.Users.Include(user => user.userRole).Where(user => user.Id == updateStaffDto.Id).FirstOrDefaultAsync();
+                User? user = await _context.Users.Include(user => user.userRole).Where(user => user.Id == updateStaffDto.Id && (user.ParentId ?? user.Id) == parentId).FirstOrDefaultAsync();
                 
                 if (user != null)
                 {
@@ -284,7 +292,7 @@ namespace DataLayer.Repository.StaffRepo
                     {
                         //send mail
                         var jwtToken = _jwtToken.GenerateToken(user);
-                        await sendEmail(user.FirstName, user.Email, jwtToken, userInfo.FirstName, role.RoleName);
+                        await sendEmail(user.FirstName, user.Email, jwtToken, userInfo.FirstName, role?.RoleName);
                     }
 
                     await _context.SaveChangesAsync(true);
