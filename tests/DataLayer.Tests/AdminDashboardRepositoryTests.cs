@@ -86,6 +86,17 @@ namespace DataLayer.Tests
             Assert.Equal((0, 1, 0, 0, 2 * plan.Amount, 2), (lastweek.ActiveSubscribers, lastweek.BlockedSubscribers, lastweek.ExpiredSubscribers, lastweek.RenewedSubscribers, lastweek.revenueStats!.TotalRevenue, lastweek.revenueStats.PaymentsCount));
             Assert.Equal(new[] { ("Chad", 1) }, lastweek.countryStats!.Select(c => (c.Country, c.UserCount)));
             Assert.Single(lastweek.subscriberStats!);
+            // Ten newer organisations leave Charlie in last week's table.
+            for (var i = 0; i < 10; i++) await _host.Organisation($"adm-new{i}@org.test");
+            Assert.Single((await admin.GetDashboardStats("lastweek")).subscriberStats!);
+
+            // A section that fails (here on a closed context) answers 500 with its message.
+            var closed = _host.Db();
+            await closed.DisposeAsync();
+            var failed = await new AdminDashboardRepository(closed, null!, null!).DashboardStats("daily");
+            Assert.Equal(500, failed.StatusCode);
+            Assert.Null(failed.Data);
+            Assert.Contains("disposed", failed.Title);
         }
     }
 }

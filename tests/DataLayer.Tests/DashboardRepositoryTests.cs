@@ -115,13 +115,12 @@ namespace DataLayer.Tests
         }
 
         [Fact]
-        public async Task DashboardStats_of_an_unknown_user_is_an_empty_dashboard_with_status_200()
+        public async Task DashboardStats_of_an_unknown_user_answers_500()
         {
             var resp = await Dashboard.DashboardStats("daily", null, null, Guid.NewGuid());
-            Assert.Equal(200, resp.StatusCode);
-            var data = Assert.Single((GlobalDashboardDto[])resp.Data!);
-            Assert.Null(data.MonthlyReportDetail);
-            Assert.Null(data.MonthlyReport);
+            Assert.Equal(500, resp.StatusCode);
+            Assert.Null(resp.Data);
+            await Assert.ThrowsAsync<NullReferenceException>(() => Dashboard.GetDashboardStats("daily", null, null, Guid.NewGuid()));
         }
 
         [Fact]
@@ -188,6 +187,7 @@ namespace DataLayer.Tests
             await Rows("yearly", year, 12, true);
             await Rows("lastyear", year.AddYears(-1), 12, true);
             await Rows("custom", today.AddDays(-1), 2, false, today.AddDays(1).AddTicks(-1));
+            await Rows("custom", today.AddDays(-1), 1, false, today.AddDays(-1));
             await Rows("anything", DateTime.Now.Date.AddDays(-6), 7, false);
 
             var lastweek = await Dashboard.GetDashboardStats("lastweek", null, null, other.Id);
@@ -197,8 +197,11 @@ namespace DataLayer.Tests
             Assert.Equal(Days(month.AddMonths(-1), month), (await Dashboard.GetDashboardStats("lastmonth", null, null, other.Id)).MonthlyReport!.Select(m => (m.DateTime, m.GeneratedFiles)));
             Assert.Equal(Enumerable.Range(-7, 7).Select(i => monday.AddDays(i)).Select(d => (d, Cases(d, d.AddDays(1)), Cases(d, d.AddDays(1)), Cases(d, d.AddDays(1)))),
                 (await Dashboard.GetProfitModelDashboardCounts(other.Id, "lastweek", null, null)).Select(r => (r.DateTime, r.QualifiedCounts, r.UnQualifiedCounts, r.StandByCounts)));
-            var y = Assert.Single(await Dashboard.GetProfitModelDashboardCounts(other.Id, "yesterday", null, null));
-            Assert.Equal(Enumerable.Repeat(Cases(today.AddDays(-1), today), 3), new[] { y.QualifiedCounts, y.UnQualifiedCounts, y.StandByCounts });
+            foreach (var type in new[] { "yesterday", "custom" }) // custom: the whole of a plain end date
+            {
+                var y = Assert.Single(await Dashboard.GetProfitModelDashboardCounts(other.Id, type, today.AddDays(-1), today.AddDays(-1)));
+                Assert.Equal(Enumerable.Repeat(Cases(today.AddDays(-1), today), 3), new[] { y.QualifiedCounts, y.UnQualifiedCounts, y.StandByCounts });
+            }
         }
 
         [Fact]

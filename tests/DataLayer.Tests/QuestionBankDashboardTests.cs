@@ -29,12 +29,12 @@ namespace DataLayer.Tests
             await db.SaveChangesAsync();
             var repo = _host.Get<IDashboardRepository>();
 
-            // Percent is taken over every chosen option (5), whatever the organisation or period.
+            // Percent is taken over the options the breakdown counts, of its organisation and period.
             var all = await repo.GetQualificationBreakDown(parent, null, null, "custom");
-            Assert.Equal(new[] { ("Female", 2, 40d), ("Male", 1, 20d), ("Yes", 1, 20d) }, all.OrderByDescending(x => x.Count).ThenBy(x => x.Label).Select(x => (x.Label!, x.Count, x.Percent)));
+            Assert.Equal(new[] { ("Female", 2, 50d), ("Male", 1, 25d), ("Yes", 1, 25d) }, all.OrderByDescending(x => x.Count).ThenBy(x => x.Label).Select(x => (x.Label!, x.Count, x.Percent)));
             Assert.Equal(2, all[0].Count);
             var february = await repo.GetQualificationBreakDown(parent, new DateTime(2025, 2, 1), new DateTime(2025, 2, 28), "custom");
-            Assert.Equal(new[] { ("Female", 1), ("Male", 1) }, february.OrderBy(x => x.Label).Select(x => (x.Label!, x.Count)));
+            Assert.Equal(new[] { ("Female", 1, 50d), ("Male", 1, 50d) }, february.OrderBy(x => x.Label).Select(x => (x.Label!, x.Count, x.Percent)));
             Assert.Empty(await repo.GetQualificationBreakDown(parent, null, new DateTime(2024, 12, 31), "custom"));
 
             var months = await repo.GetMonthlyReport();

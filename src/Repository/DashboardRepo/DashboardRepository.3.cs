@@ -116,15 +116,14 @@ public partial class DashboardRepository : IDashboardRepository
     }
 
     /// <summary>
-    /// Only bills whose IDparnet matches and whose IDshope is null are counted, so bills tied to a
-    /// shop never appear here even though the report is labelled "Brand"; the type argument is not
-    /// read.
+    /// The shop's bills (IDshope is parentId, the shop's id) per month, labelled "Shop"; the type
+    /// argument is not read.
     /// </summary>
     public async Task<List<MonthlyReportDto>> GetShopMonthlyReportAsync(
     Guid parentId, DateTime? from, DateTime? to, string? type)
     {
             var query = context.googelBills
-                .Where(b => b.IDparnet == parentId && b.IDshope == null && b.IsDeleted == false);
+                .Where(b => b.IDshope == parentId && b.IsDeleted == false);
 
             // Both bounds are inclusive; with no bounds the whole history is reported.
             if (from.HasValue) query = query.Where(b => b.CreateTime >= from.Value);
@@ -173,7 +172,7 @@ public partial class DashboardRepository : IDashboardRepository
          return new MonthlyReportDto
          {
              ParentId = parentId,
-             ParentType = "Brand",
+             ParentType = "Shop",
              Month = $"{g.Key.Year}-{g.Key.Month:D2}",
              TotalMoneySpent = moneyByCategory.Sum(c => c.Total ?? 0),
              TotalQuantityOrServed = quantitiesByUnit.Sum(q => q.Total ?? 0),

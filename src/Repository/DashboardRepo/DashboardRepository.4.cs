@@ -372,10 +372,10 @@ namespace DataLayer.Repository.DashboardRepo
 
                 case "custom":
 
-                    var reportsQuriec1 = reportQuery.Where(r => r.CreatedAt >= from && r.CreatedAt <= to);
+                    var reportsQuriec1 = reportQuery.Where(r => r.CreatedAt >= from && r.CreatedAt.Date <= to);
                     var caseQuery3 = reportQuery
                                     .SelectMany(r => r.Cases)
-                                    .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= from && c.FinalizedDate <= to);
+                                    .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= from && c.FinalizedDate.Value.Date <= to);
 
                     var customDate = from.Value;
 

@@ -20,7 +20,10 @@ namespace DataLayer.Repository.DashboardRepo
     DateTime? to,
     string type)
         {
-            var totalUsers = await _db.UserOptions.CountAsync();
+            // The answers the breakdown below counts (same organisation and dates), so the shares
+            // add up to 100.
+            var totalUsers = await _db.UserOptions.CountAsync(uo => uo.Option!.QuestionBank!.ParentId == parentId &&
+                (!@from.HasValue || uo.Attempt!.AttemptDate >= @from.Value) && (!to.HasValue || uo.Attempt!.AttemptDate <= to.Value));
             // Both bounds are inclusive, and AttemptDate is compared with its time of day, so a
             // "to" value at midnight leaves out later attempts on that day.
             var q =

@@ -303,9 +303,9 @@ namespace DataLayer.Repository.DashboardRepo
                     }
                 case "custom":
                     {
-                        var qualifiedData = reportData.SelectMany(c => c.Cases).Where(x => x.QualifiedDate >= from && x.QualifiedDate <= to);
-                        var unqualifiedData = reportData.SelectMany(c => c.Cases).Where(x => x.UnQualifiedDate >= from && x.UnQualifiedDate <= to);
-                        var standByData = reportData.SelectMany(c => c.Cases).Where(x => x.StandByDate >= from && x.StandByDate <= to);
+                        var qualifiedData = reportData.SelectMany(c => c.Cases).Where(x => x.QualifiedDate >= from && x.QualifiedDate.Value.Date <= to);
+                        var unqualifiedData = reportData.SelectMany(c => c.Cases).Where(x => x.UnQualifiedDate >= from && x.UnQualifiedDate.Value.Date <= to);
+                        var standByData = reportData.SelectMany(c => c.Cases).Where(x => x.StandByDate >= from && x.StandByDate.Value.Date <= to);
 
                         var qualifiedByDay = qualifiedData
                             .GroupBy(r => r.QualifiedDate.Value.Date)

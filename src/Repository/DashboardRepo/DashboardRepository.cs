@@ -26,24 +26,31 @@ namespace DataLayer.Repository.DashboardRepo
 
 
         /// <summary>
-        /// The status is always 200 with "Data found", because GetDashboardStats never throws.
-        /// Consumers must tell an empty result apart by its contents, not by the status.
+        /// 200 with "Data found" and the dashboard; 500 with the error's message when any part of
+        /// GetDashboardStats fails, an unknown user included.
         /// </summary>
         public async Task<ResponseType> DashboardStats(string type, DateTime? from, DateTime? to, Guid? userId)
         {
-            var data = await GetDashboardStats(type, from, to, userId);
-
-            // The single dashboard object is wrapped in a one-element array, so clients read it as
-            // Data[0].
-            return new ResponseType
+            try
             {
-                StatusCode = 200,
-                Title = "Data found",
-                Data = new[]
+                var data = await GetDashboardStats(type, from, to, userId);
+
+                // The single dashboard object is wrapped in a one-element array, so clients read it as
+                // Data[0].
+                return new ResponseType
                 {
-                    data
-                }
-            };
+                    StatusCode = 200,
+                    Title = "Data found",
+                    Data = new[]
+                    {
+                        data
+                    }
+                };
+            }
+            catch (Exception ex)
+            {
+                return new ResponseType { StatusCode = 500, Title = ex.Message };
+            }
         }
 
         public async Task<GlobalDashboardDto> GetDashboardStats(string type, DateTime? from, DateTime? to, Guid? userId)
@@ -54,8 +61,8 @@ namespace DataLayer.Repository.DashboardRepo
                 var user = await _context.Users.FindAsync(userId);
                 // An account with a ParentId reports on its parent's data, and a top-level account
                 // reports on its own, so everyone in one organisation sees the same figures. If
-                // FindAsync returns null, the dereference throws, and the catch below turns that
-                // into an empty result.
+                // FindAsync returns null, the dereference throws, and the catch below passes that
+                // on.
                 Guid parentId = user!.ParentId == null ? user.Id : user.ParentId.Value;
 
 
@@ -86,13 +93,9 @@ namespace DataLayer.Repository.DashboardRepo
             catch (Exception)
             {
 
-                // Any exception in any of the sub-queries ends here. The caller then gets a DTO
-                // with only default values and no error detail, and DashboardStats still wraps it
-                // with status 200.
-                return new GlobalDashboardDto
-                {
-                  
-                };
+                // Any exception in any of the sub-queries ends here and is passed on, so
+                // DashboardStats answers 500 with its message.
+                throw;
             }
         }
         /// <summary>

@@ -6,11 +6,12 @@ namespace DataLayer.Repository.DashboardRepo
     public interface IDashboardRepository
     {
         /// <summary>
-        /// Always status 200; the dashboard of the user's organisation is Data[0].
+        /// Status 200 with the dashboard of the user's organisation as Data[0]; 500 with the error's
+        /// message when any part fails.
         /// </summary>
         Task<ResponseType> DashboardStats(string type, DateTime? from, DateTime? to, Guid? userId);
         /// <summary>
-        /// An empty dashboard when any part fails.
+        /// Throws when any part fails.
         /// </summary>
         Task<GlobalDashboardDto> GetDashboardStats(string type, DateTime? from, DateTime? to, Guid? userId);
         Task<GlobalDashboardDto> DownloadFileCountsCsv(string type, DateTime? from, DateTime? to, Guid? userId);

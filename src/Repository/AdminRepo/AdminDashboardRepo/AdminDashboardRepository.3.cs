@@ -16,10 +16,9 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
         /// </summary>
         private List<ViewSubscriberStats> GetSubscriberStats(string type = null, DateTime? from = null, DateTime? to = null)
         {
-            // Take(10) is applied before any period filter, so each period below narrows these ten
-            // newest users rather than finding the ten newest within the period. The query stays
-            // deferred until ToList in the chosen case.
-            var users = _context.Users.Where(x => x.userRole != null && x.userRole.Name == "organization").OrderByDescending(x => x.CreatedAt).Take(10);
+            // Each period below filters these users first and then takes the ten newest within
+            // it. The query stays deferred until ToList in the chosen case.
+            var users = _context.Users.Where(x => x.userRole != null && x.userRole.Name == "organization").OrderByDescending(x => x.CreatedAt);
 
             // Midnight of the current UTC day. The calendar-based periods (last week, month,
             // quarter, year) are measured from it.
@@ -31,7 +30,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
             {
                 // No period means all time: neither users nor counts are filtered by date.
                 case null:
-                    return users.Select(user => new ViewSubscriberStats()
+                    return users.Take(10).Select(user => new ViewSubscriberStats()
                     {
                         FirstName = user.FirstName,
                         LastName = user.LastName,
@@ -51,7 +50,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
                 // Rolling 24 hours ending now, not the calendar day. The same window limits both
                 // the users listed and every count.
                 case "daily":
-                    return users.Where(x => x.CreatedAt >= DateTime.UtcNow.AddDays(-1) && x.CreatedAt <= DateTime.UtcNow).Select(user => new ViewSubscriberStats()
+                    return users.Where(x => x.CreatedAt >= DateTime.UtcNow.AddDays(-1) && x.CreatedAt <= DateTime.UtcNow).Take(10).Select(user => new ViewSubscriberStats()
                     {
                         FirstName = user.FirstName,
                         LastName = user.LastName,
@@ -70,7 +69,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
 
                 // Rolling 7 days ending now, not a calendar week.
                 case "weekly":
-                    return users.Where(x => x.CreatedAt >= DateTime.UtcNow.AddDays(-7) && x.CreatedAt <= DateTime.UtcNow).Select(user => new ViewSubscriberStats()
+                    return users.Where(x => x.CreatedAt >= DateTime.UtcNow.AddDays(-7) && x.CreatedAt <= DateTime.UtcNow).Take(10).Select(user => new ViewSubscriberStats()
                     {
                             FirstName = user.FirstName,
                             LastName = user.LastName,
@@ -89,7 +88,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
                     }).ToList();
                 // A fixed 30 days back, whatever the length of the current month.
                 case "monthly":
-                    return users.Where(x => x.CreatedAt >= DateTime.UtcNow.AddDays(-30) && x.CreatedAt <= DateTime.UtcNow).Select(user => new ViewSubscriberStats()
+                    return users.Where(x => x.CreatedAt >= DateTime.UtcNow.AddDays(-30) && x.CreatedAt <= DateTime.UtcNow).Take(10).Select(user => new ViewSubscriberStats()
                     {
                         FirstName = user.FirstName,
                         LastName = user.LastName,
@@ -109,7 +108,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
 
                 // A fixed 90 days back, not the current calendar quarter.
                 case "quarterly":
-                    return users.Where(x => x.CreatedAt >= DateTime.UtcNow.AddDays(-90) && x.CreatedAt <= DateTime.UtcNow).Select(user => new ViewSubscriberStats()
+                    return users.Where(x => x.CreatedAt >= DateTime.UtcNow.AddDays(-90) && x.CreatedAt <= DateTime.UtcNow).Take(10).Select(user => new ViewSubscriberStats()
                     {
                         FirstName = user.FirstName,
                         LastName = user.LastName,
@@ -129,7 +128,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
 
                 // A fixed 365 days back, so a leap year loses one day.
                 case "yearly":
-                    return users.Where(x => x.CreatedAt >= DateTime.UtcNow.AddDays(-365) && x.CreatedAt <= DateTime.UtcNow).Select(user => new ViewSubscriberStats()
+                    return users.Where(x => x.CreatedAt >= DateTime.UtcNow.AddDays(-365) && x.CreatedAt <= DateTime.UtcNow).Take(10).Select(user => new ViewSubscriberStats()
                     {
                         FirstName = user.FirstName,
                         LastName = user.LastName,
@@ -154,7 +153,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
 
                     // Comparing whole dates matches any record from yesterday, whatever its time
                     // of day.
-                    return users.Where(x => x.CreatedAt.Date == yesterdayStart).Select(user => new ViewSubscriberStats()
+                    return users.Where(x => x.CreatedAt.Date == yesterdayStart).Take(10).Select(user => new ViewSubscriberStats()
                     {
                         FirstName = user.FirstName,
                         LastName = user.LastName,
@@ -182,7 +181,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
                     // the whole final day is included.
                     var lastWeekEndDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1); // End of last week
 
-                    return users.Where(x => x.CreatedAt.Date >= lastWeekStartDate && x.CreatedAt.Date <= lastWeekEndDate).Select(user => new ViewSubscriberStats()
+                    return users.Where(x => x.CreatedAt.Date >= lastWeekStartDate && x.CreatedAt.Date <= lastWeekEndDate).Take(10).Select(user => new ViewSubscriberStats()
                     {
                         FirstName = user.FirstName,
                         LastName = user.LastName,
@@ -208,7 +207,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
                     // whatever its length.
                     var previousMonthEndDate = new DateTime(today.Year, today.Month, 1).AddDays(-1); // Last day of last month
 
-                    return users.Where(x => x.CreatedAt.Date >= previousMonthStartDate && x.CreatedAt.Date <= previousMonthEndDate).Select(user => new ViewSubscriberStats()
+                    return users.Where(x => x.CreatedAt.Date >= previousMonthStartDate && x.CreatedAt.Date <= previousMonthEndDate).Take(10).Select(user => new ViewSubscriberStats()
                     {
                         FirstName = user.FirstName,
                         LastName = user.LastName,
@@ -255,7 +254,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
 
                     // Both bounds fall on a quarter boundary, so comparing dates covers the three
                     // months in full.
-                    return users.Where(x => x.CreatedAt.Date >= previousQuarterStart && x.CreatedAt.Date <= previousQuarterEnd).Select(user => new ViewSubscriberStats()
+                    return users.Where(x => x.CreatedAt.Date >= previousQuarterStart && x.CreatedAt.Date <= previousQuarterEnd).Take(10).Select(user => new ViewSubscriberStats()
                     {
                         FirstName = user.FirstName,
                         LastName = user.LastName,
@@ -280,7 +279,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
                     // include that whole day.
                     DateTime last_Year_EndDate = new DateTime(today.Year - 1, 12, 31); // End of last year (December 31st)
 
-                    return users.Where(x => x.CreatedAt.Date >= last_Year_StartDate && x.CreatedAt.Date <= last_Year_EndDate).Select(user => new ViewSubscriberStats()
+                    return users.Where(x => x.CreatedAt.Date >= last_Year_StartDate && x.CreatedAt.Date <= last_Year_EndDate).Take(10).Select(user => new ViewSubscriberStats()
                     {
                         FirstName = user.FirstName,
                         LastName = user.LastName,
@@ -301,7 +300,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
                 // midnight leaves out the rest of that day. If from or to is null, the lifted
                 // comparison is never true and no user matches.
                 case "custom":
-                    return users.Where(x => x.CreatedAt >= from && x.CreatedAt <= to).Select(user => new ViewSubscriberStats()
+                    return users.Where(x => x.CreatedAt >= from && x.CreatedAt <= to).Take(10).Select(user => new ViewSubscriberStats()
                     {
                         FirstName = user.FirstName,
                         LastName = user.LastName,

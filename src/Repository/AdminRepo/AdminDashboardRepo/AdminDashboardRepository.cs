@@ -54,9 +54,9 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
             }
             catch (Exception)
             {
-                // Any failure in one section yields an empty stats object, so DashboardStats still
-                // reports 200 with empty data.
-                return new ViewDashboardStats();
+                // A failure in any section is passed on, so DashboardStats answers 500 with its
+                // message.
+                throw;
             }
         }
         public async Task<GlobalDashboardDto> DownloadFileCountsCsv(string? type, DateTime? from, DateTime? to, Guid? organizationId)
