@@ -56,6 +56,10 @@ namespace DataLayer.Tests
             Assert.False(await _host.Db().Roles.AnyAsync(r => r.Id == role.Id));
             Assert.False(await _host.Db().Permissions.AnyAsync(p => p.RoleId == role.Id));
             Assert.Equal((404, "Role not found."), ((await repo.DeleteRole(role.Id)).StatusCode, (await repo.DeleteRole(Guid.NewGuid())).Title));
+            var idle = await _host.Db().Roles.SingleAsync(r => r.RoleName == "Cashier");
+            Assert.Equal(200, (await repo.UpdateRole(new UpdateRoleDto { Id = idle.Id, RoleName = "Idle" })).StatusCode);
+            Assert.Equal(200, (await repo.DeleteRole(idle.Id)).StatusCode);
+            Assert.False(await _host.Db().Roles.AnyAsync(r => r.Id == idle.Id));
         }
     }
 }

@@ -55,6 +55,11 @@ namespace DataLayer.Tests
             var again = await repo.AddSubscriber(dto);
             Assert.Equal((409, "This email has already been taken."), (again.StatusCode, again.Title));
             Assert.Equal(1, await _host.Db().Users.CountAsync(u => u.Email == dto.Email));
+
+            // An admin deleted since signing in: the invite fails after the save and must leave nothing.
+            _host.SignIn(new GarsaLia.Models.User { Id = Guid.NewGuid(), Email = "gone@prms.test" });
+            Assert.Equal(500, (await repo.AddSubscriber(new AddSubscriberDto { FirstName = "Gus", Email = "gus@prms.test" })).StatusCode);
+            Assert.False(await _host.Db().Users.AnyAsync(u => u.Email == "gus@prms.test"));
         }
 
         [Fact]

@@ -162,7 +162,7 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
             try
             {
                 var result = await _context.Roles.Include(r => r.Permissions).FirstOrDefaultAsync(r => r.Id == roleId);
-                if (result != null && result.Permissions.Any())
+                if (result != null)
                 {
                     _context.Permissions.RemoveRange(result.Permissions);
                     _context.Roles.Remove(result);
@@ -191,6 +191,10 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
                 foreach (var dto in updatePermissionsDtos)
                 {
                     var permissionToUpdate = permissionsToUpdate.FirstOrDefault(p => p.Id == dto.Id);
+                    if (permissionToUpdate == null)
+                    {
+                        return new ResponseType { StatusCode = 404, Title = "Permission not found." };
+                    }
                     _mapper.Map(dto, permissionToUpdate);
                 }
                 await _context.SaveChangesAsync();
@@ -207,6 +211,10 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
             try
             {
                 var roleToUpdate = await _context.Roles.FindAsync(updateRoleDto.Id);
+                if (roleToUpdate == null)
+                {
+                    return new ResponseType { StatusCode = 404, Title = "Role not found." };
+                }
                 var role = roleToUpdate;
                 role.RoleName = updateRoleDto.RoleName;
                 role.UpdatedAt = DateTime.UtcNow;

@@ -227,7 +227,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
                 //Get the parents list include children
                 var query = _context.Users.Where(x => x.Id == parentId).Include(u => u.Children).ThenInclude(c => c.Role);
                 int skipCount = pageNo * pageSize;
-                IEnumerable<User> staff = (await query.FirstOrDefaultAsync()).Children;
+                IEnumerable<User> staff = (await query.FirstOrDefaultAsync()).Children.Where(c => c.Id != userId);
 
                 if (!string.IsNullOrEmpty(name))
                 {

@@ -291,7 +291,7 @@ namespace DataLayer.Repository.AdminRepo.AdminSubscriberRepo
 
                 catch (Exception ex)
                 {
-                    await tran.CommitAsync();
+                    await tran.RollbackAsync();
                     response.StatusCode = StatusCodes.Status500InternalServerError;
                     response.Title = ex.Message;
                     return response;
@@ -336,6 +336,14 @@ namespace DataLayer.Repository.AdminRepo.AdminSubscriberRepo
             try
             {
                 var user = await _context.Users.Where(x => x.Id == userId).FirstOrDefaultAsync();
+                if (user == null)
+                {
+                    return new ResponseType()
+                    {
+                        StatusCode = StatusCodes.Status404NotFound,
+                        Title = "User not found."
+                    };
+                }
                 user.Status = userStatus;
                 await _context.SaveChangesAsync();
 
