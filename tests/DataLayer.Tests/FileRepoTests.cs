@@ -89,6 +89,13 @@ namespace DataLayer.Tests
             var bobView = (ViewCaseDto)(await Repo.ViewCaseById(bob)).Data!;
             Assert.Equal((cy, "Olga Owner", QualificationStatuses.Verified), (bobView.NextCaseId, bobView.CaseLogs.Single().UserName, bobView.CaseLogs.Single().QualificationStatus));
             Assert.Equal(Guid.Empty, ((ViewCaseDto)(await Repo.ViewCaseById(cy)).Data!).NextCaseId);
+
+            await _host.Db().Cases.Where(x => x.Id == cy).ExecuteUpdateAsync(s => s.SetProperty(x => x.Pages, (string?)null).SetProperty(x => x.ExtraData, (string?)null));
+            await _host.Db().Cases.Where(x => x.Id == bob).ExecuteUpdateAsync(s => s.SetProperty(x => x.Pages, "iv-ix"));
+            var (annView, cyView) = (await Repo.ViewCaseById(ann), await Repo.ViewCaseById(cy));
+            Assert.Equal((200, bob, 200, 0), (annView.StatusCode, ((ViewCaseDto)annView.Data!).NextCaseId, cyView.StatusCode, ((ViewCaseDto)cyView.Data!).ExtraData.Count));
+            var first = await Repo.ViewReportById(report, 0, 1);
+            Assert.Equal((200, "Ann Lee"), (first.StatusCode, Files.J(first)["Report"]!["Cases"]!.Single()["ClientName"]!.ToString()));
         }
 
         [Fact]

@@ -29,6 +29,8 @@ namespace DataLayer.Tests
             Assert.Equal((200, "Data found.", "True False 0 3 2"), (page.StatusCode, page.Title, Files.Paging(page)));
             var last = await search.GetAllCases(org.Id, 1, 2, "", "", "", "", "", "", "");
             Assert.Equal(("False True 1 3 2", 1), (Files.Paging(last), Files.J(last)["result"]!.Count()));
+            var names = new[] { page, last }.SelectMany(p => Files.J(p)["result"]!.Select(c => (string)c["ClientName"]!)).ToList();
+            Assert.Equal(("Ann Cole", 3), (names[0], names.Distinct().Count()));
 
             async Task<IEnumerable<string>> Clients(string client = "", string from = "", string to = "", string qualification = "", string verification = "", string file = "", string caseNo = "") =>
                 Files.J(await search.GetAllCases(org.Id, 0, 10, client, from, to, qualification, verification, file, caseNo))["result"]!.Select(c => (string)c["ClientName"]!).Order();

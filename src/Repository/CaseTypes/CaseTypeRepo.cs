@@ -29,7 +29,7 @@ namespace DataLayer.Repository.CaseTypes
                 // Loads the whole CaseTypes table into memory in one query, with no filter or
                 // paging.
                 var types = await _dbContext.CaseTypes.ToListAsync();
-                if (types == null)
+                if (types.Count == 0)
                 {
                     return new ResponseType
                     {

@@ -180,6 +180,14 @@ namespace DataLayer.Repository.FileRepo
 
                         _context.Cases.Update(getCase);
                     }
+                    else
+                    {
+                        return new ResponseType
+                        {
+                            StatusCode = 404,
+                            Title = "Data not found."
+                        };
+                    }
                     await _context.SaveChangesAsync();
                     return new ResponseType
                     {
@@ -218,7 +226,7 @@ namespace DataLayer.Repository.FileRepo
               
                 if (report != null)
                 {
-                    var cases = report.Cases.OrderBy(x=> int.Parse(x.Pages.Split('-')[0])).Skip(skipCount).Take(pageSize).ToList();
+                    var cases = report.Cases.OrderBy(x=> int.TryParse(x.Pages?.Split('-')[0], out var first) ? first : int.MaxValue).Skip(skipCount).Take(pageSize).ToList();
                     var casesCount = report.Cases.Count();
                     var r = new ViewReportDto();
                     r.Cases=new List<ViewAllCasesDto>();
@@ -400,7 +408,7 @@ namespace DataLayer.Repository.FileRepo
                     CaseNo = c.CaseNo,
                     Pages = c.Pages,
                     ExtractedData = JObject.Parse(c.ExtractedData),
-                    ExtraData = JArray.Parse(c.ExtraData),
+                    ExtraData = string.IsNullOrEmpty(c.ExtraData) ? new JArray() : JArray.Parse(c.ExtraData),
                     FilePath = c.FilePath,
                     VerificationStatus = c.VerificationStatus,
                     Status = c.Status,
@@ -432,7 +440,7 @@ namespace DataLayer.Repository.FileRepo
 
                 var cases = await _context.Reports.Where(x => x.Id == getCase.ReportId).SelectMany(x => x.Cases).ToListAsync();
                 
-                var ids = cases.Where(c => c.Pages!=null &&c.Pages.Contains("-")).OrderBy(c => int.Parse(c.Pages.Split('-')[0])).Select(c=> c.Id).ToList();
+                var ids = cases.Where(c => c.Pages!=null &&c.Pages.Contains("-")).OrderBy(c => int.TryParse(c.Pages.Split('-')[0], out var first) ? first : int.MaxValue).Select(c=> c.Id).ToList();
                 var id = ids.SkipWhile(id => id != getCase.Id).Skip(1);
 
                 getCase.NextCaseId = id.FirstOrDefault();
@@ -587,7 +595,7 @@ namespace DataLayer.Repository.FileRepo
                     var p = passengers.ToList();
                     foreach(var a in p)
                     {
-                        if(a.Value<string>("Id") == passenger.Value)
+                        if(passenger.Key == "Id" && a.Value<string>("Id") == passenger.Value)
                         {
                             foreach(var psngr in updatePassengerDto.Passengers)
                             {

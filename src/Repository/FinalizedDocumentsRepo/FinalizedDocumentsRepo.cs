@@ -121,7 +121,7 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
         {
             if (type == null)
             {
-                var file = _context.Cases.FindAsync(caseId).Result.FinalizedDocumentPath;
+                var file = (await _context.Cases.FindAsync(caseId))?.FinalizedDocumentPath ?? "";
                 if (file == "")
                 {
                     return "false";
@@ -134,7 +134,7 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
             }
             else
             {
-                var passenger = _context.Passengers.FindAsync(caseId).Result.FilePath;
+                var passenger = (await _context.Passengers.FindAsync(caseId))?.FilePath ?? "";
                 if (passenger == "")
                 {
                     return "false";

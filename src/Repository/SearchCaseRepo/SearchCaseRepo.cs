@@ -98,7 +98,7 @@ public class SearchCaseRepo : ISearchCaseRepo
             var totalCount = totalRecords;
             // For example, 25 matches with pageSize 10 gives 3 pages.
             var totalPages = (int)Math.Ceiling((double)totalCount / pageSize);
-            var result = await policeTemplates.Skip(startIndex).Take(pageSize).ToListAsync();
+            var result = await policeTemplates.OrderByDescending(x => x.AccidentDate).ThenBy(x => x.CaseId).Skip(startIndex).Take(pageSize).ToListAsync();
 
             // A page past the end comes back empty and gets 404, even when totalCount is above
             // zero.
