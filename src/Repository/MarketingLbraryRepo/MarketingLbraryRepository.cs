@@ -135,7 +135,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                 {
                     if (DateTime.TryParse(fromCreate, out DateTime fromCreateDate) & DateTime.TryParse(toCreate, out DateTime toCreateDate))
                     {
-                        response = response.Where(x => x.CreatedAt >= fromCreateDate && x.CreatedAt <= toCreateDate);
+                        response = response.Where(x => x.CreatedAt >= fromCreateDate && x.CreatedAt < toCreateDate.Date.AddDays(1));
                     }
                 }
                 // pagination calculation
