@@ -16,5 +16,8 @@ namespace GarsaLia.Models
         public int otp { get; set; }
         public OtpFor For { get; set; }
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+
+        /// <summary>Whether the code is still within ValidMinutes of CreatedAt.</summary>
+        public bool StillValid() => CreatedAt >= DateTime.UtcNow.AddMinutes(-ValidMinutes);
     }
 }

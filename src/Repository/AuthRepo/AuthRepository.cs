@@ -226,7 +226,7 @@ namespace DataLayer.Repository.AuthRepo
                     .Where(o => o.For == OtpFor.Login && o.UserId == userId)
                     .FirstOrDefaultAsync();
 
-                if (getOtp != null && getOtp.CreatedAt >= DateTime.UtcNow.AddMinutes(-Otp.ValidMinutes) && getOtp.otp.ToString() == otpCode)
+                if (getOtp != null && getOtp.StillValid() && getOtp.otp.ToString() == otpCode)
                 {
                     _context.Otps.RemoveRange(await _context.Otps.Where(o => o.For == OtpFor.Login && o.UserId == userId).ToListAsync());
                     await _context.SaveChangesAsync();
@@ -294,7 +294,7 @@ namespace DataLayer.Repository.AuthRepo
                         .OrderByDescending(x => x.CreatedAt)
                         .FirstOrDefaultAsync();
                         
-                    if (otpObj != null && otpObj.CreatedAt >= DateTime.UtcNow.AddMinutes(-Otp.ValidMinutes))
+                    if (otpObj != null && otpObj.StillValid())
                     {
 
                         if (int.Parse(resetPasswordDto.OtpCode) == otpObj.otp)

@@ -207,7 +207,7 @@ namespace DataLayer.Repository.ProfileRepo
             {
                 Otp? user = await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Email)
                 .OrderByDescending(x => x.CreatedAt).FirstOrDefaultAsync();
-                if (user != null && user.CreatedAt >= DateTime.UtcNow.AddMinutes(-Otp.ValidMinutes))
+                if (user != null && user.StillValid())
                 {
                     if (user.otp == otpCode)
                     {
@@ -292,7 +292,7 @@ namespace DataLayer.Repository.ProfileRepo
             {
                 Otp? user = await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Email)
                 .OrderByDescending(x => x.CreatedAt).FirstOrDefaultAsync();
-                if (user != null && user.CreatedAt >= DateTime.UtcNow.AddMinutes(-Otp.ValidMinutes))
+                if (user != null && user.StillValid())
                 {
                     if (user.otp == otp)
                     {
@@ -360,7 +360,7 @@ namespace DataLayer.Repository.ProfileRepo
             {
                 Otp? user = await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Phone)
                 .OrderByDescending(x => x.CreatedAt).FirstOrDefaultAsync();
-                if (user != null && user.CreatedAt >= DateTime.UtcNow.AddMinutes(-Otp.ValidMinutes))
+                if (user != null && user.StillValid())
                 {
                     if (user.otp == otpCode)
                     {
