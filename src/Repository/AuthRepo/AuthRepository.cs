@@ -15,6 +15,7 @@ using Microsoft.Extensions.Configuration;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.AuthRepo
 {
@@ -41,23 +42,23 @@ namespace DataLayer.Repository.AuthRepo
                     .Include(usr => usr.userRole)
                     .Where(usr => usr.Email == resendEmailDto.Email).FirstOrDefaultAsync();
 
-                if (getUser == null) { return new ResponseType { StatusCode = 404, Title = "No such user found with the provided email!" }; }
+                if (getUser == null) { return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "No such user found with the provided email!" }; }
 
                 var token = _jwtToken.GenerateToken(getUser);
 
                 if (!await sendEmail(getUser.FirstName, getUser.Email, token))
                 {
-                    return new ResponseType { StatusCode = 409, Title = "Failed to send email! Please try again later." };
+                    return new ResponseType { StatusCode = StatusCodes.Status409Conflict, Title = "Failed to send email! Please try again later." };
                 }
                 else
                 {
-                    return new ResponseType { StatusCode = 200, Title = "Email send successfully." };
+                    return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "Email send successfully." };
                 }
 
             }
             catch (Exception ex)
             {
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
 
@@ -72,7 +73,7 @@ namespace DataLayer.Repository.AuthRepo
                 var userCheck = _context.Users.Any(x => user != null && x != null && x.Email == user.Email);
                 if (userCheck)
                 {
-                    return new ResponseType { StatusCode = 409, Title = "This email has already been taken." };
+                    return new ResponseType { StatusCode = StatusCodes.Status409Conflict, Title = "This email has already been taken." };
                 }
                 /////////////// Logic for checking duplicate ///////////////
 
@@ -88,25 +89,25 @@ namespace DataLayer.Repository.AuthRepo
                     {
 
                         await transaction.CommitAsync();
-                        return new ResponseType { StatusCode = 200, Title = "User registered successfully." };
+                        return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "User registered successfully." };
                     }
                     else
                     {
                         await transaction.RollbackAsync();
-                        return new ResponseType { StatusCode = 409, Title = "Failed to send email! Please try again later." };
+                        return new ResponseType { StatusCode = StatusCodes.Status409Conflict, Title = "Failed to send email! Please try again later." };
                     }
                 }
                 else
                 {
                     await transaction.RollbackAsync();
-                    return new ResponseType { StatusCode = 409, Title = "Failed to send email! Please try again later." };
+                    return new ResponseType { StatusCode = StatusCodes.Status409Conflict, Title = "Failed to send email! Please try again later." };
                 }
 
             }
             catch (Exception ex)
             {
                 await transaction.RollbackAsync();
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
 
 
@@ -167,26 +168,26 @@ namespace DataLayer.Repository.AuthRepo
 
                     if (loginUserDto.Password != PasswordConfigurations.Decrypt(getUser.Password))
                     {
-                        return new ResponseType { StatusCode = 403, Title = "Either the username or password you are trying to log in with are incorrect." };
+                        return new ResponseType { StatusCode = StatusCodes.Status403Forbidden, Title = "Either the username or password you are trying to log in with are incorrect." };
                     }
                     if (mainAccount.Status != UserStatuses.Active)
                     {
-                        return new ResponseType { StatusCode = 409, Title = "Account unverified! Please verify your account.", Data = getUser };
+                        return new ResponseType { StatusCode = StatusCodes.Status409Conflict, Title = "Account unverified! Please verify your account.", Data = getUser };
                     }
                     if (getUser.userRole.Name.ToLower() == "organization" || getUser.userRole.Name.ToLower() == "staff")
                     {
-                        return new ResponseType { StatusCode = 200, Title = "User retrieved successfully.", Data = getUser };
+                        return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "User retrieved successfully.", Data = getUser };
                     }
-                    return new ResponseType { StatusCode = 404, Title = "Either the username or password you are trying to log in with are incorrect." };
+                    return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "Either the username or password you are trying to log in with are incorrect." };
                 }
             }
             catch (Exception ex)
             {
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
             /////////////// Logic for checking login ///////////////
 
-            return new ResponseType { StatusCode = 404, Title = "Either the username or password you are trying to log in with are incorrect." };
+            return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "Either the username or password you are trying to log in with are incorrect." };
         }
 
         #region GenerateOTP
@@ -205,14 +206,14 @@ namespace DataLayer.Repository.AuthRepo
                 if (emailSend == false)
                 {
                     await transaction.RollbackAsync();
-                    return new ResponseType { StatusCode = 409, Title = "Failed to send email! Please try again later." };
+                    return new ResponseType { StatusCode = StatusCodes.Status409Conflict, Title = "Failed to send email! Please try again later." };
                 }
                 await transaction.CommitAsync();
-                return new ResponseType { StatusCode = 200, Title = "Otp Code sent successfully." };
+                return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "Otp Code sent successfully." };
             }
             catch (Exception ex)
             {
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
         #region ValidateOtp
@@ -230,16 +231,16 @@ namespace DataLayer.Repository.AuthRepo
                 {
                     _context.Otps.RemoveRange(await _context.Otps.Where(o => o.For == OtpFor.Login && o.UserId == userId).ToListAsync());
                     await _context.SaveChangesAsync();
-                    return new ResponseType { StatusCode = 200, Title = "Otp code verified successfully." };
+                    return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "Otp code verified successfully." };
                 }
                 else
                 {
-                    return new ResponseType { StatusCode = 403, Title = "Invalid otp, please provide a valid otp code." };
+                    return new ResponseType { StatusCode = StatusCodes.Status403Forbidden, Title = "Invalid otp, please provide a valid otp code." };
                 }
             }
             catch (Exception ex)
             {
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
         #endregion
@@ -252,8 +253,8 @@ namespace DataLayer.Repository.AuthRepo
             try
             {
                 var getUser = await _context.Users.Where(x => x.Email.ToLower() == email.ToLower()).FirstOrDefaultAsync();
-                if (getUser == null) { return new ResponseType { StatusCode = 404, Title = "Account not found with provided email." }; }
-                if (getUser.Status != UserStatuses.Active) { return new ResponseType { StatusCode = 409, Title = "Please activate your account first." }; }
+                if (getUser == null) { return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "Account not found with provided email." }; }
+                if (getUser.Status != UserStatuses.Active) { return new ResponseType { StatusCode = StatusCodes.Status409Conflict, Title = "Please activate your account first." }; }
                 if (getUser != null)
                 {
                     var otpObj = new Otp { UserId = getUser.Id, otp = otpCode, For = OtpFor.ResetPassword };
@@ -263,23 +264,23 @@ namespace DataLayer.Repository.AuthRepo
                         _context.Otps.Add(otpObj);
                         await _context.SaveChangesAsync();
                         transaction.Commit();
-                        return new ResponseType { StatusCode = 200, Title = "OTP has been sent successfully in the email." };
+                        return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "OTP has been sent successfully in the email." };
                     }
                     else
                     {
                         transaction.Rollback();
-                        return new ResponseType { StatusCode = 409, Title = "Email sending failed." };
+                        return new ResponseType { StatusCode = StatusCodes.Status409Conflict, Title = "Email sending failed." };
                     }
                 }
                 else
                 {
-                    return new ResponseType { StatusCode = 404, Title = "No user found with the provided email." };
+                    return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "No user found with the provided email." };
                 }
             }
             catch (Exception ex)
             {
                 transaction.Rollback();
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
         public async Task<ResponseType> VerifyResetPasswordOtp(ResetPasswordDto resetPasswordDto)
@@ -308,32 +309,32 @@ namespace DataLayer.Repository.AuthRepo
                                     .ToListAsync();
                                 _context.Otps.RemoveRange(resetOtps);
                                 await _context.SaveChangesAsync();
-                                return new ResponseType { StatusCode = 200, Title = "Password updated successfully." };
+                                return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "Password updated successfully." };
                             }
                             else
                             {
-                                return new ResponseType { StatusCode = 409, Title = "Error while sending email." };
+                                return new ResponseType { StatusCode = StatusCodes.Status409Conflict, Title = "Error while sending email." };
                             }
 
                         }
                         else
                         {
-                            return new ResponseType { StatusCode = 404, Title = "Otp not matched." };
+                            return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "Otp not matched." };
                         }
                     }
                     else
                     {
-                        return new ResponseType { StatusCode = 404, Title = "Otp not matched." };
+                        return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "Otp not matched." };
                     }
                 }
                 else
                 {
-                    return new ResponseType { StatusCode = 404, Title = "User Not Found." };
+                    return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "User Not Found." };
                 }
             }
             catch (Exception ex)
             {
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
 
@@ -418,22 +419,22 @@ namespace DataLayer.Repository.AuthRepo
 
                 if (getUser == null)
                 {
-                    return new ResponseType { StatusCode = 404, Title = "User not found" };
+                    return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "User not found" };
                 }
 
                 if (getUser.Status == UserStatuses.Active)
                 {
-                    return new ResponseType { StatusCode = 403, Title = "Account already activated." };
+                    return new ResponseType { StatusCode = StatusCodes.Status403Forbidden, Title = "Account already activated." };
                 }
 
                 getUser.Status = UserStatuses.Active;
                 _context.Users.Update(getUser);
                 await _context.SaveChangesAsync();
-                return new ResponseType { StatusCode = 200, Title = "Account activated successfully." };
+                return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "Account activated successfully." };
             }
             catch (Exception ex)
             {
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
 
@@ -454,7 +455,7 @@ namespace DataLayer.Repository.AuthRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 401
+                        StatusCode = StatusCodes.Status401Unauthorized
                     };
                 }
 
@@ -514,13 +515,13 @@ namespace DataLayer.Repository.AuthRepo
                     user
                 };
 
-                return new ResponseType { StatusCode = 200, Title = "Package is subscribed.", Data = me };
+                return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "Package is subscribed.", Data = me };
 
 
             }
             catch (Exception ex)
             {
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
 

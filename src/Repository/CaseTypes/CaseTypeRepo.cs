@@ -2,6 +2,7 @@ using DataLayer.Utils.TokenClaims;
 using GarsaLia.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
 using DataLayer.Utils;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.CaseTypes
 {
@@ -33,7 +34,7 @@ namespace DataLayer.Repository.CaseTypes
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No case types found!",
                     };
                 }
@@ -42,7 +43,7 @@ namespace DataLayer.Repository.CaseTypes
                 {
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Case types fetched successfully.",
                         Data = types,
                     };
@@ -53,7 +54,7 @@ namespace DataLayer.Repository.CaseTypes
                 // Any exception becomes a 500 whose Title is the raw exception message.
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message,
                 };
             }

@@ -10,6 +10,7 @@ using GarsaLia.Models;
 using GarsaLia.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.CoverTemplateRepo
 {
@@ -61,7 +62,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
 
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Cover template uploaded successfully.",
                         Data = createdTemplate
                     };
@@ -71,7 +72,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
                     transaction.Rollback();
                     return new ResponseType
                     {
-                        StatusCode = 500,
+                        StatusCode = StatusCodes.Status500InternalServerError,
                         Title = ex.Message
                     };
                 }
@@ -89,13 +90,13 @@ namespace DataLayer.Repository.CoverTemplateRepo
                     await _context.SaveChangesAsync();
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Coordianates removed successfully."
                     };
                 }
                 return new ResponseType
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "Coordianates not found."
                 };
             }
@@ -103,7 +104,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -125,14 +126,14 @@ namespace DataLayer.Repository.CoverTemplateRepo
                         transaction.Commit();
                         return new ResponseType
                         {
-                            StatusCode = 200,
+                            StatusCode = StatusCodes.Status200OK,
                             Title = "Deleted successfully.",
                             Data = deleteCoverTemplateObj
                         };
                     }
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Data not found."
                     };
                 }
@@ -141,7 +142,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
                     transaction.Rollback();
                     return new ResponseType
                     {
-                        StatusCode = 500,
+                        StatusCode = StatusCodes.Status500InternalServerError,
                         Title = ex.Message
                     };
                 }
@@ -263,7 +264,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
                     }
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Covert templates retrieved successfully.",
                         Data = new
                         {
@@ -278,7 +279,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
                 }
                 return new ResponseType
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "Data not found."
                 };
             }
@@ -286,7 +287,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -347,14 +348,14 @@ namespace DataLayer.Repository.CoverTemplateRepo
                     }
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Data found.",
                         Data = viewTemplateDtos
                     };
                 }
                 return new ResponseType
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "Data not found."
                 };
             }
@@ -362,7 +363,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -378,7 +379,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No template found against the provided id."
                     };
                 }
@@ -393,7 +394,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
                     {
                         return new ResponseType
                         {
-                            StatusCode = 400,
+                            StatusCode = StatusCodes.Status400BadRequest,
                             Title = "Please provide valid report type while processing cover letter."
                         };
                     }
@@ -403,7 +404,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
                     {
                         return new ResponseType
                         {
-                            StatusCode = 400,
+                            StatusCode = StatusCodes.Status400BadRequest,
                             Title = "Please provide valid report type while processing cover letter."
                         };
                     }
@@ -428,7 +429,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No case found against the provided id."
                     };
                 }
@@ -441,7 +442,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 409,
+                        StatusCode = StatusCodes.Status409Conflict,
                         Title = "No data found against the cover template, please make sure you have proper placeholder in the template."
                     };
                 }
@@ -513,7 +514,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
                 }
                 return new ResponseType
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Cover letter details fetched successfully.",
                     Data = viewTemplateDtos
                 };
@@ -522,7 +523,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -560,13 +561,13 @@ namespace DataLayer.Repository.CoverTemplateRepo
                     await _context.SaveChangesAsync();
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Coordinates updated successfully."
                     };
                 }
                 return new ResponseType
                 {
-                    StatusCode = 409,
+                    StatusCode = StatusCodes.Status409Conflict,
                     Title = "Invalid coordinates! Please make sure you have proper coordinates."
                 };
             }
@@ -574,7 +575,7 @@ namespace DataLayer.Repository.CoverTemplateRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }

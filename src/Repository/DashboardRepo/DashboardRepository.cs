@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.DashboardRepo
 {
@@ -39,7 +40,7 @@ namespace DataLayer.Repository.DashboardRepo
                 // Data[0].
                 return new ResponseType
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Data found",
                     Data = new[]
                     {
@@ -49,7 +50,7 @@ namespace DataLayer.Repository.DashboardRepo
             }
             catch (Exception ex)
             {
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
 

@@ -32,18 +32,18 @@ namespace DataLayer.Repository.DownloadRepo
                 Case getCase = await _dbContext.Cases.Where(c => c.Id == downloadPoliceReportDto.CaseId).FirstOrDefaultAsync();
                 if(getCase == null)
                 {
-                    return new ResponseType() { StatusCode = 404, Title = "No such case found with the provided id." };
+                    return new ResponseType() { StatusCode = StatusCodes.Status404NotFound, Title = "No such case found with the provided id." };
                 }
 
                 return new ResponseType()
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Police report downloaded successfully.",
                     Data = await _objectStorageService.GetObject(getCase.FilePath, 30),
                 };
             }catch (Exception ex)
             {
-                return new ResponseType() { StatusCode = 500, Title = ex.Message };
+                return new ResponseType() { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
 
@@ -65,13 +65,13 @@ namespace DataLayer.Repository.DownloadRepo
                 List<Coordinate> getCoords = await _dbContext.Coordinates.Where(x => x.CoverTemplateId == coverTemplateId).Include(x=> x.PlaceHolder).ToListAsync();
 
                 if (getCoords.Count() > 0)
-                    return new ResponseType() { StatusCode = 200, Title = "Data found.", Data = getCoords };
+                    return new ResponseType() { StatusCode = StatusCodes.Status200OK, Title = "Data found.", Data = getCoords };
 
-                return new ResponseType() { StatusCode = 404, Title = "Coordinates not found." };
+                return new ResponseType() { StatusCode = StatusCodes.Status404NotFound, Title = "Coordinates not found." };
             }
             catch (Exception e)
             {
-                return new ResponseType { StatusCode = 500, Title = e.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = e.Message };
             }
 
         }
@@ -92,14 +92,14 @@ namespace DataLayer.Repository.DownloadRepo
                 CoverTemplate getCoverTemplate = await _dbContext.CoverTempates.Where(c => c.Id == downloadCoverLetterDto.CoverTemplateId).FirstOrDefaultAsync();
                 if (getCoverTemplate == null)
                 {
-                    return new ResponseType() { StatusCode = 404, Title = "No cover template found against the provided id." };
+                    return new ResponseType() { StatusCode = StatusCodes.Status404NotFound, Title = "No cover template found against the provided id." };
                 }
 
-                return new ResponseType() { StatusCode = 200, Title = "Cover letter downloaded successfully.", Data = await _objectStorageService.GetObject(getCoverTemplate.FilePath, 30) };
+                return new ResponseType() { StatusCode = StatusCodes.Status200OK, Title = "Cover letter downloaded successfully.", Data = await _objectStorageService.GetObject(getCoverTemplate.FilePath, 30) };
             }
             catch (Exception ex)
             {
-                return new ResponseType() { StatusCode = 500, Title = ex.Message };
+                return new ResponseType() { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
     }

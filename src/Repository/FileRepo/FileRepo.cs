@@ -109,7 +109,7 @@ namespace DataLayer.Repository.FileRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Data found.",
                         Data = new
                         {
@@ -124,7 +124,7 @@ namespace DataLayer.Repository.FileRepo
                 }
                 return new ResponseType
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "Data not found."
                 };
             }
@@ -132,7 +132,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -184,14 +184,14 @@ namespace DataLayer.Repository.FileRepo
                     {
                         return new ResponseType
                         {
-                            StatusCode = 404,
+                            StatusCode = StatusCodes.Status404NotFound,
                             Title = "Data not found."
                         };
                     }
                     await _context.SaveChangesAsync();
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Case status successfully updated!",
                         Data = new
                         {
@@ -202,7 +202,7 @@ namespace DataLayer.Repository.FileRepo
                 }
                 return new ResponseType
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "User not found."
                 };
             }
@@ -210,7 +210,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -266,7 +266,7 @@ namespace DataLayer.Repository.FileRepo
                     var totalPages = (int)Math.Ceiling((double)totalItems / pageSize);
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Data found.",
                         Data = new
                         {
@@ -281,7 +281,7 @@ namespace DataLayer.Repository.FileRepo
                 }
                 return new ResponseType
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "Data not found."
                 };
             }
@@ -289,7 +289,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -304,7 +304,7 @@ namespace DataLayer.Repository.FileRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Case not found."
                     };
                 }
@@ -315,7 +315,7 @@ namespace DataLayer.Repository.FileRepo
                     {
                         return new ResponseType
                         {
-                            StatusCode = 409,
+                            StatusCode = StatusCodes.Status409Conflict,
                             Title = "Case is not qalified."
                         };
                     }
@@ -323,7 +323,7 @@ namespace DataLayer.Repository.FileRepo
                     {
                         return new ResponseType
                         {
-                            StatusCode = 409,
+                            StatusCode = StatusCodes.Status409Conflict,
                             Title = "Case is not verified."
                         };
                     }
@@ -336,7 +336,7 @@ namespace DataLayer.Repository.FileRepo
 
                 return new ResponseType
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Case converted successfully."
                 };
             }
@@ -344,7 +344,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -373,7 +373,7 @@ namespace DataLayer.Repository.FileRepo
 
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Case verified successfully.",
                         Data = getCase
                     };
@@ -381,7 +381,7 @@ namespace DataLayer.Repository.FileRepo
 
                 return new ResponseType
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "Data not found."
                 };
             }
@@ -389,7 +389,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -433,7 +433,7 @@ namespace DataLayer.Repository.FileRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No such case found with the provided case id."
                     };
                 }
@@ -452,14 +452,14 @@ namespace DataLayer.Repository.FileRepo
 
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Data = getCase
                     };
                 }
 
                 return new ResponseType
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "No such case found with the provided case id."
                 };
             }
@@ -467,7 +467,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -482,7 +482,7 @@ namespace DataLayer.Repository.FileRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No such case found with the provided id."
                     };
                 }
@@ -492,7 +492,7 @@ namespace DataLayer.Repository.FileRepo
 
                 return new ResponseType
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Case type updated successfully."
                 };
             }
@@ -500,7 +500,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -515,7 +515,7 @@ namespace DataLayer.Repository.FileRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No such case found with the provided id."
                     };
                 }
@@ -546,7 +546,7 @@ namespace DataLayer.Repository.FileRepo
 
                 return new ResponseType
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "New passenger added successfully."
                 };
             }
@@ -554,7 +554,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -575,7 +575,7 @@ namespace DataLayer.Repository.FileRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No such case found with the provided id."
                     };
                 }
@@ -584,7 +584,7 @@ namespace DataLayer.Repository.FileRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No such case details found for this particular case."
                     };
                 }
@@ -609,7 +609,7 @@ namespace DataLayer.Repository.FileRepo
 
                 return new ResponseType
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Passenger updated successfully."
                 };
             }
@@ -617,7 +617,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -632,7 +632,7 @@ namespace DataLayer.Repository.FileRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No such case found with the provided id."
                     };
                 }
@@ -641,7 +641,7 @@ namespace DataLayer.Repository.FileRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Passenger removed successfully."
                     };
                 }
@@ -666,7 +666,7 @@ namespace DataLayer.Repository.FileRepo
 
                 return new ResponseType
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Passenger removed successfully."
                 };
             }
@@ -674,7 +674,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -723,14 +723,14 @@ namespace DataLayer.Repository.FileRepo
                     await _context.SaveChangesAsync();
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Case qualified successfully.",
                         Data = getCase
                     };
                 }
                 return new ResponseType
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "Data not found."
                 };
             }
@@ -738,7 +738,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -759,7 +759,7 @@ namespace DataLayer.Repository.FileRepo
                 await _context.SaveChangesAsync();
                 return new ResponseType
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Passenger added successfully."
                 };
             }
@@ -767,7 +767,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -798,7 +798,7 @@ namespace DataLayer.Repository.FileRepo
 
                 return new ResponseType
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Case finalized successfully.",
                     Data = getCase
                 };
@@ -807,7 +807,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -866,14 +866,14 @@ namespace DataLayer.Repository.FileRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Data found.",
                         Data = coordinates
                     };
                 }
                 return new ResponseType
                 {
-                    StatusCode = 409,
+                    StatusCode = StatusCodes.Status409Conflict,
                     Title = "Please ensure that you have accurate coordinates within your template."
                 };
             }
@@ -881,7 +881,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -915,14 +915,14 @@ namespace DataLayer.Repository.FileRepo
                     await _context.SaveChangesAsync();
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Case updated successfully.",
                         Data = getCase
                     };
                 }
                 return new ResponseType
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "Case not found."
                 };
             }
@@ -930,7 +930,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -1006,7 +1006,7 @@ namespace DataLayer.Repository.FileRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No report found against the provided slug!"
                     };
                 }
@@ -1023,7 +1023,7 @@ namespace DataLayer.Repository.FileRepo
 
                 return new ResponseType
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Data = new
                     {
                         Report = report,
@@ -1037,7 +1037,7 @@ namespace DataLayer.Repository.FileRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }

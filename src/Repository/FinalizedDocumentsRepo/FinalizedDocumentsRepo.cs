@@ -6,6 +6,7 @@ using GarsaLia.Configurations;
 using GarsaLia.Models;
 using GarsaLia.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.AspNetCore.Http;
 
 
 namespace DataLayer.Repository.FinalizedDocumentsRepo
@@ -87,7 +88,7 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Data found.",
                         Data = new
                         {
@@ -103,7 +104,7 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
 
                 return new ResponseType
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "Data not found."
                 };
             }
@@ -111,7 +112,7 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -188,7 +189,7 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Data found.",
                         Data = new
                         {
@@ -205,7 +206,7 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Data not found."
                     };
                 }
@@ -214,7 +215,7 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }

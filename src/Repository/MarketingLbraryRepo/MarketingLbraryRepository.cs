@@ -4,6 +4,7 @@ using DataLayer.Utils.ObjectStorage;
 using GarsaLia.Models;
 using GarsaLia.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.MarketingLbraryRepo
 {
@@ -36,7 +37,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                     transaction.Commit();
                     var response = new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Marketing library uploaded successfully.",
                         Data = marketingLibraryObj
                     };
@@ -47,7 +48,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                     transaction.Rollback();
                     var response = new ResponseType()
                     {
-                        StatusCode = 500,
+                        StatusCode = StatusCodes.Status500InternalServerError,
                         Title = ex.Message
                     };
                     return response;
@@ -73,7 +74,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                     await _context.SaveChangesAsync();
                     var response = new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Deleted successfully.",
                         Data = marketingLibraryObj
                     };
@@ -83,7 +84,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                 {
                     var response = new ResponseType()
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Data not found."
                     };
                     return response;
@@ -93,7 +94,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
             {
                 var resp = new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
                 return resp;
@@ -156,7 +157,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                     }
                     var resp = new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Covert templates retrieved successfully.",
                         Data = new { HasNext = hasNext, HasPrevious = hasPrevious, PageNo = pageNo,TotalCount=totalCounts,TotalPages=totalPagess, Items = items }
                     };
@@ -166,7 +167,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                 {
                     var responses = new ResponseType()
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Data not found."
                     };
                     return responses;
@@ -176,7 +177,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
             {
                 var responses = new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
                 return responses;
@@ -209,7 +210,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                     }
                     var response = new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Covert templates retrieved successfully.",
                         Data = marketingLibraries
                     };
@@ -219,7 +220,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                 {
                     var response = new ResponseType()
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Data not found."
                     };
                     return response;
@@ -229,7 +230,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
             {
                 var response = new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
                 return response;
@@ -246,7 +247,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                     getMarketingLibrary.FilePath = getPresignedUrLForGetObject;
                     var response = new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Data found.",
                         Data = getMarketingLibrary
                     };
@@ -256,7 +257,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                 {
                     var response = new ResponseType()
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Data not found."
                     };
                     return response;
@@ -266,7 +267,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
             {
                 var response = new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
                 return response;

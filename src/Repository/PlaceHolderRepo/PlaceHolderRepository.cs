@@ -3,6 +3,7 @@ using DataLayer.Dtos.PlaceHolderDto;
 using DataLayer.Utils;
 using GarsaLia.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.PlaceHolderRepo
 {
@@ -38,7 +39,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
                     transaction.Commit();
                     var response = new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Placeholder created.",
                         Data = placeHolderObj
                     };
@@ -49,7 +50,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
                     transaction.Rollback();
                     var response = new ResponseType()
                     {
-                        StatusCode = 500,
+                        StatusCode = StatusCodes.Status500InternalServerError,
                         Title = ex.Message
                     };
                     return response;
@@ -70,7 +71,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
                     if(getPlaceHolder.IsDefault==true){
                         var resp = new ResponseType()
                         {
-                            StatusCode = 409,
+                            StatusCode = StatusCodes.Status409Conflict,
                             Title = "Cannot delete the default placeholders."
                         };
                         return resp;
@@ -79,7 +80,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
                     await _context.SaveChangesAsync();
                     var response = new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Placeholder removed successfully."
                     };
                     return response;
@@ -88,7 +89,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
                 {
                     var response = new ResponseType()
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No such placeholder found with the provided id."
                     };
                     return response;
@@ -98,7 +99,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
             {
                 var response = new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message,
                 };
                 return response;
@@ -115,7 +116,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
                 if(getPlaceHolder?.IsDefault==true){
                     var resp = new ResponseType()
                     {
-                        StatusCode = 403,
+                        StatusCode = StatusCodes.Status403Forbidden,
                         Title = "Default placeholder cannot be updated."
                     };
                     return resp;
@@ -128,7 +129,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
                     await _context.SaveChangesAsync();
                     var response = new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Placeholder updated successfully.",
                         Data = getPlaceHolder
                     };
@@ -138,7 +139,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
                 {
                     var response = new ResponseType()
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No such placeholder found with the provided id."
                     };
                     return response;
@@ -148,7 +149,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
             {
                 var response = new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message,
                 };
                 return response;
@@ -190,7 +191,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
                 {
                     var response = new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Placeholders retrieved successfully.",
                         Data = new { HasNext = hasNext, HasPrevious = hasPrevious, PageNo = pageNo,TotalCount=totalCounts,TotalPages=totalPagess, Items = items }
                     };
@@ -200,7 +201,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
                 {
                     var response = new ResponseType()
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No placeholders found."
                     };
                     return response;
@@ -210,7 +211,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
             {
                 var response = new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message,
                 };
                 return response;
@@ -226,7 +227,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
                 {
                     var response = new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Placeholder retrieved successfully.",
                         Data = getPlaceHolder
                     };
@@ -236,7 +237,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
                 {
                     var response = new ResponseType()
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "No placeholder found with the provided slug/guid."
                     };
                     return response;
@@ -246,7 +247,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
             {
                 var response = new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message,
                 };
                 return response;

@@ -14,6 +14,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.PoliceTemplateRepo
 {
@@ -63,7 +64,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
 
                     return new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Template uploaded successfully.",
                         Data = NewPoliceTemplate
                     };
@@ -76,7 +77,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
 
                     return new ResponseType()
                     {
-                        StatusCode = 500,
+                        StatusCode = StatusCodes.Status500InternalServerError,
                         Title = ex.Message
                     };
                 }
@@ -150,14 +151,14 @@ namespace DataLayer.Repository.PoliceTemplateRepo
 
                     return new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Data = viewPoliceTemplateObj
                     };
                 }
 
                 return new ResponseType()
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "Data not found."
                 };
 
@@ -166,7 +167,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
             {
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -267,7 +268,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
 
                     return new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Police tempalates retrieved successfully.",
                         Data = new
                         {
@@ -284,7 +285,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
                 {
                     return new ResponseType()
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Data not found."
                     };
                 }
@@ -294,7 +295,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
                 Console.WriteLine(ex.Message);
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -356,7 +357,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
 
                         return new ResponseType()
                         {
-                            StatusCode = 200,
+                            StatusCode = StatusCodes.Status200OK,
                             Title = "Deleted successfully.",
                             Data = deleteTemplateObj
                         };
@@ -365,7 +366,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
                     {
                         return new ResponseType()
                         {
-                            StatusCode = 404,
+                            StatusCode = StatusCodes.Status404NotFound,
                             Title = "Data not found."
                         };
                     }
@@ -376,7 +377,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
                     transaction.Rollback();
                     return new ResponseType()
                     {
-                        StatusCode = 500,
+                        StatusCode = StatusCodes.Status500InternalServerError,
                         Title = ex.Message
                     };
                 }
@@ -397,7 +398,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
                     {
                         return new ResponseType()
                         {
-                            StatusCode = 404,
+                            StatusCode = StatusCodes.Status404NotFound,
                             Title = "Data not found."
                         };
                     }
@@ -436,7 +437,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
                     
                     return new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Police template updated successfully."
                     };
                 }
@@ -444,7 +445,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
                 {
                     return new ResponseType()
                     {
-                        StatusCode = 403,
+                        StatusCode = StatusCodes.Status403Forbidden,
                         Title = "No coordinates found! please provide proper coordinates."
                     };
                 }
@@ -453,7 +454,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
             {
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -472,7 +473,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
 
                     return new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Coordianates removed successfully."
                     };
                 }
@@ -480,7 +481,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
                 {
                     return new ResponseType()
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Coordianates not found."
                     };
                 }
@@ -489,7 +490,7 @@ namespace DataLayer.Repository.PoliceTemplateRepo
             {
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }

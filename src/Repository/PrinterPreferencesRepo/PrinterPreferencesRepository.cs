@@ -53,7 +53,7 @@ namespace DataLayer.Repository.PrinterPreferencesRepo
                     await _context.SaveChangesAsync();
                     // Both paths return 200 and the saved entity itself as Data, so callers tell a
                     // create from an update only by the title.
-                    return new ResponseType() { StatusCode = 200, Title = "Printer_preference updated successfully.", Data = existingPreference };
+                    return new ResponseType() { StatusCode = StatusCodes.Status200OK, Title = "Printer_preference updated successfully.", Data = existingPreference };
                 }
 
                 var userId = _jwtToken.ExtractUserId();
@@ -69,7 +69,7 @@ namespace DataLayer.Repository.PrinterPreferencesRepo
                 };
                 _context.PrinterPreferences.Add(newPreferences);
                 await _context.SaveChangesAsync();
-                return new ResponseType() { StatusCode = 200, Title = "Printer_preference created successfully.", Data = newPreferences };
+                return new ResponseType() { StatusCode = StatusCodes.Status200OK, Title = "Printer_preference created successfully.", Data = newPreferences };
             }
             catch (Exception ex)
             {
@@ -92,9 +92,9 @@ namespace DataLayer.Repository.PrinterPreferencesRepo
                 // A missing row is a normal outcome here, not an error.
                 if (printPreference == null)
                 {
-                    return new ResponseType() { StatusCode = 404, Title = "No printer_preference found with provided id." };
+                    return new ResponseType() { StatusCode = StatusCodes.Status404NotFound, Title = "No printer_preference found with provided id." };
                 }
-                return new ResponseType() { StatusCode = 200, Title = "Printer_preference fetched successfully.", Data = printPreference };
+                return new ResponseType() { StatusCode = StatusCodes.Status200OK, Title = "Printer_preference fetched successfully.", Data = printPreference };
             }
             catch (Exception)
             {

@@ -17,6 +17,7 @@ using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Policy;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 namespace DataLayer.Repository.RoleRepo
 {
     public class RoleRepository : IRoleRepository
@@ -77,7 +78,7 @@ namespace DataLayer.Repository.RoleRepo
 
                 return new ResponseType
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Role created successfully."
                 };
             }
@@ -85,7 +86,7 @@ namespace DataLayer.Repository.RoleRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = "Server error! Something went wrong."
                 };
             }
@@ -141,7 +142,7 @@ namespace DataLayer.Repository.RoleRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Data found.",
                         Data = new { HasNextPage = hasNextPage, HasPreviousPage = hasPreviousPage, PageNo = pageNo, TotalAvailableData = tad, TotalPage = pageCount, GetAllRoles = viewRoleDtos }
                     };
@@ -150,7 +151,7 @@ namespace DataLayer.Repository.RoleRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Data not found."
                     };
                 }
@@ -159,7 +160,7 @@ namespace DataLayer.Repository.RoleRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = "Server error! Something went wrong."
                 };
             }
@@ -199,7 +200,7 @@ namespace DataLayer.Repository.RoleRepo
 
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Role deleted successfully."
                     };
                 }
@@ -207,7 +208,7 @@ namespace DataLayer.Repository.RoleRepo
                 {
                     return new ResponseType()
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Role not found."
                     };
                 }
@@ -218,7 +219,7 @@ namespace DataLayer.Repository.RoleRepo
                 transaction.Rollback();
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -241,7 +242,7 @@ namespace DataLayer.Repository.RoleRepo
 
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Data found.",
                         Data = appServiceDtos
                     };
@@ -250,7 +251,7 @@ namespace DataLayer.Repository.RoleRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Data not found."
                     };
                 }
@@ -259,7 +260,7 @@ namespace DataLayer.Repository.RoleRepo
             {
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -279,7 +280,7 @@ namespace DataLayer.Repository.RoleRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Data found.",
                         Data = getAllRoles
                     };
@@ -288,7 +289,7 @@ namespace DataLayer.Repository.RoleRepo
                 {
                     return new ResponseType
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Data not found."
                     };
                 }
@@ -297,7 +298,7 @@ namespace DataLayer.Repository.RoleRepo
             {
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -326,7 +327,7 @@ namespace DataLayer.Repository.RoleRepo
                     {
                         return new ResponseType
                         {
-                            StatusCode = 404,
+                            StatusCode = StatusCodes.Status404NotFound,
                             Title = "Data not found."
                         };
                     }
@@ -338,7 +339,7 @@ namespace DataLayer.Repository.RoleRepo
 
                 return new ResponseType
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Permissions updated successfully.",
                     Data = permissionsToUpdate
                 };
@@ -347,7 +348,7 @@ namespace DataLayer.Repository.RoleRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -401,7 +402,7 @@ namespace DataLayer.Repository.RoleRepo
 
                 return new ResponseType
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Role updated successfully."
                 };
             }
@@ -409,7 +410,7 @@ namespace DataLayer.Repository.RoleRepo
             {
                 return new ResponseType
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }

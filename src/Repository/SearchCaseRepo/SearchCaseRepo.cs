@@ -5,6 +5,7 @@ using GarsaLia.Models;
 using GarsaLia.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.SearchCaseRepo;
 
@@ -106,17 +107,17 @@ public class SearchCaseRepo : ISearchCaseRepo
             {
                 return new ResponseType()
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Data found.",
                     Data = new { hasNext, hasPrevious, pageNo, totalCount, totalPages, result = result.OrderByDescending(x => x.AccidentDate) }
                 };
             }
-            return new ResponseType() { StatusCode = 404, Title = "Data not found." };
+            return new ResponseType() { StatusCode = StatusCodes.Status404NotFound, Title = "Data not found." };
         }
         catch (System.Exception ex)
         {
             // Any failure becomes a 500 whose title is the exception message.
-            return new ResponseType() { StatusCode = 500, Title = ex.Message };
+            return new ResponseType() { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
         }
     }
 }

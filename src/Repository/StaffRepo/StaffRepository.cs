@@ -17,6 +17,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Claims;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.StaffRepo
 {
@@ -52,7 +53,7 @@ namespace DataLayer.Repository.StaffRepo
                     {
                         return new ResponseType
                         {
-                            StatusCode = 409,
+                            StatusCode = StatusCodes.Status409Conflict,
                             Title = "Failed to send email! Please try again later."
                         };
                     }
@@ -94,7 +95,7 @@ namespace DataLayer.Repository.StaffRepo
                 {
                     return new ResponseType()
                     {
-                        StatusCode = 409,
+                        StatusCode = StatusCodes.Status409Conflict,
                         Title = "This email has already been taken."
                     };
                 };
@@ -120,7 +121,7 @@ namespace DataLayer.Repository.StaffRepo
                     await transaction.RollbackAsync();
                     return new ResponseType
                     {
-                        StatusCode = 409,
+                        StatusCode = StatusCodes.Status409Conflict,
                         Title = "Failed to send email! Please try again later."
                     };
                 }

@@ -164,7 +164,7 @@ namespace DataLayer.Utils.ObjectStorage
                     _logger.LogInformation("Renamed: " + currentFileNameWithPath + " to " + newFileNameWithPath);
 
                     // Set the response for a successful rename operation
-                    response.StatusCode = 200;
+                    response.StatusCode = StatusCodes.Status200OK;
                     response.Message = "File renamed successfully.";
                     response.Url = url;
                     response.NewFileName = newFileName;
@@ -176,7 +176,7 @@ namespace DataLayer.Utils.ObjectStorage
                 _logger.LogError("File not found: " + currentFileNameWithPath);
 
                 // Set the response for a 'file not found' error
-                response.StatusCode = 404;
+                response.StatusCode = StatusCodes.Status404NotFound;
                 response.Message = "File not found: " + currentFileName;
             }
             catch (System.Exception ex)
@@ -185,7 +185,7 @@ namespace DataLayer.Utils.ObjectStorage
                 _logger.LogError("Error renaming file " + currentFileNameWithPath + ": " + ex.Message);
 
                 // Set the response for a generic error
-                response.StatusCode = 500;
+                response.StatusCode = StatusCodes.Status500InternalServerError;
                 response.Message = "Error renaming file: " + ex.Message;
             }
 

@@ -11,6 +11,7 @@ using GarsaLia.Models;
 using System.Net.Http;
 using DataLayer.Dtos.AdminDtos.DashboardDto;
 using DataLayer.Dtos.Dashboard;
+using Microsoft.AspNetCore.Http;
 namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
 {
     public partial class AdminDashboardRepository : IAdminDashboardRepository
@@ -29,11 +30,11 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
             try
             {
                 var data = await GetDashboardStats(type, from, to, organization);
-                return new ResponseType() { StatusCode = 200, Title = "Data found.", Data = data };
+                return new ResponseType() { StatusCode = StatusCodes.Status200OK, Title = "Data found.", Data = data };
             }
             catch (Exception ex)
             {
-                return new ResponseType() { StatusCode = 500, Title = ex.Message };
+                return new ResponseType() { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
         public async Task<ViewDashboardStats> GetDashboardStats(string? type = null, DateTime? from = null, DateTime? to = null, Guid? organization = null)

@@ -6,6 +6,7 @@ using DataLayer.Utils;
 using GarsaLia.Configurations;
 using GarsaLia.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.AdminRepo.AdminMembershipRepo
 {
@@ -32,7 +33,7 @@ namespace DataLayer.Repository.AdminRepo.AdminMembershipRepo
                 
                 return new ResponseType()
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Packages found.",
                     Data = new
                     {
@@ -45,7 +46,7 @@ namespace DataLayer.Repository.AdminRepo.AdminMembershipRepo
             {
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
@@ -68,7 +69,7 @@ namespace DataLayer.Repository.AdminRepo.AdminMembershipRepo
                     {
                         return new ResponseType()
                         {
-                            StatusCode = 404,
+                            StatusCode = StatusCodes.Status404NotFound,
                             Title = $"Package with PackageId {dto.PackageId} not found."
                         };
                     }
@@ -77,7 +78,7 @@ namespace DataLayer.Repository.AdminRepo.AdminMembershipRepo
                 await _context.SaveChangesAsync();
                 return new ResponseType()
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Prices updated successfully."
                 };
 
@@ -86,7 +87,7 @@ namespace DataLayer.Repository.AdminRepo.AdminMembershipRepo
             {
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }

@@ -7,6 +7,7 @@ using DataLayer.Utils;
 using GarsaLia.Models;
 using GarsaLia.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.AdminRepo.AdminPaymentsRepo
 {
@@ -77,7 +78,7 @@ namespace DataLayer.Repository.AdminRepo.AdminPaymentsRepo
                 {
                     return new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Data found.",
                         Data = new
                         {
@@ -94,7 +95,7 @@ namespace DataLayer.Repository.AdminRepo.AdminPaymentsRepo
                 {
                     return new ResponseType()
                     {
-                        StatusCode = 404,
+                        StatusCode = StatusCodes.Status404NotFound,
                         Title = "Data not found."
                     };
                 }
@@ -104,7 +105,7 @@ namespace DataLayer.Repository.AdminRepo.AdminPaymentsRepo
             {
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }

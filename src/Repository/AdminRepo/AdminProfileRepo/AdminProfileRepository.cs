@@ -12,6 +12,7 @@ using GarsaLia.Models;
 using GarsaLia.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.AdminRepo.AdminProfileRepo
 {
@@ -66,7 +67,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
                 }
                 return new ResponseType()
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Data found.",
                     Data = getUser
                 };
@@ -75,7 +76,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
             {
                 return new ResponseType()
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "Data not found."
                 };
             }
@@ -84,7 +85,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
         {
             return new ResponseType()
             {
-                StatusCode = 500,
+                StatusCode = StatusCodes.Status500InternalServerError,
                 Title = ex.Message
             };
         }
@@ -99,7 +100,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
             {
                 return new ResponseType()
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "User not found."
                 };
             }
@@ -108,7 +109,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
             await _context.SaveChangesAsync();
             return new ResponseType()
             {
-                StatusCode = 200,
+                StatusCode = StatusCodes.Status200OK,
                 Title = "User updated successfully."
             };
         }
@@ -116,7 +117,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
         {
             return new ResponseType()
             {
-                StatusCode = 500,
+                StatusCode = StatusCodes.Status500InternalServerError,
                 Title = ex.Message
             };
         }           
@@ -159,7 +160,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
             await transaction.CommitAsync();
             return new ResponseType()
             {
-                StatusCode = 200,
+                StatusCode = StatusCodes.Status200OK,
                 Title = "Otp sent."
             };
         }
@@ -168,7 +169,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
             await transaction.RollbackAsync();
             return new ResponseType()
             {
-                StatusCode = 500,
+                StatusCode = StatusCodes.Status500InternalServerError,
                 Title = ex.Message
             };
         }
@@ -209,13 +210,13 @@ public class  AdminProfileRepository:IAdminProfileRepository
                 await _context.SaveChangesAsync();
                 return new ResponseType()
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = type + " verified successfully"
                 };
             }
             return new ResponseType()
             {
-                StatusCode = 404,
+                StatusCode = StatusCodes.Status404NotFound,
                 Title = "Otp not found."
             };
         }
@@ -223,7 +224,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
         {
             return new ResponseType()
             {
-                StatusCode = 500,
+                StatusCode = StatusCodes.Status500InternalServerError,
                 Title = ex.Message
             };
         }
@@ -241,7 +242,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
                 {
                     return new ResponseType()
                     {
-                        StatusCode = 409,
+                        StatusCode = StatusCodes.Status409Conflict,
                         Title = "User is not invited."
                     };
                 }
@@ -269,7 +270,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
                 }
                 return new ResponseType()
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Data found.",
                     Data = viewUser
                 };                
@@ -278,7 +279,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
             {
                 return new ResponseType()
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "User not found."
                 };
             }
@@ -287,7 +288,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
         {
             return new ResponseType()
             {
-                StatusCode = 500,
+                StatusCode = StatusCodes.Status500InternalServerError,
                 Title = ex.Message
             };
         }
@@ -305,7 +306,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
                 await _context.SaveChangesAsync();
                 return new ResponseType()
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "User profile activated."
                 };
             }
@@ -313,7 +314,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
             {
                 return new ResponseType()
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "User not found."
                 };
             }
@@ -322,7 +323,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
         {
             return new ResponseType()
             {
-                StatusCode = 500,
+                StatusCode = StatusCodes.Status500InternalServerError,
                 Title = ex.Message
             };
         }
@@ -335,7 +336,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
             await _context.SaveChangesAsync();
             return new ResponseType()
             {
-                StatusCode = 200,
+                StatusCode = StatusCodes.Status200OK,
                 Title = "Password Updated successfully."
             };
         }
@@ -343,7 +344,7 @@ public class  AdminProfileRepository:IAdminProfileRepository
         {
             return new ResponseType()
             {
-                StatusCode = 500,
+                StatusCode = StatusCodes.Status500InternalServerError,
                 Title = ex.Message
             };
         }

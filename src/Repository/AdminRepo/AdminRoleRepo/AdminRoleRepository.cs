@@ -10,6 +10,7 @@ using GarsaLia.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
 {
@@ -55,11 +56,11 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
                     }
                 }
                 await _context.SaveChangesAsync();
-                return new ResponseType { StatusCode = 200, Title = "Role created successfully." };
+                return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "Role created successfully." };
             }
             catch (Exception)
             {
-                return new ResponseType { StatusCode = 500, Title = "Server error! Something went wrong." };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = "Server error! Something went wrong." };
             }
         }
 
@@ -75,14 +76,14 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
                         Id = appService.Id,
                         Name = appService.Name
                     }).ToList();
-                    return new ResponseType { StatusCode = 200, Title = "Data found.", Data = viewServices };
+                    return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "Data found.", Data = viewServices };
                 }
-                return new ResponseType { StatusCode = 404,Title = "Data not found." };
+                return new ResponseType { StatusCode = StatusCodes.Status404NotFound,Title = "Data not found." };
 
             }
             catch(Exception ex)
             {
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
 
@@ -134,7 +135,7 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
                 var totalPages = (int)Math.Ceiling(toalRecords / (double)pageSize);
                 if(viewData.Count > 0)
                 {
-                    return new ResponseType { StatusCode = 200, Title = "Data found.",
+                    return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "Data found.",
                         Data = new { 
                             HasNext      = hasNext,
                             HasPrevious  = hasPrevious,
@@ -143,12 +144,12 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
                             TotalPage    =  totalPages, 
                             Data         = viewData } };
                 }
-                return new ResponseType { StatusCode = 404, Title = "Data not found." };
+                return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "Data not found." };
 
             }
             catch (Exception)
             {
-                return new ResponseType { StatusCode = 500, Title = "Server error! Something went wrong." };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = "Server error! Something went wrong." };
             }
         }
 
@@ -167,13 +168,13 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
                     _context.Permissions.RemoveRange(result.Permissions);
                     _context.Roles.Remove(result);
                     await _context.SaveChangesAsync();
-                    return new ResponseType { StatusCode = 200, Title = "Role deleted successfully." };
+                    return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "Role deleted successfully." };
                 }
-                return new ResponseType { StatusCode = 404, Title = "Role not found." };
+                return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "Role not found." };
             }
             catch (Exception)
             {
-                return new ResponseType { StatusCode = 500, Title = "Server error! Something went wrong." };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = "Server error! Something went wrong." };
             }
         }
 
@@ -193,16 +194,16 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
                     var permissionToUpdate = permissionsToUpdate.FirstOrDefault(p => p.Id == dto.Id);
                     if (permissionToUpdate == null)
                     {
-                        return new ResponseType { StatusCode = 404, Title = "Permission not found." };
+                        return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "Permission not found." };
                     }
                     _mapper.Map(dto, permissionToUpdate);
                 }
                 await _context.SaveChangesAsync();
-                return new ResponseType { StatusCode = 200, Title = "Permissions updated successfully.", Data = permissionsToUpdate };
+                return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "Permissions updated successfully.", Data = permissionsToUpdate };
             }
             catch (Exception ex)
             {
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
 
@@ -213,7 +214,7 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
                 var roleToUpdate = await _context.Roles.FindAsync(updateRoleDto.Id);
                 if (roleToUpdate == null)
                 {
-                    return new ResponseType { StatusCode = 404, Title = "Role not found." };
+                    return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "Role not found." };
                 }
                 var role = roleToUpdate;
                 role.RoleName = updateRoleDto.RoleName;
@@ -251,11 +252,11 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
                 }
 
                 await _context.SaveChangesAsync();
-                return new ResponseType { StatusCode = 200, Title = "Role updated successfully." };
+                return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "Role updated successfully." };
             }
             catch (Exception ex)
             {
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
 
@@ -273,13 +274,13 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
                     }).ToListAsync();
                 if (data.Count > 0)
                 {
-                    return new ResponseType { StatusCode = 200, Title = "Data found.",Data=data };
+                    return new ResponseType { StatusCode = StatusCodes.Status200OK, Title = "Data found.",Data=data };
                 }
-                return new ResponseType { StatusCode = 404, Title = "Data not found." };
+                return new ResponseType { StatusCode = StatusCodes.Status404NotFound, Title = "Data not found." };
             }
             catch (Exception ex)
             {
-                return new ResponseType { StatusCode = 500, Title = ex.Message };
+                return new ResponseType { StatusCode = StatusCodes.Status500InternalServerError, Title = ex.Message };
             }
         }
     }

@@ -15,6 +15,7 @@ using MailKit.Security;
 using DataLayer.Utils.TokenClaims;
 using DataLayer.Utils;
 using DataLayer.Utils.Environment;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
 {
@@ -55,7 +56,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
 
                     return new ResponseType()
                     {
-                        StatusCode = 409,
+                        StatusCode = StatusCodes.Status409Conflict,
                         Title = "This email has already been taken."
                     };
                 }
@@ -79,14 +80,14 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
                     await transaction.RollbackAsync();
                     return new ResponseType()
                     {
-                        StatusCode = 409,
+                        StatusCode = StatusCodes.Status409Conflict,
                         Title = "Failed to send email! Please try again later."
                     };
                 }
                 await transaction.CommitAsync();
                 return new ResponseType()
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "User invited successfully."
                 };
             }
@@ -94,7 +95,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
             {
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
 
@@ -141,13 +142,13 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
 
                     return new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Deleted successfully"
                     };
                 }
                 return new ResponseType()
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "User not found"
                 };
 
@@ -156,7 +157,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
             {
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
 
@@ -181,14 +182,14 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
                     await _context.SaveChangesAsync(true);
                     return new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Staff updated successfully."
                     };
                 }
 
                 return new ResponseType()
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "Not found."
                 };
             }
@@ -197,7 +198,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
                 System.Console.WriteLine(ex.Message);
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
 
@@ -270,7 +271,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
                 {
                     return new ResponseType()
                     {
-                        StatusCode = 200,
+                        StatusCode = StatusCodes.Status200OK,
                         Title = "Data found.",
                         Data = new
                         {
@@ -286,7 +287,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
                 }
                 return new ResponseType()
                 {
-                    StatusCode = 404,
+                    StatusCode = StatusCodes.Status404NotFound,
                     Title = "Data not found."
                 };
             }
@@ -294,7 +295,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStaffRepo
             {
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }

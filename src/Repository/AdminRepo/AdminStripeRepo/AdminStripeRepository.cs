@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.AdminRepo.AdminStripeRepo
 {
@@ -23,7 +24,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStripeRepo
             PaymentSetting settings = await _context.PaymentSettings.FirstOrDefaultAsync();
             return new ResponseType()
             {
-                StatusCode = 200,
+                StatusCode = StatusCodes.Status200OK,
                 Title = "Data found.",
                 Data = settings
             };
@@ -51,7 +52,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStripeRepo
                 await _context.SaveChangesAsync();
                 return new ResponseType()
                 {
-                    StatusCode = 200,
+                    StatusCode = StatusCodes.Status200OK,
                     Title = "Settings saved successfully."
                 };
             }
@@ -59,7 +60,7 @@ namespace DataLayer.Repository.AdminRepo.AdminStripeRepo
             {
                 return new ResponseType()
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
             }
