@@ -38,12 +38,12 @@ namespace GarsaLia.Models.PrmsPrmsDbContext
         public DbSet<CaseMarketing> CaseMarketings { get; set; }
         public DbSet<Passenger> Passengers { get; set; }
 
-        // Supporting documents of projects (DashboardRepository.2).
+        // Supporting documents of projects (DashboardRepository.SupportingDocuments).
         public DbSet<SupportingDocument> SupportingDocuments { get; set; }
         public DbSet<Contact> Contacts { get; set; }
         public DbSet<DocumentType> DocumentTypes { get; set; }
 
-        // Bills and costs of brands and shops (DashboardRepository.3).
+        // Bills and costs of brands and shops (DashboardRepository.BrandsAndShops).
         public DbSet<GoogelBill> googelBills { get; set; }
         public DbSet<BillItem> BillItems { get; set; }
         public DbSet<PersonsFinancial> PersonsFinancials { get; set; }
@@ -51,7 +51,7 @@ namespace GarsaLia.Models.PrmsPrmsDbContext
         public DbSet<OtherExpense> OtherExpenses { get; set; }
         public DbSet<Shop> shops { get; set; }
 
-        // Question banks and attempts (DashboardRepository.5).
+        // Question banks and attempts (DashboardRepository.QuestionBanks).
         public DbSet<QuestionBank> QuestionBanks { get; set; }
         public DbSet<QuestionOption> QuestionOptions { get; set; }
         public DbSet<UserOption> UserOptions { get; set; }
@@ -167,12 +167,12 @@ namespace GarsaLia.Models.PrmsPrmsDbContext
             modelBuilder.Entity<Document>()
                 .HasMany(d => d.Notes).WithOne().HasForeignKey(n => n.DocumentId).OnDelete(DeleteBehavior.Cascade);
 
-            // DashboardRepository.2
+            // DashboardRepository.SupportingDocuments
             modelBuilder.Entity<SupportingDocument>()
                 .HasOne(sd => sd.Project).WithMany().HasForeignKey(sd => sd.ProjectId);
             modelBuilder.Entity<Contact>().HasKey(c => c.Identity);
 
-            // DashboardRepository.3
+            // DashboardRepository.BrandsAndShops
             modelBuilder.Entity<BillItem>(b =>
             {
                 b.HasOne(i => i.Bill).WithMany(bill => bill.BillItems).HasForeignKey(i => i.BillId);
@@ -181,7 +181,7 @@ namespace GarsaLia.Models.PrmsPrmsDbContext
             modelBuilder.Entity<Shop>()
                 .HasOne(s => s.Brand).WithMany().HasForeignKey(s => s.BrandId);
 
-            // DashboardRepository.5
+            // DashboardRepository.QuestionBanks
             modelBuilder.Entity<QuestionBank>().HasKey(q => q.QId);
             modelBuilder.Entity<QuestionOption>(b =>
             {
