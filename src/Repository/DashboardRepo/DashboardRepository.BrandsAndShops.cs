@@ -5,25 +5,24 @@ namespace DataLayer.Repository.DashboardRepo;
 
 public partial class DashboardRepository : IDashboardRepository
 {
-    private GarsaLia.Models.PrmsPrmsDbContext.PrmsDbContext context => _context;
     public async Task<GlobalDashboardDto> GetBrandDashboardAsync(Guid brandId)
     {
             // The cast to decimal? makes Sum return null when no rows match, and ?? 0 turns that
             // into zero instead of failing.
-            var billsTotal = context.googelBills
+            var billsTotal = _context.googelBills
                 .Where(b => b.IDparnet == brandId && b.IsDeleted == false)
                 .Sum(b => (decimal?)b.Summary_PriceFinalWithtax) ?? 0;
 
-            var personsTotal = context.PersonsFinancials
+            var personsTotal = _context.PersonsFinancials
                 .Where(f => f.IDParent == brandId && !f.IsDeleted)
                 .Sum(f => (decimal?)f.Cost) ?? 0;
 
-            var productsTotal = context.ProductFinancials
+            var productsTotal = _context.ProductFinancials
                 .Where(f => f.IDParent == brandId && !f.IsDeleted)
                 .Sum(f => (decimal?)f.Cost) ?? 0;
 
             // Amount is summed without the nullable cast, unlike the other totals above.
-            var otherExpensesTotal = context.OtherExpenses
+            var otherExpensesTotal = _context.OtherExpenses
                 .Where(e => e.IDParent == brandId && !e.IsDeleted)
                 .Sum(e => e.Amount);
 
@@ -31,7 +30,7 @@ public partial class DashboardRepository : IDashboardRepository
 
             // Quantities are grouped by unit name, so units with the same name merge;
             // TotalQuantitySold below adds counts across different units.
-            var quantitiesByUnit = await context.BillItems
+            var quantitiesByUnit = await _context.BillItems
                 .Where(i => i.Bill!.IDparnet == brandId && i.Bill!.IsDeleted == false)
                 .GroupBy(i => i.Unit_Type!.name)
                 .Select(g => new CategoryTotal { Group = g.Key, Total = g.Sum(i => (decimal)i.Count) })
@@ -63,32 +62,32 @@ public partial class DashboardRepository : IDashboardRepository
     public async Task<GlobalDashboardDto> GetShopDashboardAsync(Guid shopId)
     {
             // An unknown or deleted shop throws here before any totals are computed.
-            var shop = await context.shops
+            var shop = await _context.shops
                 .Include(s => s.Brand)
                 .FirstOrDefaultAsync(s => s.Id == shopId && !s.IsDeleted)
                 ?? throw new Exception("Shop not found");
 
-            var billsTotal = context.googelBills
+            var billsTotal = _context.googelBills
                 .Where(b => b.IDshope == shopId && b.IsDeleted == false)
                 .Sum(b => (decimal?)b.Summary_PriceFinalWithtax) ?? 0;
 
-            var personsTotal = context.PersonsFinancials
+            var personsTotal = _context.PersonsFinancials
                 .Where(f => f.IDParent == shopId && !f.IsDeleted)
                 .Sum(f => (decimal?)f.Cost) ?? 0;
 
-            var productsTotal = context.ProductFinancials
+            var productsTotal = _context.ProductFinancials
                 .Where(f => f.IDParent == shopId && !f.IsDeleted)
                 .Sum(f => (decimal?)f.Cost) ?? 0;
 
             // This category is labelled "Shop Expenses" below, while the brand dashboard uses
             // "Other" for the same source.
-            var otherExpensesTotal = context.OtherExpenses
+            var otherExpensesTotal = _context.OtherExpenses
                 .Where(e => e.IDParent == shopId && !e.IsDeleted)
                 .Sum(e => e.Amount);
 
             var total = billsTotal + personsTotal + productsTotal + otherExpensesTotal;
 
-            var quantitiesByUnit = await context.BillItems
+            var quantitiesByUnit = await _context.BillItems
                 .Where(i => i.Bill!.IDshope == shopId && i.Bill!.IsDeleted == false)
                 .GroupBy(i => i.Unit_Type!.name)
                 .Select(g => new CategoryTotal { Group = g.Key, Total = g.Sum(i => (decimal)i.Count) })
@@ -122,7 +121,7 @@ public partial class DashboardRepository : IDashboardRepository
     public async Task<List<MonthlyReportDto>> GetShopMonthlyReportAsync(
     Guid parentId, DateTime? from, DateTime? to, string? type)
     {
-            var query = context.googelBills
+            var query = _context.googelBills
                 .Where(b => b.IDshope == parentId && b.IsDeleted == false);
 
             // Both bounds are inclusive; with no bounds the whole history is reported.

@@ -9,7 +9,6 @@ namespace DataLayer.Repository.DashboardRepo
 {
     public partial class DashboardRepository : IDashboardRepository
     {
-        private GarsaLia.Models.PrmsPrmsDbContext.PrmsDbContext _db => _context;
         /// <summary>
         /// Returns one row per option text chosen under questions whose ParentId matches, limited
         /// to attempts in the optional date range; null bounds leave that side open.
@@ -22,17 +21,17 @@ namespace DataLayer.Repository.DashboardRepo
         {
             // The answers the breakdown below counts (same organisation and dates), so the shares
             // add up to 100.
-            var totalUsers = await _db.UserOptions.CountAsync(uo => uo.Option!.QuestionBank!.ParentId == parentId &&
+            var totalUsers = await _context.UserOptions.CountAsync(uo => uo.Option!.QuestionBank!.ParentId == parentId &&
                 (!@from.HasValue || uo.Attempt!.AttemptDate >= @from.Value) && (!to.HasValue || uo.Attempt!.AttemptDate <= to.Value));
             // Both bounds are inclusive, and AttemptDate is compared with its time of day, so a
             // "to" value at midnight leaves out later attempts on that day.
             var q =
-                from qb in _db.QuestionBanks
-                join qo in _db.QuestionOptions
+                from qb in _context.QuestionBanks
+                join qo in _context.QuestionOptions
                     on qb.QId equals qo.QuestionBankId
-                join uo in _db.UserOptions
+                join uo in _context.UserOptions
                     on qo.OptionId equals uo.OptionId
-                join a in _db.Attempts
+                join a in _context.Attempts
                     on uo.AttemptId equals a.AttemptId
                 where
                     qb.ParentId == parentId &&
@@ -60,48 +59,48 @@ namespace DataLayer.Repository.DashboardRepo
         {
             // Each count is a correlated subquery keyed on the group's year and month. Test-type
             // columns count answer rows, not distinct attempts.
-            var data = await _db.Attempts
+            var data = await _context.Attempts
                 .GroupBy(a => new { a.AttemptDate.Year, a.AttemptDate.Month })
                 .Select(g => new
                 {
                     g.Key.Year,
                     g.Key.Month,
-                    Registered = _db.UserDetails
+                    Registered = _context.UserDetails
                         .Count(u =>
                             u.CreatedAt.Year == g.Key.Year &&
                             u.CreatedAt.Month == g.Key.Month),
-                    Female = _db.UserOptions
+                    Female = _context.UserOptions
                         .Count(uo =>
                             uo.Attempt.AttemptDate.Year == g.Key.Year &&
                             uo.Attempt.AttemptDate.Month == g.Key.Month &&
-                            _db.QuestionOptions
+                            _context.QuestionOptions
                                 .Any(qo => qo.OptionId == uo.OptionId &&
                                            qo.OptionText == "Female")),
-                    VBT4 = _db.UserOptions
+                    VBT4 = _context.UserOptions
                         .Count(uo =>
                             uo.Option.QuestionBank.TestTypeId == 1 &&
                             uo.Option.QuestionBank.IsTestActive &&
                             uo.Attempt.AttemptDate.Year == g.Key.Year &&
                             uo.Attempt.AttemptDate.Month == g.Key.Month),
-                    VBT10 = _db.UserOptions
+                    VBT10 = _context.UserOptions
                         .Count(uo =>
                             uo.Option.QuestionBank.TestTypeId == 2 &&
                             uo.Option.QuestionBank.IsTestActive &&
                             uo.Attempt.AttemptDate.Year == g.Key.Year &&
                             uo.Attempt.AttemptDate.Month == g.Key.Month),
-                    CBT = _db.UserOptions
+                    CBT = _context.UserOptions
                         .Count(uo =>
                             uo.Option.QuestionBank.TestTypeId == 3 &&
                             uo.Option.QuestionBank.IsTestActive &&
                             uo.Attempt.AttemptDate.Year == g.Key.Year &&
                             uo.Attempt.AttemptDate.Month == g.Key.Month),
-                    G100 = _db.UserOptions
+                    G100 = _context.UserOptions
                        .Count(uo =>
                            uo.Option.QuestionBank.TestTypeId == 1 &&
                            uo.Option.QuestionBank.IsAdvanceTest &&
                            uo.Attempt.AttemptDate.Year == g.Key.Year &&
                            uo.Attempt.AttemptDate.Month == g.Key.Month),
-                    G150 = _db.UserOptions
+                    G150 = _context.UserOptions
                         .Count(uo =>
                             uo.Option.QuestionBank.TestTypeId == 3 &&
                             uo.Option.QuestionBank.IsAdvanceTest &&
