@@ -33,7 +33,7 @@ public partial class DashboardRepository : IDashboardRepository
             var quantitiesByUnit = await _context.BillItems
                 .Where(i => i.Bill!.IDparnet == brandId && i.Bill!.IsDeleted == false)
                 .GroupBy(i => i.Unit_Type!.name)
-                .Select(g => new CategoryTotal { Group = g.Key, Total = g.Sum(i => (decimal)i.Count) })
+                .Select(g => new CategoryTotal { Group = g.Key, Total = g.Sum(i => i.Count) })
                 .ToListAsync();
 
             // Categories are ordered by amount, largest first, so their order changes with the
@@ -90,7 +90,7 @@ public partial class DashboardRepository : IDashboardRepository
             var quantitiesByUnit = await _context.BillItems
                 .Where(i => i.Bill!.IDshope == shopId && i.Bill!.IsDeleted == false)
                 .GroupBy(i => i.Unit_Type!.name)
-                .Select(g => new CategoryTotal { Group = g.Key, Total = g.Sum(i => (decimal)i.Count) })
+                .Select(g => new CategoryTotal { Group = g.Key, Total = g.Sum(i => i.Count) })
                 .ToListAsync();
 
             var moneyByCategory = new[]
@@ -147,7 +147,7 @@ public partial class DashboardRepository : IDashboardRepository
             // Grouping and ordering run in memory after ToListAsync, so every matching bill and
             // its items is loaded first; months with no bills produce no entry rather than a zero
             // row.
-            var monthly = bills
+            return bills
      .GroupBy(b => new { b.CreateTime.Year, b.CreateTime.Month })
      .OrderBy(g => g.Key.Year)
      .ThenBy(g => g.Key.Month)
@@ -165,7 +165,7 @@ public partial class DashboardRepository : IDashboardRepository
          // with 3 and 5 items of the same unit give one entry with Total 8.
          var quantitiesByUnit = g.SelectMany(b => b.Items)
              .GroupBy(i => i.Type)
-             .Select(gr => new CategoryTotal { Group = gr.Key, Total = gr.Sum(i => (decimal)i.Count) })
+             .Select(gr => new CategoryTotal { Group = gr.Key, Total = gr.Sum(i => i.Count) })
              .ToList();
 
          return new MonthlyReportDto
@@ -181,6 +181,5 @@ public partial class DashboardRepository : IDashboardRepository
      }).ToList();
 
 
-        return monthly;
     }
 }

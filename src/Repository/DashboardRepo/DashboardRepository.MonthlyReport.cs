@@ -28,21 +28,21 @@ namespace DataLayer.Repository.DashboardRepo
             {
                 case "daily":
 
-                    var reportsQuery1 = reportQuery.Where(r => r.CreatedAt.Date == today);
-                    var reportsQuery2 = reportQuery.Where(r => r.CreatedAt.Date == today);
+                    var reportsQueryToday = reportQuery.Where(r => r.CreatedAt.Date == today);
+                    var caseReportsQueryToday = reportQuery.Where(r => r.CreatedAt.Date == today);
                     var cases = reportQuery.SelectMany(r => r.Cases)
                                          .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate.Value.Date == today);
 
 
-                    var filescounts1 = reportsQuery1.Count();
-                    var casescounts1 = reportsQuery2.SelectMany(r => r.Cases).Count();
-                    var finalizedsCounts1 = cases.Count();
+                    var filesCountsToday = reportsQueryToday.Count();
+                    var casesCountsToday = caseReportsQueryToday.SelectMany(r => r.Cases).Count();
+                    var finalizedsCountsToday = cases.Count();
 
                     reports.Add(new MonthlyReportDto()
                     {
-                        FilesCounts = filescounts1,
-                        CasesCounts = casescounts1,
-                        FinalizedCounts = finalizedsCounts1,
+                        FilesCounts = filesCountsToday,
+                        CasesCounts = casesCountsToday,
+                        FinalizedCounts = finalizedsCountsToday,
                         ConvertedCounts = (reportQuery.SelectMany(r => r.Cases)).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == today).Count(),
                         DateTime = DateTime.Now
                     });
@@ -52,13 +52,13 @@ namespace DataLayer.Repository.DashboardRepo
 
                     var yesterdayStart = DateTime.UtcNow.Date.AddDays(-1).Date;
                     var reportsQueryYesterday = reportQuery.Where(r => r.CreatedAt.Date == yesterdayStart);
-                    var reportsQueryy = reportQuery.Where(r => r.CreatedAt.Date == yesterdayStart);
+                    var caseReportsQueryYesterday = reportQuery.Where(r => r.CreatedAt.Date == yesterdayStart);
                     var caseQuery = reportQuery
                                     .SelectMany(r => r.Cases)
                                     .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate.Value.Date == yesterdayStart);
 
                     var filescounts = reportsQueryYesterday.Count();
-                    var casescounts = reportsQueryy.SelectMany(r => r.Cases).Count();
+                    var casescounts = caseReportsQueryYesterday.SelectMany(r => r.Cases).Count();
                     var finalizedsCounts = caseQuery.Count();
 
                     reports.Add(new MonthlyReportDto()
@@ -78,33 +78,33 @@ namespace DataLayer.Repository.DashboardRepo
                     int currentDayOfWeek = (int)today.DayOfWeek; // Sunday=0, Monday=1, ..., Saturday=6
 
                     // Calculate days to subtract to reach Monday (start)
-                    int daysToSubtractForSunday = (currentDayOfWeek - 1 + 7) % 7;
+                    int daysSinceMonday = (currentDayOfWeek - 1 + 7) % 7;
 
                     // Calculate start of the week
-                    var currentWeekStart = today.AddDays(-daysToSubtractForSunday).Date;
+                    var currentWeekStart = today.AddDays(-daysSinceMonday).Date;
 
                     // Calculate end of the week
                     var currentWeekEnd = currentWeekStart.AddDays(7).AddTicks(-1);
 
 
-                    var reportsQuery1196 = reportQuery.Where(r => r.CreatedAt >= currentWeekStart && r.CreatedAt <= currentWeekEnd);
-                    var reportsQuery2196 = reportQuery.Where(r => r.CreatedAt >= currentWeekStart && r.CreatedAt <= currentWeekEnd);
-                    var cases1 = reportQuery
+                    var reportsQueryCurrentWeek = reportQuery.Where(r => r.CreatedAt >= currentWeekStart && r.CreatedAt <= currentWeekEnd);
+                    var caseReportsQueryCurrentWeek = reportQuery.Where(r => r.CreatedAt >= currentWeekStart && r.CreatedAt <= currentWeekEnd);
+                    var finalizedCasesCurrentWeek = reportQuery
                                    .SelectMany(r => r.Cases)
                                    .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= currentWeekStart && c.FinalizedDate <= currentWeekEnd);
 
                     for (int i = 0; i < 7; i++)
                     {
                         DateTime currentDate = currentWeekStart.AddDays(i);
-                        var filescounts1187 = reportsQuery1196.Count(r => r.CreatedAt.Date == currentDate.Date);
-                        var casescounts38 = reportsQuery2196.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
-                        var finalizedsCounts65 = cases1.Count(c => c.FinalizedDate.Value.Date == currentDate.Date);
+                        var filesCountsOnDay = reportsQueryCurrentWeek.Count(r => r.CreatedAt.Date == currentDate.Date);
+                        var casesCountsOnDay = caseReportsQueryCurrentWeek.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
+                        var finalizedsCountsOnDay = finalizedCasesCurrentWeek.Count(c => c.FinalizedDate.Value.Date == currentDate.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
-                            FilesCounts = filescounts1187,
-                            CasesCounts = casescounts38,
-                            FinalizedCounts = finalizedsCounts65,
+                            FilesCounts = filesCountsOnDay,
+                            CasesCounts = casesCountsOnDay,
+                            FinalizedCounts = finalizedsCountsOnDay,
                             ConvertedCounts = reportQuery.SelectMany(r => r.Cases).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == currentDate).Count(),
                             DateTime = currentDate
                         });
@@ -121,24 +121,24 @@ namespace DataLayer.Repository.DashboardRepo
                     // Calculate the end date of the last week (Sunday)
                     DateTime lastWeekEndDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7)).AddTicks(-1);
 
-                    var reportsQuery119 = reportQuery.Where(r => r.CreatedAt >= lastWeekStartDate && r.CreatedAt <= lastWeekEndDate);
-                    var reportsQuery21911 = reportQuery.Where(r => r.CreatedAt >= lastWeekStartDate && r.CreatedAt <= lastWeekEndDate);
-                    var cases11 = reportQuery
+                    var reportsQueryLastWeek = reportQuery.Where(r => r.CreatedAt >= lastWeekStartDate && r.CreatedAt <= lastWeekEndDate);
+                    var caseReportsQueryLastWeek = reportQuery.Where(r => r.CreatedAt >= lastWeekStartDate && r.CreatedAt <= lastWeekEndDate);
+                    var finalizedCasesLastWeek = reportQuery
                                        .SelectMany(r => r.Cases)
                                        .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= lastWeekStartDate && c.FinalizedDate <= lastWeekEndDate);
 
                     for (int i = 0; i < 7; i++)
                     {
                         DateTime currentDayOfLastWeek = lastWeekStartDate.AddDays(i);
-                        var filescounts11 = reportsQuery119.Count(r => r.CreatedAt.Date == currentDayOfLastWeek.Date);
-                        var casescounts30 = reportsQuery21911.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDayOfLastWeek.Date);
-                        var finalizedsCounts44 = cases11.Count(c => c.FinalizedDate.Value.Date == currentDayOfLastWeek.Date);
+                        var filesCountsOnDay = reportsQueryLastWeek.Count(r => r.CreatedAt.Date == currentDayOfLastWeek.Date);
+                        var casesCountsOnDay = caseReportsQueryLastWeek.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDayOfLastWeek.Date);
+                        var finalizedsCountsOnDay = finalizedCasesLastWeek.Count(c => c.FinalizedDate.Value.Date == currentDayOfLastWeek.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
-                            FilesCounts = filescounts11,
-                            CasesCounts = casescounts30,
-                            FinalizedCounts = finalizedsCounts44,
+                            FilesCounts = filesCountsOnDay,
+                            CasesCounts = casesCountsOnDay,
+                            FinalizedCounts = finalizedsCountsOnDay,
                             ConvertedCounts = (reportQuery.SelectMany(r => r.Cases)).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == currentDayOfLastWeek).Count(),
                             DateTime = currentDayOfLastWeek
                         });
@@ -153,8 +153,8 @@ namespace DataLayer.Repository.DashboardRepo
                     var currentMonthEnd = currentMonthStart.AddMonths(1).AddTicks(-1);
 
                     var reportsQuery = reportQuery.Where(r => r.CreatedAt >= currentMonthStart && r.CreatedAt <= currentMonthEnd);
-                    var reportsQuery2m = reportQuery.Where(r => r.CreatedAt >= currentMonthStart && r.CreatedAt <= currentMonthEnd);
-                    var casesm = reportQuery.SelectMany(r => r.Cases)
+                    var caseReportsQueryCurrentMonth = reportQuery.Where(r => r.CreatedAt >= currentMonthStart && r.CreatedAt <= currentMonthEnd);
+                    var finalizedCasesCurrentMonth = reportQuery.SelectMany(r => r.Cases)
                                         .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= currentMonthStart && c.FinalizedDate <= currentMonthEnd);
 
                     var daysInCurrentMonth = (currentMonthEnd - currentMonthStart).Days + 1;
@@ -162,15 +162,15 @@ namespace DataLayer.Repository.DashboardRepo
                     for (int i = 0; i < daysInCurrentMonth; i++)
                     {
                         var currentDate = currentMonthStart.AddDays(i);
-                        var filescounts12 = reportsQuery.Count(r => r.CreatedAt.Date == currentDate.Date);
-                        var casescountsm = reportsQuery2m.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
-                        var finalizedsCountsm = casesm.Count(c => c.FinalizedDate.Value.Date == currentDate.Date);
+                        var filesCountsOnDay = reportsQuery.Count(r => r.CreatedAt.Date == currentDate.Date);
+                        var casesCountsOnDay = caseReportsQueryCurrentMonth.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
+                        var finalizedsCountsOnDay = finalizedCasesCurrentMonth.Count(c => c.FinalizedDate.Value.Date == currentDate.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
-                            FilesCounts = filescounts12,
-                            CasesCounts = casescountsm,
-                            FinalizedCounts = finalizedsCountsm,
+                            FilesCounts = filesCountsOnDay,
+                            CasesCounts = casesCountsOnDay,
+                            FinalizedCounts = finalizedsCountsOnDay,
                             ConvertedCounts = (reportQuery.SelectMany(r => r.Cases)).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == currentDate).Count(),
                             DateTime = currentDate
                         });
@@ -186,7 +186,7 @@ namespace DataLayer.Repository.DashboardRepo
                     DateTime previousMonthEndDate = new DateTime(today.Year, today.Month, 1).AddTicks(-1);
 
                     var reportsQueryPreviousMonth = reportQuery.Where(r => r.CreatedAt >= previousMonthStartDate && r.CreatedAt <= previousMonthEndDate);
-                    var reportsQueryPreviousMonthy = reportQuery.Where(r => r.CreatedAt >= previousMonthStartDate && r.CreatedAt <= previousMonthEndDate);
+                    var caseReportsQueryPreviousMonth = reportQuery.Where(r => r.CreatedAt >= previousMonthStartDate && r.CreatedAt <= previousMonthEndDate);
                     var caseQueryPreviousMonth = reportQuery.SelectMany(r => r.Cases)
                                         .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= previousMonthStartDate && c.FinalizedDate <= previousMonthEndDate);
 
@@ -196,15 +196,15 @@ namespace DataLayer.Repository.DashboardRepo
                     {
                         var currentDateInLastMonth = previousMonthStartDate.AddDays(i);
 
-                        var filescounts112 = reportsQueryPreviousMonth.Count(r => r.CreatedAt.Date == currentDateInLastMonth.Date);
-                        var casescounts115 = reportsQueryPreviousMonthy.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDateInLastMonth.Date);
-                        var finalizedsCounts32 = caseQueryPreviousMonth.Count(c => c.FinalizedDate.Value.Date == currentDateInLastMonth.Date);
+                        var filesCountsOnDay = reportsQueryPreviousMonth.Count(r => r.CreatedAt.Date == currentDateInLastMonth.Date);
+                        var casesCountsOnDay = caseReportsQueryPreviousMonth.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDateInLastMonth.Date);
+                        var finalizedsCountsOnDay = caseQueryPreviousMonth.Count(c => c.FinalizedDate.Value.Date == currentDateInLastMonth.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
-                            FilesCounts = filescounts112,
-                            CasesCounts = casescounts115,
-                            FinalizedCounts = finalizedsCounts32,
+                            FilesCounts = filesCountsOnDay,
+                            CasesCounts = casesCountsOnDay,
+                            FinalizedCounts = finalizedsCountsOnDay,
                             ConvertedCounts = reportQuery.SelectMany(r => r.Cases).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == currentDateInLastMonth).Count(),
                             DateTime = currentDateInLastMonth
                         });
@@ -214,15 +214,15 @@ namespace DataLayer.Repository.DashboardRepo
                 case "quarterly":
 
                     // Calculate the first month of the current quarter
-                    int currentQuarter = ((today.Month - 1) / 3 + 1 - 1) * 3 + 1;
-                    var currentQuarterStart = new DateTime(today.Year, currentQuarter, 1, 0, 0, 0, DateTimeKind.Utc);
+                    int currentQuarterStartMonth = ((today.Month - 1) / 3 + 1 - 1) * 3 + 1;
+                    var currentQuarterStart = new DateTime(today.Year, currentQuarterStartMonth, 1, 0, 0, 0, DateTimeKind.Utc);
                     var currentQuarterEnd = currentQuarterStart.AddMonths(3).AddTicks(-1);
 
-                    var reportsQuery1q = reportQuery.Where(r => r.CreatedAt >= currentQuarterStart && r.CreatedAt <= currentQuarterEnd);
-                    var casesQuery2q = reportQuery
+                    var reportsQueryCurrentQuarter = reportQuery.Where(r => r.CreatedAt >= currentQuarterStart && r.CreatedAt <= currentQuarterEnd);
+                    var casesQueryCurrentQuarter = reportQuery
                         .SelectMany(r => r.Cases)
                         .Where(c => c.CreatedAt >= currentQuarterStart && c.CreatedAt <= currentQuarterEnd);
-                    var casesq = reportQuery
+                    var finalizedCasesCurrentQuarter = reportQuery
                         .SelectMany(r => r.Cases)
                         .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= currentQuarterStart && c.FinalizedDate <= currentQuarterEnd);
 
@@ -231,18 +231,18 @@ namespace DataLayer.Repository.DashboardRepo
                         var startOfMonth = currentQuarterStart.AddMonths(i);
                         var endOfMonth = startOfMonth.AddMonths(1).AddTicks(-1);
 
-                        var filescounts13 = reportsQuery1q
+                        var filesCountsInMonth = reportsQueryCurrentQuarter
                             .Count(r => r.CreatedAt >= startOfMonth && r.CreatedAt <= endOfMonth);
-                        var casescounts15 = casesQuery2q
+                        var casesCountsInMonth = casesQueryCurrentQuarter
                             .Count(c => c.CreatedAt >= startOfMonth && c.CreatedAt <= endOfMonth);
-                        var finalizedsCounts45 = casesq
+                        var finalizedsCountsInMonth = finalizedCasesCurrentQuarter
                             .Count(c => c.FinalizedDate >= startOfMonth && c.FinalizedDate <= endOfMonth);
 
                         reports.Add(new MonthlyReportDto()
                         {
-                            FilesCounts = filescounts13,
-                            CasesCounts = casescounts15,
-                            FinalizedCounts = finalizedsCounts45,
+                            FilesCounts = filesCountsInMonth,
+                            CasesCounts = casesCountsInMonth,
+                            FinalizedCounts = finalizedsCountsInMonth,
                             ConvertedCounts = reportQuery
                                 .SelectMany(r => r.Cases)
                                 .Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date >= startOfMonth && x.IsConvertedDate.Value.Date <= endOfMonth)
@@ -255,26 +255,26 @@ namespace DataLayer.Repository.DashboardRepo
                 case "lastquarter":
 
                     // Calculate the current quarter
-                    int currentQuartery = (today.Month - 1) / 3 + 1;
+                    int currentQuarter = (today.Month - 1) / 3 + 1;
 
                     // Calculate the first month and year of the last quarter
                     int lastQuarterYear = today.Year;
-                    int lastQuarter = (currentQuartery - 2) * 3 + 1;
-                    if (lastQuarter <= 0)
+                    int lastQuarterStartMonth = (currentQuarter - 2) * 3 + 1;
+                    if (lastQuarterStartMonth <= 0)
                     {
-                        lastQuarter += 12;
+                        lastQuarterStartMonth += 12;
                         lastQuarterYear--;
                     }
 
                     // Calculate the start and end dates of the last quarter
-                    var previousQuarterStart = new DateTime(lastQuarterYear, lastQuarter, 1, 0, 0, 0, DateTimeKind.Utc);
+                    var previousQuarterStart = new DateTime(lastQuarterYear, lastQuarterStartMonth, 1, 0, 0, 0, DateTimeKind.Utc);
                     var previousQuarterEnd = previousQuarterStart.AddMonths(3).AddTicks(-1);
 
-                    var reportsQuerypv = reportQuery.Where(r => r.CreatedAt >= previousQuarterStart && r.CreatedAt <= previousQuarterEnd);
-                    var casesQuery2pv = reportQuery
+                    var reportsQueryPreviousQuarter = reportQuery.Where(r => r.CreatedAt >= previousQuarterStart && r.CreatedAt <= previousQuarterEnd);
+                    var casesQueryPreviousQuarter = reportQuery
                         .SelectMany(r => r.Cases)
                         .Where(c => c.CreatedAt >= previousQuarterStart && c.CreatedAt <= previousQuarterEnd);
-                    var casespv = reportQuery
+                    var finalizedCasesPreviousQuarter = reportQuery
                         .SelectMany(r => r.Cases)
                         .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= previousQuarterStart && c.FinalizedDate <= previousQuarterEnd);
 
@@ -284,15 +284,15 @@ namespace DataLayer.Repository.DashboardRepo
                         var startOfMonthInQuarter = previousQuarterStart.AddMonths(i);
                         var endOfMonthInQuarter = startOfMonthInQuarter.AddMonths(1).AddTicks(-1);
 
-                        var filescounts142 = reportsQuerypv.Count(r => r.CreatedAt >= startOfMonthInQuarter && r.CreatedAt <= endOfMonthInQuarter);
-                        var casescounts21 = casesQuery2pv.Count(c => c.CreatedAt >= startOfMonthInQuarter && c.CreatedAt <= endOfMonthInQuarter);
-                        var finalizedsCounts27 = casespv.Count(c => c.FinalizedDate >= startOfMonthInQuarter && c.FinalizedDate <= endOfMonthInQuarter);
+                        var filesCountsInMonth = reportsQueryPreviousQuarter.Count(r => r.CreatedAt >= startOfMonthInQuarter && r.CreatedAt <= endOfMonthInQuarter);
+                        var casesCountsInMonth = casesQueryPreviousQuarter.Count(c => c.CreatedAt >= startOfMonthInQuarter && c.CreatedAt <= endOfMonthInQuarter);
+                        var finalizedsCountsInMonth = finalizedCasesPreviousQuarter.Count(c => c.FinalizedDate >= startOfMonthInQuarter && c.FinalizedDate <= endOfMonthInQuarter);
 
                         reports.Add(new MonthlyReportDto()
                         {
-                            FilesCounts = filescounts142,
-                            CasesCounts = casescounts21,
-                            FinalizedCounts = finalizedsCounts27,
+                            FilesCounts = filesCountsInMonth,
+                            CasesCounts = casesCountsInMonth,
+                            FinalizedCounts = finalizedsCountsInMonth,
                             ConvertedCounts = reportQuery
                                 .SelectMany(r => r.Cases)
                                 .Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date >= startOfMonthInQuarter && x.IsConvertedDate.Value.Date <= endOfMonthInQuarter)
@@ -304,14 +304,13 @@ namespace DataLayer.Repository.DashboardRepo
 
                 case "yearly":
 
-                    DateTime currentDate3 = DateTime.Now;
 
                     var currentYearStart = new DateTime(DateTime.UtcNow.Year, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                     var currentYearEnd = currentYearStart.AddYears(1).AddTicks(-1);
 
-                    var reportsQuerytest3 = reportQuery.Where(r => r.CreatedAt >= currentYearStart && r.CreatedAt <= currentYearEnd);
-                    var reportsQuerytest32 = reportQuery.Where(r => r.CreatedAt >= currentYearStart && r.CreatedAt <= currentYearEnd);
-                    var caseQuerytest3 = reportQuery
+                    var reportsQueryCurrentYear = reportQuery.Where(r => r.CreatedAt >= currentYearStart && r.CreatedAt <= currentYearEnd);
+                    var caseReportsQueryCurrentYear = reportQuery.Where(r => r.CreatedAt >= currentYearStart && r.CreatedAt <= currentYearEnd);
+                    var finalizedCasesCurrentYear = reportQuery
                                        .SelectMany(r => r.Cases)
                                        .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= currentYearStart && c.FinalizedDate <= currentYearEnd);
 
@@ -320,15 +319,15 @@ namespace DataLayer.Repository.DashboardRepo
                         var startOfMonth = currentYearStart.AddMonths(i); // First day of each month of the year
                         var endOfMonth = startOfMonth.AddMonths(1).AddTicks(-1).Date; // One day less than a month later
 
-                        var filescounts1432 = reportsQuerytest3.Count(r => r.CreatedAt.Date >= startOfMonth && r.CreatedAt.Date <= endOfMonth);
-                        var casescounts1521 = reportsQuerytest32.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date >= startOfMonth && c.CreatedAt.Date <= endOfMonth);
-                        var finalizedsCounts452 = caseQuerytest3.Count(c => c.FinalizedDate.Value.Date >= startOfMonth && c.FinalizedDate.Value.Date <= endOfMonth);
+                        var filesCountsInMonth = reportsQueryCurrentYear.Count(r => r.CreatedAt.Date >= startOfMonth && r.CreatedAt.Date <= endOfMonth);
+                        var casesCountsInMonth = caseReportsQueryCurrentYear.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date >= startOfMonth && c.CreatedAt.Date <= endOfMonth);
+                        var finalizedsCountsInMonth = finalizedCasesCurrentYear.Count(c => c.FinalizedDate.Value.Date >= startOfMonth && c.FinalizedDate.Value.Date <= endOfMonth);
 
                         reports.Add(new MonthlyReportDto()
                         {
-                            FilesCounts = filescounts1432,
-                            CasesCounts = casescounts1521,
-                            FinalizedCounts = finalizedsCounts452,
+                            FilesCounts = filesCountsInMonth,
+                            CasesCounts = casesCountsInMonth,
+                            FinalizedCounts = finalizedsCountsInMonth,
                             ConvertedCounts = reportQuery.SelectMany(r => r.Cases).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date >= startOfMonth && x.IsConvertedDate.Value.Date <= endOfMonth).Count(),
                             DateTime = startOfMonth
                         });
@@ -372,8 +371,8 @@ namespace DataLayer.Repository.DashboardRepo
 
                 case "custom":
 
-                    var reportsQuriec1 = reportQuery.Where(r => r.CreatedAt >= from && r.CreatedAt.Date <= to);
-                    var caseQuery3 = reportQuery
+                    var reportsQueryCustom = reportQuery.Where(r => r.CreatedAt >= from && r.CreatedAt.Date <= to);
+                    var finalizedCasesCustom = reportQuery
                                     .SelectMany(r => r.Cases)
                                     .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= from && c.FinalizedDate.Value.Date <= to);
 
@@ -381,15 +380,15 @@ namespace DataLayer.Repository.DashboardRepo
 
                     while (customDate <= to)
                     {
-                        var filescountsc = reportsQuriec1.Count(r => r.CreatedAt.Date == customDate.Date);
-                        var casescountsc = reportQuery.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == customDate.Date);
-                        var finalizedsCounts3 = caseQuery3.Count(c => c.FinalizedDate.Value.Date == customDate.Date);
+                        var filesCountsOnDay = reportsQueryCustom.Count(r => r.CreatedAt.Date == customDate.Date);
+                        var casesCountsOnDay = reportQuery.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == customDate.Date);
+                        var finalizedsCountsOnDay = finalizedCasesCustom.Count(c => c.FinalizedDate.Value.Date == customDate.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
-                            FilesCounts = filescountsc,
-                            CasesCounts = casescountsc,
-                            FinalizedCounts = finalizedsCounts3,
+                            FilesCounts = filesCountsOnDay,
+                            CasesCounts = casesCountsOnDay,
+                            FinalizedCounts = finalizedsCountsOnDay,
                             ConvertedCounts = reportQuery.SelectMany(r => r.Cases).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == customDate).Count(),
                             DateTime = customDate
                         });
@@ -404,24 +403,24 @@ namespace DataLayer.Repository.DashboardRepo
                     DateTime llastWeekStart = DateTime.Now.Date.AddDays(-7);
                     DateTime llastWeekEnd = DateTime.Now.Date.AddDays(1).AddTicks(-1);
 
-                    var reportsQuery168 = reportQuery.Where(r => r.CreatedAt >= llastWeekStart && r.CreatedAt <= llastWeekEnd);
-                    var reportsQuery215 = reportQuery.Where(r => r.CreatedAt >= llastWeekStart && r.CreatedAt <= llastWeekEnd);
-                    var cases115 = reportQuery
+                    var reportsQueryLastSevenDays = reportQuery.Where(r => r.CreatedAt >= llastWeekStart && r.CreatedAt <= llastWeekEnd);
+                    var caseReportsQueryLastSevenDays = reportQuery.Where(r => r.CreatedAt >= llastWeekStart && r.CreatedAt <= llastWeekEnd);
+                    var finalizedCasesLastSevenDays = reportQuery
                                        .SelectMany(r => r.Cases)
                                        .Where(c => c.Status == CaseStatuses.Finalized && c.FinalizedDate >= llastWeekStart && c.FinalizedDate <= llastWeekEnd);
 
                     for (int i = 1; i <= 7; i++)
                     {
                         DateTime currentDate = llastWeekStart.AddDays(i);
-                        var filescounts117 = reportsQuery168.Count(r => r.CreatedAt.Date == currentDate.Date);
-                        var casescounts35 = reportsQuery215.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
-                        var finalizedsCounts615 = cases115.Count(c => c.FinalizedDate.Value.Date == currentDate.Date);
+                        var filesCountsOnDay = reportsQueryLastSevenDays.Count(r => r.CreatedAt.Date == currentDate.Date);
+                        var casesCountsOnDay = caseReportsQueryLastSevenDays.SelectMany(r => r.Cases).Count(c => c.CreatedAt.Date == currentDate.Date);
+                        var finalizedsCountsOnDay = finalizedCasesLastSevenDays.Count(c => c.FinalizedDate.Value.Date == currentDate.Date);
 
                         reports.Add(new MonthlyReportDto()
                         {
-                            FilesCounts = filescounts117,
-                            CasesCounts = casescounts35,
-                            FinalizedCounts = finalizedsCounts615,
+                            FilesCounts = filesCountsOnDay,
+                            CasesCounts = casesCountsOnDay,
+                            FinalizedCounts = finalizedsCountsOnDay,
                             ConvertedCounts = (reportQuery.SelectMany(r => r.Cases)).Where(x => x.IsConverted == true && x.IsConvertedDate.Value.Date == currentDate).Count(),
                             DateTime = currentDate
                         });

@@ -13,7 +13,6 @@ namespace DataLayer.Repository.DashboardRepo
         public async Task<List<QualificationDto>> GetProfitModelDashboardCounts(Guid parentId, string type, DateTime? from, DateTime? to)
         {
             var data = new List<QualificationDto>();
-            var records = new QualificationDto();
             var reportData = _context.Reports
                 .Include(r => r.Cases)
                 .Where(r =>

@@ -21,7 +21,7 @@ namespace DataLayer.Repository.DashboardRepo
         {
             // The answers the breakdown below counts (same organisation and dates), so the shares
             // add up to 100.
-            var totalUsers = await _context.UserOptions.CountAsync(uo => uo.Option!.QuestionBank!.ParentId == parentId &&
+            var totalAnswers = await _context.UserOptions.CountAsync(uo => uo.Option!.QuestionBank!.ParentId == parentId &&
                 (!@from.HasValue || uo.Attempt!.AttemptDate >= @from.Value) && (!to.HasValue || uo.Attempt!.AttemptDate <= to.Value));
             // Both bounds are inclusive, and AttemptDate is compared with its time of day, so a
             // "to" value at midnight leaves out later attempts on that day.
@@ -44,9 +44,9 @@ namespace DataLayer.Repository.DashboardRepo
                     // one label.
                     Label = g.Key,
                     Count = g.Count(),
-                    Percent = totalUsers == 0
+                    Percent = totalAnswers == 0
                         ? 0
-                        : (double)g.Count() / totalUsers * 100
+                        : (double)g.Count() / totalAnswers * 100
                 };
 
             // Sorting by Count happens in the database query, before materialising.

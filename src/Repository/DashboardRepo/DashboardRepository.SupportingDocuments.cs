@@ -54,14 +54,14 @@ namespace DataLayer.Repository.DashboardRepo
             var last_Year_EndDate = currentYearStart.AddTicks(-1);
             // Last tick of today, used as the default upper bound when no "to" is supplied and the
             // type is not a known preset.
-            var today1 = DateTime.Now.Date.AddDays(1).AddTicks(-1);
+            var todayEnd = DateTime.Now.Date.AddDays(1).AddTicks(-1);
 
 
            
            
 
             // Join with Contacts and DocumentTypes to get the relevant data
-            var result1 = await _context.SupportingDocuments.AsNoTracking().Where(sd => sd.IsActive == true && sd.Project.ParentId == parentId)
+            var consultantCounts = await _context.SupportingDocuments.AsNoTracking().Where(sd => sd.IsActive == true && sd.Project.ParentId == parentId)
                         .Join(_context.Contacts.AsNoTracking(), p => p.ConsultantId, cp => cp.Identity, (p, cp) => new { cp.Plateform, p.DocType, p.InputDate, cp.ParentId })
                         .Where(p => p.Plateform == "SUSTAINABILITY" && p.ParentId == parentId)
                         .Join(_context.DocumentTypes.AsNoTracking(), p => p.DocType, cp => cp.Id, (p, cp) => new { cp.DisplayName, p.InputDate })
@@ -83,7 +83,7 @@ namespace DataLayer.Repository.DashboardRepo
             (to.HasValue ? p.InputDate <= to.Value :
                 (type == "Today" || type == "Yesterday" || type == "Current_Week" || type == "Last_Week" ||
                  type == "Current_Month" || type == "Previous_Month" || type == "Current_Quarter" ||
-                 type == "Previous_Quarter" || type == "Current_Year" || type == "All_Time" || type == "Last_Year") ? true : p.InputDate <= today1
+                 type == "Previous_Quarter" || type == "Current_Year" || type == "All_Time" || type == "Last_Year") ? true : p.InputDate <= todayEnd
             )
         )
 
@@ -95,12 +95,12 @@ namespace DataLayer.Repository.DashboardRepo
             // only get the shares in descending order. The query is deferred and runs when
             // enumerated, recomputing the total for each element. An empty result gives an empty
             // sequence, so the division never runs with a zero total.
-            var Result1 = from p in result1
+            var consultantShares = from p in consultantCounts
                           orderby p.Count descending
-                          select Math.Round((Decimal)p.Count * 100 / result1.Sum(p => p.Count), 2);
+                          select Math.Round((Decimal)p.Count * 100 / consultantCounts.Sum(p => p.Count), 2);
             // Same filter as the first query, joined on SustProgressOfficerId instead of
             // ConsultantId. Any change to the date logic has to be repeated in all three queries.
-            var result2 = await _context.SupportingDocuments.AsNoTracking().Where(sd => sd.IsActive == true && sd.Project.ParentId == parentId)
+            var sustainabilityOfficerCounts = await _context.SupportingDocuments.AsNoTracking().Where(sd => sd.IsActive == true && sd.Project.ParentId == parentId)
                         .Join(_context.Contacts.AsNoTracking(), p => p.SustProgressOfficerId, cp => cp.Identity, (p, cp) => new { cp.Plateform, p.DocType, p.InputDate, cp.ParentId })
                         .Where(p => p.Plateform == "SUSTAINABILITY" && p.ParentId == parentId)
                         .Join(_context.DocumentTypes.AsNoTracking(), p => p.DocType, cp => cp.Id, (p, cp) => new { cp.DisplayName, p.InputDate })
@@ -122,20 +122,20 @@ namespace DataLayer.Repository.DashboardRepo
             (to.HasValue ? p.InputDate <= to.Value :
                 (type == "Today" || type == "Yesterday" || type == "Current_Week" || type == "Last_Week" ||
                  type == "Current_Month" || type == "Previous_Month" || type == "Current_Quarter" ||
-                 type == "Previous_Quarter" || type == "Current_Year" || type == "All_Time" || type == "Last_Year") ? true : p.InputDate <= today1
+                 type == "Previous_Quarter" || type == "Current_Year" || type == "All_Time" || type == "Last_Year") ? true : p.InputDate <= todayEnd
             )
         )
                         .GroupBy(p => p.DisplayName)
                         .Select(g => new { DocTypeDisplayName = g.Key, Count = g.Count() })
                         .ToListAsync();
 
-            var Result2 = from p in result2
+            var sustainabilityOfficerShares = from p in sustainabilityOfficerCounts
                           orderby p.Count descending
-                          select Math.Round((Decimal)p.Count * 100 / result2.Sum(p => p.Count), 2);
+                          select Math.Round((Decimal)p.Count * 100 / sustainabilityOfficerCounts.Sum(p => p.Count), 2);
 
             // Joins on AccountProgressOfficerId and requires the "ACCOUNTANT" platform rather than
             // "SUSTAINABILITY".
-            var result3 = await _context.SupportingDocuments.AsNoTracking().Where(sd => sd.IsActive == true && sd.Project.ParentId == parentId)
+            var accountingOfficerCounts = await _context.SupportingDocuments.AsNoTracking().Where(sd => sd.IsActive == true && sd.Project.ParentId == parentId)
                         .Join(_context.Contacts.AsNoTracking(), p => p.AccountProgressOfficerId, cp => cp.Identity, (p, cp) => new { cp.Plateform, p.DocType, p.InputDate, cp.ParentId })
                         .Where(p => p.Plateform == "ACCOUNTANT" && p.ParentId == parentId)
                         .Join(_context.DocumentTypes.AsNoTracking(), p => p.DocType, cp => cp.Id, (p, cp) => new { cp.DisplayName, p.InputDate })
@@ -157,7 +157,7 @@ namespace DataLayer.Repository.DashboardRepo
             (to.HasValue ? p.InputDate <= to.Value :
                 (type == "Today" || type == "Yesterday" || type == "Current_Week" || type == "Last_Week" ||
                  type == "Current_Month" || type == "Previous_Month" || type == "Current_Quarter" ||
-                 type == "Previous_Quarter" || type == "Current_Year" || type == "All_Time" || type == "Last_Year") ? true : p.InputDate <= today1
+                 type == "Previous_Quarter" || type == "Current_Year" || type == "All_Time" || type == "Last_Year") ? true : p.InputDate <= todayEnd
             )
         )
 
@@ -166,16 +166,16 @@ namespace DataLayer.Repository.DashboardRepo
                         .Select(g => new { DocTypeDisplayName = g.Key, Count = g.Count() })
                         .ToListAsync();
 
-            var Result3 = from p in result3
+            var accountingOfficerShares = from p in accountingOfficerCounts
                           orderby p.Count descending
-                          select Math.Round((Decimal)p.Count * 100 / result3.Sum(p => p.Count), 2);
+                          select Math.Round((Decimal)p.Count * 100 / accountingOfficerCounts.Sum(p => p.Count), 2);
 
 
 
             // The three distributions go into AcceptedDocuments, PendingDocuments and
             // RejectedDocuments respectively. These property names do not describe the staff split
             // the queries compute.
-            return new GlobalDashboardDto { AcceptedDocuments = Result1, PendingDocuments = Result2, RejectedDocuments = Result3 };
+            return new GlobalDashboardDto { AcceptedDocuments = consultantShares, PendingDocuments = sustainabilityOfficerShares, RejectedDocuments = accountingOfficerShares };
 
         }
         public async Task<GlobalDashboardDto> DownloadFileCountsCsv(string type, DateTime? from, DateTime? to, Guid? userId)

@@ -151,11 +151,11 @@ namespace DataLayer.Repository.DashboardRepo
 
                     // This branch checks HasValue explicitly. Other branches rely on a null
                     // FinalizedDate failing the comparison in the translated query.
-                    var yesterdayFinalizedDate = baseQuery.SelectMany(c => c.Cases).Count(x => x.FinalizedDate.HasValue && x.FinalizedDate.Value.Date == yesterdayStart);
+                    var finalizedYesterday = baseQuery.SelectMany(c => c.Cases).Count(x => x.FinalizedDate.HasValue && x.FinalizedDate.Value.Date == yesterdayStart);
 
                     model.UploadedFilesCount = uploadedFilesY;
                     model.ReportedCasesCount = yesterdaycases;
-                    model.FinalizedDocumnetsCount = yesterdayFinalizedDate;
+                    model.FinalizedDocumnetsCount = finalizedYesterday;
                     break;
 
                     case "weekly":
@@ -378,18 +378,18 @@ namespace DataLayer.Repository.DashboardRepo
                         // is included.
                         DateTime llastWeekEnd = DateTime.Now.Date.AddDays(1).AddTicks(-1);
 
-                        var uploadedFilesLL = baseQuery.Count(r => r.CreatedAt.Date >= llastWeekStart && r.CreatedAt.Date <= llastWeekEnd);
-                        int ll = baseQuery.SelectMany(c => c.Cases).Count(x =>
+                        var uploadedFilesLastSevenDays = baseQuery.Count(r => r.CreatedAt.Date >= llastWeekStart && r.CreatedAt.Date <= llastWeekEnd);
+                        int lastSevenDays = baseQuery.SelectMany(c => c.Cases).Count(x =>
                             x.CreatedAt.Date >= llastWeekStart &&
                             x.CreatedAt.Date <= llastWeekEnd);
 
-                        int finalizedLL = baseQuery.SelectMany(c => c.Cases).Count(x =>
+                        int finalizedLastSevenDays = baseQuery.SelectMany(c => c.Cases).Count(x =>
                             x.FinalizedDate!.Value.Date >= llastWeekStart &&
                             x.FinalizedDate.Value.Date <= llastWeekEnd);
 
-                    model.UploadedFilesCount = uploadedFilesLL;
-                    model.ReportedCasesCount = ll;
-                    model.FinalizedDocumnetsCount = finalizedLL;
+                    model.UploadedFilesCount = uploadedFilesLastSevenDays;
+                    model.ReportedCasesCount = lastSevenDays;
+                    model.FinalizedDocumnetsCount = finalizedLastSevenDays;
 
                         break;
 
@@ -1150,12 +1150,12 @@ namespace DataLayer.Repository.DashboardRepo
             {
                 // From seven days ago through today, eight calendar dates in all. Example: on the
                 // 10th, reports from the 3rd to the 10th are included.
-                var monthDate = DateTime.UtcNow.Date.AddDays(-7);
+                var sevenDaysAgo = DateTime.UtcNow.Date.AddDays(-7);
 
                 // The upper bound is the last tick of today, and CreatedAt.Date is at midnight, so
                 // all of today counts.
                 var todayEnd = DateTime.UtcNow.Date.AddDays(1).AddTicks(-1);
-                var query = await baseQuery.Where(x => x.CreatedAt.Date >= monthDate && x.CreatedAt.Date <= todayEnd)
+                var query = await baseQuery.Where(x => x.CreatedAt.Date >= sevenDaysAgo && x.CreatedAt.Date <= todayEnd)
               .SelectMany(r => r.Cases)
               .GroupBy(r => r.CreatedAt.Date) // Extract the day  
               .Select(r => new MonthlyReportDto

@@ -132,11 +132,10 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
                 case "lastquarter":
                     // Quarters are numbered 1 to 4. Months 1 to 3 give quarter 1.
                     int currentQuarter = (now.Month - 1) / 3 + 1;
-                    int quarter = currentQuarter;
                     int startYear = now.Year;
                     // Start month of the previous quarter. In May (quarter 2) this gives 1, which
                     // is January.
-                    int startMonth = (quarter - 2) * 3 + 1;
+                    int startMonth = (currentQuarter - 2) * 3 + 1;
                     // From quarter 1 the start month becomes -2, so 12 is added to give October of
                     // the previous year.
                     if (startMonth <= 0)

@@ -228,13 +228,13 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
                 // 3) + 1 = 3.
                 case "lastquarter":
                     // Calculate last quarter's date range using StartDate and EndDate
-                    var previousQuarter = (today.Month - 1) / 3 + 1;
+                    var currentQuarter = (today.Month - 1) / 3 + 1;
                     // Holds the year of the previous quarter. It is decremented below when the
                     // previous quarter falls in the prior year.
                     int year = today.Year;
 
                     // Adjust for last quarter (e.g., if current quarter is Q1, last quarter is Q4 of the previous year)
-                    int previousQuarterMonth = (previousQuarter - 2) * 3 + 1;
+                    int previousQuarterMonth = (currentQuarter - 2) * 3 + 1;
                     // Quarter 1 gives (1 - 2) * 3 + 1 = -2, which is not a valid month. Adding 12
                     // gives 10, which is October of the previous year. Quarter 3 gives 4, which is
                     // April of this year.
