@@ -441,14 +441,11 @@ namespace DataLayer.Repository.FileRepo
                 var cases = await _context.Reports.Where(x => x.Id == getCase.ReportId).SelectMany(x => x.Cases).ToListAsync();
                 
                 var ids = cases.Where(c => c.Pages!=null &&c.Pages.Contains("-")).OrderBy(c => int.TryParse(c.Pages.Split('-')[0], out var first) ? first : int.MaxValue).Select(c=> c.Id).ToList();
-                var id = ids.SkipWhile(id => id != getCase.Id).Skip(1);
 
-                getCase.NextCaseId = id.FirstOrDefault();
+                getCase.NextCaseId = ids.SkipWhile(id => id != getCase.Id).Skip(1).FirstOrDefault();
                 if (getCase != null)
                 {
-                    var getPath = getCase;
-                    getPath.FilePath = await _objectStorageService.GetObject(getCase.FilePath, 30);
-                    getPath = null;
+                    getCase.FilePath = await _objectStorageService.GetObject(getCase.FilePath, 30);
 
                     return new ResponseType
                     {

@@ -79,8 +79,7 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
                 var totalCount = query.Count();
                 var hasNext = totalCount > pageStartIndex + pageSize;
                 var hasPrevious = pageNo > 0;
-                var totalCount1 = totalCount;
-                var totalPages = (int)Math.Ceiling((double)totalCount1 / pageSize);
+                var totalPages = (int)Math.Ceiling((double)totalCount / pageSize);
 
                 var items = await query.OrderByDescending(x => x.FinalizedDate).Skip(pageStartIndex).Take(pageSize).ToListAsync();
 
@@ -95,7 +94,7 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
                             HasNext = hasNext,
                             HasPrevious = hasPrevious,
                             PageNo = pageNo,
-                            totalCount = totalCount1,
+                            totalCount = totalCount,
                             totalPages = totalPages,
                             viewAllDocuments = items
                         }
@@ -129,21 +128,19 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
                 }
                 else
                 {
-                    var caseString = await _objectStorageService.GetObject(file, 30);
-                    return caseString;
+                    return await _objectStorageService.GetObject(file, 30);
                 }
             }
             else
             {
-                var passenger = (await _context.Passengers.FindAsync(caseId))?.FilePath ?? "";
-                if (passenger == "")
+                var passengerFile = (await _context.Passengers.FindAsync(caseId))?.FilePath ?? "";
+                if (passengerFile == "")
                 {
                     return "false";
                 }
                 else
                 {
-                    var passengerString = await _objectStorageService.GetObject(passenger, 30);
-                    return passengerString;
+                    return await _objectStorageService.GetObject(passengerFile, 30);
                 }
             }
         }
@@ -184,8 +181,8 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
                 var hasPrevious = pageNo > 0;
                 var totcount = count;
                 var totalpages =  (int)Math.Ceiling((double)totcount / pageSize);
-                var query1 = (await query.OrderByDescending(x => x.FinalizedDate).Skip(PageStartIndex).Take(pageSize).ToListAsync());
-                if (query1.Count > 0)
+                var items = (await query.OrderByDescending(x => x.FinalizedDate).Skip(PageStartIndex).Take(pageSize).ToListAsync());
+                if (items.Count > 0)
                 {
                     return new ResponseType
                     {
@@ -198,7 +195,7 @@ namespace DataLayer.Repository.FinalizedDocumentsRepo
                             pageNo = pageNo,
                             totalCount = totcount,
                             totalPages = totalpages,
-                            viewAllDocuments = query1
+                            viewAllDocuments = items
                         }
                     };
                 }

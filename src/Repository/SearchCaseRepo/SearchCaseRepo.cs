@@ -30,7 +30,7 @@ public class SearchCaseRepo : ISearchCaseRepo
             // unknown userId makes user null, and the exception below turns that into a 500.
             var currentUserId = user!.ParentId ?? user!.Id;
             
-            var policeTemplates = _context.Users.Where(u => u.Id == currentUserId)
+            var cases = _context.Users.Where(u => u.Id == currentUserId)
             .SelectMany(user => 
                 user.policeTemplates.SelectMany(template => 
                     template.Reports.SelectMany(report => 
@@ -52,16 +52,16 @@ public class SearchCaseRepo : ISearchCaseRepo
             {
                 // ToLower on both sides makes this a case-insensitive substring match; the same
                 // applies to client name and case number.
-                policeTemplates = policeTemplates.Where(x => x.FileName.ToLower().Contains(fileName.ToLower()));
+                cases = cases.Where(x => x.FileName.ToLower().Contains(fileName.ToLower()));
             }
 
             if (!string.IsNullOrEmpty(clientName))
             {
-                policeTemplates = policeTemplates.Where(x => x.ClientName.ToLower().Contains(clientName.ToLower()));
+                cases = cases.Where(x => x.ClientName.ToLower().Contains(clientName.ToLower()));
             }
             if (!string.IsNullOrEmpty(caseNo))
             {
-                policeTemplates = policeTemplates.Where(x => x.CaseNo.ToLower().Contains(caseNo.ToLower()));
+                cases = cases.Where(x => x.CaseNo.ToLower().Contains(caseNo.ToLower()));
             }
 
             // The date filter applies only when both bounds are given and both parse; one bound
@@ -71,7 +71,7 @@ public class SearchCaseRepo : ISearchCaseRepo
                 DateTime.TryParse(accidentDateFrom, out DateTime fromDate) &&
                 DateTime.TryParse(accidentDateTo, out DateTime toDate))
             {
-                policeTemplates = policeTemplates.Where(x =>
+                cases = cases.Where(x =>
                     x.AccidentDate.Date >= fromDate && x.AccidentDate.Date <= toDate);
             }
 
@@ -80,26 +80,26 @@ public class SearchCaseRepo : ISearchCaseRepo
                 // A value that does not parse becomes null, so it still filters, against null,
                 // rather than being skipped.
                 QualificationStatuses? qStatus = Enum.TryParse(qualificationStatus, true, out QualificationStatuses parsedQualification) ? parsedQualification : null;
-                policeTemplates = policeTemplates.Where(x => qualificationStatus != null && x.Qualification == qStatus);
+                cases = cases.Where(x => qualificationStatus != null && x.Qualification == qStatus);
             }
 
             if (!string.IsNullOrEmpty(verificationStatus))
             {
                 CaseVerificationStatuses? VStatus = Enum.TryParse(verificationStatus, true, out CaseVerificationStatuses parsedVerification) ? parsedVerification : null;
-                policeTemplates = policeTemplates.Where(x => verificationStatus != null && x.Verification == VStatus);
+                cases = cases.Where(x => verificationStatus != null && x.Verification == VStatus);
             }
 
             // pageNo is zero-based. For example, pageNo 2 with pageSize 10 skips 20 rows, and
             // hasNext is true only when more than 30 rows match.
             var startIndex = pageNo * pageSize;
             // The count runs as its own query over the same filters, before the page is fetched.
-            var totalRecords = policeTemplates.Count();
+            var totalRecords = cases.Count();
             var hasNext = totalRecords > startIndex + pageSize;
             var hasPrevious = pageNo > 0;
             var totalCount = totalRecords;
             // For example, 25 matches with pageSize 10 gives 3 pages.
             var totalPages = (int)Math.Ceiling((double)totalCount / pageSize);
-            var result = await policeTemplates.OrderByDescending(x => x.AccidentDate).ThenBy(x => x.CaseId).Skip(startIndex).Take(pageSize).ToListAsync();
+            var result = await cases.OrderByDescending(x => x.AccidentDate).ThenBy(x => x.CaseId).Skip(startIndex).Take(pageSize).ToListAsync();
 
             // A page past the end comes back empty and gets 404, even when totalCount is above
             // zero.
