@@ -9,7 +9,7 @@ namespace DataLayer.Configurations
     }
 
     /// <summary>
-    /// Billing period of a package. Monthly must stay 0: billing reads the number.
+    /// Billing period of a package.
     /// </summary>
     public enum PackageType
     {

@@ -55,7 +55,7 @@ namespace DataLayer.Repository.BillingRepo
                 var datalist = _mapper.Map<List<ViewAllPackagesDto>>(list);
 
                 //For seperation of monthly and yearly
-                var data = datalist.Where(x => x.PackageType == PackageType.Monthly).ToList();
+                var monthlyData = datalist.Where(x => x.PackageType == PackageType.Monthly).ToList();
                 var yearlyData = datalist.Where(x => x.PackageType == PackageType.Yearly).ToList();
                 object packageId = string.Empty;
                 if(latestPayment != null) {
@@ -70,7 +70,7 @@ namespace DataLayer.Repository.BillingRepo
                     Title = "Packages found.",
                     Data = new
                     {
-                        MonthlyPlan = data,
+                        MonthlyPlan = monthlyData,
                         YearlyPlan = yearlyData,
                         ActivePlanId = packageId
                     }
@@ -362,7 +362,6 @@ namespace DataLayer.Repository.BillingRepo
                 int totalCount = query.Count();
                 bool hasNext = totalCount > startIndex + pageSize;
                 bool hasPrevious = pageNo > 0;
-                int totalCounts = totalCount;
                 int totalPages =(int) Math.Ceiling((double) totalCount / pageSize);
                 var billingHistory = await query
                     .Skip(startIndex)
@@ -380,7 +379,7 @@ namespace DataLayer.Repository.BillingRepo
                             hasNext = hasNext,
                             hasPrevious = hasPrevious,
                             pageNo = pageNo,
-                            totalCount = totalCounts,
+                            totalCount = totalCount,
                             totalPages= totalPages,
                             records= billingHistory
                         }
@@ -422,7 +421,7 @@ namespace DataLayer.Repository.BillingRepo
                     {
                         response.PlanName = data.Package.PackageName;
                         response.Amount = $"$ {data.Amount}";
-                        response.duration = (int)data.Package.PackageType == 0 ? "Monthly" : "Yearly";
+                        response.duration = data.Package.PackageType == PackageType.Monthly ? "Monthly" : "Yearly";
                         response.cardType = data.CardType;
                         response.LastFourDigits = data.CardLastFourDigits;
                         response.ExpirationDate = data.EndDate.ToString("MM/dd/yyyy");

@@ -106,7 +106,7 @@ namespace DataLayer.Repository.MarketingLbraryRepo
             {
                 var user = await _context.Users.FindAsync(userId);
                 var parentId = user.ParentId == null ? user.Id : user.ParentId;
-                IQueryable<MarketingLibrary> response = _context.MarketingLibraries.Include(x => x.CreatedBy).AsNoTracking()
+                IQueryable<MarketingLibrary> marketingLibraries = _context.MarketingLibraries.Include(x => x.CreatedBy).AsNoTracking()
                 .Where(ml => ml.UserId == parentId && ml.IsDeleted == false)
                 .Select(ml => new MarketingLibrary
                 {
@@ -125,10 +125,10 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                     switch (filterBy)
                     {
                         case 1:
-                            response = response.Where(x => x.Name.ToLower().Contains(query.ToLower()));
+                            marketingLibraries = marketingLibraries.Where(x => x.Name.ToLower().Contains(query.ToLower()));
                             break;
                         case 2:
-                            response = response.Where(x => x.CreatedBy != null && (x.CreatedBy.FirstName.ToLower().Contains(query.ToLower()) || x.CreatedBy.LastName.ToLower().Contains(query.ToLower())));
+                            marketingLibraries = marketingLibraries.Where(x => x.CreatedBy != null && (x.CreatedBy.FirstName.ToLower().Contains(query.ToLower()) || x.CreatedBy.LastName.ToLower().Contains(query.ToLower())));
                             break;
                     }
                 }
@@ -136,18 +136,17 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                 {
                     if (DateTime.TryParse(fromCreate, out DateTime fromCreateDate) & DateTime.TryParse(toCreate, out DateTime toCreateDate))
                     {
-                        response = response.Where(x => x.CreatedAt >= fromCreateDate && x.CreatedAt < toCreateDate.Date.AddDays(1));
+                        marketingLibraries = marketingLibraries.Where(x => x.CreatedAt >= fromCreateDate && x.CreatedAt < toCreateDate.Date.AddDays(1));
                     }
                 }
                 // pagination calculation
                 var skip = pageNo * pageSize;
-                var totalCount = response.Count();
+                var totalCount = marketingLibraries.Count();
                 bool hasNext = totalCount > skip + pageSize;
                 bool hasPrevious = pageNo > 0;
-                var totalCounts = totalCount;
-                var totalPagess = (int)Math.Ceiling((double)totalCounts / pageSize);
+                var totalPagess = (int)Math.Ceiling((double)totalCount / pageSize);
                 // pagination
-                var items = await response.Skip(skip).Take(pageSize).ToListAsync();
+                var items = await marketingLibraries.Skip(skip).Take(pageSize).ToListAsync();
                 if (items.Count > 0)
                 {
                     foreach (var x in items)
@@ -155,32 +154,32 @@ namespace DataLayer.Repository.MarketingLbraryRepo
                         var getPresignedUrLForGetObject = await _objectStorageService.GetObject(x.FilePath, 30);
                         x.FilePath = getPresignedUrLForGetObject;
                     }
-                    var resp = new ResponseType()
+                    var response = new ResponseType()
                     {
                         StatusCode = StatusCodes.Status200OK,
                         Title = "Covert templates retrieved successfully.",
-                        Data = new { HasNext = hasNext, HasPrevious = hasPrevious, PageNo = pageNo,TotalCount=totalCounts,TotalPages=totalPagess, Items = items }
+                        Data = new { HasNext = hasNext, HasPrevious = hasPrevious, PageNo = pageNo,TotalCount=totalCount,TotalPages=totalPagess, Items = items }
                     };
-                    return resp;
+                    return response;
                 }
                 else
                 {
-                    var responses = new ResponseType()
+                    var response = new ResponseType()
                     {
                         StatusCode = StatusCodes.Status404NotFound,
                         Title = "Data not found."
                     };
-                    return responses;
+                    return response;
                 }
             }
             catch (Exception ex)
             {
-                var responses = new ResponseType()
+                var response = new ResponseType()
                 {
                     StatusCode = StatusCodes.Status500InternalServerError,
                     Title = ex.Message
                 };
-                return responses;
+                return response;
             }
         }
         public async Task<ResponseType> GetAllMarketingLibrary(Guid userId)

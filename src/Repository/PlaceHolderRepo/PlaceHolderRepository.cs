@@ -161,7 +161,7 @@ namespace DataLayer.Repository.PlaceHolderRepo
             {
                 var user = await _context.Users.FindAsync(userId);
                 var ParentId = user.ParentId == null ? user.Id : user.ParentId;
-                IQueryable<GarsaLia.Models.PlaceHolder> getResponse = _context.PlaceHolders.Include(x => x.CreatedBy)
+                IQueryable<GarsaLia.Models.PlaceHolder> placeHolders = _context.PlaceHolders.Include(x => x.CreatedBy)
                     .AsNoTracking()
                     .Where(P => P.UserId == ParentId)
                     .Select(p => new GarsaLia.Models.PlaceHolder()
@@ -175,25 +175,24 @@ namespace DataLayer.Repository.PlaceHolderRepo
                     }).OrderByDescending(x => x.CreatedAt);
                 if (!string.IsNullOrEmpty(placeholderName))
                 {
-                    getResponse = getResponse.Where(x => x.Name.ToLower().Contains(placeholderName.ToLower()));
+                    placeHolders = placeHolders.Where(x => x.Name.ToLower().Contains(placeholderName.ToLower()));
                 }
                 // pagination calculation
                 var skip = pageNo * pageSize;
-                var totalCount = getResponse.Count();
+                var totalCount = placeHolders.Count();
                 bool hasNext = totalCount > skip + pageSize;
                 bool hasPrevious = pageNo > 0;
-                var totalCounts = totalCount;
-                var totalPagess = (int)Math.Ceiling((double)totalCounts / pageSize);
+                var totalPagess = (int)Math.Ceiling((double)totalCount / pageSize);
 
                 // pagination
-                var items = await getResponse.Skip(skip).Take(pageSize).ToListAsync();
+                var items = await placeHolders.Skip(skip).Take(pageSize).ToListAsync();
                 if (items.Count > 0)
                 {
                     var response = new ResponseType()
                     {
                         StatusCode = StatusCodes.Status200OK,
                         Title = "Placeholders retrieved successfully.",
-                        Data = new { HasNext = hasNext, HasPrevious = hasPrevious, PageNo = pageNo,TotalCount=totalCounts,TotalPages=totalPagess, Items = items }
+                        Data = new { HasNext = hasNext, HasPrevious = hasPrevious, PageNo = pageNo,TotalCount=totalCount,TotalPages=totalPagess, Items = items }
                     };
                     return response;
                 }

@@ -205,15 +205,15 @@ namespace DataLayer.Repository.ProfileRepo
         {
             try
             {
-                Otp? user = await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Email)
+                Otp? latestOtp = await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Email)
                 .OrderByDescending(x => x.CreatedAt).FirstOrDefaultAsync();
-                if (user != null && user.StillValid())
+                if (latestOtp != null && latestOtp.StillValid())
                 {
-                    if (user.otp == otpCode)
+                    if (latestOtp.otp == otpCode)
                     {
-                        User? userTest = await _context.Users.FindAsync(userId);
+                        User? user = await _context.Users.FindAsync(userId);
 
-                        userTest.IsEmailAuth = true;
+                        user.IsEmailAuth = true;
                         _context.Otps.RemoveRange(await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Email).ToListAsync());
                         await _context.SaveChangesAsync();
                         return new ResponseType
@@ -290,15 +290,15 @@ namespace DataLayer.Repository.ProfileRepo
         {
             try
             {
-                Otp? user = await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Email)
+                Otp? latestOtp = await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Email)
                 .OrderByDescending(x => x.CreatedAt).FirstOrDefaultAsync();
-                if (user != null && user.StillValid())
+                if (latestOtp != null && latestOtp.StillValid())
                 {
-                    if (user.otp == otp)
+                    if (latestOtp.otp == otp)
                     {
-                        User? userTest = await _context.Users.FindAsync(userId);
+                        User? user = await _context.Users.FindAsync(userId);
 
-                        userTest.IsEmailAuth = false;
+                        user.IsEmailAuth = false;
                         _context.Otps.RemoveRange(await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Email).ToListAsync());
                         await _context.SaveChangesAsync();
                         return new ResponseType
@@ -358,15 +358,15 @@ namespace DataLayer.Repository.ProfileRepo
         {
             try
             {
-                Otp? user = await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Phone)
+                Otp? latestOtp = await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Phone)
                 .OrderByDescending(x => x.CreatedAt).FirstOrDefaultAsync();
-                if (user != null && user.StillValid())
+                if (latestOtp != null && latestOtp.StillValid())
                 {
-                    if (user.otp == otpCode)
+                    if (latestOtp.otp == otpCode)
                     {
-                        User? userTest = await _context.Users.FindAsync(userId);
+                        User? user = await _context.Users.FindAsync(userId);
 
-                        userTest.IsPhoneAuth = true;
+                        user.IsPhoneAuth = true;
                         _context.Otps.RemoveRange(await _context.Otps.Where(x => x.UserId == userId && x.For == OtpFor.Phone).ToListAsync());
                         await _context.SaveChangesAsync();
                         return new ResponseType

@@ -117,17 +117,17 @@ namespace DataLayer.Repository.RoleRepo
                     viewRoleDto.RoleName = item.RoleName;
 
                     viewRoleDto.viewPermissionDtos = new List<ViewPermissionDto>();
-                    foreach (var item1 in item.Permissions) {
+                    foreach (var permission in item.Permissions) {
                         var viewPermissionDto = new ViewPermissionDto();
-                        viewPermissionDto.Id = item1.Id;
-                        viewPermissionDto.IsView = item1.IsView;
-                        viewPermissionDto.IsCreate = item1.IsCreate;
-                        viewPermissionDto.IsUpdate = item1.IsUpdate;
-                        viewPermissionDto.IsDelete = item1.IsDelete;
-                        viewPermissionDto.IsImport = item1.IsImport;
-                        viewPermissionDto.IsExport = item1.IsExport;
-                        viewPermissionDto.AppServiceId = item1.AppServiceId;
-                        viewPermissionDto.ServiceName = item1.AppService.Name;
+                        viewPermissionDto.Id = permission.Id;
+                        viewPermissionDto.IsView = permission.IsView;
+                        viewPermissionDto.IsCreate = permission.IsCreate;
+                        viewPermissionDto.IsUpdate = permission.IsUpdate;
+                        viewPermissionDto.IsDelete = permission.IsDelete;
+                        viewPermissionDto.IsImport = permission.IsImport;
+                        viewPermissionDto.IsExport = permission.IsExport;
+                        viewPermissionDto.AppServiceId = permission.AppServiceId;
+                        viewPermissionDto.ServiceName = permission.AppService.Name;
                         viewRoleDto.viewPermissionDtos.Add(viewPermissionDto);
                     }
                     viewRoleDtos.Add(viewRoleDto);
@@ -135,8 +135,7 @@ namespace DataLayer.Repository.RoleRepo
 
                 bool hasNextPage = totalAvailableData > skipCount + pageSize;
                 bool hasPreviousPage = pageNo > 0;
-                var tad = totalAvailableData;
-                int pageCount = (int)Math.Ceiling((double)tad / pageSize);
+                int pageCount = (int)Math.Ceiling((double)totalAvailableData / pageSize);
 
                 if (viewRoleDtos.Count > 0)
                 {
@@ -144,7 +143,7 @@ namespace DataLayer.Repository.RoleRepo
                     {
                         StatusCode = StatusCodes.Status200OK,
                         Title = "Data found.",
-                        Data = new { HasNextPage = hasNextPage, HasPreviousPage = hasPreviousPage, PageNo = pageNo, TotalAvailableData = tad, TotalPage = pageCount, GetAllRoles = viewRoleDtos }
+                        Data = new { HasNextPage = hasNextPage, HasPreviousPage = hasPreviousPage, PageNo = pageNo, TotalAvailableData = totalAvailableData, TotalPage = pageCount, GetAllRoles = viewRoleDtos }
                     };
                 }
                 else
@@ -305,7 +304,7 @@ namespace DataLayer.Repository.RoleRepo
         }
         private async Task<Role> GetRoleByNameAsync(string roleName)
         {
-            return await _context.Roles.Where(name => name.RoleName == roleName).FirstOrDefaultAsync();
+            return await _context.Roles.Where(r => r.RoleName == roleName).FirstOrDefaultAsync();
         }
         public async Task<ResponseType> UpdatePermissions(List<UpdatePermissionsDto> updatePermissionsDtos)
         {

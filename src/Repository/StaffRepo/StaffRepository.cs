@@ -187,14 +187,14 @@ namespace DataLayer.Repository.StaffRepo
 
                 List<ViewStaffDto> userResult = new List<ViewStaffDto>();
 
-                foreach (User use in staff)
+                foreach (User staffMember in staff)
                 {
                     ViewStaffDto staffDto = new ViewStaffDto();
 
-                    _mapper.Map(use, staffDto);
-                    if (use.RoleId != null)
+                    _mapper.Map(staffMember, staffDto);
+                    if (staffMember.RoleId != null)
                     {
-                        staffDto.RoleName = use.Role!.RoleName;
+                        staffDto.RoleName = staffMember.Role!.RoleName;
                     }
                     userResult.Add(staffDto);
                 }
