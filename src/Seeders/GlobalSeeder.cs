@@ -14,7 +14,7 @@ namespace DataLayer.Seeders
         /// <summary>
         /// Any string is hashed to exactly 32 bytes, which is the AES-256 key size.
         /// </summary>
-        private static readonly byte[] encryptionKey = PadKeyTo256Bits(Encoding.UTF8.GetBytes("<ENCRYPTION_KEY>"));
+        private static readonly byte[] encryptionKey = HashKeyTo256Bits(Encoding.UTF8.GetBytes("<ENCRYPTION_KEY>"));
 
         /// <summary>
         /// Order matters: the seeded admin user points at the admin role id, so roles must exist
@@ -43,8 +43,8 @@ namespace DataLayer.Seeders
                 {
                     // Its permissions are removed in the same save as the service, since they
                     // reference it through AppServiceId.
-                    var permissionToRemove = await context.Permissions.Where(x => x.AppServiceId == serviceToRemove.Id).ToListAsync();
-                    context.Permissions.RemoveRange(permissionToRemove);
+                    var permissionsToRemove = await context.Permissions.Where(x => x.AppServiceId == serviceToRemove.Id).ToListAsync();
+                    context.Permissions.RemoveRange(permissionsToRemove);
                     context.AppServices.Remove(serviceToRemove);
                     await context.SaveChangesAsync();
                 }
@@ -400,7 +400,7 @@ namespace DataLayer.Seeders
         /// This does not pad; it hashes the key. Different input strings therefore give unrelated
         /// keys, and the output is always 32 bytes.
         /// </summary>
-        private static byte[] PadKeyTo256Bits(byte[] key)
+        private static byte[] HashKeyTo256Bits(byte[] key)
         {
             using (var sha256 = SHA256.Create())
             {

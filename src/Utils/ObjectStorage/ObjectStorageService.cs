@@ -51,7 +51,6 @@ namespace DataLayer.Utils.ObjectStorage
         /// </summary>
         public async Task<string> GetObject(string fileNameToRead, int timeOutInMinutes = 30)
         {
-            dynamic response = new ExpandoObject();
             try
             {
                 // The signer needs a service account credential; if the auth file holds another

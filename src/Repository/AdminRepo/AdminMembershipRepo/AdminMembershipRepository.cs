@@ -27,9 +27,9 @@ namespace DataLayer.Repository.AdminRepo.AdminMembershipRepo
                 var data = _mapper.Map<List<ViewAllPackagesDto>>(packages);
                
                 
-                var basic = data.Where(x => x.PackageType == PackageType.Monthly).ToList();               
+                var monthly = data.Where(x => x.PackageType == PackageType.Monthly).ToList();               
                 
-                var Pro= data.Where(x => x.PackageType == PackageType.Yearly).ToList();
+                var yearly= data.Where(x => x.PackageType == PackageType.Yearly).ToList();
                 
                 return new ResponseType()
                 {
@@ -37,8 +37,8 @@ namespace DataLayer.Repository.AdminRepo.AdminMembershipRepo
                     Title = "Packages found.",
                     Data = new
                     {
-                        basic = basic,
-                        pro = Pro
+                        basic = monthly,
+                        pro = yearly
                     }
                 };
             }

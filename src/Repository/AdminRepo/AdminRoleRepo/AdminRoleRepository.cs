@@ -41,7 +41,7 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
                 {
                     if (createRoleDto.AppServices.Contains(appService))
                     {
-                        var permissions = new Permission
+                        var permission = new Permission
                         {
                             IsView = false,
                             IsCreate = false,
@@ -52,7 +52,7 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
                             AppServiceId = appService,
                             RoleId = roleAdd.Id
                         };
-                        roleAdd.Permissions.Add(permissions);
+                        roleAdd.Permissions.Add(permission);
                     }
                 }
                 await _context.SaveChangesAsync();
@@ -91,8 +91,8 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
         {
             try
             {
-                var ss = await _context.Users.FindAsync(userId);
-                var parentId = ss?.ParentId != null ? ss.ParentId : ss.Id;
+                var user = await _context.Users.FindAsync(userId);
+                var parentId = user?.ParentId != null ? user.ParentId : user.Id;
                 IQueryable<Role> viewResult = _context.Roles.Where(u => u.User.Id == parentId || u.User.ParentId == parentId)
                     .OrderByDescending(x => x.CreatedAt)
                     .Include(p => p.Permissions)
@@ -112,18 +112,18 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
                    viewRolDto.Id = data.Id;
                     viewRolDto.RoleName = data.RoleName;
                     viewRolDto.viewPermissionDtos = new List<ViewPermissionDto>();
-                    foreach (var permissionDto in  data.Permissions)
+                    foreach (var permission in  data.Permissions)
                     {
                         var result = new ViewPermissionDto();
-                        result.Id = permissionDto.Id;
-                        result.IsView = permissionDto.IsView;
-                        result.IsCreate = permissionDto.IsCreate;
-                        result.IsUpdate = permissionDto.IsUpdate;
-                        result.IsDelete= permissionDto.IsDelete;
-                        result.IsImport= permissionDto.IsImport;
-                        result.IsExport= permissionDto.IsExport;
-                        result.AppServiceId= permissionDto.AppServiceId;
-                        result.ServiceName = permissionDto.AppService.Name;
+                        result.Id = permission.Id;
+                        result.IsView = permission.IsView;
+                        result.IsCreate = permission.IsCreate;
+                        result.IsUpdate = permission.IsUpdate;
+                        result.IsDelete= permission.IsDelete;
+                        result.IsImport= permission.IsImport;
+                        result.IsExport= permission.IsExport;
+                        result.AppServiceId= permission.AppServiceId;
+                        result.ServiceName = permission.AppService.Name;
                         viewRolDto.viewPermissionDtos.Add(result);
                     }
                     viewData.Add(viewRolDto);
@@ -180,7 +180,7 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
 
         private async Task<Role> GetRoleByNameAsync(string roleName)
         {
-            return await _context.Roles.Where(name => name.RoleName == roleName).FirstOrDefaultAsync();
+            return await _context.Roles.Where(r => r.RoleName == roleName).FirstOrDefaultAsync();
         }
 
         public async Task<ResponseType> UpdatePermissions(List<UpdatePermissionsDto> updatePermissionsDtos)
@@ -264,8 +264,8 @@ namespace DataLayer.Repository.AdminRepo.AdminRoleRepo
         {
             try
             {
-                var ss = await _context.Users.FindAsync(userId);
-                var parentId = ss.ParentId != null ? ss.ParentId : ss.Id;
+                var user = await _context.Users.FindAsync(userId);
+                var parentId = user.ParentId != null ? user.ParentId : user.Id;
                  var data = await _context.Roles.Where(u => u.User.Id == parentId || u.User.ParentId == parentId)
                     .OrderByDescending(x => x.CreatedAt).Select(r => new ViewRoleDDL
                     {

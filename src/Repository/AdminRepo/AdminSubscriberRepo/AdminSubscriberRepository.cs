@@ -237,7 +237,6 @@ namespace DataLayer.Repository.AdminRepo.AdminSubscriberRepo
             ResponseType response = new ResponseType();
             var userId = _jwtToken.ExtractUserId();
             var loggedInUser = await _context.Users.FindAsync(userId);
-            var parentOrganizationId = loggedInUser?.ParentId != null ? loggedInUser.ParentId : loggedInUser?.Id;
 
             // The user insert, the placeholder seeding and the invitation email are grouped in one
             // transaction. If the email fails, the saved rows are rolled back.
@@ -256,11 +255,11 @@ namespace DataLayer.Repository.AdminRepo.AdminSubscriberRepo
 
                     var newSubscriber = new User();
                     _mapper.Map(addSubscriberDto, newSubscriber);
-                    var roleId = await _context.UserRoles.Where(x => x.Name.ToLower() == "organization").FirstOrDefaultAsync();
+                    var organizationRole = await _context.UserRoles.Where(x => x.Name.ToLower() == "organization").FirstOrDefaultAsync();
                     
                     // This requires an "organization" role to exist. Without one,
                     // FirstOrDefaultAsync returns null and this line throws.
-                    newSubscriber.UserRoleId = roleId.Id;
+                    newSubscriber.UserRoleId = organizationRole.Id;
                     // New subscribers start as Invited until they set a password through the
                     // emailed link.
                     newSubscriber.Status = UserStatuses.Invited;
