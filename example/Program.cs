@@ -65,12 +65,12 @@ foreach (var mail in smtp.ReceivedEmail)
 // Stripe stand-in's charges, so it declines the payment as it declines every one, and nothing is stored.
 await Get<IAdminStripeRepository>().CreateOrUpdateSettings(new StripeSettingsDto { PublicKey = "pk_test_example", SecretKey = "sk_test_example" });
 var plan = await db.Packages.FirstAsync();
-var paid = await Get<IBillingRepository>().ChoosePlan(new SubscribePlanDto
+var payment = await Get<IBillingRepository>().ChoosePlan(new SubscribePlanDto
 {
     PlanId = plan.Id, CardNumber = "4242424242424242", ExpirationDate = "12/30", Cvv = "123", CardHolderName = "Olga Owner",
     Country = "US", State = "NY", City = "Albany", Address1 = "1 Main St",
 }, (await db.Users.SingleAsync(u => u.Email == email)).Id, default);
-Console.WriteLine($"Plan {plan.PackageName} at $ {plan.Amount}: {paid.StatusCode} {paid.Title} (charge of {stripe.Charges.Single().Amount} cents {stripe.Charges.Single().Status})");
+Console.WriteLine($"Plan {plan.PackageName} at $ {plan.Amount}: {payment.StatusCode} {payment.Title} (charge of {stripe.Charges.Single().Amount} cents {stripe.Charges.Single().Status})");
 
 var objects = Get<IObjectStorageService>();
 var file = new CustomFormFile(new MemoryStream(Encoding.UTF8.GetBytes("%PDF-1.4 example")), "example.pdf", "application/pdf");

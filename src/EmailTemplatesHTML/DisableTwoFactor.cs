@@ -17,7 +17,9 @@ namespace DataLayer.EmailTemplatesHTML
             // uses single-quoted attributes to avoid that. The [[username]] and [[otpcode]] tokens
             // are not filled in here, and the caller must replace both before sending, or the
             // reader sees the raw brackets.
-            string template1 = @"<!DOCTYPE html>
+            // A new string is not built per call; callers should replace the tokens on the
+            // returned value, which yields a fresh string and leaves this template unchanged.
+            return @"<!DOCTYPE html>
 <html>
   <head>
     <title>Email Template</title>
@@ -199,10 +201,6 @@ namespace DataLayer.EmailTemplatesHTML
         </html>
         
 ";
-
-            // A new string is not built per call; callers should replace the tokens on the
-            // returned value, which yields a fresh string and leaves this template unchanged.
-            return template1;
         }
     }
 }
