@@ -23,16 +23,16 @@ namespace DataLayer.Tests
             var police = await download.DownloadPoliceReport(new DownloadPoliceReportDto { CaseId = ann });
             var letter = await download.DownloadCoverLetter(new DownloadCoverLetterDto { CoverTemplateId = cover });
 
-            Assert.Equal((200, "Police report downloaded successfully."), Files.S(police));
+            Assert.Equal((200, "Police report downloaded successfully."), Files.StatusAndTitle(police));
             TemplateFiles.AssertSigned((string)police.Data!, "cases/Crash-Ann.pdf");
-            Assert.Equal((200, "Cover letter downloaded successfully."), Files.S(letter));
+            Assert.Equal((200, "Cover letter downloaded successfully."), Files.StatusAndTitle(letter));
             TemplateFiles.AssertSigned((string)letter.Data!, "covers/Letter.pdf");
             Assert.Equal(404, (await download.DownloadPoliceReport(new DownloadPoliceReportDto { CaseId = Guid.NewGuid() })).StatusCode);
             Assert.Equal(404, (await download.DownloadCoverLetter(new DownloadCoverLetterDto { CoverTemplateId = Guid.NewGuid() })).StatusCode);
 
             var coords = await download.GetCoordinatesForCoverTemplate(cover);
             Assert.Equal((200, "Data found.", "Name"), (coords.StatusCode, coords.Title, ((List<Coordinate>)coords.Data!).Single().PlaceHolder!.Name));
-            Assert.Equal((404, "Coordinates not found."), Files.S(await download.GetCoordinatesForCoverTemplate(bare)));
+            Assert.Equal((404, "Coordinates not found."), Files.StatusAndTitle(await download.GetCoordinatesForCoverTemplate(bare)));
             Assert.Equal("covers/Plain.pdf", (await download.GetCovertemplateAsync(bare)).FilePath);
 
             var c = await download.GetCaseAsync(ann);

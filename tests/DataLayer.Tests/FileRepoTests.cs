@@ -40,17 +40,17 @@ namespace DataLayer.Tests
             var page = await Repo.GetAllFiles(org.Id, 0, 2);
 
             Assert.Equal((200, "Data found.", "True False 0 3 2"), (page.StatusCode, page.Title, Files.Paging(page)));
-            Assert.Equal(new[] { "Mall crash", "Bridge crash" }, Files.J(page)["Templates"]!.Select(t => (string)t["FileName"]!));
-            var main = Files.J(await Repo.GetAllFiles(org.Id, 1, 2))["Templates"]!.Single().ToObject<ViewAllFilesDto>()!;
+            Assert.Equal(new[] { "Mall crash", "Bridge crash" }, Files.Data(page)["Templates"]!.Select(t => (string)t["FileName"]!));
+            var main = Files.Data(await Repo.GetAllFiles(org.Id, 1, 2))["Templates"]!.Single().ToObject<ViewAllFilesDto>()!;
             Assert.Equal(("Main St crash", "Springfield", "Olga", 2, "50%", 1, 1, 0), (main.FileName, main.Town, main.CreatedBy, main.TotalCases, main.Verified, main.Qualified, main.UnQualified, main.StandBy));
             Assert.Equal((true, "Twice", "Olga Owner"), (main.IsAvoided, main.AvoidedMessage, main.AvoidedBy));
 
             async Task<IEnumerable<string>> Names(string query, int filterBy, string from = "", string to = "") =>
-                Files.J(await Repo.GetAllFiles(org.Id, 0, 10, query, filterBy, from, to))["Templates"]!.Select(t => (string)t["FileName"]!);
+                Files.Data(await Repo.GetAllFiles(org.Id, 0, 10, query, filterBy, from, to))["Templates"]!.Select(t => (string)t["FileName"]!);
             Assert.Equal(new[] { "Main St crash" }, await Names("MAIN", 1));
             Assert.Equal(new[] { "Bridge crash" }, await Names("shelby", 2));
             Assert.Equal(new[] { "Bridge crash", "Main St crash" }, await Names("", 0, "2024-02-01", "2024-02-20"));
-            Assert.Equal((404, "Data not found."), Files.S(await Repo.GetAllFiles(org.Id, 0, 10, "nothing", 1)));
+            Assert.Equal((404, "Data not found."), Files.StatusAndTitle(await Repo.GetAllFiles(org.Id, 0, 10, "nothing", 1)));
         }
 
         [Fact]
@@ -65,18 +65,18 @@ namespace DataLayer.Tests
             var view = await Repo.ViewReportById(report, 0, 2);
 
             Assert.Equal((200, "Data found.", "True False 0 3 2"), (view.StatusCode, view.Title, Files.Paging(view)));
-            var r = Files.J(view)["Report"]!.ToObject<ViewReportDto>()!;
+            var r = Files.Data(view)["Report"]!.ToObject<ViewReportDto>()!;
             Assert.Equal(("Ogdenville", "Highway", "1.5 MB", 6, 3, 1, 2, 3), (r.TemplateName, r.ReportName, r.FileSize, r.TotalPages, r.TotalCases, r.VerifiedCases, r.UnVerifiedCases, r.UnQualifiedCases));
             Assert.Equal(new[] { "Ann:Automatic", "Bob:Automatic" }, r.Cases.Select(c => $"{c.ClientName}:{c.CaseExtractionMethod}"));
             Assert.Contains("X-Goog-Signature=", r.TemplateLogo);
 
-            var forNew = Files.J(await Repo.ViewReportForNewCaseById(report));
+            var forNew = Files.Data(await Repo.ViewReportForNewCaseById(report));
             TemplateFiles.AssertSigned((string)forNew["Report"]!["FilePath"]!, "reports/Highway.pdf");
             Assert.Equal(new[] { "Case No", "Name" }, forNew["Report"]!["Coordinates"]!.Select(c => (string)c["PlaceHolder"]!["Name"]!).Order());
             Assert.Equal(new[] { "1-3", "10-12", "4-9" }, forNew["Pages"]!.Select(p => (string)p!).Order());
 
-            Assert.Equal((200, "Case updated successfully."), Files.S(await Repo.UpdateCaseDetails(ann, new JObject { ["Name"] = "Ann Lee", ["Case No"] = "HW-77", ["Vehicle"] = "Truck" })));
-            Assert.Equal((200, "Case type updated successfully."), Files.S(await Repo.UpdateCaseType(ann, new UpdateCaseTypeDto { CaseTypeId = Owner })));
+            Assert.Equal((200, "Case updated successfully."), Files.StatusAndTitle(await Repo.UpdateCaseDetails(ann, new JObject { ["Name"] = "Ann Lee", ["Case No"] = "HW-77", ["Vehicle"] = "Truck" })));
+            Assert.Equal((200, "Case type updated successfully."), Files.StatusAndTitle(await Repo.UpdateCaseType(ann, new UpdateCaseTypeDto { CaseTypeId = Owner })));
             var stored = await Stored(ann);
             Assert.Equal(("Ann Lee", "HW-77", Owner), (stored.ClientName, stored.CaseNo, stored.CaseTypeId!.Value));
 
@@ -95,7 +95,7 @@ namespace DataLayer.Tests
             var (annView, cyView) = (await Repo.ViewCaseById(ann), await Repo.ViewCaseById(cy));
             Assert.Equal((200, bob, 200, 0), (annView.StatusCode, ((ViewCaseDto)annView.Data!).NextCaseId, cyView.StatusCode, ((ViewCaseDto)cyView.Data!).ExtraData.Count));
             var first = await Repo.ViewReportById(report, 0, 1);
-            Assert.Equal((200, "Ann Lee"), (first.StatusCode, Files.J(first)["Report"]!["Cases"]!.Single()["ClientName"]!.ToString()));
+            Assert.Equal((200, "Ann Lee"), (first.StatusCode, Files.Data(first)["Report"]!["Cases"]!.Single()["ClientName"]!.ToString()));
         }
 
         [Fact]
@@ -106,21 +106,21 @@ namespace DataLayer.Tests
             var cases = await Files.Cases(_host, report);
             var (ann, bob, cy) = (cases[0].Id, cases[1].Id, cases[2].Id);
 
-            Assert.Equal((200, "Case status successfully updated!"), Files.S(await Repo.UpdateQualification(ann, new UpdateQualificationDto { status = QualificationStatuses.StandBy, Message = "Waiting for police" }, org.Id)));
-            Assert.Equal((200, "Case qualified successfully."), Files.S(await Repo.QualifyCase(ann, QualificationStatuses.Qualified, org.Id, "Good lead")));
+            Assert.Equal((200, "Case status successfully updated!"), Files.StatusAndTitle(await Repo.UpdateQualification(ann, new UpdateQualificationDto { status = QualificationStatuses.StandBy, Message = "Waiting for police" }, org.Id)));
+            Assert.Equal((200, "Case qualified successfully."), Files.StatusAndTitle(await Repo.QualifyCase(ann, QualificationStatuses.Qualified, org.Id, "Good lead")));
             await Repo.UpdateQualification(bob, new UpdateQualificationDto { status = QualificationStatuses.Qualified, Message = "Fine" }, org.Id);
             await Repo.QualifyCase(cy, QualificationStatuses.StandBy, org.Id, "Later");
             var stored = await Stored(ann);
             Assert.Equal((QualificationStatuses.Qualified, null, null), (stored.QualificationStatus, stored.StandByDate, stored.UnQualifiedDate));
             Assert.InRange(stored.QualifiedDate!.Value, DateTime.Now.AddMinutes(-1), DateTime.Now);
             Assert.Equal(new[] { "Good lead", "Waiting for police" }, stored.CaseLogs.Select(l => l.Message).Order());
-            Assert.Equal((404, "User not found."), Files.S(await Repo.UpdateQualification(ann, new UpdateQualificationDto(), Guid.NewGuid())));
+            Assert.Equal((404, "User not found."), Files.StatusAndTitle(await Repo.UpdateQualification(ann, new UpdateQualificationDto(), Guid.NewGuid())));
 
-            Assert.Equal((409, "Case is not verified."), Files.S(await Repo.ConvertCase(ann)));
-            Assert.Equal((409, "Case is not qalified."), Files.S(await Repo.ConvertCase(cy)));
+            Assert.Equal((409, "Case is not verified."), Files.StatusAndTitle(await Repo.ConvertCase(ann)));
+            Assert.Equal((409, "Case is not qalified."), Files.StatusAndTitle(await Repo.ConvertCase(cy)));
             var verified = await Repo.VerifyCase(ann, org.Id);
             Assert.Equal((200, "Case verified successfully.", CaseVerificationStatuses.Verified), (verified.StatusCode, verified.Title, ((Case)verified.Data!).VerificationStatus));
-            Assert.Equal((200, "Case converted successfully."), Files.S(await Repo.ConvertCase(ann)));
+            Assert.Equal((200, "Case converted successfully."), Files.StatusAndTitle(await Repo.ConvertCase(ann)));
             stored = await Stored(ann);
             Assert.Equal((CaseVerificationStatuses.Verified, true), (stored.VerificationStatus, stored.IsConverted));
             Assert.Contains(stored.CaseLogs, l => (l.Message, l.QualificationStatus) == ("Olga marked this case as verified.", QualificationStatuses.Verified));
@@ -154,16 +154,16 @@ namespace DataLayer.Tests
             var ann = (await Files.Cases(_host, await Files.Upload(_host, org, await Files.PoliceTemplate(_host, org, "Brockway"), "Bus", new DateTime(2024, 7, 1), "Ann:1-2")))[0];
             async Task<JArray> Extra() => JArray.Parse((await Stored(ann.Id)).ExtraData!);
 
-            Assert.Equal((200, "New passenger added successfully."), Files.S(await Repo.AddNewPassenger(new AddNewPassengerDto { CaseId = ann.Id, Passengers = new() { ["Name"] = "Pat", ["Seat"] = "2A" } })));
+            Assert.Equal((200, "New passenger added successfully."), Files.StatusAndTitle(await Repo.AddNewPassenger(new AddNewPassengerDto { CaseId = ann.Id, Passengers = new() { ["Name"] = "Pat", ["Seat"] = "2A" } })));
             await Repo.AddNewPassenger(new AddNewPassengerDto { CaseId = ann.Id, Passengers = new() { ["Name"] = "Sam" } });
             var pat = (await Extra())[0];
             Assert.Equal("Pat 2A", $"{pat["Name"]} {pat["Seat"]}");
-            Assert.Equal((200, "Passenger updated successfully."), Files.S(await Repo.UpdatePassenger(ann.Id, new UpdatePassengerDto { Passengers = new() { ["Id"] = (string)pat["Id"]!, ["Seat"] = "3C" } })));
+            Assert.Equal((200, "Passenger updated successfully."), Files.StatusAndTitle(await Repo.UpdatePassenger(ann.Id, new UpdatePassengerDto { Passengers = new() { ["Id"] = (string)pat["Id"]!, ["Seat"] = "3C" } })));
             Assert.Equal(new[] { "3C", null }, (await Extra()).Select(p => (string?)p["Seat"]));
-            Assert.Equal((200, "Passenger removed successfully."), Files.S(await Repo.RemovePassenger(ann.Id, new RemovePassengerDto { Passengers = new() { ["Name"] = "Sam" } })));
+            Assert.Equal((200, "Passenger removed successfully."), Files.StatusAndTitle(await Repo.RemovePassenger(ann.Id, new RemovePassengerDto { Passengers = new() { ["Name"] = "Sam" } })));
             Assert.Equal(new[] { "Pat" }, (await Extra()).Select(p => (string)p["Name"]!));
 
-            Assert.Equal((200, "Passenger added successfully."), Files.S(await Repo.AddPassenger(ann, "final/Pat.pdf", "Pat", "letters/Pat.pdf")));
+            Assert.Equal((200, "Passenger added successfully."), Files.StatusAndTitle(await Repo.AddPassenger(ann, "final/Pat.pdf", "Pat", "letters/Pat.pdf")));
             var row = await _host.Db().Passengers.AsNoTracking().SingleAsync(p => p.CaseId == ann.Id);
             Assert.Equal(("Pat", "final/Pat.pdf", "letters/Pat.pdf"), (row.Name, row.FilePath, row.CoverLetter));
         }

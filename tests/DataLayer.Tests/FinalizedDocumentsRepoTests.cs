@@ -48,8 +48,8 @@ namespace DataLayer.Tests
             Assert.Equal((200, "Data found.", "True False 0 2 2"), (page.StatusCode, page.Title, Files.Paging(page)));
             var second = await repo.GetAllFinalizedDocuments(org.Id, 1, 1, null, null, null);
             Assert.Equal("False True 1 2 2", Files.Paging(second));
-            Assert.Equal(new[] { "Rollover", "Skid" }, new[] { page, second }.Select(d => (string)Files.J(d)["viewAllDocuments"]![0]!["FileName"]!).Order());
-            async Task<JToken> Documents(string? file, DateTime? date, string? template) => Files.J(await repo.GetAllFinalizedDocuments(org.Id, 0, 10, file, date, template))["viewAllDocuments"]!;
+            Assert.Equal(new[] { "Rollover", "Skid" }, new[] { page, second }.Select(d => (string)Files.Data(d)["viewAllDocuments"]![0]!["FileName"]!).Order());
+            async Task<JToken> Documents(string? file, DateTime? date, string? template) => Files.Data(await repo.GetAllFinalizedDocuments(org.Id, 0, 10, file, date, template))["viewAllDocuments"]!;
             var report = (await Documents("ROLL", DateTime.UtcNow, null)).Single().ToObject<ViewAllFinalizedDocumentsDto>()!;
             Assert.Equal(("Rollover", "Springfield", 3, false), (report.FileName, report.Town, report.TotalCases, report.IsDownloadable));
             Assert.Equal(new[] { "Ann:Pat", "Bob:" }, report.FinalizedCases.Select(c => $"{c.ClientName}:{string.Join(",", c.Passengers.Select(p => p.Name))}").Order());
@@ -58,7 +58,7 @@ namespace DataLayer.Tests
 
             var individual = await repo.GetAllFinalizedIndividualDocuments(org.Id, 0, 10, null!);
             Assert.Equal((200, "False False 0 3 1"), (individual.StatusCode, Files.Paging(individual)));
-            var bob = Files.J(await repo.GetAllFinalizedIndividualDocuments(org.Id, 0, 10, "BO"))["viewAllDocuments"]!.Single();
+            var bob = Files.Data(await repo.GetAllFinalizedIndividualDocuments(org.Id, 0, 10, "BO"))["viewAllDocuments"]!.Single();
             Assert.Equal((cases["Bob"], "Springfield"), ((Guid)bob["CaseId"]!, (string)bob["Town"]!));
             Assert.Equal(404, (await repo.GetAllFinalizedIndividualDocuments(org.Id, 0, 10, "Cy")).StatusCode);
 

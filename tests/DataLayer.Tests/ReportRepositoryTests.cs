@@ -24,10 +24,10 @@ namespace DataLayer.Tests
     /// <summary>The data the report, file and case jobs read, made through the jobs that make it.</summary>
     internal static class Files
     {
-        public static (int, string?) S(ResponseType r) => (r.StatusCode, r.Title);
-        public static JToken J(ResponseType r) => TestHost.Json(r.Data);
+        public static (int, string?) StatusAndTitle(ResponseType r) => (r.StatusCode, r.Title);
+        public static JToken Data(ResponseType r) => TestHost.Json(r.Data);
         /// <summary>The paging figures of a page, in order: has next, has previous, page, items, pages.</summary>
-        public static string Paging(ResponseType r) => string.Join(" ", ((JObject)J(r)).Properties().Select(p => p.Value).OfType<JValue>());
+        public static string Paging(ResponseType r) => string.Join(" ", ((JObject)Data(r)).Properties().Select(p => p.Value).OfType<JValue>());
 
         /// <summary>A police template of the organisation with one box per placeholder.</summary>
         public static async Task<Guid> PoliceTemplate(TestHost host, User org, string town, params string[] placeholders)
@@ -79,7 +79,7 @@ namespace DataLayer.Tests
         {
             var dto = Report(name, date, templateId, cases);
             foreach (var path in dto.uploadCaseDtos.Select(c => c.FilePath).Append(dto.FilePath)) await TemplateFiles.Put(host, path);
-            return (Guid)J(await host.Get<IReportRepository>().UploadReport(dto, org.Id))["reportid"]!;
+            return (Guid)Data(await host.Get<IReportRepository>().UploadReport(dto, org.Id))["reportid"]!;
         }
 
         public static async Task<List<Case>> Cases(TestHost host, Guid reportId) =>
@@ -100,8 +100,8 @@ namespace DataLayer.Tests
 
             var resp = await _host.Get<IReportRepository>().UploadReport(dto, org.Id);
 
-            Assert.Equal((200, "File successfully uploaded."), Files.S(resp));
-            var data = Files.J(resp);
+            Assert.Equal((200, "File successfully uploaded."), Files.StatusAndTitle(resp));
+            var data = Files.Data(resp);
             Assert.Equal((4, 2, dto.ReportDate), ((int)data["TotalPages"]!, (int)data["TotalCases"]!, (DateTime)data["Reportdate"]!));
             var report = await _host.Db().Reports.AsNoTracking().SingleAsync(r => r.Id == (Guid)data["reportid"]!);
             Assert.Equal(("Crash 12", "reports/Crash 12.pdf", 1.5, 2, 0, template), (report.Name, report.FilePath, report.FileSize, report.ExtractedAutomatically, report.ExtractedManually, report.PoliceTemplateId));
@@ -123,12 +123,12 @@ namespace DataLayer.Tests
 
             var resp = await _host.Get<IReportRepository>().GetCoordinatesForTemplate(boxed);
 
-            Assert.Equal((200, "Data found."), Files.S(resp));
+            Assert.Equal((200, "Data found."), Files.StatusAndTitle(resp));
             var coordinates = ((List<Coordinate>)resp.Data!).OrderBy(c => c.Y1).ToList();
             Assert.Equal(new[] { "Driver", "Plate" }, coordinates.Select(c => c.PlaceHolder!.Name));
             Assert.All(coordinates, c => Assert.Equal((boxed, 1, 200d), (c.PoliceTemplateId!.Value, c.PageNo, c.X2)));
             var none = await _host.Get<IReportRepository>().GetCoordinatesForTemplate(await Files.PoliceTemplate(_host, org, "North Haverbrook"));
-            Assert.Equal((409, "Please ensure that you have accurate coordinates within your template."), Files.S(none));
+            Assert.Equal((409, "Please ensure that you have accurate coordinates within your template."), Files.StatusAndTitle(none));
         }
 
         [Fact]
@@ -141,20 +141,20 @@ namespace DataLayer.Tests
 
             var avoided = await reports.Avoid(new AvoidReportDto { ReportId = report, IsAvoided = true, Message = "Duplicate upload" }, org.Id);
 
-            Assert.Equal((200, "Report Cancelled successfully."), Files.S(avoided));
+            Assert.Equal((200, "Report Cancelled successfully."), Files.StatusAndTitle(avoided));
             var stored = await Stored();
             Assert.Equal((true, "Duplicate upload", org.Id), (stored.IsAvoided, stored.AvoidMessage, stored.AvoidedById));
             Assert.InRange(stored.AvoidAt, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
             Assert.Equal(200, (await reports.Avoid(new AvoidReportDto { ReportId = report, IsAvoided = false }, org.Id)).StatusCode);
             Assert.Equal((false, null), ((await Stored()).IsAvoided, (await Stored()).AvoidMessage));
-            Assert.Equal((404, "Report not found."), Files.S(await reports.Avoid(new AvoidReportDto { ReportId = Guid.NewGuid() }, org.Id)));
+            Assert.Equal((404, "Report not found."), Files.StatusAndTitle(await reports.Avoid(new AvoidReportDto { ReportId = Guid.NewGuid() }, org.Id)));
 
             var cancelled = await _host.Get<IReportRepository>().Cancel(report);
 
-            Assert.Equal((200, "Report cancelled successfully."), Files.S(cancelled));
+            Assert.Equal((200, "Report cancelled successfully."), Files.StatusAndTitle(cancelled));
             Assert.False(await _host.Db().Reports.AnyAsync(r => r.Id == report));
             Assert.Empty(await Files.Cases(_host, report));
-            Assert.Equal((404, "Report not found."), Files.S(await _host.Get<IReportRepository>().Cancel(report)));
+            Assert.Equal((404, "Report not found."), Files.StatusAndTitle(await _host.Get<IReportRepository>().Cancel(report)));
         }
     }
 }

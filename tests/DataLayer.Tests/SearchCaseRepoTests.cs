@@ -28,12 +28,12 @@ namespace DataLayer.Tests
 
             Assert.Equal((200, "Data found.", "True False 0 3 2"), (page.StatusCode, page.Title, Files.Paging(page)));
             var last = await search.GetAllCases(org.Id, 1, 2, "", "", "", "", "", "", "");
-            Assert.Equal(("False True 1 3 2", 1), (Files.Paging(last), Files.J(last)["result"]!.Count()));
-            var names = new[] { page, last }.SelectMany(p => Files.J(p)["result"]!.Select(c => (string)c["ClientName"]!)).ToList();
+            Assert.Equal(("False True 1 3 2", 1), (Files.Paging(last), Files.Data(last)["result"]!.Count()));
+            var names = new[] { page, last }.SelectMany(p => Files.Data(p)["result"]!.Select(c => (string)c["ClientName"]!)).ToList();
             Assert.Equal(("Ann Cole", 3), (names[0], names.Distinct().Count()));
 
             async Task<IEnumerable<string>> Clients(string client = "", string from = "", string to = "", string qualification = "", string verification = "", string file = "", string caseNo = "") =>
-                Files.J(await search.GetAllCases(org.Id, 0, 10, client, from, to, qualification, verification, file, caseNo))["result"]!.Select(c => (string)c["ClientName"]!).Order();
+                Files.Data(await search.GetAllCases(org.Id, 0, 10, client, from, to, qualification, verification, file, caseNo))["result"]!.Select(c => (string)c["ClientName"]!).Order();
             Assert.Equal(new[] { "Ann Cole", "Ann Lee" }, await Clients(client: "ann"));
             Assert.Equal(new[] { "Ann Cole" }, await Clients(from: "2024-05-02", to: "2024-05-02"));
             Assert.Equal(new[] { "Ann Cole", "Ann Lee", "Bob Ray" }, await Clients(from: "2024-03-10", to: "2024-06-01"));
@@ -41,10 +41,10 @@ namespace DataLayer.Tests
             Assert.Equal(new[] { "Ann Cole", "Ann Lee" }, await Clients(qualification: "UnQualified"));
             Assert.Equal(new[] { "Ann Lee", "Bob Ray" }, await Clients(file: "MARCH"));
             Assert.Equal(new[] { "Bob Ray" }, await Clients(caseNo: "march crash-3"));
-            var result = Files.J(await search.GetAllCases(org.Id, 0, 10, "Bob", "", "", "", "", "", ""))["result"]!.Single().ToObject<ViewAllSearchCasesDto>()!;
+            var result = Files.Data(await search.GetAllCases(org.Id, 0, 10, "Bob", "", "", "", "", "", ""))["result"]!.Single().ToObject<ViewAllSearchCasesDto>()!;
             Assert.Equal((march, "March crash", "3-4", new DateTime(2024, 3, 10)), (result.ReportId, result.FileName, result.Pages, result.AccidentDate));
 
-            Assert.Equal((404, "Data not found."), Files.S(await search.GetAllCases(org.Id, 0, 10, "", "", "", "bogus", "", "", "")));
+            Assert.Equal((404, "Data not found."), Files.StatusAndTitle(await search.GetAllCases(org.Id, 0, 10, "", "", "", "bogus", "", "", "")));
             Assert.Equal(404, (await search.GetAllCases(org.Id, 5, 2, "", "", "", "", "", "", "")).StatusCode);
             Assert.Equal(500, (await search.GetAllCases(Guid.NewGuid(), 0, 2, "", "", "", "", "", "", "")).StatusCode);
         }
