@@ -17,7 +17,6 @@ using System.Linq;
 using System.Net;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Http;
 
 namespace DataLayer.Repository.StaffRepo
 {
@@ -53,7 +52,7 @@ namespace DataLayer.Repository.StaffRepo
                     {
                         return new ResponseType
                         {
-                            StatusCode = StatusCodes.Status409Conflict,
+                            StatusCode = (int)HttpStatusCode.Conflict,
                             Title = "Failed to send email! Please try again later."
                         };
                     }
@@ -95,7 +94,7 @@ namespace DataLayer.Repository.StaffRepo
                 {
                     return new ResponseType()
                     {
-                        StatusCode = StatusCodes.Status409Conflict,
+                        StatusCode = (int)HttpStatusCode.Conflict,
                         Title = "This email has already been taken."
                     };
                 };
@@ -121,7 +120,7 @@ namespace DataLayer.Repository.StaffRepo
                     await transaction.RollbackAsync();
                     return new ResponseType
                     {
-                        StatusCode = StatusCodes.Status409Conflict,
+                        StatusCode = (int)HttpStatusCode.Conflict,
                         Title = "Failed to send email! Please try again later."
                     };
                 }
