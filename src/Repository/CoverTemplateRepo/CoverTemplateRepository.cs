@@ -412,13 +412,13 @@ namespace DataLayer.Repository.CoverTemplateRepo
                     switch (reportType)
                     {
                         case "qualified":
-                            getCases = getCases.Where(e => (int)e.QualificationStatus == Convert.ToInt32(QualificationStatuses.Qualified));
+                            getCases = getCases.Where(e => e.QualificationStatus == QualificationStatuses.Qualified);
                             break;
                         case "unqualified":
-                            getCases = getCases.Where(e => (int)e.QualificationStatus == Convert.ToInt32(QualificationStatuses.UnQualified));
+                            getCases = getCases.Where(e => e.QualificationStatus == QualificationStatuses.UnQualified);
                             break;
                         case "standby":
-                            getCases = getCases.Where(e => (int)e.QualificationStatus == Convert.ToInt32(QualificationStatuses.StandBy));
+                            getCases = getCases.Where(e => e.QualificationStatus == QualificationStatuses.StandBy);
                             break;
                         default:
                             break;
