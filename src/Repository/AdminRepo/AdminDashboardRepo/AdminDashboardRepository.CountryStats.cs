@@ -20,7 +20,7 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
             var query = _context.Users.Where(x => x.userRole != null && x.userRole.Name == "organization");
             // Adding a day, subtracting one tick and then taking Date again gives today's UTC
             // midnight, so calendar periods are computed from the current UTC date.
-            var now = DateTime.UtcNow.Date.AddDays(1).AddTicks(-1).Date;
+            var today = DateTime.UtcNow.Date.AddDays(1).AddTicks(-1).Date;
             List<ViewCountryStats> viewCountryStats;
             switch (type)
             {
@@ -100,8 +100,8 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
                     // Treats Monday to Sunday as the week. If today is Wednesday (DayOfWeek 3),
                     // the range starts 9 days back on the previous Monday and ends 3 days back on
                     // the previous Sunday.
-                    var lastWeekStartDate = now.AddDays(-(((int)now.DayOfWeek + 6) % 7) - 7);
-                    var lastWeekEndDate = now.AddDays(-(((int)now.DayOfWeek + 6) % 7) - 1);
+                    var lastWeekStartDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 7);
+                    var lastWeekEndDate = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1);
                     viewCountryStats = query.Where(x =>
                                     x.CreatedAt.Date >= lastWeekStartDate && x.CreatedAt.Date <= lastWeekEndDate)
                                     .GroupBy(user => user.Country)
@@ -117,8 +117,8 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
                     // First to last day of the previous calendar month. For a date in March this
                     // is 1 February through 28 or 29 February. January rolls back to December of
                     // the prior year through AddMonths.
-                    var previousMonthStartDate = new DateTime(now.Year, now.Month, 1).AddMonths(-1);
-                    var previousMonthEndDate = new DateTime(now.Year, now.Month, 1).AddDays(-1);
+                    var previousMonthStartDate = new DateTime(today.Year, today.Month, 1).AddMonths(-1);
+                    var previousMonthEndDate = new DateTime(today.Year, today.Month, 1).AddDays(-1);
                     viewCountryStats = query.Where(x => x.CreatedAt.Date >= previousMonthStartDate && x.CreatedAt.Date <= previousMonthEndDate)
                                 .GroupBy(user => user.Country)
                                 .Select(group => new ViewCountryStats
@@ -131,8 +131,8 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
 
                 case "lastquarter":
                     // Quarters are numbered 1 to 4. Months 1 to 3 give quarter 1.
-                    int currentQuarter = (now.Month - 1) / 3 + 1;
-                    int startYear = now.Year;
+                    int currentQuarter = (today.Month - 1) / 3 + 1;
+                    int startYear = today.Year;
                     // Start month of the previous quarter. In May (quarter 2) this gives 1, which
                     // is January.
                     int startMonth = (currentQuarter - 2) * 3 + 1;
@@ -160,8 +160,8 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
                 case "lastyear":
                     // Calendar year before the current UTC year, 1 January through 31 December,
                     // compared by date only.
-                    var last_Year_StartDate = new DateTime(now.Year - 1, 1, 1);
-                    var last_Year_EndDate = new DateTime(now.Year - 1, 12, 31);
+                    var last_Year_StartDate = new DateTime(today.Year - 1, 1, 1);
+                    var last_Year_EndDate = new DateTime(today.Year - 1, 12, 31);
                     viewCountryStats = query.Where(x => x.CreatedAt.Date >= last_Year_StartDate && x.CreatedAt.Date <= last_Year_EndDate )
                                 .GroupBy(user => user.Country)
                                 .Select(group => new ViewCountryStats
